@@ -1,0 +1,6 @@
+using Newtonsoft.Json;
+using static albeBex.Net.Http.albeBexWebRequest;
+
+namespace albeBex.Net.Http
+{
+}

@@ -1,0 +1,21 @@
+using albeBex.BaseLibrary.FSM;
+
+namespace albeBex.Remote
+{
+    /// <summary>
+    /// Connected state; entering it performs no action.
+    /// </summary>
+    class StateConnected : StateHandler
+    {
+        public override string GetStateName()
+        {
+            return "StateConnected";
+        }
+
+        public StateConnected(albeBex.BaseLibrary.FSM fsm) : base(fsm) { }
+
+        public override void OnEntry(object parameters)
+        {
+        }
+    }
+}

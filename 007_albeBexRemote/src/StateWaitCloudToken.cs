@@ -1,0 +1,68 @@
+using ClientDataTypes;
+using albeBex.BaseLibrary.FSM;
+
+namespace albeBex.Remote
+{
+    /// <summary>
+    /// Waits until the cloud is both signed in and SignalR connected, then goes to team space
+    /// auto-join when a guid is configured, otherwise to waiting for a client.
+    /// </summary>
+    class StateWaitCloudToken : StateHandler
+    {
+        public override string GetStateName()
+        {
+            return "StateWaitCloudToken";
+        }
+
+        public StateWaitCloudToken(albeBex.BaseLibrary.FSM fsm) : base(fsm) { }
+
+        public override void OnEntry(object parameters)
+        {
+            // Signed in but SignalR not yet connected stays here and waits for the SignalR event.
+            if (RemoteSystemMain.cloudManager.IsCloudSignedIn())
+            {
+                if (RemoteSystemMain.cloudManager.IsSignalRConnected())
+                {
+                    if (!string.IsNullOrEmpty(RemoteSystemMain.configManager.GetTeamSpaceAutoJoinGuid()))
+                    {
+                        ChangeState((int)FSM.EStates.StateCreateTeamSpaceAutoJoin, null);
+                    }
+                    else
+                    {
+                        ChangeState((int)FSM.EStates.StateWaitClientInitiate, null);
+                    }
+                }
+            }
+            else
+            {
+                RemoteSystemMain.cloudManager.CloudRequestSignIn();
+            }
+        }
+
+        public override void OnEvent(int eventId, object eventParameters)
+        {
+            // Either event may complete the pair, so both conditions are re-checked together.
+            if ((eventId == (int)CloudManager.EEvents.CloudSignInApi) || ((int)CloudManager.EEvents.CloudSignalREvent == eventId))
+            {
+                if (RemoteSystemMain.cloudManager.IsSignalRConnected() && RemoteSystemMain.cloudManager.IsCloudSignedIn())
+                {
+                    if (!string.IsNullOrEmpty(RemoteSystemMain.configManager.GetTeamSpaceAutoJoinGuid()))
+                    {
+                        ChangeState((int)FSM.EStates.StateCreateTeamSpaceAutoJoin, null);
+                    }
+                    else
+                    {
+                        ChangeState((int)FSM.EStates.StateWaitClientInitiate, null);
+                    }
+                }
+            }
+            else if (eventId == (int)RemoteSystemConfiguration.EEvents.ParametersParsed)
+            {
+                if (RemoteSystemMain.configManager.GetIsConnectionsDisabled())
+                {
+                    ChangeState((int)FSM.EStates.StateConnectionsDisabled, null);
+                }
+            }
+        }
+    }
+}

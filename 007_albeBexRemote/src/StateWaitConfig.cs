@@ -1,0 +1,71 @@
+using albeBex.BaseLibrary.FSM;
+using ClientDataTypes;
+
+namespace albeBex.Remote
+{
+    /// <summary>
+    /// Retries reading configuration once a second until it has been read, then branches on whether
+    /// connections are disabled.
+    /// </summary>
+    class StateWaitConfig : StateHandler
+    {
+        const int KTimerID = 1;
+        public override string GetStateName()
+        {
+            return "StateWaitConfig";
+        }
+
+        public StateWaitConfig(albeBex.BaseLibrary.FSM fsm_) : base(fsm_) { }
+
+        public override void OnEntry(object parameters)
+        {
+            RemoteSystemMain.configManager.ReadConfiguration();
+            if (RemoteSystemMain.configManager.isConfigRead())
+            {
+                if (RemoteSystemMain.configManager.GetIsConnectionsDisabled())
+                {
+                    ChangeState((int)FSM.EStates.StateConnectionsDisabled, null);
+                }
+                else
+                {
+                    ChangeState((int)FSM.EStates.StateWaitValidateConfig, null);
+                }
+            }
+            else
+            {
+                // The timer re-arms itself on each tick, and only leaving this state ends the
+                // polling.
+                SetOneShotTimer(KTimerID, 1000);
+            }
+        }
+
+        public override void OnEvent(int eventId, object eventParameters)
+        {
+            // Also takes the config read by the parse event, so the timer is not the only way out
+            // of this state.
+            if (eventId == (int)RemoteSystemConfiguration.EEvents.ParametersParsed)
+            {
+                if (RemoteSystemMain.configManager.isConfigRead())
+                {
+                    if (RemoteSystemMain.configManager.GetIsConnectionsDisabled())
+                    {
+                        ChangeState((int)FSM.EStates.StateConnectionsDisabled, null);
+                    }
+                    else
+                    {
+                        ChangeState((int)FSM.EStates.StateWaitValidateConfig, null);
+                    }
+                }
+            }
+        }
+
+        public override void OnTimer(int timerId)
+        {
+            if (KTimerID == timerId)
+            {
+                RemoteSystemMain.configManager.ReadConfiguration();
+                SetOneShotTimer(KTimerID, 1000);
+            }
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using albeBex.BaseLibrary.FSM;
+using WebRtcInterface;
+using ClientDataTypes;
+
+namespace albeBex.Remote
+{
+    /// <summary>
+    /// Moves on only after both the ICE connected event and the data channel open event have
+    /// arrived, in either order; an ICE failure goes straight to error.
+    /// </summary>
+    class StateWaitWebRtcConnect : StateHandler
+    {
+        bool fReceivedConnect = false;
+        bool fReceivedDataChannelOpen = false;
+        public SLiveSwitchTokens webRtcTokens = null;
+
+        public override string GetStateName()
+        {
+            return "StateWaitWebRtcConnect";
+        }
+
+        public StateWaitWebRtcConnect(albeBex.BaseLibrary.FSM fsm) : base(fsm) { }
+
+        public override void OnEntry(object parameters)
+        {
+            // The flags are reset on every entry so events from an earlier attempt are not counted
+            // again.
+            fReceivedConnect = false;
+            fReceivedDataChannelOpen = false;
+            webRtcTokens = (SLiveSwitchTokens)parameters;
+            // Anything other than pending means the connection attempt could not start.
+            if (RemoteSystemMain.clientManager.ConnectToWebRtcClient(webRtcTokens) != EErrorCode.PENDING)
+            {
+                ChangeState((int)FSM.EStates.StateServerError, null);
+            }
+            return;
+        }
+
+        public override void OnEvent(int eventId, object eventParameters)
+        {
+            if (eventId == (int)RemoteClientManager.EEvents.WebRtcIceCandidateConnectionStateConnected)
+            {
+                fReceivedConnect = true;
+            }
+            else if (eventId == (int)RemoteClientManager.EEvents.WebRtcDataChannelOpen)
+            {
+                fReceivedDataChannelOpen = true;
+            }
+            else if (eventId == (int)RemoteClientManager.EEvents.WebRtcIceCandidateConnectionStateFailed)
+            {
+                ChangeState((int)FSM.EStates.StateServerError, null);
+                return;
+            }
+            if (fReceivedConnect && fReceivedDataChannelOpen)
+            {
+                ChangeState((int)FSM.EStates.StateWebRtcConnected, null);
+            }
+        }
+    }
+}
