@@ -194,9 +194,12 @@ namespace UpdateHelperPre
                 Console.WriteLine($"Uninstall String: {prevUninstallString}");
                 Console.WriteLine($"Prev: {prevInstallationPath}");
                 Console.WriteLine($"Curr: {currentInstallationPath}");
+                //the uninstall string is a quoted program path followed by its arguments
+                int programEnd = prevUninstallString.StartsWith("\"") ? prevUninstallString.IndexOf('\"', 1) : -1;
                 var processInfo = new ProcessStartInfo
                 {
-                    FileName = prevUninstallString,
+                    FileName = programEnd > 0 ? prevUninstallString.Substring(1, programEnd - 1) : prevUninstallString,
+                    Arguments = programEnd > 0 ? prevUninstallString.Substring(programEnd + 1).Trim() : "",
                     WorkingDirectory = Directory.GetCurrentDirectory(),
                     WindowStyle = ProcessWindowStyle.Hidden,
                     UseShellExecute = false,
@@ -243,7 +246,7 @@ namespace UpdateHelperPre
                 object QUIETUNINSTALLSTRING = rk.GetValue("QuietUninstallString");
                 if (QUIETUNINSTALLSTRING != null)
                 {
-                    uninstallString = QUIETUNINSTALLSTRING.ToString().Trim('\"');
+                    uninstallString = QUIETUNINSTALLSTRING.ToString().Trim();
                 }
             }
             catch

@@ -1,0 +1,9 @@
+/* Stand-in for the Windows API (kernel32.dll, user32.dll) under Mono on Linux.
+ * Mapped with <dllmap> in each program's App.config. Only the entry points the code calls. */
+#include <stdint.h>
+
+/* A console program has no window here: the handle is null. */
+void *GetConsoleWindow(void) { return 0; }
+
+/* Nothing to show or hide without a window; returns whether the window was visible before. */
+int ShowWindow(void *hWnd, int nCmdShow) { (void)hWnd; (void)nCmdShow; return 0; }
