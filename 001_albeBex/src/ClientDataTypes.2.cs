@@ -131,7 +131,8 @@ namespace albeBex
 		{
 			RAW = 0,
 			PNG,
-			JPG
+			JPG,
+			Unspecified
 		}
 
 		public enum EPixelFormat
@@ -548,6 +549,11 @@ namespace albeBex
 			CloudHandleClientMeetingKeepAliveMessage_NO_LONGER_USED,
 			CloudUpdateRemoteTeamSpace,		// Message from Cloud, user's remote machine needs to join or leave a teamspace (they left permission, they were added to permission etc).
 			CloudHandleTeamSpaceThumbnailRequest_NO_LONGER_USED,
+			// Meeting messages relayed from any sender; values shared with SignalRPeerToPeerMessaging.EMessageType.
+			ALBEBEX_TO_SERVER_FORCE_DEVICE_DISCONNECT,
+			SERVER_TO_ALBEBEX_FORCE_DEVICE_DISCONNECT,
+			CLIENT_FORCE_DEVICE_DISCONNECT,
+			CLIENT_TO_USERINTERFACE_FORCE_DEVICE_DISCONNECT,
 			CloudAPILastMessage = 399_999,
 
 			WebRtcAPIFirstMessage = 400_000,
@@ -564,6 +570,82 @@ namespace albeBex
             WebRtcDataStreamReadError,
 
             WebRtcKeyFrameRequest,          // Request a key frame (or list of full frames).
+
+            // Notifications named by the event and log code that have no counterpart above.
+            ClientAndCloudSocketsConnectNotification,
+            ClientModeNotification,
+            ClientRatingNotification,
+            ClientResetNotification,
+            CloudMessageNotification,
+            CloudSocketConnectNotification,
+            ENotificationType_ActorInfo,
+            ENotificationType_ActorState,
+            ENotificationType_RestartRequest,
+            ENotificationType_SoundPosition,
+            MonitorResetNotification,
+            SIGNALRMETRICS_CONNECTION_RESET,
+            StartApplicationErrorNotification,
+            ThirdPartyStreamLaunchErrorNotification,
+            eNotificationTypeClipboardTextRequest,
+            eNotificationTypeConnectionStateEvent,
+            eNotificationTypeGetDeviceUid,
+            eNotificationTypeGetMousePosition,
+            eNotificationTypeLocalServerAvailabilityEvent,
+            eNotificationTypeLocalUnhandledPad,
+            eNotificationTypeNetworkAPIImmediateRequest,
+            eNotificationTypeNetworkAcceptAllRemoteControlRequest,
+            eNotificationTypeNetworkAcceptRemoteControlRequest,
+            eNotificationTypeNetworkAddFriend,
+            eNotificationTypeNetworkAddRemoteControlBlock,
+            eNotificationTypeNetworkAddRequestToFriend,
+            eNotificationTypeNetworkAuthenication,
+            eNotificationTypeNetworkAuthenticationFailed,
+            eNotificationTypeNetworkChat,
+            eNotificationTypeNetworkDepthScale,
+            eNotificationTypeNetworkFindNewPassword,
+            eNotificationTypeNetworkFoundNewPassword,
+            eNotificationTypeNetworkGreetings,
+            eNotificationTypeNetworkIgnore,
+            eNotificationTypeNetworkPasswordFindRequest,
+            eNotificationTypeNetworkPing,
+            eNotificationTypeNetworkQuit,
+            eNotificationTypeNetworkRegister,
+            eNotificationTypeNetworkRejectRemoteControlRequest,
+            eNotificationTypeNetworkRemoteControlAvailable,
+            eNotificationTypeNetworkRemoteGetServers,
+            eNotificationTypeNetworkRemoteLogoff,
+            eNotificationTypeNetworkRemoteMultiTouch,
+            eNotificationTypeNetworkRemoteRotation,
+            eNotificationTypeNetworkRemoteScale,
+            eNotificationTypeNetworkRemoteShutdown,
+            eNotificationTypeNetworkRemoteStartApplicationExAsUser,
+            eNotificationTypeNetworkRemoteStartApplicationResponse,
+            eNotificationTypeNetworkRemoveFriend,
+            eNotificationTypeNetworkRemoveRemoteControlBlock,
+            eNotificationTypeNetworkRemoveRequestToFriend,
+            eNotificationTypeNetworkScanForRemoteControlServers,
+            eNotificationTypeNetworkSetPassword,
+            eNotificationTypeNetworkSwitchUsers,
+            eNotificationTypeNetworkUserFindFromCode,
+            eNotificationTypeNetworkUserFindFromCodeResponse,
+            eNotificationTypeQuitApplication,
+            eNotificationTypeRestartApplication,
+            eNotificationTypeSendKeyboardString,
+            eNotificationTypeSetMousePosition,
+            eNotificationTypeSetOverlayPassthrough,
+            eNotificationTypeSetOverlayVisibility,
+            eNotificationTypeStartDebugClientDebugOutput,
+            eNotificationTypeStartDebugServerDebugOutput,
+            eNotificationTypeStopDebugClientDebugOutput,
+            eNotificationTypeStopDebugServerDebugOutput,
+            eNotificationTypeToggleCapsLockKey,
+            eNotificationTypeUsersForEmail,
+            ApplicationNotificationError,
+            ClipboardChangedEvent,
+            DirectoryChangedEvent,
+            dirty_rect_complete,
+            DownloadFileComplete,
+            LaunchItemEvent,
 
             /// <summary>
             /// Last member, so new WebRtc entries can be added above it without touching the
@@ -1788,7 +1870,7 @@ namespace albeBex
 			TouchCancel,
 		}
 
-		public delegate void AppEventDelegate(EErrorCode errorCode, ENotificationType eventType, System.Object eventObject, int callerCallbackId, int requestId);
+		public delegate void AppEventDelegate(EErrorCode errorCode, ENotificationType eventType, System.Object eventObject, int callerCallbackId, int requestId = 0);
 
 		public class SocketConnectErrorInformation
 		{

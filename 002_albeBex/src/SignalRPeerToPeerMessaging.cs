@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using Newtonsoft.Json;
-using Routing;
 using albeBex.BaseLibrary;
 using albeBex.MeetingNetworking;
 using albeBex.Net.Http;
@@ -380,6 +379,10 @@ namespace albeBex
             RemoteDesktopPreventReconnection = 300013,
             RemoteDesktopSignOutRequest = 300015,
             RemoteTeamSpaceAutoJoin = 300017,
+            ALBEBEX_TO_SERVER_FORCE_DEVICE_DISCONNECT = 300019,
+            SERVER_TO_ALBEBEX_FORCE_DEVICE_DISCONNECT = 300020,
+            CLIENT_FORCE_DEVICE_DISCONNECT = 300021,
+            CLIENT_TO_USERINTERFACE_FORCE_DEVICE_DISCONNECT = 300022,
         }
 
         /// <summary>

@@ -1,8 +1,8 @@
 using System;
-using albeBex.ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using albeBex.LiveSwitch;
-using albeBex.Messaging.Messages;
-using albeBex.WebRtcInterface;
+using static albeBex.Messaging.Messages;
+using static albeBex.WebRtcInterface;
 
 namespace albeBex
 {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using FM.LiveSwitch;
 using Messages = albeBex.Messaging.Messages;
 using albeBex.MeetingNetworking;

@@ -1,4 +1,4 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using Newtonsoft.Json;
 using System;
 
@@ -47,22 +47,22 @@ namespace albeBex.Messaging
                 // here sends it to the default branch, where every arrival is logged as an error.
                 switch (eRequestType)
                 {
-                    case ENotificationType.SEND_MOUSE_CLICK:
+                    case ENotificationType.MouseMoveEvent:
                         return JsonConvert.DeserializeObject<MouseMoveEvent>(json);
 
                     // Image and scene updates (messages from the remote server)
-                    case ENotificationType.eNotificationTypeNetworkImageData:
+                    case ENotificationType.NetworkImageData:
                         return JsonConvert.DeserializeObject<NetworkImageData>(json);
-                    case ENotificationType.eNotificationTypeNetworkAudioDataOpus:
+                    case ENotificationType.NetworkAudioDataOpus:
                         return JsonConvert.DeserializeObject<NetworkAudioDataOpus>(json);
 
                     case ENotificationType.eNotificationTypeNetworkGreetings:
                         // Kinds ending in break carry no data this client needs to parse. They
                         // return null silently, and their JSON is ignored even when present.
                         break;
-                    case ENotificationType.eNotificationTypeNetworkAppLaunchableEvent:
+                    case ENotificationType.NetworkAppLaunchableEvent:
                         return JsonConvert.DeserializeObject<NetworkAppLaunchableEvent>(json);
-                    case ENotificationType.eNotificationTypeNetworkAppRunningEvent:
+                    case ENotificationType.NetworkAppRunningEvent:
                         return JsonConvert.DeserializeObject<NetworkAppRunningEvent>(json);
                     case ENotificationType.eNotificationTypeNetworkQuit:
                         break;
@@ -71,9 +71,9 @@ namespace albeBex.Messaging
                         break;
 
                     // Audio
-                    case ENotificationType.eNotificationTypeGetAudioInputDevices:
+                    case ENotificationType.AudioDevicesListEvent:
                         return JsonConvert.DeserializeObject<AudioDevicesListEvent>(json);
-                    case ENotificationType.eNotificationTypeNetworkAudioState:
+                    case ENotificationType.AudioGetStateAPI:
                         return JsonConvert.DeserializeObject<AudioState>(json);
 
                     case ENotificationType.eNotificationTypeNetworkPasswordFindRequest:
@@ -81,7 +81,7 @@ namespace albeBex.Messaging
 
                     case ENotificationType.eNotificationTypeNetworkPing:
                         break;
-                    case ENotificationType.eNotificationTypeAudioDataOpus:
+                    case ENotificationType.AudioDataOpus:
                         return JsonConvert.DeserializeObject<AudioDataOpus>(json);
                     case ENotificationType.eNotificationTypeNetworkAuthenication:
                         break;
@@ -116,7 +116,7 @@ namespace albeBex.Messaging
                         break;
                     case ENotificationType.eNotificationTypeNetworkScanForRemoteControlServers:
                         break;
-                    case ENotificationType.eNotificationTypeNetworkRemoteChangeDisplay:
+                    case ENotificationType.StreamUpdateAPI:
                         // The display-change kind reuses StreamUpdateAPI rather than one of the
                         // Stream*Event types below, so handlers for it must cast to
                         // StreamUpdateAPI.
@@ -157,115 +157,115 @@ namespace albeBex.Messaging
                         break;
                     case ENotificationType.eNotificationTypeNetworkRemoteMultiTouch:
                         break;
-                    case ENotificationType.eNotificationTypeFileExists:
+                    case ENotificationType.FileExistsAPI:
                         return JsonConvert.DeserializeObject<FileExistsAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileCopy:
+                    case ENotificationType.FileCopyAPI:
                         return JsonConvert.DeserializeObject<FileCopyAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileDelete:
+                    case ENotificationType.FileDeleteAPI:
                         return JsonConvert.DeserializeObject<FileDeleteAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileMove:
+                    case ENotificationType.FileMoveAPI:
                         return JsonConvert.DeserializeObject<FileMoveAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileInformation:
+                    case ENotificationType.FileInformationAPI:
                         return JsonConvert.DeserializeObject<FileInformationAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileThumbnail:
+                    case ENotificationType.FileThumbnailAPI:
                         return JsonConvert.DeserializeObject<FileThumbnailAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileSize:
+                    case ENotificationType.FileSizeAPI:
                         return JsonConvert.DeserializeObject<FileSizeAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileReadAllBytes:
+                    case ENotificationType.FileReadAllBytesAPI:
                         // Each file operation kind has its own result type, even when several
                         // return the same kind of content. Casting a result to a sibling type such
                         // as FileReadAllTextAPI will fail.
                         return JsonConvert.DeserializeObject<FileReadAllBytesAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileReadAllLines:
+                    case ENotificationType.FileReadAllLinesAPI:
                         return JsonConvert.DeserializeObject<FileReadAllLinesAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileReadAllText:
+                    case ENotificationType.FileReadAllTextAPI:
                         return JsonConvert.DeserializeObject<FileReadAllTextAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileWriteAllBytes:
+                    case ENotificationType.FileWriteAllBytesAPI:
                         return JsonConvert.DeserializeObject<FileWriteAllBytesAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileOpen:
+                    case ENotificationType.FileOpenAPI:
                         // Open, seek, read, write and close are separate kinds, each parsed
                         // independently. Nothing here tracks a handle or the order of calls
                         // between them.
                         return JsonConvert.DeserializeObject<FileOpenAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileSeek:
+                    case ENotificationType.FileSeekAPI:
                         return JsonConvert.DeserializeObject<FileSeekAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileRead:
+                    case ENotificationType.FileReadAPI:
                         return JsonConvert.DeserializeObject<FileReadAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileWrite:
+                    case ENotificationType.FileWriteAPI:
                         return JsonConvert.DeserializeObject<FileWriteAPI>(json);
 
-                    case ENotificationType.eNotificationTypeFileClose:
+                    case ENotificationType.FileCloseAPI:
                         return JsonConvert.DeserializeObject<FileCloseAPI>(json);
 
-                    case ENotificationType.eNotificationTypeDirectoryGetDrives:
+                    case ENotificationType.DirectoryGetDrivesAPI:
                         // The directory kinds that return data each parse into their own API type.
                         // Create and delete produce nothing.
                         return JsonConvert.DeserializeObject<DirectoryGetDrivesAPI>(json);
 
-                    case ENotificationType.eNotificationTypeDirectoryExists:
+                    case ENotificationType.DirectoryExistsAPI:
                         return JsonConvert.DeserializeObject<DirectoryExistsAPI>(json);
 
-                    case ENotificationType.eNotificationTypeDirectoryGetFileSystemEntries:
+                    case ENotificationType.DirectoryGetFileSystemEntriesAPI:
                         return JsonConvert.DeserializeObject<DirectoryGetFileSystemEntriesAPI>(json);
 
-                    case ENotificationType.eNotificationTypeDirectoryCreateDirectory:
+                    case ENotificationType.DirectoryCreateAPI:
                         break;     // No return value
 
-                    case ENotificationType.eNotificationTypeDirectoryDelete:
+                    case ENotificationType.DirectoryDeleteAPI:
                         break;     // No return value
 
-                    case ENotificationType.eNotificationTypeDirectoryGetSpecialFolderPath:
+                    case ENotificationType.DirectoryGetSpecialFolderPathAPI:
                         return JsonConvert.DeserializeObject<DirectoryGetSpecialFolderPathAPI>(json);
 
-                    case ENotificationType.eNotificationTypeNetworkStreamStart:
+                    case ENotificationType.StreamStartEvent:
                         // These four stream kinds each have their own event type. A handler must
                         // cast by kind and not assume one shared stream class.
                         return JsonConvert.DeserializeObject<StreamStartEvent>(json);
-                    case ENotificationType.eNotificationTypeNetworkStreamStop:
+                    case ENotificationType.StreamStopEvent:
                         return JsonConvert.DeserializeObject<StreamStopEvent>(json);
-                    case ENotificationType.eNotificationTypeNetworkStreamChange:
+                    case ENotificationType.StreamChangeEvent:
                         return JsonConvert.DeserializeObject<StreamChangeEvent>(json);
-                    case ENotificationType.eNotificationTypeNetworkStreamKick:
+                    case ENotificationType.StreamKickEvent:
                         return JsonConvert.DeserializeObject<StreamKickEvent>(json);
 
-                    case ENotificationType.eNotificationTypeAppLaunchableEvent:
+                    case ENotificationType.AppLaunchableEvent:
                         return JsonConvert.DeserializeObject<AppLaunchableEvent>(json);
-                    case ENotificationType.eNotificationTypeAppRunningEvent:
+                    case ENotificationType.AppRunningEvent:
                         return JsonConvert.DeserializeObject<AppRunningEvent>(json);
-                    case ENotificationType.eNotificationTypeAppClosedEvent:
+                    case ENotificationType.AppClosedEvent:
                         return JsonConvert.DeserializeObject<AppClosedEvent>(json);
 
-                    case ENotificationType.eNotificationTypeMetricsEvent:
+                    case ENotificationType.MetricsEvent:
                         return JsonConvert.DeserializeObject<MetricsEvent>(json);
 
-                    case ENotificationType.eNotificationTypeAppLaunchingServiceStartedEvent:
+                    case ENotificationType.AppLaunchingServiceStartedEvent:
                         return JsonConvert.DeserializeObject<AppLaunchingServiceStartedEvent>(json);
 
-                    case ENotificationType.eNotificationTypeCaptureError:
+                    case ENotificationType.CaptureError:
                         return JsonConvert.DeserializeObject<CaptureErrorEvent>(json);
-                    case ENotificationType.eNotificationTypeDesktopChange:
+                    case ENotificationType.DesktopChange:
                         return JsonConvert.DeserializeObject<DesktopChangeEvent>(json);
-                    case ENotificationType.eNotificationTypeCursorSelectFromCache:
+                    case ENotificationType.CursorSelectFromCacheEvent:
                         // The select-from-cache and update-cache kinds use separate types, so the
                         // cursor handler must branch on the kind before casting.
                         return JsonConvert.DeserializeObject<CursorSelectFromCacheEvent>(json);
-                    case ENotificationType.eNotificationTypeCursorUpdateCache:
+                    case ENotificationType.CursorUpdateCacheEvent:
                         return JsonConvert.DeserializeObject<CursorUpdateCacheEvent>(json);
-                    case ENotificationType.eNotificationTypeAssociateApps:
+                    case ENotificationType.AssociateAppsEvent:
                         return JsonConvert.DeserializeObject<AssociateAppsEvent>(json);
 
                     // Local events raised when the remote server is hosted in the same process as the client
@@ -273,7 +273,7 @@ namespace albeBex.Messaging
                     // that is ingestible for JsonUtility (which is used in Unity) or by standard C++.
 
                     // Server management messages on client side
-                    case ENotificationType.eNotificationTypeLocalServerStatusUpdate:
+                    case ENotificationType.ManagerGetStatusAPI:
                         // Local events start from JSON written by Newtonsoft, so they are read
                         // back with JsonConvert here. That keeps property naming consistent with
                         // how the payload was produced.
@@ -282,7 +282,7 @@ namespace albeBex.Messaging
                     // WebRTC metrics probably should not be used most of the time
                     // WebRTC metrics should be pushed to the server so the server can gather
                     // client-side metrics together and push to the cloud-side service for analysis.
-                    case ENotificationType.eNotificationTypeLocalWebRtcMetricsUpdate:
+                    case ENotificationType.ManagerGetMetricsAPI:
                         // The result is passed on as an object like any other event. Nothing here
                         // forwards or aggregates it.
                         return JsonConvert.DeserializeObject<WebRtcMetrics>(json);
@@ -294,7 +294,7 @@ namespace albeBex.Messaging
                         return JsonConvert.DeserializeObject<string>(json);
 
                     // A request for API from Python to .NET when running both in process
-                    case ENotificationType.eNotificationTypeNetworkAPIRequest:
+                    case ENotificationType.ManagerGetPlatformCapabilitiesAPI:
                         // A null json returns null directly without calling the deserializer and
                         // without a log entry. Any non-null text, even an empty one, is still
                         // handed to the parser.
@@ -321,7 +321,7 @@ namespace albeBex.Messaging
                         break;
 
                     // Message for starting an application when running local server
-                    case ENotificationType.eNotificationTypeLocalStartApplication:
+                    case ENotificationType.ManagerStartApplication:
                         return JsonConvert.DeserializeObject<RemoteStartApplication>(json);
 
                     // Client not connected: challenge for password failed
@@ -330,7 +330,7 @@ namespace albeBex.Messaging
                         // on the event. No payload object is built.
                         break;
 
-                    case ENotificationType.eNotificationTypeClipboardTextEvent:
+                    case ENotificationType.ClipboardGetTextAPI:
                         return JsonConvert.DeserializeObject<ClipboardText>(json);
                     case ENotificationType.eNotificationTypeClipboardTextRequest:
                         // A clipboard text request carries no data, while the matching event above
@@ -350,7 +350,7 @@ namespace albeBex.Messaging
                         break;
                     case ENotificationType.eNotificationTypeSetMousePosition:
                         break;
-                    case ENotificationType.eNotificationTypeToggleMouse:
+                    case ENotificationType.MouseEvent:
                         // Toggle-mouse parses into MouseEvent, while get and set mouse position
                         // return no object.
                         return JsonConvert.DeserializeObject<MouseEvent>(json);
@@ -358,7 +358,7 @@ namespace albeBex.Messaging
                     // Keyboard events
                     case ENotificationType.eNotificationTypeToggleCapsLockKey:
                         break;
-                    case ENotificationType.eNotificationTypeSendKeyboardEvent:
+                    case ENotificationType.KeyboardEvent:
                         // Only the keyboard event kind carries a parsed payload. The caps-lock
                         // toggle and keyboard string kinds return null.
                         return JsonConvert.DeserializeObject<KeyboardEvent>(json);

@@ -4,7 +4,7 @@ namespace albeBex.Messaging
     using System.Threading;
     using System.Runtime.InteropServices;
     using System.Collections.Concurrent; // for BlockingCollection
-    using ClientDataTypes;
+    using static albeBex.ClientDataTypes;
     using Newtonsoft.Json;
 
     public class EventManager
@@ -214,10 +214,10 @@ namespace albeBex.Messaging
 
             // Audio, image and restart events go to queues that can be disabled. On a disabled
             // queue TryAdd counts a discard and reports success.
-            if (eEventType_ == ENotificationType.ENotificationType_SoundData)
+            if (eEventType_ == ENotificationType.AudioDataOpus)
                 return eventQueues[QUEUE_AUDIO_IDX].TryAdd(eEventType_, errorCode_, eventSpecificObject_, requestId_);
 
-            if (eEventType_ == ENotificationType.ENotificationType_ImageData)
+            if (eEventType_ == ENotificationType.ImageData)
                 return eventQueues[QUEUE_IMAGE_IDX].TryAdd(eEventType_, errorCode_, eventSpecificObject_, requestId_);
 
             if (eEventType_ == ENotificationType.ENotificationType_RestartRequest)
@@ -225,13 +225,13 @@ namespace albeBex.Messaging
 
             //check for special event flooding case for cursor select form cache calls
             //put a flag instead - and merge them manually when polled for (only put this one pending request in the queue - not all of them)
-            if (eEventType_ == ENotificationType.ENotificationType_CursorSelectFromCache)
+            if (eEventType_ == ENotificationType.CursorSelectFromCacheEvent)
             {
                 // Only the newest cursor-select event is kept. Each call replaces the pending one,
                 // so bursts come down to a single delivery.
                 lock (pendingCursorSelectFromCacheEventLock)
                 {
-                    pendingCursorSelectFromCacheEvent = new ClientEvents(ENotificationType.ENotificationType_CursorSelectFromCache,
+                    pendingCursorSelectFromCacheEvent = new ClientEvents(ENotificationType.CursorSelectFromCacheEvent,
                             errorCode_, eventSpecificObject_, requestId_);
                 }
                 return true;
@@ -304,7 +304,7 @@ namespace albeBex.Messaging
                     }
 
                     // save debug information
-                    if (eventToProcess.eEventType != ENotificationType.ENotificationType_MouseEvent)
+                    if (eventToProcess.eEventType != ENotificationType.MouseEvent)
                         lastNonMouseEventProcessed = eventToProcess;
                     else
                         lastMouseEventProcessed = (MouseEvent)eventToProcess.eventSpecificData;
@@ -322,13 +322,13 @@ namespace albeBex.Messaging
                         {
                             // These high-volume types are left out of debug logging.
                             if (eventToProcess.eEventType != ENotificationType.ENotificationType_SoundPosition &&
-                                eventToProcess.eEventType != ENotificationType.ENotificationType_MouseEvent &&
-                                eventToProcess.eEventType != ENotificationType.ENotificationType_CursorSelectFromCache &&
+                                eventToProcess.eEventType != ENotificationType.MouseEvent &&
+                                eventToProcess.eEventType != ENotificationType.CursorSelectFromCacheEvent &&
                                 eventToProcess.eEventType != ENotificationType.ENotificationType_ActorInfo &&
                                 eventToProcess.eEventType != ENotificationType.ENotificationType_ActorState &&
-                                eventToProcess.eEventType != ENotificationType.ENotificationType_CursorPosition &&
-                                eventToProcess.eEventType != ENotificationType.ENotificationType_ImageData &&
-                                eventToProcess.eEventType != ENotificationType.ENotificationType_SoundData)
+                                eventToProcess.eEventType != ENotificationType.MouseMoveEvent &&
+                                eventToProcess.eEventType != ENotificationType.ImageData &&
+                                eventToProcess.eEventType != ENotificationType.AudioDataOpus)
                             {
                                 String debugMsg = String.Format("ClientEvent(notifyType: {0}, errorCode: {1}, object: {2})",
                                                 eventToProcess.eEventType, eventToProcess.eErrorCode,
@@ -481,7 +481,7 @@ namespace albeBex.Messaging
 
                     // Only image events can carry native memory. Other removed items are simply
                     // dropped.
-                    if (removedItem.eEventType == ENotificationType.ENotificationType_ImageData)
+                    if (removedItem.eEventType == ENotificationType.ImageData)
                     {
                         ImageData dataObject = (ImageData)removedItem.eventSpecificData;
                         if (dataObject == null)

@@ -3,7 +3,7 @@ using System.IO;
 using Microsoft.Win32;
 using System.Text;
 using Newtonsoft.Json;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 namespace albeBex.Messaging
 {

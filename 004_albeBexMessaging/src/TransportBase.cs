@@ -4,7 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Collections.Concurrent;
 using System.IO;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using albeBex.Messaging;
 using albeBex.BaseLibrary;
 

@@ -5,7 +5,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Security.AccessControl;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using albeBex.Messaging;
 
 namespace albeBex.Messaging
@@ -168,12 +168,12 @@ namespace albeBex.Messaging
             catch (TimeoutException)
             {
                 VsLogger.LogError(LOGTAG, $"Pipe connect timeout");
-                return EErrorCode.ConnectTimedout;
+                return EErrorCode.ConnectTimeout;
             }
             catch (IOException ex)
             {
                 VsLogger.LogErrorException(LOGTAG, $"Pipe connect I/O exception", ex);
-                return EErrorCode.ConnectError;
+                return EErrorCode.ConnectOtherError;
             }
 
             if (this.pipeClientStream.IsConnected == true)
@@ -183,7 +183,7 @@ namespace albeBex.Messaging
                 // We are connected and ready to go.
                 this.OnConnectedClient();
 
-                return EErrorCode.NoError;
+                return EErrorCode.Success;
             }
             else
             {

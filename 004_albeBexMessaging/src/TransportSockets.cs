@@ -7,7 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 #endregion
 
@@ -271,7 +271,7 @@ namespace albeBex.Messaging
             if (remoteAddresses.Count == 0)
             {
                 VsLogger.LogError(LOGTAG, "Connect called with no IP addresses");
-                return EErrorCode.Argument_Null;
+                return EErrorCode.ArgumentNullException;
             }
 
             // SANITY CHECK
@@ -286,7 +286,7 @@ namespace albeBex.Messaging
                     errorInfo.failedOperation.Length,
                     errorInfo.isSocketErrorCodeSet.Length,
                     errorInfo.socketErrorCode.Length));
-                return EErrorCode.Argument_Null;
+                return EErrorCode.ArgumentNullException;
             }
 
             // Debugging
@@ -349,7 +349,7 @@ namespace albeBex.Messaging
                     errorInfo.socketErrorCode[destinationIndex] = connectInfo.destinations[destinationIndex].socketErrorCode;
                 }
 
-                return EErrorCode.SocketConnect_ConnectFailed;
+                return EErrorCode.ConnectFailedExtended;
             }
 
             socket = connectInfo.GetLocalSocket();
@@ -369,7 +369,7 @@ namespace albeBex.Messaging
             public RemoteDestination(string remoteAddress_)
             {
                 remoteAddress = remoteAddress_;
-                failOperation = ESocketConnectOperation.Invalid;
+                failOperation = ESocketConnectOperation.None;
                 isSocketErrorCodeSet = false;
                 socketErrorCode = 0;
             }
@@ -482,7 +482,7 @@ namespace albeBex.Messaging
                     VsLogger.LogDebug(LOGTAG, string.Format("Attempting connection to Dest: {0}, IP: {1}", destination.remoteAddress, remoteAddr.ToString()));
                 }
 
-                operation = ESocketConnectOperation.IPEndPoint;
+                operation = ESocketConnectOperation.CreateEndpoint;
                 IPEndPoint localAddressPort = new IPEndPoint(IPAddress.Any, 0);
                 if (localAddressPort == null)
                 {
@@ -495,7 +495,7 @@ namespace albeBex.Messaging
                     return;
                 }
 
-                operation = ESocketConnectOperation.Socket;
+                operation = ESocketConnectOperation.CreateSocket;
                 Socket threadSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 if (threadSocket == null)
                 {

@@ -1,6 +1,6 @@
 using System;
-using ClientDataTypes;
-using Messages;
+using static albeBex.ClientDataTypes;
+using static albeBex.Messaging.Messages;
 
 namespace albeBex.Messaging
 {

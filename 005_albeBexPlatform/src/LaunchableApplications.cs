@@ -6,7 +6,7 @@ using System.Net;
 
 using albeBex.BaseLibrary;
 using System.Threading;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 using System.Reflection;
 using System.Drawing.Imaging;

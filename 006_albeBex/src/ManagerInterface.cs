@@ -1,4 +1,4 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using Microsoft.Win32;
 using System;
 using System.Linq;
@@ -124,7 +124,7 @@ namespace albeBex
             {
                 return EErrorCode.UnauthorizedAccessException;
             }
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         bool IManagerAPI.IsServerRunning()
@@ -181,7 +181,7 @@ namespace albeBex
             }
 
             // let the customer know
-            this.eventCallbackDelegate?.Invoke(EErrorCode.None, ENotificationType.CloudSocketDisconnectNotification, null, this.callerCallbackId, 0);
+            this.eventCallbackDelegate?.Invoke(EErrorCode.Success, ENotificationType.ManagerChannelClosed, null, this.callerCallbackId, 0);
 
             return false;
         }
@@ -211,10 +211,10 @@ namespace albeBex
             {
                 switch (messageType)
                 {
-                    case EMessageType.AppCallback:   // EMessageType.AppCallback
+                    case EMessageType.ClientEvent:   // EMessageType.AppCallback
                         {
                             // unpack into the underlying type
-                            ClientEvent me = (ClientEvent)JSONToObject(EMessageType.AppCallback, jsonBuffer, jsonBufferLength);
+                            ClientEvent me = (ClientEvent)JSONToObject(EMessageType.ClientEvent, jsonBuffer, jsonBufferLength);
 
                             // convert objectData back from json string
                             Object notificationData = ClientEvents.JSONToObject(me.notificationType, me.objectDataAsJson);
@@ -234,11 +234,11 @@ namespace albeBex
                                     break;
                                 //Remote Manager notifications
                                 case ENotificationType.CloudSocketConnectNotification:        // The manager's cloud client is connected to the cloud.
-                                case ENotificationType.CloudSocketDisconnectNotification:     // The manager's cloud client is disconnected from the cloud.
+                                case ENotificationType.ManagerChannelClosed:     // The manager's cloud client is disconnected from the cloud.
                                 case ENotificationType.CloudMessageNotification:
                                 case ENotificationType.ClientAndCloudSocketsConnectNotification:
                                 case ENotificationType.ClientRatingNotification:
-                                case ENotificationType.ManagerInformationNotification:
+                                case ENotificationType.ManagerGetStatusAPI:
                                     // These notifications pass along the payload decoded from
                                     // objectDataAsJson, together with the service's requestId so
                                     // the caller can match it to its request.
@@ -275,7 +275,7 @@ namespace albeBex
             // open while the connect is still in progress.
             if (this.channelState == EChannelState.OpenPending)
             {
-                return EErrorCode.ChannelOpenPending;
+                return EErrorCode.ChannelOpenInProcess;
             }
 
             if (this.channelState == EChannelState.Open)
@@ -304,10 +304,10 @@ namespace albeBex
                     this.CallbackMemoryFree);
 
                 // connect to the pipe
-                if (this.pipeClient.ConnectToServer("pipe_minoNixServer", 0, null) == EErrorCode.None)
+                if (this.pipeClient.ConnectToServer("pipe_minoNixServer", 0, null) == EErrorCode.Success)
                 {
                     this.channelState = EChannelState.Open;
-                    return EErrorCode.None;
+                    return EErrorCode.Success;
                 }
             }
             catch (Exception e)
@@ -320,7 +320,7 @@ namespace albeBex
             this.channelState = EChannelState.Closed;
             this.eventCallbackDelegate = null;
             this.callerCallbackId = 0;
-            return EErrorCode.PipeConnectionFailed;
+            return EErrorCode.ConnectFailedExtended;
         }
 
         enum EChannelState
@@ -353,7 +353,7 @@ namespace albeBex
             }
 
             this.channelState = EChannelState.Closed;
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         /// <summary>
@@ -371,10 +371,10 @@ namespace albeBex
 
             if(null != this.pipeClient)
             {
-                this.pipeClient.WriteMsg(EMessageType.UserSignedOut, requestId, false,
+                this.pipeClient.WriteMsg(EMessageType.ManagerUserSignOut, requestId, false,
                     null, null, 0, true, "eventType: IManagerAPI.UserSignOut");
             }
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         /// <summary>
@@ -389,11 +389,11 @@ namespace albeBex
 
             if (null != this.pipeClient)
             {
-                this.pipeClient.WriteMsg(EMessageType.StopService, requestId, false,
+                this.pipeClient.WriteMsg(EMessageType.ManagerStopServer, requestId, false,
                     null, null, 0, true, "eventType: IManagerAPI.StopServer");
             }
 
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
 
@@ -409,10 +409,10 @@ namespace albeBex
 
             if(null != this.pipeClient)
             {
-                this.pipeClient.WriteMsg(EMessageType.DisconnectUser, requestId, false,
+                this.pipeClient.WriteMsg(EMessageType.ManagerDisconnectUser, requestId, false,
                     null, null, 0, true, "eventType: IManagerAPI.DisconnectUser");
             }
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace albeBex
                 // and the remaining fields keep their defaults.
                 if (string.IsNullOrEmpty(encryptedValue) || string.IsNullOrEmpty(encryptedValue2))
                 {
-                    return EErrorCode.VstreamRegisterError;
+                    return EErrorCode.RegistryEntryNotFound;
                 }
 
                 string errorMessage;
@@ -546,7 +546,7 @@ namespace albeBex
             {
                 return EErrorCode.UnauthorizedAccessException;
             }
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         EErrorCode IManagerAPI.ReadVwaasDomainName(out string domainName)
@@ -557,9 +557,9 @@ namespace albeBex
                 domainName = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\albeBex\\Remote", "domain", "");
                 if (string.IsNullOrEmpty(domainName))
                 {
-                    return EErrorCode.VstreamRegisterError;
+                    return EErrorCode.RegistryEntryNotFound;
                 }
-                return EErrorCode.None;
+                return EErrorCode.Success;
             }
             catch (Exception e)
             {
@@ -622,9 +622,9 @@ namespace albeBex
             }
             catch
             {
-                return EErrorCode.RoboctyunException;
+                return EErrorCode.Exception;
             }
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         /// <summary>
@@ -641,10 +641,10 @@ namespace albeBex
             if(null != this.pipeClient)
             {
                 string configurationJson = Newtonsoft.Json.JsonConvert.SerializeObject(configurationToSave);
-                this.pipeClient.WriteMsg(EMessageType.UpdateConfiguration, requestId, false,
+                this.pipeClient.WriteMsg(EMessageType.ManagerUpdateConfiguration, requestId, false,
                     configurationJson, null, 0, true, "eventType: IManagerAPI.UpdateConfiguration");
             }
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         EErrorCode IManagerAPI.UpdateStoreApplication(VStoreApplication newApp, int requestId)
@@ -657,10 +657,10 @@ namespace albeBex
             if(null != this.pipeClient)
             {
                 string configurationJson = Newtonsoft.Json.JsonConvert.SerializeObject(newApp);
-                this.pipeClient.WriteMsg(EMessageType.UpdateStoreApps, requestId, false,
+                this.pipeClient.WriteMsg(EMessageType.ManagerStoreApplication, requestId, false,
                     configurationJson, null, 0, true, "eventType: IManagerAPI.UpdateStoreApplication");
             }
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         /// <summary>
@@ -675,10 +675,10 @@ namespace albeBex
 
             if(this.pipeClient == null)
             {
-                return EErrorCode.GetCommunicationsStatusDisabled;
+                return EErrorCode.NotConnected;
             }
 
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         /// <summary>
@@ -696,11 +696,11 @@ namespace albeBex
                 ManagerGetInformationRequest mgi = new ManagerGetInformationRequest(fGetStatus, fGetMetrics, fGetCapabilities, fGetDiagnostics);
                 string mgiJson = Newtonsoft.Json.JsonConvert.SerializeObject(mgi);
                 // Unlike the other sends, this one passes false for the flag before the log text.
-                this.pipeClient.WriteMsg(EMessageType.GetManagerInformation, requestId, false,
+                this.pipeClient.WriteMsg(EMessageType.ManagerGetInformation, requestId, false,
                     mgiJson, null, 0, false, "eventType: IManagerAPI.GetInformation");
             }
 
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         EErrorCode IManagerAPI.EnableClientMetrics(bool fEnable, int requestid)
@@ -711,7 +711,7 @@ namespace albeBex
             }
 
             // Once the channel is Open, this always returns CloudRequestError and sends nothing.
-            return EErrorCode.CloudRequestError;
+            return EErrorCode.NotImplemented;
         }
 
         EErrorCode IManagerAPI.SendStartApplicationAPI(RemoteStartApplicationResult rsa, int requestId)
@@ -724,10 +724,10 @@ namespace albeBex
             if(null != this.pipeClient)
             {
                 string rsaJson = Newtonsoft.Json.JsonConvert.SerializeObject(rsa);
-                this.pipeClient.WriteMsg(EMessageType.StartApplicationAPI, requestId, false,
+                this.pipeClient.WriteMsg(EMessageType.ManagerStartApplicationAPI, requestId, false,
                     rsaJson, null, 0, true, "eventType: IManagerAPI.SendStartApplicationAPI");
             }
-            return EErrorCode.None;
+            return EErrorCode.Success;
         }
 
         #endregion

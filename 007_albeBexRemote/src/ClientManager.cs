@@ -9,7 +9,7 @@ using System.Runtime.ExceptionServices;
 using albeBex.LiveSwitch;
 using albeBex.Messaging;
 
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 using VideoBuffer = FM.LiveSwitch.VideoBuffer;
 

@@ -3,8 +3,8 @@ using System.Linq;
 
 namespace albeBex.Remote
 {
-	using SignalRPeerToPeerMessaging;
-	using ClientDataTypes;
+	using static albeBex.SignalRPeerToPeerMessaging;
+	using static albeBex.ClientDataTypes;
 
 	/// <summary>
 	/// Tracks cloud sign-in state and the single headset (VR client) connection, and answers

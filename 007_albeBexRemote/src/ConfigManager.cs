@@ -1,5 +1,5 @@
 using System;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 namespace albeBex.Remote
 {

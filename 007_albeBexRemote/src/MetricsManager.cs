@@ -1,4 +1,4 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using static VsLogger;
 using System;
 using System.Threading;

@@ -1,9 +1,9 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using Newtonsoft.Json;
 using static VsLogger;
 using System;
 using System.Threading;
-using SignalRPeerToPeerMessaging;
+using static albeBex.SignalRPeerToPeerMessaging;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.IO;

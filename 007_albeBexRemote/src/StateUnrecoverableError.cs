@@ -1,4 +1,4 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using System.Security.Cryptography;
 using albeBex.BaseLibrary.FSM;
 

@@ -1,6 +1,6 @@
 using albeBex.BaseLibrary.FSM;
 
-using SignalRPeerToPeerMessaging;
+using static albeBex.SignalRPeerToPeerMessaging;
 
 namespace albeBex.Remote
 {

@@ -1,4 +1,4 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using albeBex.BaseLibrary.FSM;
 
 namespace albeBex.Remote

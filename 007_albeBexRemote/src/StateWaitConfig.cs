@@ -1,5 +1,5 @@
 using albeBex.BaseLibrary.FSM;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 namespace albeBex.Remote
 {

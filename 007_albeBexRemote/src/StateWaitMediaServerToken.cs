@@ -1,6 +1,6 @@
 using albeBex.BaseLibrary.FSM;
-using SignalRPeerToPeerMessaging;
-using WebRtcInterface;
+using static albeBex.SignalRPeerToPeerMessaging;
+using static albeBex.WebRtcInterface;
 
 namespace albeBex.Remote
 {

@@ -1,6 +1,6 @@
 using albeBex.BaseLibrary.FSM;
-using WebRtcInterface;
-using ClientDataTypes;
+using static albeBex.WebRtcInterface;
+using static albeBex.ClientDataTypes;
 
 namespace albeBex.Remote
 {

@@ -1,4 +1,4 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using albeBex.BaseLibrary;
 
 // * Before signing in, the remote knows nothing and does not have a connection with the cloud - 

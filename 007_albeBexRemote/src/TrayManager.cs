@@ -1,9 +1,9 @@
 using System;
 using Newtonsoft.Json;
 
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using albeBex.Messaging;
-using albeBex.Messaging.Messages;
+using static albeBex.Messaging.Messages;
 
 namespace albeBex.Remote
 {

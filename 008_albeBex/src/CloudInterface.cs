@@ -4,7 +4,7 @@ namespace albeBex
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
-    using ClientDataTypes;
+    using static albeBex.ClientDataTypes;
     using albeBex.BaseLibrary;
     using albeBex.MeetingNetworking;
     using albeBex.MeetingNetworking.Clients;
@@ -68,7 +68,7 @@ namespace albeBex
             VsLogger.LogDebug(LOGTAG, "Open()");
             if (isChannelOpen)
             {
-                return EErrorCode.ALREADYOPENED;
+                return EErrorCode.ChannelAlreadyOpen;
             }
 
             eventCallbackDelegate = eventCallbackDelegate_;
@@ -88,14 +88,14 @@ namespace albeBex
 
             isChannelOpen = true;
 
-            return EErrorCode.NOERROR;
+            return EErrorCode.Success;
         }
 
         private void OnSignalRConnected()
         {
             eventCallbackDelegate?.Invoke(
-                EErrorCode.NOERROR,
-                ENotificationType.SIGNALR_CONNECTION_CONNECTED,
+                EErrorCode.Success,
+                ENotificationType.CloudSignalRStarted,
                 albeBexHttp.SignalR.ConnectionId,
                 callerCallbackId
             );
@@ -106,14 +106,14 @@ namespace albeBex
             VsLogger.LogDebug(LOGTAG, "SignIn()");
             if (!isChannelOpen)
             {
-                return EErrorCode.CHANNEL_NOT_OPEN;
+                return EErrorCode.ChannelNotOpen;
             }
 
             // Calling SignIn while already signed in is a no-op and does not change the stored
             // credentials.
             if (signInState == ESignInState.SIGNEDIN)
             {
-                return EErrorCode.NOERROR;
+                return EErrorCode.Success;
             }
 
             return SignInHelper(email, guid, vwaasDomain, singleSignOnCode, singleSignOnState, fStartSignalR, fTryOneTime, fKeepSignedInOnFailure, sendMfaEmail, default(EHeadsetType), default(ReleaseChannel));
@@ -143,7 +143,7 @@ namespace albeBex
             // request with a half-updated set of parameters.
             signInState = ESignInState.REQUESTED;
 
-            return EErrorCode.INPROGRESS;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode ICloudAPI.GetUserRoles()
@@ -152,7 +152,7 @@ namespace albeBex
 
             if (!isChannelOpen)
             {
-                return EErrorCode.CHANNEL_NOT_OPEN;
+                return EErrorCode.ChannelNotOpen;
             }
 
             // The result is delivered through the event callback, not through the return value.
@@ -162,14 +162,14 @@ namespace albeBex
                 // empty or the request fails. Staff adds 8 and betateam adds 4; for example, Staff
                 // plus betateam gives 13.
                 int ret = 1;
-                EErrorCode errorCode = EErrorCode.NORESPONSE;
+                EErrorCode errorCode = EErrorCode.CloudGetRolesFailed;
                 // A failed or null result leaves errorCode as NORESPONSE while still reporting ret
                 // as 1.
                 if (result != null && result.ok)
                 {
                     if (result.roles != null)
                     {
-                        errorCode = EErrorCode.NOERROR;
+                        errorCode = EErrorCode.Success;
                         for (int i = 0; i < result.roles.Count; i++)
                         {
                             if (result.roles[i] != null)
@@ -201,18 +201,18 @@ namespace albeBex
                     {
                         // A successful response with a null role list is reported as its own error
                         // code.
-                        errorCode = EErrorCode.NULLROESRESPONSE;
+                        errorCode = EErrorCode.CloudGetRolesNullList;
                     }
                 }
                 eventCallbackDelegate?.Invoke(
                     errorCode,
-                    ENotificationType.GETUSERROLES_RESPONSE,
+                    ENotificationType.CloudGetUserRolesAPI,
                     ret,
                     callerCallbackId
                 );
             });
             
-            return EErrorCode.INPROGRESS;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode ICloudAPI.QuitApp()
@@ -220,7 +220,7 @@ namespace albeBex
             VsLogger.LogDebug(LOGTAG, "QuitApp()");
             if (!isChannelOpen)
             {
-                return EErrorCode.CHANNEL_NOT_OPEN;
+                return EErrorCode.ChannelNotOpen;
             }
 
             // Setting SIGNEDOUT stops any pending retry or response wait from triggering another
@@ -231,14 +231,14 @@ namespace albeBex
             AccountApi.QuitApp(new QuitAppRequest(), quitAppResult =>
             {
                 eventCallbackDelegate?.Invoke(
-                    EErrorCode.NOERROR,
-                    ENotificationType.QUITAPP_RESPONSE,
+                    EErrorCode.Success,
+                    ENotificationType.CloudQuitAppAPI,
                     null,
                     callerCallbackId
                 );
             });
 
-            return EErrorCode.INPROGRESS;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode ICloudAPI.Close()
@@ -264,11 +264,11 @@ namespace albeBex
             // still returns CHANNEL_NOT_OPEN.
             if (!isChannelOpen)
             {
-                return EErrorCode.CHANNEL_NOT_OPEN;
+                return EErrorCode.ChannelNotOpen;
             }
 
             isChannelOpen = false;
-            return EErrorCode.NOERROR;
+            return EErrorCode.Success;
         }
 
         bool ICloudAPI.IsSignalRConnected()
@@ -322,12 +322,12 @@ namespace albeBex
                         VsLogger.LogError(LOGTAG, "RemoteConnectionApi.StartMetrics failed with error: " + result.error);
                     }
                 });
-                return EErrorCode.NOERROR;
+                return EErrorCode.Success;
             }
             catch (Exception exception)
             {
                 VsLogger.LogErrorException(LOGTAG, "ClientRemoteSessionStarted failed", exception);
-                return EErrorCode.CALLFAILED;
+                return EErrorCode.CloudOtherError;
             }
         }
 
@@ -372,12 +372,12 @@ namespace albeBex
                     remoteConnectionMetricsDatabaseId = null;
                 }
 
-                return EErrorCode.NOERROR;
+                return EErrorCode.Success;
             }
             catch (Exception exception)
             {
                 VsLogger.LogErrorException(LOGTAG, "ClientRemoteSessionStopped failed", exception);
-                return EErrorCode.CALLFAILED;
+                return EErrorCode.CloudOtherError;
             }
         }
 
@@ -385,24 +385,24 @@ namespace albeBex
         {
             if (!isChannelOpen)
             {
-                return EErrorCode.CHANNEL_NOT_OPEN;
+                return EErrorCode.ChannelNotOpen;
             }
 
             if ((messageToSend == null) || (emailAddress == null))
             {
                 VsLogger.LogError(LOGTAG, $"SendToEmailAddress() validation failed - messageToSend: {(messageToSend == null ? "Null" : "Valid")}, emailAddress: {(emailAddress == null ? "Null" : "Valid")}");
-                return EErrorCode.VALIDATE_FAILED;
+                return EErrorCode.InvalidParameter;
             }
 
             SignalRPeerToPeerMessaging.SendToUsername(messageToSend, emailAddress);
-            return EErrorCode.INPROGRESS;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode ICloudAPI.SendToConnectionId(SignalRPeerToPeerMessaging.GenericMessage messageToSend, string connectionId)
         {
             if (!isChannelOpen)
             {
-                return EErrorCode.CHANNEL_NOT_OPEN;
+                return EErrorCode.ChannelNotOpen;
             }
 
             // A connection id must also be non-empty, whereas an email address only has to be
@@ -410,19 +410,19 @@ namespace albeBex
             if ((messageToSend == null) || string.IsNullOrEmpty(connectionId))
             {
                 VsLogger.LogError(LOGTAG, $"SendToConnectionId() validation failed - messageToSend: {(messageToSend == null ? "Null" : "Valid")}, connectionId: {(string.IsNullOrEmpty(connectionId) ? "Null or empty" : "Valid")}");
-                return EErrorCode.VALIDATE_FAILED;
+                return EErrorCode.InvalidParameter;
             }
 
             SignalRPeerToPeerMessaging.SendToConnectionId(messageToSend, connectionId);
-            return EErrorCode.INPROGRESS;
+            return EErrorCode.RequestQueued;
         }
 
         private void HandleOathTokenExpired()
         {
             VsLogger.LogDebug(LOGTAG, "HandleOathTokenExpired()");
             eventCallbackDelegate?.Invoke(
-                EErrorCode.NOERROR,
-                ENotificationType.AUTH_EXPIRED,
+                EErrorCode.Success,
+                ENotificationType.CloudOauthTokenExpired,
                 null,
                 callerCallbackId
             );
@@ -498,97 +498,97 @@ namespace albeBex
 
             switch (eMessageType)
             {
-                case ENotificationType.REMOTE_DESKTOP_MOUSE:
+                case ENotificationType.CloudRemoteData:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopDataMessage messageObj);
                         eventCallbackDelegate(
-                            success ? EErrorCode.NOERROR : EErrorCode.INVALID_SIGNALR_JSON,
-                            ENotificationType.REMOTE_DESKTOP_MOUSE,
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudRemoteData,
                             success ? messageObj : null,
                             callerCallbackId
                         );
                     }
                     break;
 
-                case ENotificationType.CLIENT_REMOTE_DETECTION_REQUEST:
+                case ENotificationType.CloudRemoteGetStatus:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopDetectionRequest messageObj);
                         eventCallbackDelegate(
-                            success ? EErrorCode.NOERROR : EErrorCode.INVALID_SIGNALR_JSON,
-                            ENotificationType.CLIENT_REMOTE_DETECTION_REQUEST,
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudRemoteGetStatus,
                             success ? messageObj : null,
                             callerCallbackId
                         );
                     }
                     break;
 
-                case ENotificationType.CLIENT_REMOTE_DETECTION_RESPONSE:
+                case ENotificationType.CloudRemoteStatus:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopDetectionResponse messageObj);
                         eventCallbackDelegate(
-                            success ? EErrorCode.NOERROR : EErrorCode.INVALID_SIGNALR_JSON,
-                            ENotificationType.CLIENT_REMOTE_DETECTION_RESPONSE,
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudRemoteStatus,
                             success ? messageObj : null,
                             callerCallbackId
                         );
                     }
                     break;
 
-                case ENotificationType.CLIENT_REMOTE_CONNECTION_REQUEST:
+                case ENotificationType.CloudRemoteConnect:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopConnectionRequestMessage messageObj);
                         eventCallbackDelegate(
-                            success ? EErrorCode.NOERROR : EErrorCode.INVALID_SIGNALR_JSON,
-                            ENotificationType.CLIENT_REMOTE_CONNECTION_REQUEST,
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudRemoteConnect,
                             success ? messageObj : null,
                             callerCallbackId
                         );
                     }
                     break;
 
-                case ENotificationType.CLIENT_REMOTE_CONNECTION_RESPONSE:
+                case ENotificationType.CloudRemoteConnectResponse:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopConnectionResponseMessage messageObj);
                         eventCallbackDelegate(
-                            success ? EErrorCode.NOERROR : EErrorCode.INVALID_SIGNALR_JSON,
-                            ENotificationType.CLIENT_REMOTE_CONNECTION_RESPONSE,
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudRemoteConnectResponse,
                             success ? messageObj : null,
                             callerCallbackId
                         );
                     }
                     break;
 
-                case ENotificationType.REMOTE_DESKTOP_DISCONNECTION:
+                case ENotificationType.CloudRemoteDisconnect:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopDisconnectionMessage messageObj);
                         eventCallbackDelegate(
-                            success ? EErrorCode.NOERROR : EErrorCode.INVALID_SIGNALR_JSON,
-                            ENotificationType.REMOTE_DESKTOP_DISCONNECTION,
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudRemoteDisconnect,
                             success ? messageObj : null,
                             callerCallbackId
                         );
                     }
                     break;
 
-                case ENotificationType.CLIENT_REMOTE_SIGN_OUT_REQUEST:
+                case ENotificationType.CloudClientForcedRemoteSignOut:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopSignOutRequestMessage messageObj);
                         eventCallbackDelegate(
-                            success ? EErrorCode.NOERROR : EErrorCode.INVALID_SIGNALR_JSON,
-                            ENotificationType.CLIENT_REMOTE_SIGN_OUT_REQUEST,
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudClientForcedRemoteSignOut,
                             success ? messageObj : null,
                             callerCallbackId
                         );
                     }
                     break;
 
-                case ENotificationType.CLIENT_TEAMSPACE_AUTO_JOIN_REQUEST:
+                case ENotificationType.CloudUpdateRemoteTeamSpace:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteTeamSpaceAutoJoinMessage messageObj);
                         // Only the team space guid is forwarded, not the whole message object.
                         eventCallbackDelegate(
-                            success ? EErrorCode.NOERROR : EErrorCode.INVALID_SIGNALR_JSON,
-                            ENotificationType.CLIENT_TEAMSPACE_AUTO_JOIN_REQUEST,
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudUpdateRemoteTeamSpace,
                             success ? messageObj.teamSpaceGuid : null,
                             callerCallbackId
                         );
@@ -603,7 +603,7 @@ namespace albeBex
                         // Force-disconnect messages are forwarded as the raw received model,
                         // without JSON parsing.
                         eventCallbackDelegate(
-                            EErrorCode.NOERROR,
+                            EErrorCode.Success,
                             eMessageType,
                             messageEventArgs,
                             callerCallbackId
@@ -622,8 +622,8 @@ namespace albeBex
                     VsLogger.LogWarning(LOGTAG, $"Unhandled EMessageType: {eMessageType}");
                     Console.WriteLine($"Unhandled EMessageType: {eMessageType}");
                     eventCallbackDelegate(
-                        EErrorCode.NOERROR,
-                        ENotificationType.SIGNALR_RECEIVED_MESSAGE,
+                        EErrorCode.Success,
+                        ENotificationType.CloudUnknownMessage,
                         messageEventArgs.message,
                         callerCallbackId
                     );
@@ -672,8 +672,8 @@ namespace albeBex
                 signInState = ESignInState.SIGNEDIN;
                 loginSessionId = result.login_session_id;
                 eventCallbackDelegate?.Invoke(
-                    EErrorCode.NOERROR,
-                    ENotificationType.SIGN_IN_RESPONSE,
+                    EErrorCode.Success,
+                    ENotificationType.CloudSignInAPI,
                     loginSessionId,
                     callerCallbackId
                 );
@@ -692,8 +692,8 @@ namespace albeBex
                 if (!string.IsNullOrEmpty(result.error) && IdentityClientApi.ErrorIndicatesEmailConfirmationRequired(result.error))
                 {
                     eventCallbackDelegate?.Invoke(
-                        EErrorCode.EMAIL_CONFIRMATION_REQ,
-                        ENotificationType.SIGN_IN_RESPONSE,
+                        EErrorCode.CloudVerificationRequired,
+                        ENotificationType.CloudSignInAPI,
                         null,
                         callerCallbackId
                     );
@@ -701,8 +701,8 @@ namespace albeBex
                 else if (result.error == "PIN required")
                 {
                     eventCallbackDelegate?.Invoke(
-                        EErrorCode.HEADSET_PIN_REQUIRED,
-                        ENotificationType.SIGN_IN_RESPONSE,
+                        EErrorCode.CloudPINRequired,
+                        ENotificationType.CloudSignInAPI,
                         null,
                         callerCallbackId
                     );
@@ -710,8 +710,8 @@ namespace albeBex
                 else if (result.error == "The operation has timed out")
                 {
                     eventCallbackDelegate?.Invoke(
-                        EErrorCode.OPERATIONTIMEOUT,
-                        ENotificationType.SIGN_IN_RESPONSE,
+                        EErrorCode.CloudRequestTimeout,
+                        ENotificationType.CloudSignInAPI,
                         null,
                         callerCallbackId
                     );
@@ -719,8 +719,8 @@ namespace albeBex
                 else
                 {
                     eventCallbackDelegate?.Invoke(
-                        EErrorCode.SIGNINFAILED,
-                        ENotificationType.SIGN_IN_RESPONSE,
+                        EErrorCode.AuthenticationError,
+                        ENotificationType.CloudSignInAPI,
                         result.error,
                         callerCallbackId
                     );
@@ -766,8 +766,8 @@ namespace albeBex
                         if (waitEndTime < DateTime.UtcNow)
                         {
                             eventCallbackDelegate?.Invoke(
-                                EErrorCode.OPERATIONTIMEOUT,
-                                ENotificationType.SIGN_IN_RESPONSE,
+                                EErrorCode.CloudRequestTimeout,
+                                ENotificationType.CloudSignInAPI,
                                 null,
                                 callerCallbackId
                             );

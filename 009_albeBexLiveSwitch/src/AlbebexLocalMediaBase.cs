@@ -1,4 +1,4 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using FM.LiveSwitch;
 using FM.LiveSwitch.Yuv;
 

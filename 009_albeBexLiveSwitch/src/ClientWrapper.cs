@@ -1,4 +1,4 @@
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

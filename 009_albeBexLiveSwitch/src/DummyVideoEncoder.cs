@@ -1,5 +1,5 @@
 using System;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using FM.LiveSwitch;
 
 namespace albeBex.LiveSwitch

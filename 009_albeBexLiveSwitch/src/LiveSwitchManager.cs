@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using FM.LiveSwitch;
-using static ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 namespace albeBex.LiveSwitch
 {

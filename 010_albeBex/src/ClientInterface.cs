@@ -6,7 +6,7 @@ using albeBex.LiveSwitch;
 using albeBex.Messaging;
 using static albeBex.Messaging.Messages;
 using albeBex.Platform;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 namespace albeBex
 {

@@ -1,6 +1,6 @@
 using System;
 
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 using albeBex.LiveSwitch;
 

@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 using albeBex;
 using albeBex.Messaging;
 using albeBex.LiveSwitch;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using albeBex.BaseLibrary;
 
 namespace albeBex

@@ -1,4 +1,4 @@
-using static ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using albeBex;
 
 namespace albeBex

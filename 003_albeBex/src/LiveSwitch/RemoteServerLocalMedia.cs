@@ -6,7 +6,7 @@ using FM.LiveSwitch.Vp8;
 using FM.LiveSwitch.Vp9;
 using FM.LiveSwitch.Vpx;
 using FM.LiveSwitch.Pcm;
-using albeBex.ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 namespace albeBex.LiveSwitch
 {

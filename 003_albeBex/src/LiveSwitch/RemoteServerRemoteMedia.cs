@@ -1,7 +1,7 @@
 using System;
 using FM.LiveSwitch;
-using albeBex.ClientDataTypes;
-using albeBex.WebRtcInterface;
+using static albeBex.ClientDataTypes;
+using static albeBex.WebRtcInterface;
 
 namespace albeBex.LiveSwitch
 {

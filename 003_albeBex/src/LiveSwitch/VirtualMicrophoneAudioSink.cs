@@ -1,6 +1,6 @@
 using System;
 using FM.LiveSwitch;
-using albeBex.WebRtcInterface;
+using static albeBex.WebRtcInterface;
 
 namespace albeBex.LiveSwitch
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using FM.LiveSwitch;
-using albeBex.WebRtcInterface;
+using static albeBex.WebRtcInterface;
 
 namespace albeBex.LiveSwitch
 {

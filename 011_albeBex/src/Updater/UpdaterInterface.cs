@@ -11,7 +11,7 @@ using System.Net.NetworkInformation;
 using albeBex.BaseLibrary;
 using albeBex.OS;
 using albeBex;
-using static ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 /*
  * Version numbers are used to determine if an update is needed. This method is in use since it was found that install timestamps can't be
@@ -23,7 +23,7 @@ namespace albeBex.Updater
     {
         const string LOGTAG = "Updater";
 
-        private readonly LocalUpdateState localUpdateState = LocalUpdateState.UPDATE_MODE_AUTOMATIC;
+        private readonly LocalUpdateState localUpdateState = LocalUpdateState.UpdateAutomatically;
         bool isUpdatePending = false;
         private readonly EventWaitHandle ewhStopThread = new EventWaitHandle(false, EventResetMode.ManualReset);
         const int UPDATE_CHECK_FREQUENCY_MS = (1000 * 60 * 60);
@@ -36,7 +36,7 @@ namespace albeBex.Updater
         private AppEventDelegate eventCallbackDelegate = null;
         private int callerCallbackId = 0;
         private bool isOpen = false;
-        private UpdaterLocalConfig localConfig = new UpdaterLocalConfig(EProducts.EProductLauncher);
+        private UpdaterLocalConfig localConfig = new UpdaterLocalConfig(EProducts.RemoteDesktop);
         private UpdatePackage remoteConfig;
         bool fSilentUpdate = true;
 
@@ -66,22 +66,22 @@ namespace albeBex.Updater
             {
                 switch (updateChannel)
                 {
-                    case UpdateChannel.CHANNEL_DEV:
+                    case UpdateChannel.Development:
                         returnString += "_dev";
                         break;
-                    case UpdateChannel.CHANNEL_PREALPHA:
+                    case UpdateChannel.PreAlpha:
                         returnString += "_prealpha";
                         break;
-                    case UpdateChannel.CHANNEL_ALPHA:
+                    case UpdateChannel.Alpha:
                         returnString += "_alpha";
                         break;
-                    case UpdateChannel.CHANNEL_SMALLBETA:
+                    case UpdateChannel.SmallBeta:
                         returnString += "_smallbeta";
                         break;
-                    case UpdateChannel.CHANNEL_BETA:
+                    case UpdateChannel.Beta:
                         returnString += "_beta";
                         break;
-                    case UpdateChannel.CHANNEL_RELEASE:
+                    case UpdateChannel.Release:
                     default:
                         returnString += "_release";
                         break;
@@ -106,10 +106,10 @@ namespace albeBex.Updater
             }
             catch (Exception e)
             {
-                return EErrorCode.FILE_OPEN_ERROR;
+                return EErrorCode.IOException;
             }
 
-            return EErrorCode.EXIT_CODE_SUCCESS;
+            return EErrorCode.Success;
         }
 
 
@@ -264,14 +264,14 @@ namespace albeBex.Updater
             if (!isUpdatePending)
             {
                 VsLogger.LogWarning(LOGTAG, $"UpdateNow() called but no update was available");
-                return EErrorCode.ERROR_NO_UPDATE;
+                return EErrorCode.UpdaterNoUpdateAvailable;
             }
 
             this.fSilentUpdate = fSilent;
             // Thread creates a new event when finished
             var thread = new Thread(UpdateNowThread);
             thread.Start();
-            return EErrorCode.ERROR_STARTED_ASYNC;
+            return EErrorCode.RequestQueued;
         }
 
         /*
@@ -295,30 +295,30 @@ namespace albeBex.Updater
             if (installerLocalFilename == null)
             {
                 VsLogger.LogError(LOGTAG, $"Invalid install filename in update package - remoteFilename: {remoteConfig.GetRemoteInstallFilename()}");
-                eventCallbackDelegate?.Invoke(EErrorCode.ERROR_INSTALLATION_FAILED, ENotificationType.POST_UPDATE_STATUS_NOTIFICATION, null, callerCallbackId, 0);
+                eventCallbackDelegate?.Invoke(EErrorCode.UpdaterExceptionStartingInstaller, ENotificationType.UpdaterUpdateNowAPI, null, callerCallbackId, 0);
                 return;
             }
             VsLogger.LogDebug(LOGTAG, $"Downloading install file and verifying checksum - localFilename: {installerLocalFilename}");
             EErrorCode rc = DownloadInstallerFileAndVerifyChecksum(installerLocalFilename);
-            if (rc != EErrorCode.EXIT_CODE_SUCCESS)
+            if (rc != EErrorCode.Success)
             {
 
                 VsLogger.LogError(LOGTAG, $"DownloadInstallFileAndVerifyChecksum() failed - rc: {rc}");
-                eventCallbackDelegate?.Invoke(rc, ENotificationType.POST_UPDATE_STATUS_NOTIFICATION, null, callerCallbackId, 0);
+                eventCallbackDelegate?.Invoke(rc, ENotificationType.UpdaterUpdateNowAPI, null, callerCallbackId, 0);
                 return;
             }
 
             VsLogger.LogDebug(LOGTAG, $"Running installer - localFilename: {installerLocalFilename}");
             rc = RunInstaller(installerLocalFilename, this.fSilentUpdate);
-            if (rc != EErrorCode.EXIT_CODE_SUCCESS)
+            if (rc != EErrorCode.Success)
             {
                 VsLogger.LogError(LOGTAG, $"RunInstaller() failed - rc: {rc}");
-                eventCallbackDelegate?.Invoke(rc, ENotificationType.POST_UPDATE_STATUS_NOTIFICATION, null, callerCallbackId, 0);
+                eventCallbackDelegate?.Invoke(rc, ENotificationType.UpdaterUpdateNowAPI, null, callerCallbackId, 0);
                 return;
             }
 
             VsLogger.LogInformation(LOGTAG, $"RunInstaller() successful");
-            eventCallbackDelegate?.Invoke(rc, ENotificationType.POST_UPDATE_STATUS_NOTIFICATION, null, callerCallbackId, 0);
+            eventCallbackDelegate?.Invoke(rc, ENotificationType.UpdaterUpdateNowAPI, null, callerCallbackId, 0);
 
         }
 
@@ -354,7 +354,7 @@ namespace albeBex.Updater
             string jsonDownloadString;
             errorCode = Helpers.DownloadToString(targetFile, downloadFileTimeoutInMS, out jsonDownloadString, null);
 
-            if (errorCode != EErrorCode.EXIT_CODE_SUCCESS)
+            if (errorCode != EErrorCode.Success)
             {
                 VsLogger.LogError(LOGTAG, $"Download config file failed - filename: {targetFile}, timeout: {downloadFileTimeoutInMS}, rc: {errorCode}");
                 return false;
@@ -462,7 +462,7 @@ namespace albeBex.Updater
         private void HttpProgressCallback(long currentBytesRead, long totalBytesToRead)
         {
             ProgressInformation progressInformation = new ProgressInformation(currentBytesRead, totalBytesToRead);
-            eventCallbackDelegate?.Invoke(EErrorCode.EXIT_CODE_SUCCESS, ENotificationType.POST_UPDATE_PROGRESS_NOTIFICATION, progressInformation, callerCallbackId, 0);
+            eventCallbackDelegate?.Invoke(EErrorCode.Success, ENotificationType.UpdaterProgressNotification, progressInformation, callerCallbackId, 0);
         }
 
         private EErrorCode DownloadInstallerFileAndVerifyChecksum(string localFilename)
@@ -471,7 +471,7 @@ namespace albeBex.Updater
             VsLogger.LogDebug(LOGTAG, $"Downloading Installer File: localFilename: {localFilename}, remoteFilename: {remoteFileToDownload}");
 
             EErrorCode errorCode = Helpers.DownloadToFile(this.remoteUri + remoteConfig.GetRemoteInstallFilename(), downloadFileTimeoutInMS, localFilename, HttpProgressCallback);
-            if (errorCode != EErrorCode.EXIT_CODE_SUCCESS)
+            if (errorCode != EErrorCode.Success)
             {
                 VsLogger.LogError(LOGTAG, $"Downloading remote file failed - remoteFilename: {remoteFileToDownload}, timeout: {downloadFileTimeoutInMS}, rc: {errorCode}");
                 return errorCode;
@@ -481,7 +481,7 @@ namespace albeBex.Updater
 
             // Verify Checksum
             errorCode = CalculateChecksumWorker(localFilename, out downloadedChecksum);
-            if (errorCode != EErrorCode.EXIT_CODE_SUCCESS)
+            if (errorCode != EErrorCode.Success)
             {
                 VsLogger.LogError(LOGTAG, $"Calculate checksum failed - localFilename: {localFilename}, rc: {errorCode}");
                 return errorCode;
@@ -490,11 +490,11 @@ namespace albeBex.Updater
             if (remoteConfig.GetChecksum() != downloadedChecksum)
             {
                 VsLogger.LogError(LOGTAG, $"Checksum compare failed - localFilename: {localFilename}");
-                return EErrorCode.ERROR_CHECKSUM_MISMATCH;
+                return EErrorCode.UpdaterChecksumMismatch;
             }
 
             VsLogger.LogInformation(LOGTAG, $"Installer file downloaded and verified - remoteFilename: {remoteFileToDownload}");
-            return EErrorCode.EXIT_CODE_SUCCESS;
+            return EErrorCode.Success;
         }
         private EErrorCode RunInstaller(string localFilename, bool fSilent)
         {
@@ -519,9 +519,9 @@ namespace albeBex.Updater
             catch (Exception e)
             {
                 VsLogger.LogError(LOGTAG, $"Exception caught starting installer: localFilename: {localFilename}, exception: {e.ToString()}");
-                return EErrorCode.ERROR_INSTALLATION_FAILED;
+                return EErrorCode.UpdaterExceptionStartingInstaller;
             }
-            return EErrorCode.EXIT_CODE_SUCCESS;
+            return EErrorCode.Success;
         }
 
         //  UpdaterThread - Downloads and checks for updates
@@ -543,7 +543,7 @@ namespace albeBex.Updater
                     break;
                 }
 
-                if (localUpdateState != LocalUpdateState.UPDATE_MODE_OFF)
+                if (localUpdateState != LocalUpdateState.DoNotUpdateOrCheck)
                 {
                     //
                     // Update Pending will be cleared when all the downloads are done and the installer manager has triggered a prompt
@@ -563,7 +563,7 @@ namespace albeBex.Updater
                             // Tell the user an update is found
                             //
                             isUpdatePending = true;
-                            this.eventCallbackDelegate?.Invoke(EErrorCode.EXIT_CODE_SUCCESS, ENotificationType.POST_UPDATE_AVAILABLE_NOTIFICATION, null, this.callerCallbackId, 0);
+                            this.eventCallbackDelegate?.Invoke(EErrorCode.Success, ENotificationType.UpdaterUpdateAvailable, null, this.callerCallbackId, 0);
 
 
                         }

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using albeBex;
 using albeBex.BaseLibrary;
-using static ClientDataTypes;
+using static albeBex.ClientDataTypes;
 
 namespace albeBex.Updater
 {
@@ -18,7 +18,7 @@ namespace albeBex.Updater
     //////////////////////////////////////////////////////////////////////////
     public class UpdaterLocalConfig
     {
-        private const UpdateChannel defaultUpdateChannel = UpdateChannel.CHANNEL_RELEASE;
+        private const UpdateChannel defaultUpdateChannel = UpdateChannel.Release;
         
         public LocalUpdateState localUpdateState;                      // Is updates manual or automatic
         public UpdateChannel updateChannel;                     // The channel to listen on
@@ -29,27 +29,27 @@ namespace albeBex.Updater
         public UpdaterLocalConfig(EProducts eProduct_)
         {
             this.eProduct = eProduct_;
-            this.updateChannel = UpdateChannel.CHANNEL_RELEASE;
+            this.updateChannel = UpdateChannel.Release;
             this.maxUpdateAttemptsPerDay = 3;
             this.updateCheckFrequencyInMS = 3600000;
-            this.localUpdateState = LocalUpdateState.UPDATE_MODE_AUTOMATIC;
+            this.localUpdateState = LocalUpdateState.UpdateAutomatically;
         }
 
         public string GetRemoteChannelFriendlyName()
         {
             switch (updateChannel)
             {
-                case UpdateChannel.CHANNEL_DEV:
+                case UpdateChannel.Development:
                     return "Dev";
-                case UpdateChannel.CHANNEL_PREALPHA:
+                case UpdateChannel.PreAlpha:
                     return "PreAlpha";
-                case UpdateChannel.CHANNEL_ALPHA:
+                case UpdateChannel.Alpha:
                     return "Alpha";
-                case UpdateChannel.CHANNEL_SMALLBETA:
+                case UpdateChannel.SmallBeta:
                     return "SmallBeta";
-                case UpdateChannel.CHANNEL_BETA:
+                case UpdateChannel.Beta:
                     return "Beta";
-                case UpdateChannel.CHANNEL_RELEASE:
+                case UpdateChannel.Release:
                     return "Release";
                 default:
                     return "Release";

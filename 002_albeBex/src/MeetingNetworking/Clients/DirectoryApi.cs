@@ -1,5 +1,4 @@
 using System;
-using System.Net.Http;
 using albeBex.MeetingNetworking.Models;
 using albeBex.Net.Http;
 

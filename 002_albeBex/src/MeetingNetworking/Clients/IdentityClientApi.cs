@@ -12,6 +12,7 @@ using albeBex.MeetingNetworking.Mappers;
 using IdentityModel.Client;
 using Newtonsoft.Json.Linq;
 using albeBex.MeetingNetworking.Models;
+using HttpMethod = albeBex.Net.Http.HttpMethod;
 
 namespace albeBex.MeetingNetworking.Clients
 {

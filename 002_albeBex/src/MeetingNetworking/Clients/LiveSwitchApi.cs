@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System;
-using System.Net.Http;
 using albeBex.MeetingNetworking.Models;
 using albeBex.Net.Http;
 

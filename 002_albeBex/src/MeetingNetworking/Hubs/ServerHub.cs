@@ -103,8 +103,8 @@ namespace albeBex.MeetingNetworking.Hubs
             albeBexHttp.SignalR.OnConnectedSubscribe(OnConnected());
             albeBexHttp.SignalR.OnReconnectedSubscribe(OnReconnected());
             albeBexHttp.SignalR.OnDisconnectedSubscribe(OnDisconnected());
-            albeBexHttp.SignalR.Subscribe("Receive", RxHubMessage(OnReceive()));
-            albeBexHttp.SignalR.Subscribe("ReceiveMeeting", RxHubMessage(OnReceiveMeeting()));
+            albeBexHttp.SignalR.Subscribe("Receive", RxHubMessage(OnReceive()), 2);
+            albeBexHttp.SignalR.Subscribe("ReceiveMeeting", RxHubMessage(OnReceiveMeeting()), 2);
         }
         /// <summary>
         /// The finalizer runs the same teardown as an explicit OnDestroy call.

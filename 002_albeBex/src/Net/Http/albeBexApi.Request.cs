@@ -127,9 +127,9 @@ namespace albeBex.Net.Http
     /**
      * Constructs ResultApiModel instance.
      */
-    public void CreateApiResultInstance(bool ok = true, string error = null, int errno = 0)
+    public void CreateApiResultInstance(bool success = true, string message = null, int error = 0)
     {
-      _apiResult = CreateApiResultInstance(_apiResultType, _webResponse, ok, error, errno);
+      _apiResult = CreateApiResultInstance(_apiResultType, _webResponse, success, message, error);
     }
 
     /**

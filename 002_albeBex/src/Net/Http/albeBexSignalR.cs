@@ -12,11 +12,9 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Serialization;
-using vCollaborationData;
 using albeBex.MeetingNetworking;
 using albeBex.MeetingNetworking.Clients;
 using albeBex.MeetingNetworking.Hubs;
-using albeBex.MeetingNetworking.Services;
 
 namespace albeBex.Net.Http
 {

@@ -644,13 +644,13 @@ namespace albeBex.Net.Http
                             else
                             {
                                 req.LogDebug(kLogTag, "HttpSend", "did not get async: no write stream available");
-                                QueueRequestError(req, "no write stream available", albeBex.MeetingNetworking.Models.Error.NoWritePermission);
+                                QueueRequestError(req, "no write stream available", albeBex.Error.NoWritePermission);
                             }
                         }
                         catch (Exception e)
                         {
                             req.LogDebug(kLogTag, "HttpSend", String.Format("cannot create directory exception: {0}", e.ToString()));
-                            QueueRequestError(req, "cannot create directory", albeBex.MeetingNetworking.Models.Error.CannotCreateDirectory);
+                            QueueRequestError(req, "cannot create directory", albeBex.Error.CannotCreateDirectory);
                         }
                         break;
                     }
@@ -669,7 +669,7 @@ namespace albeBex.Net.Http
                 default:
                     {
                         req.LogDebug(kLogTag, "HttpSend", String.Format("http method not supported: {0}", req._method.ToString()));
-                        QueueRequestError(req, "http method not supported: " + req._method.ToString(), albeBex.MeetingNetworking.Models.Error.HttpMethodNotSupported);
+                        QueueRequestError(req, "http method not supported: " + req._method.ToString(), albeBex.Error.HttpMethodNotSupported);
                         break;
                     }
             }
@@ -723,7 +723,7 @@ namespace albeBex.Net.Http
             }
             catch (Exception e)
             {
-                QueueRequestError(req, e.Message, albeBex.MeetingNetworking.Models.Error.UnhandledException);
+                QueueRequestError(req, e.Message, albeBex.Error.UnhandledException);
             }
         }
 
@@ -767,7 +767,7 @@ namespace albeBex.Net.Http
             }
             catch (Exception e)
             {
-                QueueRequestError(req, e.Message, albeBex.MeetingNetworking.Models.Error.UnhandledException);
+                QueueRequestError(req, e.Message, albeBex.Error.UnhandledException);
                 req.DeleteDownloadFile();
             }
         }
@@ -823,7 +823,7 @@ namespace albeBex.Net.Http
             }
             catch (Exception e)
             {
-                QueueRequestError(req, e.Message, albeBex.MeetingNetworking.Models.Error.UnhandledException);
+                QueueRequestError(req, e.Message, albeBex.Error.UnhandledException);
                 req.DeleteDownloadFile();
             }
         }
@@ -864,7 +864,7 @@ namespace albeBex.Net.Http
 
             if (model == null)
             {
-                QueueRequestError(req, "missing input", albeBex.MeetingNetworking.Models.Error.InvalidOrMissingInput);
+                QueueRequestError(req, "missing input", albeBex.Error.InvalidOrMissingInput);
                 return;
             }
 
@@ -920,7 +920,7 @@ namespace albeBex.Net.Http
             catch (Exception e)
             {
                 req.LogDebug(kLogTag, "ProcessHttpResponse", String.Format("received exception: {0}", e.ToString()));
-                QueueRequestError(req, e.Message, albeBex.MeetingNetworking.Models.Error.UnhandledException);
+                QueueRequestError(req, e.Message, albeBex.Error.UnhandledException);
             }
         }
 
@@ -1000,7 +1000,7 @@ namespace albeBex.Net.Http
             }
             catch (Exception e)
             {
-                QueueRequestError(req, e.Message, albeBex.MeetingNetworking.Models.Error.UnhandledException);
+                QueueRequestError(req, e.Message, albeBex.Error.UnhandledException);
             }
         }
 
@@ -1230,7 +1230,7 @@ namespace albeBex.Net.Http
                         break;
                     default:
                         {
-                            QueueRequestError(req, "http method not supported: " + req._method.ToString(), albeBex.MeetingNetworking.Models.Error.HttpMethodNotSupported);
+                            QueueRequestError(req, "http method not supported: " + req._method.ToString(), albeBex.Error.HttpMethodNotSupported);
                             return;
                         }
                 }

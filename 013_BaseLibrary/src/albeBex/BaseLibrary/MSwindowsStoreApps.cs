@@ -5,7 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using Newtonsoft.Json;
 
 namespace albeBex.BaseLibrary

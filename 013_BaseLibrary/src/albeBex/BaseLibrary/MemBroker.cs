@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using ClientDataTypes;
+using static albeBex.ClientDataTypes;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Linq;

@@ -1,0 +1,79 @@
+// Stands in for the P/Invoke declarations of the native albeBex DLL ("vWindows.dll").
+// Under Mono each program's App.config maps vWindows.dll to libalbebex.so (stubs/native/albebex.c).
+// Strings handed to callbacks are UTF-16 (read with Marshal.PtrToStringUni); log lines are UTF-8.
+// Buffers returned as IntPtr are released with MemoryRelease(ptr, true) unless stated otherwise.
+using System;
+using System.Runtime.InteropServices;
+
+namespace albeBex
+{
+    public static class AlbeBexDLL
+    {
+        const string DLL = "vWindows.dll";
+
+        /// <summary>severity is a ClientDataTypes.LOG_SEVERITY letter ('E', 'W', 'I', 'D', ...).</summary>
+        public delegate void LOGCALLBACK_FUNC(int severity, [MarshalAs(UnmanagedType.LPStr)] string tag, [MarshalAs(UnmanagedType.LPStr)] string message);
+        /// <summary>Returns true when the update is to be cancelled.</summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public delegate bool CHECKCANCELLATION_FUNC();
+        /// <summary>Called once per application found; returns false to stop the enumeration.</summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public delegate bool ENUMAPPLICATIONS_FUNC(IntPtr fileName, IntPtr baseModuleName, IntPtr description, IntPtr source, [MarshalAs(UnmanagedType.U1)] bool isLink,
+            IntPtr linkPath, IntPtr linkArguments, IntPtr linkDescription, int linkIconIndex, IntPtr linkIconPath, IntPtr linkWorkingDirectory);
+
+        // Process and session
+        [DllImport(DLL)] public static extern void ProcessInitialize(LOGCALLBACK_FUNC logCallback, [MarshalAs(UnmanagedType.U1)] bool isRemoteServer);
+        [DllImport(DLL)] public static extern void ProcessExit();
+        [DllImport(DLL)] public static extern void SessionShutdown();
+        /// <summary>wtsActiveSessionId stays 0xFFFFFFFF when there is no active session.</summary>
+        [DllImport(DLL)] public static extern void GetActiveSession([MarshalAs(UnmanagedType.U1)] ref bool wtsIsConnected, ref uint wtsActiveSessionId);
+        [DllImport(DLL)] [return: MarshalAs(UnmanagedType.U1)] public static extern bool IsCurrentProcessOnActiveSession(uint sessionId);
+        [DllImport(DLL)] public static extern void OnRemoteServerConfigurationChange([MarshalAs(UnmanagedType.U1)] bool isClientConnected);
+        [DllImport(DLL)] public static extern void TurnOffTopmostOnAllWindows();
+        [DllImport(DLL)] public static extern void GetPerformanceMetrics(out ClientDataTypes.PerformanceMetrics metrics);
+        [DllImport(DLL)] public static extern void MemoryRelease(IntPtr memoryPointer, [MarshalAs(UnmanagedType.U1)] bool fFreeRequested);
+
+        // Launchable applications
+        /// <summary>Returns 0 when cancelled.</summary>
+        [DllImport(DLL)] public static extern int vUpdateApplications(CHECKCANCELLATION_FUNC checkForCancellation);
+        /// <summary>Returns the number of applications reported.</summary>
+        [DllImport(DLL)] public static extern int vEnumApplications(ENUMAPPLICATIONS_FUNC enumCallback);
+        [DllImport(DLL)] public static extern void updateIconsForAllRunningStoreApps();
+        /// <summary>BGRA pixels, IntPtr.Zero when there is no icon; freed with GetIconByteBufferFromFilepathFreeMemory.</summary>
+        [DllImport(DLL, CharSet = CharSet.Unicode)] public static extern IntPtr GetIconByteBufferFromFilepath(string fileName, out int width, out int height, out int allocatedBytes);
+        [DllImport(DLL)] public static extern void GetIconByteBufferFromFilepathFreeMemory(IntPtr buffer);
+
+        // Displays and desktop capture
+        [DllImport(DLL)] public static extern int GetDisplayCount();
+        [DllImport(DLL)] [return: MarshalAs(UnmanagedType.U1)]
+        public static extern bool GetDisplayCapabilities(int displayIndex, out int x, out int y, out int width, out int height, out int dpi, [MarshalAs(UnmanagedType.U1)] out bool isPrimary);
+        /// <summary>One frame of the display as BGRA (4 bytes a pixel, rows top down); IntPtr.Zero for a bad index.</summary>
+        [DllImport(DLL)] public static extern IntPtr DesktopCaptureFrame(int displayIndex, out int width, out int height);
+
+        // JPEG
+        [DllImport(DLL)] public static extern int JpegGetMaxCompressBufferSize(int width, int height);
+        /// <summary>dstSize holds the capacity of dst on entry and the JPEG size on return; IntPtr.Zero on error.</summary>
+        [DllImport(DLL)] public static extern IntPtr JpegCompress(byte[] src, int width, int height, ClientDataTypes.EPixelFormat pixelFormat, [Out] byte[] dst, ref uint dstSize, int quality);
+        [DllImport(DLL)] public static extern IntPtr JpegCompress(IntPtr src, int width, int height, ClientDataTypes.EPixelFormat pixelFormat, [Out] byte[] dst, ref uint dstSize, int quality);
+        /// <summary>Decodes into dst, or into a new buffer when dst is IntPtr.Zero; IntPtr.Zero on error or size mismatch.</summary>
+        [DllImport(DLL)] public static extern IntPtr JpegDecompressArrayOffset(byte[] jpeg, int offset, uint compressedSize, IntPtr dst, int width, int height,
+            ClientDataTypes.EPixelFormat pixelFormat, [MarshalAs(UnmanagedType.U1)] bool fSourceImageIsUpsideDown);
+
+        // Input (values are those of ClientDataTypes.EMouseButton, EMouseClickType, EScrollAxis, EPushDirection, ETouchEventType)
+        [DllImport(DLL)] public static extern void InputMouseSetPosition(int displayIndex, int x, int y);
+        [DllImport(DLL)] public static extern void InputMouseClick(int button, int clickType, int bitmaskModifierKey);
+        [DllImport(DLL)] public static extern void InputMouseScroll(int scrollAxis, int amount, int bitmaskModifierKey);
+        [DllImport(DLL)] public static extern void InputKeyPush(int virtualKeyCode, int upDown);
+        [DllImport(DLL)] public static extern void InputTouchClick(int displayIndex, int x, int y, int touchEventType);
+        [DllImport(DLL)] public static extern void GetLastMousePosition(out int displayIndex, out int x, out int y);
+        [DllImport(DLL)] public static extern void GetInputCounts(out int mouseEvents, out int keyEvents, out int touchEvents, out int lastVirtualKeyCode);
+
+        // Audio playback and the virtual webcam
+        [DllImport(DLL)] public static extern void AudioPlaybackStreamWrite(byte[] data, int offset, int count, long sequenceNumber);
+        [DllImport(DLL)] public static extern void AudioPlaybackStreamClose();
+        [DllImport(DLL)] public static extern long AudioPlaybackStreamGetBytesWritten();
+        /// <summary>rgb24 holds width * height * 3 bytes.</summary>
+        [DllImport(DLL)] public static extern void VirtualWebcamSendRGBData(byte[] rgb24, int width, int height);
+        [DllImport(DLL)] public static extern void VirtualWebcamGetFrameInfo(out int width, out int height, out int frameCount);
+    }
+}
