@@ -76,11 +76,12 @@ namespace albeBex.Messaging
 
             try
             {
-                //  Create pipe in message mode and send/receive buffer optionally user specified (can be large to handle images, for example)
-                PipeSecurity pipeSecurity = CreateSystemIOPipeSecurity();
-                // Message transmission mode plus asynchronous options. rxBufferRequested and
+                //  Create pipe in byte mode (the frames carry their own lengths) and send/receive buffer optionally user specified (can be large to handle images, for example)
+                // Mono takes a PipeSecurity on Windows only; elsewhere the pipe keeps the file system's permissions.
+                PipeSecurity pipeSecurity = Environment.OSVersion.Platform == PlatformID.Win32NT ? CreateSystemIOPipeSecurity() : null;
+                // Byte transmission mode (the one every platform has) plus asynchronous options. rxBufferRequested and
                 // txBufferRequested are passed through as the in and out buffer sizes.
-                this.pipeServerStream = new NamedPipeServerStream(this.pipeName, PipeDirection.InOut, this.maximumNumberOfConnections, PipeTransmissionMode.Message,
+                this.pipeServerStream = new NamedPipeServerStream(this.pipeName, PipeDirection.InOut, this.maximumNumberOfConnections, PipeTransmissionMode.Byte,
                                                 PipeOptions.Asynchronous,
                                                 this.rxBufferRequested, this.txBufferRequested, pipeSecurity);
                 this.pipeStream = this.pipeServerStream;

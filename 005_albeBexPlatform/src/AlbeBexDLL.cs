@@ -1,5 +1,6 @@
 // Stands in for the P/Invoke declarations of the native albeBex DLL ("vWindows.dll").
-// Under Mono each program's App.config maps vWindows.dll to libalbebex.so (stubs/native/albebex.c).
+// Under Mono, albeBex.dll.config (the config of the assembly that declares these imports, not the
+// program's) maps vWindows.dll to libalbebex.so (stubs/native/albebex.c).
 // Strings handed to callbacks are UTF-16 (read with Marshal.PtrToStringUni); log lines are UTF-8.
 // Buffers returned as IntPtr are released with MemoryRelease(ptr, true) unless stated otherwise.
 using System;

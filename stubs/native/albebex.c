@@ -1,0 +1,239 @@
+/* Stand-in for the native albeBex DLL ("vWindows.dll", declared in 005 AlbeBexDLL.cs) under Mono on Linux.
+ * It plays the Windows desktop: the process is on the active session, capture hands out a plain
+ * image (gradient, a moving bar, a square at the mouse), injected input and audio playback are
+ * only recorded, the virtual webcam keeps the last frame's size, JPEG goes through libturbojpeg,
+ * no application and no icon is found. Desktop size: ALBEBEX_DESKTOP_SIZE=WxH (default 1280x720). */
+#include <pthread.h>
+#include <stdarg.h>
+#include <stdbool.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/statvfs.h>
+#include <unistd.h>
+#include <turbojpeg.h>
+
+typedef void (*log_cb)(int severity, const char *tag, const char *message);
+typedef bool (*cancel_cb)(void);
+
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static log_cb logger;
+static int desk_w, desk_h;
+static unsigned frame_no;
+static int mouse_display, mouse_x, mouse_y, mouse_events, key_events, touch_events, last_key;
+static long long audio_bytes;
+static bool audio_open;
+static int cam_w, cam_h, cam_frames;
+
+static void say(int severity, const char *fmt, ...)
+{
+    char line[256];
+    va_list ap;
+    if (!logger) return;
+    va_start(ap, fmt);
+    vsnprintf(line, sizeof line, fmt, ap);
+    va_end(ap);
+    logger(severity, "albeBexDLL", line);
+}
+
+static void desktop_size(void)
+{
+    const char *s = getenv("ALBEBEX_DESKTOP_SIZE");
+    int w, h;
+    if (desk_w) return;
+    if (!s || sscanf(s, "%dx%d", &w, &h) != 2 || w < 16 || h < 16) { w = 1280; h = 720; }
+    desk_h = h; desk_w = w;
+}
+
+/* Process and session */
+void ProcessInitialize(log_cb callback, bool isRemoteServer)
+{
+    logger = callback;
+    desktop_size();
+    say('I', "ProcessInitialize(isRemoteServer=%d): desktop %dx%d", isRemoteServer, desk_w, desk_h);
+}
+void ProcessExit(void) { say('I', "ProcessExit"); }
+void SessionShutdown(void) { say('I', "SessionShutdown"); audio_open = false; }
+void GetActiveSession(bool *isConnected, uint32_t *sessionId) { *isConnected = true; *sessionId = 1; }
+bool IsCurrentProcessOnActiveSession(uint32_t sessionId) { return sessionId == 1; }
+void OnRemoteServerConfigurationChange(bool isClientConnected) { say('D', "OnRemoteServerConfigurationChange(%d)", isClientConnected); }
+void TurnOffTopmostOnAllWindows(void) { say('D', "TurnOffTopmostOnAllWindows"); }
+
+/* Layout of ClientDataTypes.PerformanceMetrics (Pack=1, 26 ints). */
+struct metrics {
+    int physKB, freeVirtPct, availPct, usedPct, processors, cpuPct, perCpu[12];
+    int disksFreePct, disksFreeKB, appDiskFreePct, appDiskFreeKB, procCpu, procCpuUser, procCpuPriv, procMemKB;
+};
+void GetPerformanceMetrics(struct metrics *m)
+{
+    long pages = sysconf(_SC_PHYS_PAGES), avail = sysconf(_SC_AVPHYS_PAGES), page = sysconf(_SC_PAGESIZE);
+    struct statvfs fs;
+    memset(m, 0, sizeof *m);
+    m->physKB = (int)(pages * (page / 1024));
+    m->availPct = pages > 0 ? (int)(avail * 100 / pages) : 0;
+    m->freeVirtPct = m->availPct;
+    m->usedPct = 100 - m->availPct;
+    m->processors = (int)sysconf(_SC_NPROCESSORS_ONLN);
+    if (statvfs("/", &fs) == 0 && fs.f_blocks > 0) {
+        m->disksFreePct = m->appDiskFreePct = (int)(fs.f_bavail * 100 / fs.f_blocks);
+        m->disksFreeKB = m->appDiskFreeKB = (int)(fs.f_bavail * (fs.f_frsize / 1024));
+    }
+}
+void MemoryRelease(void *p, bool freeRequested) { if (freeRequested) free(p); }
+
+/* Launchable applications: none here. */
+int vUpdateApplications(cancel_cb cancelled) { return cancelled && cancelled() ? 0 : 1; }
+int vEnumApplications(void *callback) { (void)callback; return 0; }
+void updateIconsForAllRunningStoreApps(void) {}
+void *GetIconByteBufferFromFilepath(const uint16_t *fileName, int *width, int *height, int *bytes)
+{
+    (void)fileName;
+    *width = *height = *bytes = 0;
+    return NULL;
+}
+void GetIconByteBufferFromFilepathFreeMemory(void *p) { free(p); }
+
+/* Displays and desktop capture: one primary display at 0,0. */
+int GetDisplayCount(void) { return 1; }
+bool GetDisplayCapabilities(int index, int *x, int *y, int *w, int *h, int *dpi, bool *primary)
+{
+    desktop_size();
+    *x = *y = 0; *w = desk_w; *h = desk_h; *dpi = 96; *primary = index == 0;
+    return index == 0;
+}
+uint8_t *DesktopCaptureFrame(int index, int *w, int *h)
+{
+    uint8_t *img, *p;
+    int x, y, bar, mx, my;
+    desktop_size();
+    *w = desk_w; *h = desk_h;
+    if (index != 0 || !(img = malloc((size_t)desk_w * desk_h * 4))) return NULL;
+    pthread_mutex_lock(&lock);
+    bar = (int)(frame_no++ * 8 % (unsigned)desk_w); mx = mouse_x; my = mouse_y;
+    pthread_mutex_unlock(&lock);
+    for (y = 0, p = img; y < desk_h; y++)
+        for (x = 0; x < desk_w; x++, p += 4) {
+            bool white = (x >= bar && x < bar + 16) || (x >= mx && x < mx + 12 && y >= my && y < my + 12);
+            p[0] = white ? 255 : (uint8_t)(255 * y / desk_h);   /* B */
+            p[1] = white ? 255 : 64;                          /* G */
+            p[2] = white ? 255 : (uint8_t)(255 * x / desk_w);   /* R */
+            p[3] = 255;
+        }
+    return img;
+}
+
+/* JPEG. ClientDataTypes.EPixelFormat: RGB, BGR, RGBX, BGRX, XBGR, XRGB, RGBA, BGRA, ABGR, ARGB. */
+static int tj_format(int pf)
+{
+    static const int map[] = { TJPF_RGB, TJPF_BGR, TJPF_RGBX, TJPF_BGRX, TJPF_XBGR, TJPF_XRGB, TJPF_RGBA, TJPF_BGRA, TJPF_ABGR, TJPF_ARGB };
+    return pf >= 0 && pf < 10 ? map[pf] : -1;
+}
+int JpegGetMaxCompressBufferSize(int w, int h) { return (int)tjBufSize(w, h, TJSAMP_444); }
+void *JpegCompress(const uint8_t *src, int w, int h, int pf, uint8_t *dst, uint32_t *dstSize, int quality)
+{
+    tjhandle tj;
+    unsigned long size = *dstSize;
+    int rc, fmt = tj_format(pf);
+    if (!src || !dst || fmt < 0 || size < tjBufSize(w, h, TJSAMP_420) || !(tj = tjInitCompress())) return NULL;
+    rc = tjCompress2(tj, src, w, 0, h, fmt, &dst, &size, TJSAMP_420, quality, TJFLAG_NOREALLOC);
+    if (rc != 0) say('E', "JpegCompress: %s", tjGetErrorStr2(tj));
+    tjDestroy(tj);
+    if (rc != 0) return NULL;
+    *dstSize = (uint32_t)size;
+    return dst;
+}
+void *JpegDecompressArrayOffset(const uint8_t *jpeg, int offset, uint32_t size, uint8_t *dst, int w, int h, int pf, bool upsideDown)
+{
+    tjhandle tj;
+    uint8_t *out = dst;
+    int jw, jh, sub, cs, fmt = tj_format(pf), ok = 0;
+    if (!jpeg || fmt < 0 || !(tj = tjInitDecompress())) return NULL;
+    if (tjDecompressHeader3(tj, jpeg + offset, size, &jw, &jh, &sub, &cs) != 0)
+        say('E', "JpegDecompressArrayOffset: %s", tjGetErrorStr2(tj));
+    else if (jw != w || jh != h)
+        say('E', "JpegDecompressArrayOffset: image is %dx%d, expected %dx%d", jw, jh, w, h);
+    else if (!out && !(out = malloc((size_t)w * h * tjPixelSize[fmt])))
+        say('E', "JpegDecompressArrayOffset: out of memory");
+    else if (tjDecompress2(tj, jpeg + offset, size, out, w, 0, h, fmt, upsideDown ? TJFLAG_BOTTOMUP : 0) != 0)
+        say('E', "JpegDecompressArrayOffset: %s", tjGetErrorStr2(tj));
+    else
+        ok = 1;
+    tjDestroy(tj);
+    if (!ok && out != dst) free(out);
+    return ok ? out : NULL;
+}
+
+/* The client's entry of the "jpeg" library (RemoteRequestManager.cs), mapped here as well. */
+void *JpegDecompressAndroidArrayOffset(const uint8_t *jpeg, int offset, int size, uint8_t *dst, int w, int h, int pf, bool upsideDown)
+{
+    return JpegDecompressArrayOffset(jpeg, offset, (uint32_t)size, dst, w, h, pf, upsideDown);
+}
+
+/* Input: recorded, not delivered anywhere. */
+void InputMouseSetPosition(int display, int x, int y)
+{
+    pthread_mutex_lock(&lock);
+    mouse_display = display; mouse_x = x; mouse_y = y; mouse_events++;
+    pthread_mutex_unlock(&lock);
+}
+void InputMouseClick(int button, int clickType, int modifiers)
+{
+    (void)button; (void)clickType; (void)modifiers;
+    pthread_mutex_lock(&lock); mouse_events++; pthread_mutex_unlock(&lock);
+}
+void InputMouseScroll(int axis, int amount, int modifiers)
+{
+    (void)axis; (void)amount; (void)modifiers;
+    pthread_mutex_lock(&lock); mouse_events++; pthread_mutex_unlock(&lock);
+}
+void InputKeyPush(int virtualKeyCode, int upDown)
+{
+    (void)upDown;
+    pthread_mutex_lock(&lock); key_events++; last_key = virtualKeyCode; pthread_mutex_unlock(&lock);
+}
+void InputTouchClick(int display, int x, int y, int eventType)
+{
+    (void)eventType;
+    pthread_mutex_lock(&lock);
+    mouse_display = display; mouse_x = x; mouse_y = y; touch_events++;
+    pthread_mutex_unlock(&lock);
+}
+void GetLastMousePosition(int *display, int *x, int *y)
+{
+    pthread_mutex_lock(&lock); *display = mouse_display; *x = mouse_x; *y = mouse_y; pthread_mutex_unlock(&lock);
+}
+void GetInputCounts(int *mouse, int *keys, int *touches, int *lastKey)
+{
+    pthread_mutex_lock(&lock);
+    *mouse = mouse_events; *keys = key_events; *touches = touch_events; *lastKey = last_key;
+    pthread_mutex_unlock(&lock);
+}
+
+/* Audio playback is counted; the virtual webcam keeps the last frame's size. */
+void AudioPlaybackStreamWrite(const uint8_t *data, int offset, int count, long long sequenceNumber)
+{
+    bool opened;
+    (void)data; (void)offset; (void)sequenceNumber;
+    pthread_mutex_lock(&lock);
+    opened = !audio_open; audio_open = true;
+    if (count > 0) audio_bytes += count;
+    pthread_mutex_unlock(&lock);
+    if (opened) say('D', "AudioPlaybackStream opened");
+}
+void AudioPlaybackStreamClose(void) { audio_open = false; say('D', "AudioPlaybackStreamClose"); }
+long long AudioPlaybackStreamGetBytesWritten(void)
+{
+    long long n;
+    pthread_mutex_lock(&lock); n = audio_bytes; pthread_mutex_unlock(&lock);
+    return n;
+}
+void VirtualWebcamSendRGBData(const uint8_t *rgb24, int w, int h)
+{
+    (void)rgb24;
+    pthread_mutex_lock(&lock); cam_w = w; cam_h = h; cam_frames++; pthread_mutex_unlock(&lock);
+}
+void VirtualWebcamGetFrameInfo(int *w, int *h, int *frames)
+{
+    pthread_mutex_lock(&lock); *w = cam_w; *h = cam_h; *frames = cam_frames; pthread_mutex_unlock(&lock);
+}
