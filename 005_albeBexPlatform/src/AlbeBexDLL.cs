@@ -67,6 +67,7 @@ namespace albeBex
         [DllImport(DLL)] public static extern void InputKeyPush(int virtualKeyCode, int upDown);
         [DllImport(DLL)] public static extern void InputTouchClick(int displayIndex, int x, int y, int touchEventType);
         [DllImport(DLL)] public static extern void GetLastMousePosition(out int displayIndex, out int x, out int y);
+        [DllImport(DLL)] public static extern void InputSendSAS();
         [DllImport(DLL)] public static extern void GetInputCounts(out int mouseEvents, out int keyEvents, out int touchEvents, out int lastVirtualKeyCode);
 
         // Audio playback and the virtual webcam
@@ -76,5 +77,10 @@ namespace albeBex
         /// <summary>rgb24 holds width * height * 3 bytes.</summary>
         [DllImport(DLL)] public static extern void VirtualWebcamSendRGBData(byte[] rgb24, int width, int height);
         [DllImport(DLL)] public static extern void VirtualWebcamGetFrameInfo(out int width, out int height, out int frameCount);
+
+        // Clipboard
+        [DllImport(DLL, CharSet = CharSet.Unicode)] public static extern void ClipboardSetText(string text);
+        /// <summary>UTF-16 text, IntPtr.Zero on failure.</summary>
+        [DllImport(DLL)] public static extern IntPtr ClipboardGetText();
     }
 }

@@ -17,6 +17,7 @@ namespace albeBex.Platform
         private bool fSocketOpen = false;
         private Socket listener = null;
         private bool fThreadStop = false;
+        private readonly object listenerLock = new object();    // Stop closes any listener made, or none is made after it
 
         private string htmlHeader = @"
 <head>
@@ -56,7 +57,7 @@ tr:nth-child(even) {
         public void Stop(bool fWaitForThreadToStop)
         {
             VsLogger.LogDebug(LOGTAG, string.Format("Stop(fWaitForThreadToStop: {0}) called",fWaitForThreadToStop));
-            fThreadStop = true;
+            lock (listenerLock) fThreadStop = true;
             if (fSocketOpen)
             {
                 try
@@ -111,8 +112,12 @@ tr:nth-child(even) {
                         if (!fSocketOpen)
                         {
                             // Create a TCP/IP socket.
-                            listener = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                            fSocketOpen = true;
+                            lock (listenerLock)
+                            {
+                                if (fThreadStop) return;
+                                listener = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                                fSocketOpen = true;
+                            }
 
                             // Bind the socket to the local endpoint and 
                             // listen for incoming connections.

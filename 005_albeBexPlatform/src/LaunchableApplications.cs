@@ -160,7 +160,7 @@ namespace albeBex.Platform
 
                     application.fSentToClient = true;
                     int iconSize = application.icon != null ? application.icon.Length : 0;
-                    notifyDelegate(ENotificationType.AppLaunchableEvent, EErrorCode.ECNoError, new AppLaunchableEvent(application.appGuid, application.description, application.duplicateAppGuid, application.source, application.fileName, application.linkArguments, application.iconEncoding, application.iconWidth, application.iconHeight,iconSize,application.icon), 0);
+                    notifyDelegate(ENotificationType.AppLaunchableEvent, EErrorCode.Success, new AppLaunchableEvent(application.appGuid, application.description, application.duplicateAppGuid, application.source, application.fileName, application.linkArguments, application.iconEncoding, application.iconWidth, application.iconHeight,iconSize,application.icon), 0);
                 }
             }
 
@@ -264,13 +264,13 @@ namespace albeBex.Platform
                             if (isOnRemoteServer)
                             {
                                 application.icon = Helpers.FormatRawImageData(width, height, allocatedBytes, pinnedByteBuffer, ImageFormat.Png);
-                                application.iconEncoding = EImageEncoding.PngBGRAnoOffsetGarbageAlpha;
+                                application.iconEncoding = EImageEncoding.PNG;
                             }
                             else
                             {
                                 application.icon = new byte[allocatedBytes];
                                 Marshal.Copy(pinnedByteBuffer, application.icon, 0, allocatedBytes);
-                                application.iconEncoding = EImageEncoding.RawARGB;
+                                application.iconEncoding = EImageEncoding.RAW;
                             }
                         }
                         else
@@ -468,7 +468,7 @@ namespace albeBex.Platform
             if (notifyDelegate != null)
             {
                 item.fSentToClient = true;
-                notifyDelegate(ENotificationType.AppLaunchableEvent, EErrorCode.ECNoError, new AppLaunchableEvent(item.appGuid, item.description,uint.MaxValue, item.source, item.fileName, item.arguments, item.iconEncoding, item.iconWidth, item.iconHeight, item.icon!=null ? item.icon.Length : 0, item.icon), 0);
+                notifyDelegate(ENotificationType.AppLaunchableEvent, EErrorCode.Success, new AppLaunchableEvent(item.appGuid, item.description,uint.MaxValue, item.source, item.fileName, item.arguments, item.iconEncoding, item.iconWidth, item.iconHeight, item.icon!=null ? item.icon.Length : 0, item.icon), 0);
             }
             else
             {
@@ -538,7 +538,7 @@ namespace albeBex.Platform
                     
                     notifyDelegate(
                         ENotificationType.AppLaunchableEvent,
-                        EErrorCode.ECNoError,
+                        EErrorCode.Success,
                         new AppLaunchableEvent(
                             storeApplication.appGuid,
                             storeApplication.description,

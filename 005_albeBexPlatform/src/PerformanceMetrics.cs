@@ -5,7 +5,7 @@ namespace albeBex.Platform
     public class PerformanceMetrics
     {
         LocalRequestManager requestManager;
-        ClientDataTypes.PerformanceMetrics currentMetrics = null;
+        ClientDataTypes.PerformanceMetrics currentMetrics;
 
         public PerformanceMetrics(LocalRequestManager requestManager_)
         {
@@ -20,7 +20,7 @@ namespace albeBex.Platform
         public void Update()
         {
             AlbeBexDLL.GetPerformanceMetrics(out currentMetrics);
-            requestManager.SendEventToClient(ClientDataTypes.ENotificationType.MetricsEvent, ClientDataTypes.EErrorCode.ECNoError, new ClientDataTypes.MetricsEvent(currentMetrics),0,true);
+            requestManager.SendEventToClient(ClientDataTypes.ENotificationType.MetricsEvent, ClientDataTypes.EErrorCode.Success, new ClientDataTypes.MetricsEvent(currentMetrics),0,true);
         }
     }
 }

@@ -2,7 +2,8 @@
  * It plays the Windows desktop: the process is on the active session, capture hands out a plain
  * image (gradient, a moving bar, a square at the mouse), injected input and audio playback are
  * only recorded, the virtual webcam keeps the last frame's size, JPEG goes through libturbojpeg,
- * no application and no icon is found. Desktop size: ALBEBEX_DESKTOP_SIZE=WxH (default 1280x720). */
+ * two Start Menu applications are found (every file has the same plain icon), the clipboard holds
+ * text. Desktop size: ALBEBEX_DESKTOP_SIZE=WxH (default 1280x720). */
 #include <pthread.h>
 #include <stdarg.h>
 #include <stdbool.h>
@@ -16,6 +17,8 @@
 
 typedef void (*log_cb)(int severity, const char *tag, const char *message);
 typedef bool (*cancel_cb)(void);
+typedef bool (*enum_cb)(const uint16_t *fileName, const uint16_t *baseModuleName, const uint16_t *description, const uint16_t *source, bool isLink,
+    const uint16_t *linkPath, const uint16_t *linkArguments, const uint16_t *linkDescription, int linkIconIndex, const uint16_t *linkIconPath, const uint16_t *linkWorkingDirectory);
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static log_cb logger;
@@ -25,6 +28,7 @@ static int mouse_display, mouse_x, mouse_y, mouse_events, key_events, touch_even
 static long long audio_bytes;
 static bool audio_open;
 static int cam_w, cam_h, cam_frames;
+static uint16_t *clipboard;
 
 static void say(int severity, const char *fmt, ...)
 {
@@ -82,15 +86,38 @@ void GetPerformanceMetrics(struct metrics *m)
 }
 void MemoryRelease(void *p, bool freeRequested) { if (freeRequested) free(p); }
 
-/* Launchable applications: none here. */
+/* Launchable applications: two Start Menu links; every file has a plain 32x32 BGRA icon. */
+static const char *apps[][4] = {
+    { "C:\\Windows\\System32\\notepad.exe", "notepad.exe", "Notepad", "C:\\ProgramData\\Microsoft\\Windows\\Start Menu\\Programs\\Accessories\\Notepad.lnk" },
+    { "C:\\Windows\\System32\\calc.exe", "calc.exe", "Calculator", "C:\\ProgramData\\Microsoft\\Windows\\Start Menu\\Programs\\Calculator.lnk" },
+};
+static uint16_t *widen(const char *s, uint16_t *out)
+{
+    int i = 0;
+    do out[i] = (unsigned char)s[i]; while (s[i++]);
+    return out;
+}
 int vUpdateApplications(cancel_cb cancelled) { return cancelled && cancelled() ? 0 : 1; }
-int vEnumApplications(void *callback) { (void)callback; return 0; }
+int vEnumApplications(enum_cb callback)
+{
+    uint16_t file[128], module[32], name[32], source[16], link[128], none[1] = { 0 };
+    int i;
+    for (i = 0; i < 2; i++)
+        if (!callback(widen(apps[i][0], file), widen(apps[i][1], module), widen(apps[i][2], name), widen("Start Menu", source), true,
+                      widen(apps[i][3], link), none, name, 0, none, none))
+            return i + 1;
+    return 2;
+}
 void updateIconsForAllRunningStoreApps(void) {}
 void *GetIconByteBufferFromFilepath(const uint16_t *fileName, int *width, int *height, int *bytes)
 {
-    (void)fileName;
+    uint32_t *icon;
+    int i;
     *width = *height = *bytes = 0;
-    return NULL;
+    if (!fileName || !fileName[0] || !(icon = malloc(32 * 32 * 4))) return NULL;
+    for (i = 0; i < 32 * 32; i++) icon[i] = 0xff2060c0;   /* B c0, G 60, R 20, A ff */
+    *width = *height = 32; *bytes = 32 * 32 * 4;
+    return icon;
 }
 void GetIconByteBufferFromFilepathFreeMemory(void *p) { free(p); }
 
@@ -203,6 +230,7 @@ void GetLastMousePosition(int *display, int *x, int *y)
 {
     pthread_mutex_lock(&lock); *display = mouse_display; *x = mouse_x; *y = mouse_y; pthread_mutex_unlock(&lock);
 }
+void InputSendSAS(void) { say('D', "InputSendSAS"); }
 void GetInputCounts(int *mouse, int *keys, int *touches, int *lastKey)
 {
     pthread_mutex_lock(&lock);
@@ -236,4 +264,25 @@ void VirtualWebcamSendRGBData(const uint8_t *rgb24, int w, int h)
 void VirtualWebcamGetFrameInfo(int *w, int *h, int *frames)
 {
     pthread_mutex_lock(&lock); *w = cam_w; *h = cam_h; *frames = cam_frames; pthread_mutex_unlock(&lock);
+}
+
+/* Clipboard: UTF-16 text; ClipboardGetText hands out a copy, released with MemoryRelease(p, true). */
+void ClipboardSetText(const uint16_t *text)
+{
+    size_t n = 0;
+    uint16_t *copy;
+    while (text && text[n]) n++;
+    if (!(copy = calloc(n + 1, 2))) return;
+    if (n) memcpy(copy, text, n * 2);
+    pthread_mutex_lock(&lock); free(clipboard); clipboard = copy; pthread_mutex_unlock(&lock);
+}
+uint16_t *ClipboardGetText(void)
+{
+    size_t n = 0;
+    uint16_t *copy;
+    pthread_mutex_lock(&lock);
+    while (clipboard && clipboard[n]) n++;
+    if ((copy = calloc(n + 1, 2)) && n) memcpy(copy, clipboard, n * 2);
+    pthread_mutex_unlock(&lock);
+    return copy;
 }

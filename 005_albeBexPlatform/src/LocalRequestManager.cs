@@ -1,0 +1,798 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Threading;
+using albeBex.Messaging;
+using static albeBex.ClientDataTypes;
+using static albeBex.Messaging.Messages;
+
+namespace albeBex.Platform
+{
+    /// <summary>
+    /// Carries out a client's requests on this machine: the remote server's connected client (ClientManager) or a
+    /// local client (ClientInterface.ClientOpen). A thread takes each request off the request queue and drives the
+    /// native albeBex DLL (input, desktop capture, clipboard), System.IO (files, directories) and the launchable
+    /// applications, and answers through the EventManager. Request X is answered with notification XAPI (FileExists
+    /// with FileExistsAPI, ...) unless its case says otherwise; a failure answers with the error code and no object.
+    /// Input requests (mouse, keys, touch) get no answer. Desktops stream as RAW BGRA ImageData events, which the
+    /// remote server's ClientManager turns into JPEG.
+    /// </summary>
+    public class LocalRequestManager
+    {
+        private const string LOGTAG = "PAPI-LocalRequest";
+
+        public delegate void InterfaceStateChangeDelegate(bool isOpen_);
+        /// <summary>
+        /// Asks for an application or document to be started (the remote server asks the tray); false when it
+        /// could not ask. The result comes back through SendClientLaunchApplicationResults.
+        /// </summary>
+        public delegate bool LaunchApplicationDelegate(ENotificationType openType, string filename, string args, bool runAsAdmin, int requestId);
+
+        /// <summary>
+        /// Set by VirtualWebcamStart: the remote server hands the client's camera frames to the virtual webcam only
+        /// while enabled.
+        /// </summary>
+        public bool virtualWebcamEnabled = false;
+        public bool virtualWebcamFlippedVertically = false;
+
+        private readonly ClientCapabilities clientCaps;
+        private readonly ClientStaticSettings clientStaticSettings;
+        private readonly bool isOnRemoteServer;
+        private readonly EventManager eventManager;
+        private readonly IWebRtcAPI webRtcAPI;
+        private readonly BlockingCollection<Messages> requestQueue;
+        private readonly InterfaceStateChangeDelegate setInterfaceState;
+        private readonly LaunchApplicationDelegate launchApplication;
+        private readonly string baseDirectory;
+        private readonly long applicationStartTimeInTicks;
+        private readonly string applicationSessionGuid;
+
+        private readonly CancellationTokenSource cancellationToken = new CancellationTokenSource();
+        private CancellationTokenSource applicationsCancellation = new CancellationTokenSource();
+        private readonly Thread requestThread;
+        private readonly DebugHelper debugHelper;
+        private readonly PerformanceMetrics performanceMetrics;
+        private readonly VLaunchableApplicationsManagement launchableApplications;
+
+        private bool isOpen = false;
+        private int requestCount = 0;
+        private readonly Dictionary<uint, uint> streams = new Dictionary<uint, uint>();     // streaming desktop appGuid -> last frameId
+        private bool streamsPaused = false;
+        private readonly int frameIntervalMs;
+        private long nextFrameMs = 0;
+        private int metricsIntervalMs = 0;                                                  // 0: no performance metrics
+        private long nextMetricsMs = 0;
+        private bool mouseEventsEnabled, mousePassthruEnabled, keyboardEventsEnabled, keyboardPassthruEnabled, mouseTrailsEnabled;
+        private int trailX = -1, trailY = -1;
+        private uint lastFrameIdReceived = 0;
+        private readonly Dictionary<int, FileStream> fileStreams = new Dictionary<int, FileStream>();
+        private int nextFileStreamId = 1;
+
+        /// <summary>
+        /// reserved_: both callers pass false and nothing says what it selects.
+        /// </summary>
+        public LocalRequestManager(ClientCapabilities clientCaps_, ClientStaticSettings clientStaticSettings_, bool isOnRemoteServer_, bool reserved_,
+            EventManager eventManager_, IWebRtcAPI webRtcAPI_, BlockingCollection<Messages> requestQueue_,
+            InterfaceStateChangeDelegate setInterfaceState_, LaunchApplicationDelegate launchApplication_,
+            string baseDirectory_, long applicationStartTimeInTicks_, string applicationSessionGuid_)
+        {
+            clientCaps = clientCaps_;
+            clientStaticSettings = clientStaticSettings_;
+            isOnRemoteServer = isOnRemoteServer_;
+            eventManager = eventManager_;
+            webRtcAPI = webRtcAPI_;
+            requestQueue = requestQueue_;
+            setInterfaceState = setInterfaceState_;
+            launchApplication = launchApplication_;
+            baseDirectory = baseDirectory_;
+            applicationStartTimeInTicks = applicationStartTimeInTicks_;
+            applicationSessionGuid = applicationSessionGuid_;
+
+            uint fps = isOnRemoteServer ? clientCaps.maxRemoteCaptureFPS : clientCaps.maxLocalCaptureFPS;
+            frameIntervalMs = fps > 0 ? 1000 / (int)fps : 100;
+
+            launchableApplications = new VLaunchableApplicationsManagement(isOnRemoteServer);
+            performanceMetrics = new PerformanceMetrics(this);
+            debugHelper = new DebugHelper(this, isOnRemoteServer);
+            requestThread = new Thread(() => RequestThread());
+            requestThread.Start();
+        }
+
+        public void Stop(bool fWaitForThreads)
+        {
+            VsLogger.LogDebug(LOGTAG, string.Format("Stop(fWaitForThreads: {0})", fWaitForThreads));
+            cancellationToken.Cancel();
+            applicationsCancellation.Cancel();
+            if (fWaitForThreads && Thread.CurrentThread != requestThread)
+            {
+                requestThread.Join();
+            }
+            debugHelper.Stop(fWaitForThreads);
+            if (isOpen)
+            {
+                isOpen = false;
+                setInterfaceState?.Invoke(false);
+            }
+        }
+
+        /// <summary>As if the client had sent Close.</summary>
+        public void SimulateCloseAPI()
+        {
+            requestQueue.TryAdd(MessageData.Close.Build(0));
+        }
+
+        public void SendEventToClient(ENotificationType notifyType, EErrorCode errorCode, object data, int requestId, bool fLogEvent = false)
+        {
+            if (fLogEvent)
+            {
+                VsLogger.LogDebug(LOGTAG, string.Format("SendEventToClient(notifyType: {0}, errorCode: {1}, requestId: {2})", notifyType, errorCode, requestId));
+            }
+            eventManager.QueueEvent(notifyType, errorCode, data, requestId);
+        }
+
+        /// <summary>A store application from the tray (remote server), listed with the launchable applications.</summary>
+        public void OnNewStoreApplication(VStoreApplication storeApplication)
+        {
+            launchableApplications.AddStoreApplication(storeApplication);
+        }
+
+        public void SendClientLaunchApplicationResults(ENotificationType notifyType, EErrorCode resultCode, int pid, int requestId)
+        {
+            SendEventToClient(notifyType, resultCode, pid, requestId, true);
+        }
+
+        public void BuildPlatformCapabilties(out PlatformCapabilities pc)
+        {
+            List<DisplayCapability> displays = new List<DisplayCapability>();
+            for (int i = 0; i < AlbeBexDLL.GetDisplayCount(); i++)
+            {
+                int x, y, width, height, dpi;
+                bool isPrimary;
+                if (AlbeBexDLL.GetDisplayCapabilities(i, out x, out y, out width, out height, out dpi, out isPrimary))
+                {
+                    bool isTooLarge = width > clientCaps.maxDesktopWidth || height > clientCaps.maxDesktopHeight;
+                    displays.Add(new DisplayCapability(i, i + 1, "", "DISPLAY" + (i + 1), "", x, y, width, height, x, y, width, height,
+                        ECaptureType.GPU, true, dpi, dpi / 96.0, isTooLarge, isPrimary, EMonitorType.Normal, 0));
+                }
+            }
+            // Only desktops stream here, so there are no application slots.
+            pc = new PlatformCapabilities(KMaxSlotWidth, KMaxSlotHeight, 0, 0, displays, true, VIRTUAL_WEBCAM_WIDTH, VIRTUAL_WEBCAM_HEIGHT);
+        }
+
+        public void DLLCallback_SendCapabilitiesEvent()
+        {
+            PlatformCapabilities pc;
+            BuildPlatformCapabilties(out pc);
+            SendEventToClient(ENotificationType.GetPlatformCapabilitiesAPI, EErrorCode.Success, pc, 0, true);
+        }
+
+        public void GetLastMousePosition(ref int displayIndex, ref int x, ref int y)
+        {
+            AlbeBexDLL.GetLastMousePosition(out displayIndex, out x, out y);
+        }
+
+        // Input: desktop appGuids are display indexes; any other appGuid means the primary display.
+        private static int DisplayIndex(uint appGuid)
+        {
+            return IsDesktopAppGuid(appGuid) ? (int)appGuid : 0;
+        }
+
+        public void ProcessRequest_MouseSetPosition(Messages request)
+        {
+            var r = (MessageData.MouseSetPosition)request.messageSpecificData;
+            AlbeBexDLL.InputMouseSetPosition(DisplayIndex(r.appGuid), r.x, r.y);
+        }
+
+        public void ProcessRequest_MouseClick(Messages request)
+        {
+            var r = (MessageData.MouseClick)request.messageSpecificData;
+            AlbeBexDLL.InputMouseClick((int)r.button, (int)r.clickType, r.bitmaskModifierKey);
+        }
+
+        public void ProcessRequest_MousePositionClick(Messages request)
+        {
+            var r = (MessageData.MousePositionClick)request.messageSpecificData;
+            AlbeBexDLL.InputMouseSetPosition(DisplayIndex(r.appGuid), r.x, r.y);
+            AlbeBexDLL.InputMouseClick((int)r.button, (int)r.clickType, r.bitmaskModifierKey);
+        }
+
+        public void ProcessRequest_KeyPush(Messages request)
+        {
+            var r = (MessageData.KeyPush)request.messageSpecificData;
+            AlbeBexDLL.InputKeyPush(r.virtualKeyCode, (int)r.upDown);
+        }
+
+        public string GetDebugHtml()
+        {
+            string html = "<div id=\"LocalRequestManager-content\" style=\"background-color:Honeydew\">";
+            html += "<h3>Local Request Manager</h3>";
+            html += string.Format("isOnRemoteServer: {0}, isOpen: {1}, requests: {2}, queued: {3}, baseDirectory: {4}, applicationStartTimeInTicks: {5}, applicationSessionGuid: {6}<br>",
+                isOnRemoteServer, isOpen, requestCount, requestQueue.Count, WebUtility.HtmlEncode(baseDirectory), applicationStartTimeInTicks, WebUtility.HtmlEncode(applicationSessionGuid));
+            html += string.Format("Client Capabilities:<blockquote>{0}</blockquote>Client Static Settings:<blockquote>{1}</blockquote>", clientCaps.ToHtml(), clientStaticSettings);
+            lock (streams)
+            {
+                html += string.Format("streams (appGuid: last frameId): {0}, paused: {1}, frameIntervalMs: {2}, lastFrameIdReceived: {3}<br>",
+                    string.Join(", ", streams.Select(s => string.Format("0x{0:X}: {1}", s.Key, s.Value))), streamsPaused, frameIntervalMs, lastFrameIdReceived);
+            }
+            html += string.Format("mouseEvents: {0}, mousePassthru: {1}, keyboardEvents: {2}, keyboardPassthru: {3}, mouseTrails: {4}, metricsIntervalMs: {5}<br>",
+                mouseEventsEnabled, mousePassthruEnabled, keyboardEventsEnabled, keyboardPassthruEnabled, mouseTrailsEnabled, metricsIntervalMs);
+            html += string.Format("virtualWebcamEnabled: {0}, virtualWebcamFlippedVertically: {1}, open file streams: {2}<br>",
+                virtualWebcamEnabled, virtualWebcamFlippedVertically, fileStreams.Count);
+            html += "</div>";
+            return html + eventManager.GetDebugHtml() + launchableApplications.GetDebugHtml();
+        }
+
+        private void RequestThread()
+        {
+            using (new VsThreadInstance("LocalRequests", "Carries out the client's requests on this machine"))
+            {
+                Stopwatch clock = Stopwatch.StartNew();
+                while (true)
+                {
+                    try
+                    {
+                        Messages request;
+                        if (requestQueue.TryTake(out request, 10, cancellationToken.Token))
+                        {
+                            ProcessRequest(request);
+                        }
+                        long now = clock.ElapsedMilliseconds;
+                        if (now >= nextFrameMs)
+                        {
+                            nextFrameMs = now + frameIntervalMs;
+                            SendFrames();
+                        }
+                        if (metricsIntervalMs > 0 && now >= nextMetricsMs)
+                        {
+                            nextMetricsMs = now + metricsIntervalMs;
+                            performanceMetrics.Update();
+                        }
+                        if (mouseTrailsEnabled)
+                        {
+                            SendMouseMove();
+                        }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
+                    catch (Exception e)
+                    {
+                        VsLogger.LogWarning(LOGTAG, string.Format("RequestThread() Exception: {0}", e));
+                    }
+                }
+                foreach (FileStream stream in fileStreams.Values)
+                {
+                    stream.Dispose();
+                }
+                fileStreams.Clear();
+            }
+        }
+
+        private void SendFrames()
+        {
+            if (streamsPaused) return;
+            lock (streams)
+            {
+                foreach (uint appGuid in streams.Keys.ToList())
+                {
+                    int width, height;
+                    IntPtr frame = AlbeBexDLL.DesktopCaptureFrame((int)appGuid, out width, out height);
+                    if (frame == IntPtr.Zero) continue;
+                    byte[] pixels = new byte[width * height * 4];
+                    Marshal.Copy(frame, pixels, 0, pixels.Length);
+                    AlbeBexDLL.MemoryRelease(frame, true);
+                    uint frameId = ++streams[appGuid];
+                    eventManager.QueueEvent(ENotificationType.ImageData, EErrorCode.Success, new ImageData(appGuid, frameId, uint.MaxValue, 0, 0, width, height,
+                        EImageType.NewFrame, EImageEncoding.RAW, EPixelFormat.BGRA, 4, 0, false, false, true, true, pixels.Length, true, pixels, IntPtr.Zero, false), 0);
+                }
+            }
+        }
+
+        private void SendMouseMove()
+        {
+            int displayIndex, x, y;
+            AlbeBexDLL.GetLastMousePosition(out displayIndex, out x, out y);
+            if (x != trailX || y != trailY)
+            {
+                trailX = x;
+                trailY = y;
+                SendEventToClient(ENotificationType.MouseMoveEvent, EErrorCode.Success, new MouseMoveEvent(false, x, y), 0);
+            }
+        }
+
+        /// <summary>Answers request with the notification named after it (X -> XAPI), when there is one.</summary>
+        private void Answer(Messages request, EErrorCode errorCode, object data = null)
+        {
+            ENotificationType notifyType;
+            if (Enum.TryParse(request.eMessageType + "API", out notifyType))
+            {
+                SendEventToClient(notifyType, errorCode, data, request.requestId, true);
+            }
+        }
+
+        private static EErrorCode ErrorCodeFor(Exception e)
+        {
+            switch (e)
+            {
+                case FileNotFoundException _: return EErrorCode.FileNotFoundException;
+                case DirectoryNotFoundException _: return EErrorCode.DirectoryNotFoundException;
+                case PathTooLongException _: return EErrorCode.PathTooLongException;
+                case IOException _: return EErrorCode.IOException;
+                case ArgumentNullException _: return EErrorCode.ArgumentNullException;
+                case ArgumentException _: return EErrorCode.ArgumentException;
+                case UnauthorizedAccessException _: return EErrorCode.UnauthorizedAccessException;
+                case NotSupportedException _: return EErrorCode.NotSupportedException;
+                case KeyNotFoundException _: return EErrorCode.FileStreamIdNotFound;    // the only dictionary looked up by a client's key
+                default: return EErrorCode.Exception;
+            }
+        }
+
+        private void ProcessRequest(Messages request)
+        {
+            requestCount++;
+            object data = request.messageSpecificData;
+            try
+            {
+                switch (request.eMessageType)
+                {
+                    case EMessageType.OpenLocal:
+                        isOpen = true;
+                        setInterfaceState?.Invoke(true);
+                        SendEventToClient(ENotificationType.ClientOpenAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+                    case EMessageType.Close:
+                        SendEventToClient(ENotificationType.ClientCloseAPI, EErrorCode.Success, null, request.requestId, true);
+                        SendEventToClient(ENotificationType.RemoteDisconnectedEvent, EErrorCode.Success, null, 0, true);
+                        Stop(false);
+                        break;
+                    case EMessageType.ClientMinimize:
+                    case EMessageType.ClientMaximize:
+                    case EMessageType.ClientShow:
+                        Answer(request, EErrorCode.Success);
+                        break;
+                    case EMessageType.ClientDynamicSettings:
+                        webRtcAPI?.ConfigureVideoEncoders(((MessageData.ClientDynamicSettings)data).clientDynamicSettings.videoTargetBitrateKbps);
+                        break;
+                    case EMessageType.ClientPollingStopped:
+                        eventManager.onClientPollingStopped();
+                        break;
+                    case EMessageType.ClientPollingResumed:
+                        eventManager.onClientPollingResumed();
+                        break;
+                    case EMessageType.DebugCommand:
+                        {
+                            var r = (MessageData.DebugCommand)data;
+                            VsLogger.LogInformation(LOGTAG, string.Format("DebugCommand type: {0}, bool0: {1}, bool1: {2}, int0: {3}, int1: {4}, float0: {5}, float1: {6}, string0: {7}, string1: {8}",
+                                r.type, r.bool0, r.bool1, r.int0, r.int1, r.float0, r.float1, r.string0, r.string1));
+                        }
+                        break;
+
+                    // Capabilities and metrics
+                    case EMessageType.GetPlatformCapabilities:
+                        {
+                            PlatformCapabilities pc;
+                            BuildPlatformCapabilties(out pc);
+                            Answer(request, EErrorCode.Success, pc);
+                        }
+                        break;
+                    case EMessageType.MetricsStart:
+                        {
+                            var r = (MessageData.MetricsStart)data;
+                            metricsIntervalMs = r.enablePerformanceMetrics ? Math.Max(1, r.intervalInSeconds) * 1000 : 0;
+                            nextMetricsMs = 0;
+                            Answer(request, EErrorCode.Success);
+                        }
+                        break;
+                    case EMessageType.MetricsStop:
+                        metricsIntervalMs = 0;
+                        Answer(request, EErrorCode.Success);
+                        break;
+
+                    // Streams: the desktops (appGuid = display index); no application window is known here.
+                    case EMessageType.StreamStart:
+                        {
+                            var r = (MessageData.StreamStart)data;
+                            int x, y, width, height, dpi;
+                            bool isPrimary;
+                            if (!IsDesktopAppGuid(r.appGuid))
+                                Answer(request, EErrorCode.AppNotFound);
+                            else if (!AlbeBexDLL.GetDisplayCapabilities((int)r.appGuid, out x, out y, out width, out height, out dpi, out isPrimary))
+                                Answer(request, EErrorCode.DisplayIndexInvalid);
+                            else if (streams.ContainsKey(r.appGuid))
+                                Answer(request, EErrorCode.AppAlreadyStreaming);
+                            else
+                            {
+                                lock (streams) streams[r.appGuid] = 0;
+                                Answer(request, EErrorCode.Success);
+                                SendEventToClient(ENotificationType.StreamStartEvent, EErrorCode.Success, new StreamStartEvent(r.appGuid, (int)r.appGuid, x, y, width, height), request.requestId, true);
+                            }
+                        }
+                        break;
+                    case EMessageType.StreamUpdate:
+                        // A desktop keeps its display's size, so there is nothing to change.
+                        Answer(request, streams.ContainsKey(((MessageData.StreamUpdate)data).appGuid) ? EErrorCode.Success : EErrorCode.AppNotStreaming);
+                        break;
+                    case EMessageType.StreamStop:
+                        lock (streams)
+                        {
+                            Answer(request, streams.Remove(((MessageData.StreamStop)data).appGuid) ? EErrorCode.Success : EErrorCode.AppNotStreaming);
+                        }
+                        break;
+                    case EMessageType.StreamPauseAll:
+                    case EMessageType.StreamResumeAll:
+                        streamsPaused = request.eMessageType == EMessageType.StreamPauseAll;
+                        Answer(request, EErrorCode.Success);
+                        break;
+                    case EMessageType.HeadsetOff:
+                        streamsPaused = true;
+                        eventManager.onHeadsetOff();
+                        Answer(request, EErrorCode.Success);
+                        break;
+                    case EMessageType.HeadsetOn:
+                        streamsPaused = false;
+                        eventManager.onHeadsetOn();
+                        Answer(request, EErrorCode.Success);
+                        break;
+                    case EMessageType.NetworkReceivedFrameInfo:
+                        lastFrameIdReceived = ((MessageData.NetworkReceivedFrameInfo)data).frameId;
+                        break;
+
+                    // Mouse, keyboard and touch
+                    case EMessageType.MouseSetPosition:
+                        ProcessRequest_MouseSetPosition(request);
+                        break;
+                    case EMessageType.MouseClick:
+                        ProcessRequest_MouseClick(request);
+                        break;
+                    case EMessageType.MousePositionClick:
+                        ProcessRequest_MousePositionClick(request);
+                        break;
+                    case EMessageType.KeyPush:
+                        ProcessRequest_KeyPush(request);
+                        break;
+                    case EMessageType.MouseScroll:
+                        {
+                            var r = (MessageData.MouseScroll)data;
+                            AlbeBexDLL.InputMouseScroll((int)r.direction, r.amount, r.bitmaskModifierKey);
+                        }
+                        break;
+                    case EMessageType.MousePositionScroll:
+                        {
+                            var r = (MessageData.MousePositionScroll)data;
+                            AlbeBexDLL.InputMouseSetPosition(DisplayIndex(r.appGuid), r.x, r.y);
+                            AlbeBexDLL.InputMouseScroll((int)r.direction, r.amount, r.bitmaskModifierKey);
+                        }
+                        break;
+                    case EMessageType.TouchClick:
+                        {
+                            var r = (MessageData.TouchClick)data;
+                            AlbeBexDLL.InputTouchClick(DisplayIndex(r.appGuid), r.x, r.y, (int)r.eventType);
+                        }
+                        break;
+                    case EMessageType.SendSAS:
+                        AlbeBexDLL.InputSendSAS();
+                        Answer(request, EErrorCode.Success);
+                        break;
+                    case EMessageType.MouseEventsControl:
+                        mouseEventsEnabled = ((MessageData.MouseEventsControl)data).fEnable;
+                        SendEventToClient(mouseEventsEnabled ? ENotificationType.MouseEventsEnableAPI : ENotificationType.MouseEventsDisableAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+                    case EMessageType.MousePassthruControl:
+                        mousePassthruEnabled = ((MessageData.MousePassthruControl)data).fEnable;
+                        SendEventToClient(mousePassthruEnabled ? ENotificationType.MouseButtonPassthruEnableAPI : ENotificationType.MouseButtonPassthruDisableAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+                    case EMessageType.KeyboardEventsControl:
+                        keyboardEventsEnabled = ((MessageData.KeyboardEventsControl)data).fEnable;
+                        SendEventToClient(keyboardEventsEnabled ? ENotificationType.KeyboardEventsEnableAPI : ENotificationType.KeyboardEventsDisableAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+                    case EMessageType.KeyboardPassthruControl:
+                        keyboardPassthruEnabled = ((MessageData.KeyboardPassthruControl)data).fEnable;
+                        SendEventToClient(keyboardPassthruEnabled ? ENotificationType.KeyboardPassthruEnableAPI : ENotificationType.KeyboardPassthruDisableAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+                    case EMessageType.MouseTrailsControl:
+                        mouseTrailsEnabled = ((MessageData.MouseTrailsControl)data).fEnable;
+                        trailX = trailY = -1;
+                        SendEventToClient(mouseTrailsEnabled ? ENotificationType.MouseTrailsEnableAPI : ENotificationType.MouseTrailsDisableAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+
+                    // Applications
+                    case EMessageType.ApplicationEventsStart:
+                        launchableApplications.Update(SendEventToClient, applicationsCancellation);
+                        Answer(request, EErrorCode.Success);
+                        break;
+                    case EMessageType.ApplicationEventsStop:
+                        applicationsCancellation.Cancel();
+                        applicationsCancellation = new CancellationTokenSource();
+                        Answer(request, EErrorCode.Success);
+                        break;
+                    case EMessageType.ApplicationLaunchByGuid:
+                        {
+                            var r = (MessageData.ApplicationLaunchByGuid)data;
+                            string filename = null, parameters = null;
+                            if (launchableApplications.GetApplicationStartInformation(r.appGuid, ref filename, ref parameters))
+                                Launch(request, ENotificationType.ApplicationLaunchByGuidAPI, filename, parameters, r.runAsAdmin);
+                            else
+                                Answer(request, EErrorCode.AppNotFound);
+                        }
+                        break;
+                    case EMessageType.ApplicationLaunchByFilename:
+                        {
+                            var r = (MessageData.ApplicationLaunchByFilename)data;
+                            Launch(request, ENotificationType.ApplicationLaunchByFilenameAPI, r.filename, r.parameters, r.runAsAdmin);
+                        }
+                        break;
+                    case EMessageType.ApplicationClose:
+                        // Running applications are not listed here (no AppRunningEvent), so none can be closed.
+                        Answer(request, EErrorCode.AppNotFound);
+                        break;
+
+                    // Audio: the native DLL offers playback of the client's microphone only, no device.
+                    case EMessageType.GetAudioDevices:
+                        SendEventToClient(ENotificationType.AudioDevicesListEvent, EErrorCode.AudioNoDevicesOnSystem, new AudioDevicesListEvent(new List<AudioDevice>()), request.requestId, true);
+                        break;
+                    case EMessageType.SetAudioDevice:
+                    case EMessageType.AudioGetState:
+                    case EMessageType.AudioSetVolume:
+                    case EMessageType.AudioSetMuteState:
+                    case EMessageType.AudioCaptureStreamStart:
+                        Answer(request, EErrorCode.AudioNoDevicesOnSystem);
+                        break;
+                    case EMessageType.AudioCaptureStreamStop:
+                        Answer(request, EErrorCode.AudioNotStreaming);
+                        break;
+                    case EMessageType.VirtualMicrophoneStart:
+                        SendEventToClient(ENotificationType.StartVirtualMicrophoneAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+                    case EMessageType.VirtualMicrophoneStop:
+                        AlbeBexDLL.AudioPlaybackStreamClose();
+                        SendEventToClient(ENotificationType.StopVirtualMicrophoneAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+                    case EMessageType.VirtualWebcamStart:
+                        virtualWebcamFlippedVertically = ((MessageData.VirtualWebcamStart)data).flipVertically;
+                        virtualWebcamEnabled = true;
+                        SendEventToClient(ENotificationType.StartVirtualWebcamAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+                    case EMessageType.VirtualWebcamStop:
+                        virtualWebcamEnabled = false;
+                        SendEventToClient(ENotificationType.StopVirtualWebcamAPI, EErrorCode.Success, null, request.requestId, true);
+                        break;
+
+                    // Clipboard
+                    case EMessageType.ClipboardGetText:
+                        {
+                            IntPtr text = AlbeBexDLL.ClipboardGetText();
+                            if (text == IntPtr.Zero)
+                            {
+                                Answer(request, EErrorCode.ClipboardGetFailed);
+                                break;
+                            }
+                            ClipboardText clipboardText = new ClipboardText(request.requestId, Marshal.PtrToStringUni(text));
+                            AlbeBexDLL.MemoryRelease(text, true);
+                            Answer(request, EErrorCode.Success, clipboardText);
+                        }
+                        break;
+                    case EMessageType.ClipboardSetText:
+                        AlbeBexDLL.ClipboardSetText(((MessageData.ClipboardSetText)data).text ?? "");
+                        Answer(request, EErrorCode.Success);
+                        break;
+
+                    default:
+                        ProcessFileRequest(request);
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                VsLogger.LogWarning(LOGTAG, string.Format("ProcessRequest({0}) failed: {1}", request.eMessageType, e.Message));
+                Answer(request, ErrorCodeFor(e));
+            }
+        }
+
+        private void Launch(Messages request, ENotificationType notifyType, string filename, string parameters, bool runAsAdmin)
+        {
+            if (launchApplication != null)
+            {
+                if (!launchApplication(notifyType, filename, parameters, runAsAdmin, request.requestId))
+                    SendEventToClient(notifyType, EErrorCode.AppLaunchFailed, null, request.requestId, true);
+                return;
+            }
+            try
+            {
+                Process process = Process.Start(new ProcessStartInfo(filename, parameters) { UseShellExecute = true, Verb = runAsAdmin ? "runas" : "" });
+                SendClientLaunchApplicationResults(notifyType, EErrorCode.Success, process != null ? process.Id : 0, request.requestId);
+            }
+            catch (Exception e)
+            {
+                VsLogger.LogWarning(LOGTAG, string.Format("Launch() failed: {0}", e.Message));
+                SendEventToClient(notifyType, EErrorCode.AppLaunchFailed, null, request.requestId, true);
+            }
+        }
+
+        // Files and directories, through System.IO; exceptions answer with their error code (ErrorCodeFor).
+        private void ProcessFileRequest(Messages request)
+        {
+            object data = request.messageSpecificData;
+            switch (request.eMessageType)
+            {
+                case EMessageType.FileExists:
+                    {
+                        var r = (MessageData.FileExists)data;
+                        Answer(request, EErrorCode.Success, new FileExistsAPI(r.filename) { fileExists = File.Exists(r.filename) });
+                    }
+                    break;
+                case EMessageType.FileCopy:
+                    {
+                        var r = (MessageData.FileCopy)data;
+                        File.Copy(r.sourceFilename, r.destFilename, r.overwrite);
+                        Answer(request, EErrorCode.Success, new FileCopyAPI(r.sourceFilename, r.destFilename));
+                    }
+                    break;
+                case EMessageType.FileDelete:
+                    {
+                        var r = (MessageData.FileDelete)data;
+                        File.Delete(r.filename);
+                        Answer(request, EErrorCode.Success, new FileDeleteAPI(r.filename));
+                    }
+                    break;
+                case EMessageType.FileMove:
+                    {
+                        var r = (MessageData.FileMove)data;
+                        File.Move(r.oldFilename, r.newFilename);
+                        Answer(request, EErrorCode.Success, new FileMoveAPI(r.oldFilename, r.newFilename));
+                    }
+                    break;
+                case EMessageType.FileInformation:
+                    {
+                        var r = (MessageData.FileInformation)data;
+                        FileInfo info = new FileInfo(r.filename);
+                        FileAttributes a = info.Attributes;
+                        Answer(request, EErrorCode.Success, new FileInformationAPI(r.filename)
+                        {
+                            size = info.Length,
+                            creationTime = info.CreationTime,
+                            lastAccessTime = info.LastAccessTime,
+                            lastWriteTime = info.LastWriteTime,
+                            isArchive = a.HasFlag(FileAttributes.Archive),
+                            isCompressed = a.HasFlag(FileAttributes.Compressed),
+                            isDirectory = a.HasFlag(FileAttributes.Directory),
+                            isEncrypted = a.HasFlag(FileAttributes.Encrypted),
+                            isHidden = a.HasFlag(FileAttributes.Hidden),
+                            isNotContentIndexed = a.HasFlag(FileAttributes.NotContentIndexed),
+                            isOffline = a.HasFlag(FileAttributes.Offline),
+                            isReadOnly = a.HasFlag(FileAttributes.ReadOnly),
+                            isReparsePoint = a.HasFlag(FileAttributes.ReparsePoint),
+                            isSparseFile = a.HasFlag(FileAttributes.SparseFile),
+                            isSystem = a.HasFlag(FileAttributes.System),
+                            isTemporary = a.HasFlag(FileAttributes.Temporary),
+                        });
+                    }
+                    break;
+                case EMessageType.FileThumbnail:
+                    // Thumbnails are not made (see ENotificationType.FileThumbnailAPI).
+                    Answer(request, EErrorCode.NotImplemented, new FileThumbnailAPI(((MessageData.FileThumbnail)data).filename));
+                    break;
+                case EMessageType.FileSize:
+                    {
+                        var r = (MessageData.FileSize)data;
+                        Answer(request, EErrorCode.Success, new FileSizeAPI(r.filename) { fileSize = new FileInfo(r.filename).Length });
+                    }
+                    break;
+                case EMessageType.FileReadAllBytes:
+                    {
+                        var r = (MessageData.FileReadAllBytes)data;
+                        Answer(request, EErrorCode.Success, new FileReadAllBytesAPI(r.filename) { fileData = File.ReadAllBytes(r.filename) });
+                    }
+                    break;
+                case EMessageType.FileReadAllLines:
+                    {
+                        var r = (MessageData.FileReadAllLines)data;
+                        Answer(request, EErrorCode.Success, new FileReadAllLinesAPI(r.filename) { fileData = File.ReadAllLines(r.filename) });
+                    }
+                    break;
+                case EMessageType.FileReadAllText:
+                    {
+                        var r = (MessageData.FileReadAllText)data;
+                        Answer(request, EErrorCode.Success, new FileReadAllTextAPI(r.filename) { fileData = File.ReadAllText(r.filename) });
+                    }
+                    break;
+                case EMessageType.FileWriteAllBytes:
+                    {
+                        var r = (MessageData.FileWriteAllBytes)data;
+                        File.WriteAllBytes(r.filename, r.array ?? new byte[0]);
+                        Answer(request, EErrorCode.Success, new FileWriteAllBytesAPI(r.filename));
+                    }
+                    break;
+                case EMessageType.FileOpen:
+                    {
+                        var r = (MessageData.FileOpen)data;
+                        FileStream stream = new FileStream(r.filename, r.mode, r.access, r.share);
+                        fileStreams[nextFileStreamId] = stream;
+                        Answer(request, EErrorCode.Success, new FileOpenAPI(r.filename) { filestreamId = nextFileStreamId++ });
+                    }
+                    break;
+                case EMessageType.FileSeek:
+                    {
+                        var r = (MessageData.FileSeek)data;
+                        Answer(request, EErrorCode.Success, new FileSeekAPI(r.filestreamId) { newPosition = fileStreams[r.filestreamId].Seek(r.offset, r.origin) });
+                    }
+                    break;
+                case EMessageType.FileRead:
+                    {
+                        var r = (MessageData.FileRead)data;
+                        int bytesRead = fileStreams[r.filestreamId].Read(r.array, r.offset, r.count);
+                        Answer(request, EErrorCode.Success, new FileReadAPI(r.filestreamId, r.array) { bytesRead = bytesRead });
+                    }
+                    break;
+                case EMessageType.FileWrite:
+                    {
+                        var r = (MessageData.FileWrite)data;
+                        fileStreams[r.filestreamId].Write(r.array, r.offset, r.count);
+                        Answer(request, EErrorCode.Success, new FileWriteAPI(r.filestreamId));
+                    }
+                    break;
+                case EMessageType.FileClose:
+                    {
+                        var r = (MessageData.FileClose)data;
+                        fileStreams[r.filestreamId].Dispose();
+                        fileStreams.Remove(r.filestreamId);
+                        Answer(request, EErrorCode.Success, new FileCloseAPI(r.filestreamId));
+                    }
+                    break;
+                case EMessageType.DirectoryGetDrives:
+                    Answer(request, EErrorCode.Success, new DirectoryGetDrivesAPI() { drives = DriveInfo.GetDrives().Select(DriveInfoFor).ToArray() });
+                    break;
+                case EMessageType.DirectoryExists:
+                    {
+                        var r = (MessageData.DirectoryExists)data;
+                        Answer(request, EErrorCode.Success, new DirectoryExistsAPI(r.path) { pathExists = Directory.Exists(r.path) });
+                    }
+                    break;
+                case EMessageType.DirectoryGetFileSystemEntries:
+                    {
+                        var r = (MessageData.DirectoryGetFileSystemEntries)data;
+                        string pattern = r.searchPattern ?? "*";
+                        SearchOption option = r.fSearchSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+                        string[] names = r.fDirectoriesOnly ? Directory.GetDirectories(r.path, pattern, option)
+                            : r.fFilesOnly ? Directory.GetFiles(r.path, pattern, option)
+                            : Directory.GetFileSystemEntries(r.path, pattern, option);
+                        Answer(request, EErrorCode.Success, new DirectoryGetFileSystemEntriesAPI() { names = names });
+                    }
+                    break;
+                case EMessageType.DirectoryCreate:
+                    Directory.CreateDirectory(((MessageData.DirectoryCreate)data).path);
+                    Answer(request, EErrorCode.Success);
+                    break;
+                case EMessageType.DirectoryDelete:
+                    Directory.Delete(((MessageData.DirectoryDelete)data).path);
+                    Answer(request, EErrorCode.Success);
+                    break;
+                case EMessageType.DirectoryGetSpecialFolderPath:
+                    Answer(request, EErrorCode.Success, new DirectoryGetSpecialFolderPathAPI() { name = Environment.GetFolderPath(((MessageData.DirectoryGetSpecialFolderPath)data).folder) });
+                    break;
+                default:
+                    VsLogger.LogWarning(LOGTAG, string.Format("ProcessRequest() - request not handled: {0}", request.eMessageType));
+                    break;
+            }
+        }
+
+        private static vDriveInfo DriveInfoFor(DriveInfo drive)
+        {
+            vDriveInfo info = new vDriveInfo() { Name = drive.Name, RootDirectoryName = drive.RootDirectory.FullName, DriveType = (vDriveType)drive.DriveType, IsReady = drive.IsReady };
+            if (drive.IsReady)
+            {
+                info.AvailableFreeSpace = drive.AvailableFreeSpace;
+                info.TotalFreeSpace = drive.TotalFreeSpace;
+                info.TotalSize = drive.TotalSize;
+                info.DriveFormat = drive.DriveFormat;
+                info.VolumeLabel = drive.VolumeLabel;
+            }
+            return info;
+        }
+    }
+}
