@@ -335,6 +335,7 @@ namespace albeBex
 			CloudRequestTimeout,                    // Could not complete REST request to identity server
 			CloudGetRolesFailed,                    // Could not issue REST query for remote server roles
 			CloudGetRolesNullList,                  // Query on remote server roles returned empty list
+			EmailAddressAlreadyInUse,               // No LiveSwitch client to generate token parameters for
 			NotImplemented = -1
 
 		};
@@ -379,6 +380,11 @@ namespace albeBex
             Snapdragon = 17,
 			MetaQuestPro = 18,
 			MetaQuestPro_Link = 19,
+			Cosmos = 20,
+			Linux = 21,
+			Pimax = 22,
+			Quest3 = 23,
+			Varjo = 24,
 		};
 
 		public enum ECaptureType

@@ -19,7 +19,7 @@ namespace albeBex
             AppEventDelegate eventCallbackDelegate,
             MessageReceivedDelegate messageReceivedDelegate, MicrophoneDataDelegate microphoneDataReceivedFromClientDelegate,
             WebcamDataDelegate webcamDataReceivedFromClientDelegate, int callerCallbackId, int requestId, 
-            EVideoCodec preferredVideoCodec = EVideoCodec.VP8);
+            EVideoCodec preferredVideoCodec = EVideoCodec.Vp8);
         
         EErrorCode ConfigureForAlreadyEncodedVideo(EVideoCodec codec);
         

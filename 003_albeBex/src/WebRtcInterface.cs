@@ -10,6 +10,7 @@ using static albeBex.ClientDataTypes;
 using FM.LiveSwitch;
 using Messages = albeBex.Messaging.Messages;
 using albeBex.MeetingNetworking;
+using Clients = albeBex.MeetingNetworking.Clients;
 using albeBex.MeetingNetworking.Models;
 using albeBex.LiveSwitch;
 using static albeBex.BaseLibrary.Helpers;
@@ -254,19 +255,16 @@ namespace albeBex
             switch (clientHeadsetType)
             {
                 case EHeadsetType.Unknown:
-                case EHeadsetType.Editor:
-                case EHeadsetType.Desktop:
-                case EHeadsetType.Mac:
+                case EHeadsetType.PC_2D:
+                case EHeadsetType.OSX_2D:
                 case EHeadsetType.Linux:
-                case EHeadsetType.OculusRift:
-                case EHeadsetType.OculusRiftS:
-                case EHeadsetType.Vive:
-                case EHeadsetType.VivePro:
-                case EHeadsetType.Index:
+                case EHeadsetType.OculusRift_CV1:
+                case EHeadsetType.OculusRift_S:
+                case EHeadsetType.HtcVive:
+                case EHeadsetType.ValveIndex:
                 case EHeadsetType.Cosmos:
                 case EHeadsetType.Pimax:
-                case EHeadsetType.WindowsMixedReality:
-                case EHeadsetType.Reverb:
+                case EHeadsetType.WindowsMR:
                 case EHeadsetType.Varjo:
                     // Desktop and tethered headsets get a 2,500,000-byte UDP buffer, a 700 NACK
                     // buffer length, a 6000 kbps per-encoder cap and VPX min quantizer 5.
@@ -276,11 +274,11 @@ namespace albeBex
                     vpxEncoderMinQuantizer = 5;
                     break;
 
-                case EHeadsetType.Quest:
-                case EHeadsetType.Quest2:
+                case EHeadsetType.OculusQuest:
+                case EHeadsetType.OculusQuest2:
                 case EHeadsetType.Quest3:
-                case EHeadsetType.QuestPro:
-                case EHeadsetType.Pico:
+                case EHeadsetType.MetaQuestPro:
+                case EHeadsetType.PicoNeo3:
                 case EHeadsetType.ViveFocus:
                     // Standalone headsets get a 425,984-byte UDP buffer, a 400 NACK buffer length,
                     // a 4500 kbps per-encoder cap and VPX min quantizer 10.
@@ -288,7 +286,7 @@ namespace albeBex
                     videoStreamNackConfigBufferLength = 400;
                     individualVideoEncoderMaxTargetBitrateKbps = 4500;
                     vpxEncoderMinQuantizer = 10;
-                    if (clientHeadsetType != EHeadsetType.Quest2)
+                    if (clientHeadsetType != EHeadsetType.OculusQuest2)
                     {
                         VsLogger.LogWarning(kLogTag, $"Need to find max udp socket buffer size for headset type: {clientHeadsetType}");
                     }
@@ -331,7 +329,7 @@ namespace albeBex
                 String.IsNullOrEmpty(loginSessionId))
             {
                 VsLogger.LogError(kLogTag, "Initialize passed invalid parameters");
-                return EErrorCode.InvalidParameters;
+                return EErrorCode.InvalidParameter;
             }
 
             CurrentProcessType = localProcessType;
@@ -360,22 +358,22 @@ namespace albeBex
             if (channelWrapper != null)
             {
                 VsLogger.LogError(kLogTag, "ConfigureForAlreadyEncodedVideo() called after already connected. It needs to be called before Connect().");
-                return EErrorCode.GeneralFailure;
+                return EErrorCode.WebRtcInternalError;
             }
             // Already-encoded video is a remote-side mode; the client process is rejected.
             if (CurrentProcessType == ELiveSwitchClientProcessType.Client)
             {
                 VsLogger.LogError(kLogTag, "ConfigureForAlreadyEncodedVideo() called on client, but should only be called on remote.");
-                return EErrorCode.GeneralFailure;
+                return EErrorCode.WebRtcInternalError;
             }
 
             // A VP8/VP9 preference cannot be switched to H.264/HEVC passthrough; the reverse and
             // same-family changes are allowed.
             if ((preferredVideoCodec == EVideoCodec.Vp8 || preferredVideoCodec == EVideoCodec.Vp9) &&
-                (codec == EVideoCodec.H264 || codec == EVideoCodec.Hevc))
+                (codec == EVideoCodec.H264 || codec == EVideoCodec.H265))
             {
                 VsLogger.LogError(kLogTag, $"Client requested software encoding with {preferredVideoCodec}");
-                return EErrorCode.GeneralFailure;
+                return EErrorCode.WebRtcInternalError;
             }
             
             videoAlreadyEncoded = true;
@@ -439,7 +437,7 @@ namespace albeBex
                             if (!string.IsNullOrEmpty(tokens.joinChannelToken))
                             {
                                 InvokeEventCallback(EErrorCode.Success,
-                                    ENotificationType.LiveSwitch_GetRegistrationAndJoinChannelTokensResult,
+                                    ENotificationType.WebRtcGetTokensApi,
                                     tokens, requestId);
                             }
 
@@ -450,8 +448,8 @@ namespace albeBex
                             if (!alreadyInvokedFailureCallback)
                             {
                                 alreadyInvokedFailureCallback = true;
-                                InvokeEventCallback(EErrorCode.CouldNotConnectToServer,
-                                    ENotificationType.LiveSwitch_GetRegistrationAndJoinChannelTokensResult,
+                                InvokeEventCallback(EErrorCode.NotConnected,
+                                    ENotificationType.WebRtcGetTokensApi,
                                     new ConnectionFailureInfo(ConnectionFailureInfo.EFailureReason.CouldNotGetRegistrationAndJoinChannelTokens),
                                     requestId);
                             }
@@ -479,7 +477,7 @@ namespace albeBex
                             if (!string.IsNullOrEmpty(tokens.clientRegistrationToken))
                             {
                                 InvokeEventCallback(EErrorCode.Success,
-                                    ENotificationType.LiveSwitch_GetRegistrationAndJoinChannelTokensResult,
+                                    ENotificationType.WebRtcGetTokensApi,
                                     tokens, requestId);
                             }
 
@@ -490,8 +488,8 @@ namespace albeBex
                             if (!alreadyInvokedFailureCallback)
                             {
                                 alreadyInvokedFailureCallback = true;
-                                InvokeEventCallback(EErrorCode.CouldNotConnectToServer,
-                                    ENotificationType.LiveSwitch_GetRegistrationAndJoinChannelTokensResult,
+                                InvokeEventCallback(EErrorCode.NotConnected,
+                                    ENotificationType.WebRtcGetTokensApi,
                                     new ConnectionFailureInfo(ConnectionFailureInfo.EFailureReason.CouldNotGetRegistrationAndJoinChannelTokens),
                                     requestId);
                             }
@@ -501,7 +499,7 @@ namespace albeBex
                     null);
             }
 
-            return EErrorCode.Pending;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -520,10 +518,10 @@ namespace albeBex
             switch (CurrentProcessType)
             {
                 case ELiveSwitchClientProcessType.Client:
-                    shouldDisconnectToDueMissingConnectionWithOtherClient = !this.processTypeToBinaryAndStringConnectionMap.ContainsKey(ELiveSwitchClientProcessType.Remote);
+                    shouldDisconnectToDueMissingConnectionWithOtherClient = !this.processTypeToBinaryAndStringConnectionMap.ContainsKey(ELiveSwitchClientProcessType.RemoteServerWindowsUserMode);
                     break;
-                case ELiveSwitchClientProcessType.Remote:
-                case ELiveSwitchClientProcessType.RemoteSecure:
+                case ELiveSwitchClientProcessType.RemoteServerWindowsUserMode:
+                case ELiveSwitchClientProcessType.RemoteServerWindowsSecureMode:
                     shouldDisconnectToDueMissingConnectionWithOtherClient = !this.processTypeToBinaryAndStringConnectionMap.ContainsKey(ELiveSwitchClientProcessType.Client);
                     break;
                 default:
@@ -576,7 +574,7 @@ namespace albeBex
                         this.TimeOutAfterDelayIfOtherEndOfConnectionHasNotJoinedAsync();
                         InvokeEventCallback(
                             EErrorCode.Success,
-                            ENotificationType.LiveSwitch_ConnectResult,
+                            ENotificationType.WebRtcConnectAPI,
                             eventObject: null,
                             callbackRequestId: requestId);
                         VsLogger.LogDebug(kLogTag, "Connected successfully");
@@ -584,15 +582,15 @@ namespace albeBex
                     else
                     {
                         InvokeEventCallback(
-                            EErrorCode.GeneralFailure,
-                            ENotificationType.LiveSwitch_ConnectResult,
+                            EErrorCode.WebRtcInternalError,
+                            ENotificationType.WebRtcConnectAPI,
                             new ConnectionFailureInfo(ConnectionFailureInfo.EFailureReason.CouldNotJoinLiveSwitchChannel),
                             callbackRequestId: requestId);
                         VsLogger.LogError(kLogTag, "Connect Remote failed");
                     }
                 });
 
-            return EErrorCode.Pending;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IWebRtcAPI.Disconnect(int requestId)
@@ -644,31 +642,31 @@ namespace albeBex
                             // caller's request id is only echoed through MayDisconnectResult, and
                             // only for manual disconnects.
                             InvokeEventCallback(EErrorCode.Success,
-                                ENotificationType.LiveSwitch_DisconnectResult,
+                                ENotificationType.WebRtcDisconnected,
                                 connectionFailureInfo,
                                 callbackRequestId: 0);
                             if (!wasAutomatic)
                             {
                                 InvokeEventCallback(EErrorCode.Success,
-                                    ENotificationType.LiveSwitch_MayDisconnectResult,
+                                    ENotificationType.WebRtcDisconnectAPI,
                                     null,
                                     callbackRequestId: requestId);
                             }
 
                             VsLogger.LogDebug(kLogTag, "Disconnected successfully");
                         });
-                    return EErrorCode.Pending;
+                    return EErrorCode.RequestQueued;
                 }
                 else
                 {
                     VsLogger.LogDebug(kLogTag, "Cannot disconnect if clientServerConnection is null");
-                    return EErrorCode.NotConnectedToServer;
+                    return EErrorCode.NotConnected;
                 }
             }
             catch (Exception e)
             {
                 VsLogger.LogErrorException(kLogTag, "Disconnect failed", e);
-                return EErrorCode.GeneralFailure;
+                return EErrorCode.WebRtcInternalError;
             }
         }
 
@@ -692,7 +690,7 @@ namespace albeBex
             if (fLogMessage &&
                 messageType != Messages.EMessageType.SendActionRequest &&
                 messageType != Messages.EMessageType.StreamAgreementResponse &&
-                messageType != Messages.EMessageType.StreamMetrics &&
+                messageType != Messages.EMessageType.ClientMetrics &&
                 messageType != Messages.EMessageType.StreamAssetDownloadProgressSegment &&
                 messageType != Messages.EMessageType.StreamAssetDownloadProgressOverall &&
                 messageType != Messages.EMessageType.FoundActionableObject)
@@ -780,7 +778,7 @@ namespace albeBex
                     // that arrives during draining is not lost.
                     threadInfo.resetEvent.Set();
 
-                    errorCode = EErrorCode.Pending;
+                    errorCode = EErrorCode.RequestQueued;
 
                     // Counts attempts only when the data connection already exists; messages
                     // queued before it opens are still sent later but not counted here.
@@ -792,7 +790,7 @@ namespace albeBex
                 }
                 catch (Exception e)
                 {
-                    errorCode = EErrorCode.GeneralFailure;
+                    errorCode = EErrorCode.WebRtcInternalError;
                     VsLogger.LogErrorException(kLogTag, "Could not write data to message", e);
                     if (channelWrapper != null)
                     {
@@ -877,7 +875,7 @@ namespace albeBex
                                             }
                                             InvokeEventCallback(
                                                 EErrorCode.Success,
-                                                ENotificationType.LiveSwitch_SendMessageResult,
+                                                ENotificationType.WebRtcMessageSentAPI,
                                                 eventObject: null,
                                                 callbackRequestId: messageToSend.requestId);
                                         }
@@ -885,8 +883,8 @@ namespace albeBex
                                         {
                                             VsLogger.LogError(kLogTag, "Error sending data message - closing connection");
                                             InvokeEventCallback(
-                                                EErrorCode.GeneralFailure,
-                                                ENotificationType.LiveSwitch_SendMessageResult,
+                                                EErrorCode.WebRtcInternalError,
+                                                ENotificationType.WebRtcMessageSentAPI,
                                                 eventObject: null,
                                                 callbackRequestId: messageToSend.requestId);
                                             if (channelWrapper != null)
@@ -1073,8 +1071,8 @@ namespace albeBex
                                 dataType: ELiveSwitchConnectionDataType.Video,
                                 preferredVideoCodec,
                                 this.videoAlreadyEncoded,
-                                onKeyFrameRequestFromRemote: () => { RequestKeyFrame(isPrimaryMonitor, displayIndex); },
-                                opusSampleRate: 0, opusChannelCount: 0, opusUseMusicSignal: false, opusBitrateKbps: null,
+                                onKeyFrameRequested: () => { RequestKeyFrame(isPrimaryMonitor, displayIndex); },
+                                audioSampleFrequency: 0, audioChannelCount: 0, audioUseMusicSignal: false, audioTargetBitrateKbps: null,
                                 displayIndex,
                                 kMaximumVideoBitrateWithAdaptiveBitrate,
                                 vpxEncoderMinQuantizer,
@@ -1150,7 +1148,7 @@ namespace albeBex
 
         bool IWebRtcAPI.TryGetVideoCodecForDisplay(uint displayIndex, bool isPrimaryMonitor, out EVideoCodec videoCodec)
         {
-            videoCodec = EVideoCodec.VideoCodecNeedsToBeRequested;
+            videoCodec = EVideoCodec.Unknown;
             try
             {
                 if (channelWrapper != null)
@@ -1281,13 +1279,13 @@ namespace albeBex
                 {
                     bool skipSeparateWebcamConnection = true;
                     if (kPrototypeCombinedVideoAudioDataStream &&
-                        processTypeToBinaryAndStringConnectionMap.TryGetValue(ELiveSwitchClientProcessType.Remote, out var connection))
+                        processTypeToBinaryAndStringConnectionMap.TryGetValue(ELiveSwitchClientProcessType.RemoteServerWindowsUserMode, out var connection))
                     {
                         // The combined connection's video is reused for the webcam unless it uses
                         // H.264/HEVC and the far side reported it could not create its decoders;
                         // then a separate VP8 webcam connection is opened.
                         if (connection.Tag != null &&
-                            ((connection.Tag.VideoCodec != EVideoCodec.H264 && connection.Tag.VideoCodec != EVideoCodec.Hevc) ||
+                            ((connection.Tag.VideoCodec != EVideoCodec.H264 && connection.Tag.VideoCodec != EVideoCodec.H265) ||
                                 connection.Tag.CouldNotCreateNvidiaDecodersForVirtualWebcam == false))
                         {
                             return connection.FMConnection.VideoStream.LocalMedia as AlbebexLocalMediaBase;
@@ -1306,7 +1304,7 @@ namespace albeBex
                             {
                                 if (peerConnection.FMConnection.VideoStream.LocalMedia is AlbebexLocalMediaBase albebexConnectionMedia)
                                 {
-                                    return albebexConnectionMedia.DataType == ELiveSwitchConnectionDataType.WebcamVideo;
+                                    return albebexConnectionMedia.DataType == ELiveSwitchConnectionDataType.AvatarWebcam;
                                 }
                             }
                             return false;
@@ -1321,13 +1319,13 @@ namespace albeBex
                             var clientForWebcam = channelWrapper.RemoteClientInfos.Keys.FirstOrDefault(
                                 (ClientInfoWrapper clientAlreadyInChannel) =>
                                 {
-                                    return clientAlreadyInChannel.Tag.ProcessType == ELiveSwitchClientProcessType.Remote;
+                                    return clientAlreadyInChannel.Tag.ProcessType == ELiveSwitchClientProcessType.RemoteServerWindowsUserMode;
                                 });
                             if (clientForWebcam != null)
                             {
                                 waitingForWebcamConnection = true;
                                 var newRemoteClientLocalMedia = localMediaCreator.Invoke(
-                                    ELiveSwitchConnectionDataType.WebcamVideo,
+                                    ELiveSwitchConnectionDataType.AvatarWebcam,
                                     EVideoCodec.Vp8);
 
                                 this.SendPeerConnectionOfferForLocalMedia(
@@ -1394,7 +1392,7 @@ namespace albeBex
 
             if (channelWrapper == null)
             {
-                return EErrorCode.NotConnectedToServer;
+                return EErrorCode.NotConnected;
             }
 
             try
@@ -1526,8 +1524,8 @@ namespace albeBex
                 {
                     VsLogger.LogErrorException(kLogTag, "Could not read data from message", exception);
                     eventCallback.Invoke(
-                        EErrorCode.MessageTypeNotRecognized,
-                        ENotificationType.Connection_Other_DataError,
+                        EErrorCode.SocketReadError,
+                        ENotificationType.WebRtcDataStreamReadError,
                         null,
                         callerCallbackId,
                         0);
@@ -1538,8 +1536,8 @@ namespace albeBex
                 VsLogger.LogError(kLogTag,
                     $"Received empty message - message: {(message == null ? "null" : "valid")}, dataBuffer: {(message == null || message.DataBuffer == null ? "null" : "valid")}, dataBuffer.Length: {(message != null && message.DataBuffer != null ? message.DataBuffer.Length : 0)}");
                 eventCallback.Invoke(
-                    EErrorCode.MessageTypeNotRecognized,
-                    ENotificationType.Connection_Other_DataError,
+                    EErrorCode.SocketReadError,
+                    ENotificationType.WebRtcDataStreamReadError,
                     null,
                     callerCallbackId,
                     0);
@@ -1570,7 +1568,7 @@ namespace albeBex
                         localMedia,
                         remoteMedia: null,
                         dataChannelLabels: null,
-                        onDataChannelMessageReceived: null,
+                        dataChannelMessageReceivedCallback: null,
                         new LiveSwitchConnectionTagData
                         {
                             DataType = localMedia.DataType,
@@ -1579,10 +1577,10 @@ namespace albeBex
                             VideoCodec = videoCodec
                         },
             
-                        // Create 1 ice candidate which has be hard coded to a fixed port number.
-                        hardcodeNumberOfIceCandidates: true,
-                        levelNackEnabled: videoStreamNackConfigBufferLength,
-                        isLongRunning: true,
+                        // Audio is played as it arrives, without a jitter buffer.
+                        disableAudioStreamJitterBuffering: true,
+                        videoStreamNackConfigBufferSize: videoStreamNackConfigBufferLength,
+                        destroyLocalMediaOnConnectionClose: true,
                         true),
                     onFinished: (bool connectionSuccess, ConnectionWrapper connectionWrapper) =>
                     {
@@ -1610,11 +1608,11 @@ namespace albeBex
                     // uint.MaxValue marks the combined stream's monitor id and key-frame request
                     // target, distinguishing it from real display indices.
                     var localMedia = new RemoteServerLocalMedia(
-                        dataType: ELiveSwitchConnectionDataType.VideoAndAudioAndBinary,
+                        dataType: ELiveSwitchConnectionDataType.CombinedVideoAudioBinary,
                         preferredVideoCodec,
                         this.videoAlreadyEncoded,
-                        onKeyFrameRequestFromRemote: () => { RequestKeyFrame(isPrimary: true, uint.MaxValue); },
-                        opusSampleRate: 48000, opusChannelCount: 2, opusUseMusicSignal: opusEncoderUseMusicSignal,
+                        onKeyFrameRequested: () => { RequestKeyFrame(isPrimary: true, uint.MaxValue); },
+                        audioSampleFrequency: 48000, audioChannelCount: 2, audioUseMusicSignal: opusEncoderUseMusicSignal,
                         opusEncoderTargetBitrateKbps,
                         uint.MaxValue,
                         kMaximumVideoBitrateWithAdaptiveBitrate,
@@ -1632,14 +1630,14 @@ namespace albeBex
                             },
                             new LiveSwitchConnectionTagData
                             {
-                                DataType = ELiveSwitchConnectionDataType.VideoAndAudioAndBinary,
+                                DataType = ELiveSwitchConnectionDataType.CombinedVideoAudioBinary,
                                 VideoCodec = localMedia.VideoCodec,
                             });
                     }
                     else
                     {
                         remoteMedia = new RemoteServerRemoteMedia(
-                            ELiveSwitchConnectionDataType.VideoAndAudioAndBinary,
+                            ELiveSwitchConnectionDataType.CombinedVideoAudioBinary,
                             localMedia.VideoCodec,
                             OnMicrophoneDataReceivedFromClient,
                             OnWebcamDataReceivedFromClient);
@@ -1651,20 +1649,20 @@ namespace albeBex
                             localMedia,
                             remoteMedia,
                             dataChannelLabels: kDataChannelLabels,
-                            onDataChannelMessageReceived: OnDataChannelMessageReceived,
+                            dataChannelMessageReceivedCallback: OnDataChannelMessageReceived,
                             new LiveSwitchConnectionTagData
                             {
-                                DataType = ELiveSwitchConnectionDataType.VideoAndAudioAndBinary,
+                                DataType = ELiveSwitchConnectionDataType.CombinedVideoAudioBinary,
                                 MonitorDisplayIndex = uint.MaxValue,
                                 IsPrimaryMonitor = true,
                                 VideoCodec = localMedia.VideoCodec,
                                 CouldNotCreateNvidiaDecodersForVirtualWebcam = (remoteMedia as RemoteServerRemoteMedia)?.CouldNotCreateNvidiaDecodersForVirtualWebcam == true,
                             },
 
-                            // Create 1 ice candidate which has be hard coded to a fixed port number.
-                            hardcodeNumberOfIceCandidates: true,
-                            levelNackEnabled: videoStreamNackConfigBufferLength,
-                            isLongRunning: true,
+                            // Audio is played as it arrives, without a jitter buffer.
+                            disableAudioStreamJitterBuffering: true,
+                            videoStreamNackConfigBufferSize: videoStreamNackConfigBufferLength,
+                            destroyLocalMediaOnConnectionClose: true,
                             true),
                         onFinished: (bool connectionSuccess, ConnectionWrapper connectionWrapper) =>
                         {
@@ -1684,14 +1682,14 @@ namespace albeBex
                             null,
                             null,
                             dataChannelLabels: kDataChannelLabels,
-                            onDataChannelMessageReceived: OnDataChannelMessageReceived,
+                            dataChannelMessageReceivedCallback: OnDataChannelMessageReceived,
                             new LiveSwitchConnectionTagData
                             {
-                                DataType = ELiveSwitchConnectionDataType.BinaryAndString,
+                                DataType = ELiveSwitchConnectionDataType.Binary,
                             },
-                            hardcodeNumberOfIceCandidates: false,
-                            levelNackEnabled: null,
-                            isLongRunning: true,
+                            disableAudioStreamJitterBuffering: false,
+                            videoStreamNackConfigBufferSize: null,
+                            destroyLocalMediaOnConnectionClose: true,
                             true),
                         onFinished: (bool connectionSuccess, ConnectionWrapper connectionWrapper) =>
                         {
@@ -1727,8 +1725,8 @@ namespace albeBex
 
                     switch (CurrentProcessType)
                     {
-                        case ELiveSwitchClientProcessType.Remote:
-                        case ELiveSwitchClientProcessType.RemoteSecure:
+                        case ELiveSwitchClientProcessType.RemoteServerWindowsUserMode:
+                        case ELiveSwitchClientProcessType.RemoteServerWindowsSecureMode:
                             // Only the first client gets a data connection; later client joins are
                             // ignored while one is registered.
                             shouldSendOfferForBinaryAndStringData = !processTypeToBinaryAndStringConnectionMap.ContainsKey(ELiveSwitchClientProcessType.Client);
@@ -1769,10 +1767,10 @@ namespace albeBex
                         switch (CurrentProcessType)
                         {
                             case ELiveSwitchClientProcessType.Client:
-                                shouldDisconnect = clientInfo.Tag.ProcessType == ELiveSwitchClientProcessType.Remote;
+                                shouldDisconnect = clientInfo.Tag.ProcessType == ELiveSwitchClientProcessType.RemoteServerWindowsUserMode;
                                 break;
-                            case ELiveSwitchClientProcessType.Remote:
-                            case ELiveSwitchClientProcessType.RemoteSecure:
+                            case ELiveSwitchClientProcessType.RemoteServerWindowsUserMode:
+                            case ELiveSwitchClientProcessType.RemoteServerWindowsSecureMode:
                                 shouldDisconnect = clientInfo.Tag.ProcessType == ELiveSwitchClientProcessType.Client;
                                 break;
                             default:
@@ -1830,10 +1828,10 @@ namespace albeBex
                     if (CurrentProcessType != clientInfo.Tag.ProcessType)
                     {
                         AlbebexLocalMediaBase localMedia = null;
-                        if (connectionTag.DataType == ELiveSwitchConnectionDataType.VideoAndAudioAndBinary)
+                        if (connectionTag.DataType == ELiveSwitchConnectionDataType.CombinedVideoAudioBinary)
                         {
                             localMedia = localMediaCreator.Invoke(
-                                ELiveSwitchConnectionDataType.VideoAndAudioAndBinary,
+                                ELiveSwitchConnectionDataType.CombinedVideoAudioBinary,
                                 connectionTag.VideoCodec);
                         }
 
@@ -1841,7 +1839,7 @@ namespace albeBex
                             offer,
                             new ChannelWrapper.CreateConnectionMediaArgs(
                                 localMedia,
-                                connectionTag.DataType != ELiveSwitchConnectionDataType.BinaryAndString ? 
+                                connectionTag.DataType != ELiveSwitchConnectionDataType.Binary ? 
                                     remoteMediaCreator != null
                                         ? remoteMediaCreator.Invoke(
                                             clientInfo.Tag, 
@@ -1851,29 +1849,29 @@ namespace albeBex
                                             connectionTag.VideoCodec,
                                             OnMicrophoneDataReceivedFromClient,
                                             OnWebcamDataReceivedFromClient) : null,
-                                connectionTag.DataType == ELiveSwitchConnectionDataType.BinaryAndString || 
-                                connectionTag.DataType == ELiveSwitchConnectionDataType.VideoAndAudioAndBinary 
+                                connectionTag.DataType == ELiveSwitchConnectionDataType.Binary || 
+                                connectionTag.DataType == ELiveSwitchConnectionDataType.CombinedVideoAudioBinary 
                                     ? kDataChannelLabels
                                     : null,
                                 OnDataChannelMessageReceived,
                                 connectionTag,
 
-                                // Create 1 ice candidate which has be hard coded to a fixed port number.
-                                hardcodeNumberOfIceCandidates: true,
-                                levelNackEnabled: videoStreamNackConfigBufferLength,
-                                isLongRunning: true,
+                                // Audio is played as it arrives, without a jitter buffer.
+                                disableAudioStreamJitterBuffering: true,
+                                videoStreamNackConfigBufferSize: videoStreamNackConfigBufferLength,
+                                destroyLocalMediaOnConnectionClose: true,
                                 true),
                             onFinished: (bool success, ConnectionWrapper connectionWrapper) =>
                             {
                                 if (success)
                                 {
                                     CheckConnectionActiveCandidatePair(connectionWrapper);
-                                    if (connectionTag.DataType == ELiveSwitchConnectionDataType.BinaryAndString || connectionTag.DataType == ELiveSwitchConnectionDataType.VideoAndAudioAndBinary)
+                                    if (connectionTag.DataType == ELiveSwitchConnectionDataType.Binary || connectionTag.DataType == ELiveSwitchConnectionDataType.CombinedVideoAudioBinary)
                                     {
                                         OnDataStreamWithProcessOpened(clientInfo, connectionWrapper);
 
                                         // The remote must create a new connection for the virtual webcam
-                                        if ((connectionTag.VideoCodec == EVideoCodec.H264 || connectionTag.VideoCodec == EVideoCodec.Hevc) &&
+                                        if ((connectionTag.VideoCodec == EVideoCodec.H264 || connectionTag.VideoCodec == EVideoCodec.H265) &&
                                             connectionTag.CouldNotCreateNvidiaDecodersForVirtualWebcam == true)
                                         {
                                             VsLogger.LogNotice(kLogTag, "Remote could not create nvidia decoders. Going to open new connection for virtual webcam");
@@ -1930,7 +1928,7 @@ namespace albeBex
                 };
                 InvokeEventCallback(
                     EErrorCode.Success,
-                    ENotificationType.Connection_Established,
+                    ENotificationType.WebRtcDataStreamOpen,
                     eventObject: clientInfoWrapper.Tag.ProcessType,
                     callbackRequestId: 0);
             }
@@ -1987,7 +1985,7 @@ namespace albeBex
                                 videoEncodersTargetTotalBitrateKbpsCaptured = Math.Min(videoEncodersTargetTotalBitrateKbpsCaptured,
                                     10000);
                                 break;
-                            case EWebRtcConnectionCandidateType.Relay:
+                            case EWebRtcConnectionCandidateType.Relayed:
                                 videoEncodersTargetTotalBitrateKbpsCaptured = Math.Min(videoEncodersTargetTotalBitrateKbpsCaptured,
                                     3500);
                                 break;
@@ -2007,7 +2005,7 @@ namespace albeBex
 
                         // Above 3072 kbps per stream, encoders use a static output bitrate instead
                         // of adaptive, except on relay connections which always stay adaptive.
-                        var staticBitrate = connectionActiveCandidateType != EWebRtcConnectionCandidateType.Relay &&
+                        var staticBitrate = connectionActiveCandidateType != EWebRtcConnectionCandidateType.Relayed &&
                             targetBitrateKbpsPerVideoStream > kMaximumVideoBitrateWithAdaptiveBitrate;
 
                         var peerConnectionsWithStreams = channelWrapper.PeerToPeerConnections.Keys.Where(
@@ -2076,7 +2074,7 @@ namespace albeBex
                             EWebRtcConnectionCandidateType currentCandidateType;
                             if (stats.IsRelayed)
                             {
-                                currentCandidateType = EWebRtcConnectionCandidateType.Relay;
+                                currentCandidateType = EWebRtcConnectionCandidateType.Relayed;
                                 VsLogger.LogDebug(kLogTag, "Connection using relayed candidate");
                             }
                             else if (stats.IsReflexive)
@@ -2128,8 +2126,8 @@ namespace albeBex
                                                 this.clientIPAddress = localIPAddress;
                                                 this.remoteIPAddress = remoteIPAddress;
                                                 break;
-                                            case ELiveSwitchClientProcessType.Remote:
-                                            case ELiveSwitchClientProcessType.RemoteSecure:
+                                            case ELiveSwitchClientProcessType.RemoteServerWindowsUserMode:
+                                            case ELiveSwitchClientProcessType.RemoteServerWindowsSecureMode:
                                                 this.clientIPAddress = remoteIPAddress;
                                                 this.remoteIPAddress = localIPAddress;
                                                 break;
@@ -2207,7 +2205,7 @@ namespace albeBex
             {
                 VsLogger.LogError(kLogTag, "RequestKeyFrame() called even though ConfigureForAlreadyEncodedVideo() was never called");
             }
-            InvokeEventCallback(EErrorCode.Success, ENotificationType.Video_RequestKeyFrame,
+            InvokeEventCallback(EErrorCode.Success, ENotificationType.WebRtcKeyFrameRequest,
                 new SKeyFrameRequest
                 {
                     isPrimary = isPrimary,

@@ -1829,7 +1829,14 @@ namespace albeBex.Messaging
 
 			TouchClick,
 
-			FileWriteAllBytes
+			FileWriteAllBytes,
+
+			// Named by the data channel's logging filter; not sent by this code base.
+			SendActionRequest,
+			StreamAgreementResponse,
+			StreamAssetDownloadProgressOverall,
+			StreamAssetDownloadProgressSegment,
+			FoundActionableObject
 		};
 
         /// <summary>

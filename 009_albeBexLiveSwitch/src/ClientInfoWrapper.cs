@@ -42,7 +42,7 @@ namespace albeBex.LiveSwitch
 		public ClientInfoWrapper(ClientInfo fmClientInfo)
 		{
 			FMClientInfo = fmClientInfo;
-			if (string.IsNullOrEmpty(fmClientInfo.Tag) || !Helpers.JsonToObject(fmClientInfo.Tag, ref tag))
+			if (string.IsNullOrEmpty(fmClientInfo.Tag) || !Helpers.JsonToObject(fmClientInfo.Tag, out tag))
 			{
 				VsLogger.LogError(kLogTag, $"Invalid tag: {fmClientInfo.Tag}");
 			}

@@ -25,7 +25,7 @@ namespace albeBex.LiveSwitch
 
             // An empty or unparsable tag is only logged, so Tag may be null or partly filled and
             // callers must allow for that.
-            if (string.IsNullOrEmpty(connectionInfo.Tag) || !Helpers.JsonToObject<LiveSwitchConnectionTagData>(connectionInfo.Tag, ref tag))
+            if (string.IsNullOrEmpty(connectionInfo.Tag) || !Helpers.JsonToObject<LiveSwitchConnectionTagData>(connectionInfo.Tag, out tag))
             {
                 VsLogger.LogError(kLogTag, $"Invalid tag: {connectionInfo.Tag}");
             }

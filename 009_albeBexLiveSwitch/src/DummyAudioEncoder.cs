@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using FM.LiveSwitch;
+using Pcm = FM.LiveSwitch.Pcm;
+using Opus = FM.LiveSwitch.Opus;
 
 namespace albeBex.LiveSwitch
 {

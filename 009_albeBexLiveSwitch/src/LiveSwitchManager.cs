@@ -275,17 +275,17 @@ namespace albeBex.LiveSwitch
             // an error and returns false.
             switch (dataType)
             {
-                case ELiveSwitchConnectionDataType.AvaterAudio: return true;
-                case ELiveSwitchConnectionDataType.AvatarAvatar: return true;
-                case ELiveSwitchConnectionDataType.AvatarAvatarVideo: return false;
-                case ELiveSwitchConnectionDataType.AvatarVideo: return false;
-                case ELiveSwitchConnectionDataType.AvatarVideoAudio: return true;
-                case ELiveSwitchConnectionDataType.Data: return false;
-                case ELiveSwitchConnectionDataType.DataAudio: return true;
-                case ELiveSwitchConnectionDataType.DataAudioVideo: return true;
-                case ELiveSwitchConnectionDataType.DataVideo: return false;
-                case ELiveSwitchConnectionDataType.VideoAudio: return true;
-                case ELiveSwitchConnectionDataType.CommandData: return false;
+                case ELiveSwitchConnectionDataType.Audio: return true;
+                case ELiveSwitchConnectionDataType.Microphone: return true;
+                case ELiveSwitchConnectionDataType.Video: return false;
+                case ELiveSwitchConnectionDataType.AvatarWebcam: return false;
+                case ELiveSwitchConnectionDataType.CombinedVideoAudioBinary: return true;
+                case ELiveSwitchConnectionDataType.Binary: return false;
+                case ELiveSwitchConnectionDataType.SharedDeviceAudio: return true;
+                case ELiveSwitchConnectionDataType.TeamSpacePrivateHuddleMicrophone: return true;
+                case ELiveSwitchConnectionDataType.SharedScreen: return false;
+                case ELiveSwitchConnectionDataType.SharedTeamSpaceRemote: return true;
+                case ELiveSwitchConnectionDataType.SharedScreenInputControl: return false;
             }
 
             VsLogger.LogError(kLogTag, $"IsConnectionUsingAudio failed with unhandled EDataType {dataType}");
@@ -296,17 +296,17 @@ namespace albeBex.LiveSwitch
         {
             switch (dataType)
             {
-                case ELiveSwitchConnectionDataType.AvaterAudio: return false;
-                case ELiveSwitchConnectionDataType.AvatarAvatar: return false;
-                case ELiveSwitchConnectionDataType.AvatarAvatarVideo: return true;
-                case ELiveSwitchConnectionDataType.AvatarVideo: return true;
-                case ELiveSwitchConnectionDataType.AvatarVideoAudio: return true;
-                case ELiveSwitchConnectionDataType.Data: return false;
-                case ELiveSwitchConnectionDataType.DataAudio: return false;
-                case ELiveSwitchConnectionDataType.DataAudioVideo: return false;
-                case ELiveSwitchConnectionDataType.DataVideo: return true;
-                case ELiveSwitchConnectionDataType.VideoAudio: return true;
-                case ELiveSwitchConnectionDataType.CommandData: return false;
+                case ELiveSwitchConnectionDataType.Audio: return false;
+                case ELiveSwitchConnectionDataType.Microphone: return false;
+                case ELiveSwitchConnectionDataType.Video: return true;
+                case ELiveSwitchConnectionDataType.AvatarWebcam: return true;
+                case ELiveSwitchConnectionDataType.CombinedVideoAudioBinary: return true;
+                case ELiveSwitchConnectionDataType.Binary: return false;
+                case ELiveSwitchConnectionDataType.SharedDeviceAudio: return false;
+                case ELiveSwitchConnectionDataType.TeamSpacePrivateHuddleMicrophone: return false;
+                case ELiveSwitchConnectionDataType.SharedScreen: return true;
+                case ELiveSwitchConnectionDataType.SharedTeamSpaceRemote: return true;
+                case ELiveSwitchConnectionDataType.SharedScreenInputControl: return false;
             }
 
             VsLogger.LogError(kLogTag, $"IsConnectionUsingVideo failed with unhandled EDataType {dataType}");
@@ -317,8 +317,8 @@ namespace albeBex.LiveSwitch
         {
             switch (videoCodec)
             {
-                case EVideoCodec.VP8: return VideoFormat.Vp8;
-                case EVideoCodec.VP9: return VideoFormat.Vp9;
+                case EVideoCodec.Vp8: return VideoFormat.Vp8;
+                case EVideoCodec.Vp9: return VideoFormat.Vp9;
                 case EVideoCodec.H264: return VideoFormat.H264;
                 case EVideoCodec.H265: return VideoFormat.H265;
             }

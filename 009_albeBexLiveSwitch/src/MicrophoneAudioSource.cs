@@ -1,4 +1,5 @@
 using FM.LiveSwitch;
+using Pcm = FM.LiveSwitch.Pcm;
 
 namespace albeBex.LiveSwitch
 {

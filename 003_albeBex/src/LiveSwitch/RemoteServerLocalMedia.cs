@@ -62,13 +62,13 @@ namespace albeBex.LiveSwitch
                             // Without NVENC, H.264 and H.265 fall back to VP8.
                             if (FM.LiveSwitch.Nvidia.Utility.NvencSupported == false)
                             {
-                                VideoCodec = EVideoCodec.VP8;
+                                VideoCodec = EVideoCodec.Vp8;
                                 VsLogger.LogNotice(kLogTag, "Nvenc not supported. Going to use Vp8");
                             }
                         }
                         catch (Exception e)
                         {
-                            VideoCodec = EVideoCodec.VP8;
+                            VideoCodec = EVideoCodec.Vp8;
                             VsLogger.LogErrorException(kLogTag, "Checking NvencSupported failed. Going to use Vp8", e);
                         }
 
@@ -95,7 +95,7 @@ namespace albeBex.LiveSwitch
                             }
                             catch
                             {
-                                VideoCodec = EVideoCodec.VP8;
+                                VideoCodec = EVideoCodec.Vp8;
                                 VsLogger.LogError(kLogTag, "Creating H.264 encoder failed. Going to use Vp8");
                             }
                         }
@@ -148,12 +148,12 @@ namespace albeBex.LiveSwitch
         /// </summary>
         protected override VideoEncoder CreateVp8Encoder()
         {
-            if (VideoCodec == EVideoCodec.VP8)
+            if (VideoCodec == EVideoCodec.Vp8)
             {
                 if (videoAlreadyEncoded)
                 {
                     // Pass-through encoder; key frame requests go to onKeyFrameRequested.
-                    return new DummyVideoEncoder(EVideoCodec.VP8, onKeyFrameRequested);
+                    return new DummyVideoEncoder(EVideoCodec.Vp8, onKeyFrameRequested);
                 }
 
                 var vp8Encoder = new FM.LiveSwitch.Vp8.Encoder();
@@ -171,11 +171,11 @@ namespace albeBex.LiveSwitch
 
         protected override VideoEncoder CreateVp9Encoder()
         {
-            if (VideoCodec == EVideoCodec.VP9)
+            if (VideoCodec == EVideoCodec.Vp9)
             {
                 if (videoAlreadyEncoded)
                 {
-                    return new DummyVideoEncoder(EVideoCodec.VP9, onKeyFrameRequested);
+                    return new DummyVideoEncoder(EVideoCodec.Vp9, onKeyFrameRequested);
                 }
 
                 var vp9Encoder = new FM.LiveSwitch.Vp9.Encoder();

@@ -79,7 +79,7 @@ namespace albeBex.LiveSwitch
         
         protected override VideoDecoder CreateVp8Decoder()
         {
-            if (VideoCodec == EVideoCodec.VP8)
+            if (VideoCodec == EVideoCodec.Vp8)
             {
                 return new FM.LiveSwitch.Vp8.Decoder();
             }
@@ -89,7 +89,7 @@ namespace albeBex.LiveSwitch
 
         protected override VideoDecoder CreateVp9Decoder()
         {
-            if (VideoCodec == EVideoCodec.VP9)
+            if (VideoCodec == EVideoCodec.Vp9)
             {
                 return new FM.LiveSwitch.Vp9.Decoder();
             }
