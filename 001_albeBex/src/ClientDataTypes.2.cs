@@ -385,6 +385,7 @@ namespace albeBex
 			Pimax = 22,
 			Quest3 = 23,
 			Varjo = 24,
+			LeapMotion = 25,						// Frames are passed on still JPEG-encoded.
 		};
 
 		public enum ECaptureType
@@ -652,6 +653,17 @@ namespace albeBex
             dirty_rect_complete,
             DownloadFileComplete,
             LaunchItemEvent,
+            filter_text_changed,
+            focus_item_changed,
+            highlighted_item_changed,
+            profile_changed,
+            profile_set_changed,
+            BroadcastMessageEvent,
+            KeepALive,
+            VWAASMeetingAccepted,
+            MeetingEnded,
+            MeetingParticipantJoined,
+            MeetingParticipantLeft,
 
             /// <summary>
             /// Last member, so new WebRtc entries can be added above it without touching the
@@ -2576,6 +2588,9 @@ namespace albeBex
 			public bool isLogoutIfSessionLockedOnConnect;
 			public bool isVirtualMachine;
 			public string teamSpaceGuidAutoConnect; // Identify a TeamSpace by GUID that automatically allows a particular user access
+			public bool isConfigured;
+			public bool isCleanSignOut;
+			public int cloudType;
 
 			public RemoteServiceConfiguration(string email_, string guid_, string vwaasDomain_, string friendlyName_, bool enableAtBoot_, bool keepFromSleeping_, int numberVirtualMonitors_, bool isVirtualMonitorPersisted_, bool isConnectionsDisabled_, bool isGPUCaptureEnabled_, bool isLogoutIfSessionLockedOnConnect_, bool isVirtualMachine_, string teamSpaceGuidAutoConnect_)
 			{
@@ -2622,6 +2637,29 @@ namespace albeBex
 				isVirtualMachine = false;
 				teamSpaceGuidAutoConnect = "";
 			}
+			/// <summary>
+			/// The configuration written on sign-out: the given names, every setting cleared.
+			/// </summary>
+			public RemoteServiceConfiguration(string email_, string guid_, string vwaasDomain_, string friendlyName_, bool isConfigured, bool isCleanSignOut, int cloudType)
+			{
+				ClearAllFields();
+				email = email_;
+				guid = guid_;
+				vwaasDomain = vwaasDomain_;
+				friendlyName = friendlyName_;
+				this.isConfigured = isConfigured;
+				this.isCleanSignOut = isCleanSignOut;
+				this.cloudType = cloudType;
+			}
+
+			/// <summary>
+			/// Decodes a whole pipe buffer of UTF-8 JSON.
+			/// </summary>
+			public static bool FromJSON(byte[] json, out RemoteServiceConfiguration result)
+			{
+				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json), out result);
+			}
+
 			/// <summary>
 			/// Valid only when email, guid, friendlyName and vwaasDomain are all non-empty.
 			/// </summary>
@@ -2683,6 +2721,14 @@ namespace albeBex
 
 		public class RemoteStartApplicationResult
 		{
+			/// <summary>
+			/// Decodes a whole pipe buffer of UTF-8 JSON.
+			/// </summary>
+			public static bool FromJSON(byte[] json, out RemoteStartApplicationResult result)
+			{
+				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json), out result);
+			}
+
 			public EErrorCode resultCode;
 			public int pid;
 			public ENotificationType notifyType;
@@ -2738,6 +2784,14 @@ namespace albeBex
 
 		public class VStoreApplication
         {
+			/// <summary>
+			/// Decodes a whole pipe buffer of UTF-8 JSON.
+			/// </summary>
+			public static bool FromJSON(byte[] json, out VStoreApplication result)
+			{
+				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json), out result);
+			}
+
 			public bool fSentToClient;
 			public uint appGuid;
 			public string description;

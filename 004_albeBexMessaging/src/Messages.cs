@@ -1046,8 +1046,8 @@ namespace albeBex.Messaging
 				}
 
 				public static Messages Build(int requestId,
-					ClientDataTypes.ENotificationType notificationType_, ClientDataTypes.EErrorCode errorCode_, object objectData_,
-					int callerCallbackId_)
+					ClientDataTypes.ENotificationType notificationType_, ClientDataTypes.EErrorCode errorCode_, object objectData_ = null,
+					int callerCallbackId_ = 0)
 				{
 					// objectData_ is serialized to a JSON string here, so the outer message
 					// carries it as a string field. A null object leaves objectDataAsJson null,
@@ -1836,7 +1836,22 @@ namespace albeBex.Messaging
 			StreamAgreementResponse,
 			StreamAssetDownloadProgressOverall,
 			StreamAssetDownloadProgressSegment,
-			FoundActionableObject
+			FoundActionableObject,
+
+			// Named by the data channel's unreliable-send set; not sent by this code base.
+			C2RPlayerinputdataRequest,
+			C2RVideoserverdataRequest,
+			C2RAudioserverdataRequest,
+			C2RClientphasedataRequest,
+			C2RSensordataRequest,
+
+			// Named by the remote server's logging filter; not sent by this code base.
+			RemoteRenderNetworkImageData,
+			RemoteRenderNetworkAudioDataOpus,
+			RemoteRenderAppDataDirectReference,
+			RemoteRenderLaunchBlendedApplicationObject,
+			RemoteRenderLaunchBlendedObjectFile,
+			RemoteRenderRequestFileContents
 		};
 
         /// <summary>

@@ -40,6 +40,11 @@ namespace albeBex
                 getCapabilities = getCapabilities_;
                 getDiagnostics = getDiagnostics_;
             }
+
+            public static bool FromJSON(byte[] json, out ManagerGetInformationRequest result)
+            {
+                return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json), out result);
+            }
         }
         #endregion
 

@@ -27,7 +27,7 @@ namespace albeBex.Remote
 
 		private ClientStaticSettings clientStaticSettings= new ClientStaticSettings(false, true, false);
 
-		EVideoCodec lastRemotePreferredVideoCodec = EVideoCodec.VP8;
+		EVideoCodec lastRemotePreferredVideoCodec = EVideoCodec.Vp8;
 		public IWebRtcAPI WebRtcAPI = null;
 
 		private byte[] jpegEncodedDataBuffer = new byte[26804224];
@@ -173,7 +173,7 @@ namespace albeBex.Remote
 				{
 					AudioDataOpus ad = (AudioDataOpus)eventObject;
 					NetworkAudioDataOpus nAD = new NetworkAudioDataOpus(ad); //does not have the [] array field 
-					String nAD_string = Messages.ObjectToJSON(Messages.MessageData.ClientEvent.Build(0, ENotificationType.NetworkAudioDataOpus, EErrorCode.NoError, nAD, callerCallbackId).messageSpecificData);
+					String nAD_string = Messages.ObjectToJSON(Messages.MessageData.ClientEvent.Build(0, ENotificationType.NetworkAudioDataOpus, EErrorCode.Success, nAD, callerCallbackId).messageSpecificData);
 					if (nAD_string == null)
 					{
 						VsLogger.LogError(LOGTAG, $"Error encoding NetworkAudioDataOpus message");
@@ -197,7 +197,7 @@ namespace albeBex.Remote
 				{
 					AppLaunchableEvent event_ = (AppLaunchableEvent)eventObject;
 					NetworkAppLaunchableEvent nevent = new NetworkAppLaunchableEvent(event_); //does not have the [] array field
-					String nevent_string = Messages.ObjectToJSON(Messages.MessageData.ClientEvent.Build(0, ENotificationType.NetworkAppLaunchableEvent, EErrorCode.NoError, nevent, callerCallbackId).messageSpecificData);
+					String nevent_string = Messages.ObjectToJSON(Messages.MessageData.ClientEvent.Build(0, ENotificationType.NetworkAppLaunchableEvent, EErrorCode.Success, nevent, callerCallbackId).messageSpecificData);
 					if (nevent_string == null)
 					{
 						VsLogger.LogError(LOGTAG, $"Error encoding NetworkAppLaunchableEvent message");
@@ -218,7 +218,7 @@ namespace albeBex.Remote
 				{
 					AppRunningEvent event_ = (AppRunningEvent)eventObject;
 					NetworkAppRunningEvent nevent = new NetworkAppRunningEvent(event_); //does not have the [] array field
-					String nevent_string = Messages.ObjectToJSON(Messages.MessageData.ClientEvent.Build(0, ENotificationType.NetworkAppRunningEvent, EErrorCode.NoError, nevent, callerCallbackId).messageSpecificData);
+					String nevent_string = Messages.ObjectToJSON(Messages.MessageData.ClientEvent.Build(0, ENotificationType.NetworkAppRunningEvent, EErrorCode.Success, nevent, callerCallbackId).messageSpecificData);
 					if (nevent_string == null)
 					{
 						VsLogger.LogError(LOGTAG, $"Error encoding NetworkAppRunningEvent message");
@@ -235,12 +235,12 @@ namespace albeBex.Remote
 						return;
 					}
 				}
-				else if (eventType == ENotificationType.ImageDataUpdate)
+				else if (eventType == ENotificationType.ImageData)
 				{
 					try
 					{
 						ImageData ad = (ImageData)eventObject;
-						if (ad.imageEncoding == EImageEncoding.RGB)
+						if (ad.imageEncoding == EImageEncoding.RAW)
 						{
 							// 1600 bytes is 40x40 at one byte per pixel; at 3 or 4 bytes per pixel
 							// the cutoff is a smaller image. Below it the raw pixels are sent
@@ -296,7 +296,7 @@ namespace albeBex.Remote
 								// contents are only valid until the next image is encoded.
 								ad.dataAsArray = jpegEncodedDataBuffer;
 								ad.isDataAnArray = true;
-								ad.imageEncoding = EImageEncoding.JPEG;
+								ad.imageEncoding = EImageEncoding.JPG;
 							}
 						}
 						else if (!ad.isDataAnArray)
@@ -311,7 +311,7 @@ namespace albeBex.Remote
 						NetworkImageData nAD = new NetworkImageData(ad.appGuid, ad.frameId, ad.dirtyBlockId, ad.offsetX, ad.offsetY, ad.width, ad.height,
 													ad.imageType, ad.imageEncoding, ad.pixelFormat, ad.pixelSize, ad.rotation, ad.isFlipVertical, ad.isFlipHorizontal,
 																ad.isFullFrame, ad.isDesktop, ad.dataLength); //does not have the [] array field 
-						String nAD_string = Messages.ObjectToJSON(Messages.MessageData.ClientEvent.Build(0, ENotificationType.NetworkImageData, EErrorCode.NoError, nAD, callerCallbackId).messageSpecificData);
+						String nAD_string = Messages.ObjectToJSON(Messages.MessageData.ClientEvent.Build(0, ENotificationType.NetworkImageData, EErrorCode.Success, nAD, callerCallbackId).messageSpecificData);
 						if (nAD_string == null)
 						{
 							VsLogger.LogError(LOGTAG, $"Error encoding NetworkImageData message");
@@ -348,7 +348,7 @@ namespace albeBex.Remote
 					// reporting and carry no debug text; all other events do both.
 					Boolean fSendBufferedAmount = true;
 					String debugLogInfo = null;
-					if (eventType == ENotificationType.CapabilitiesEvent ||
+					if (eventType == ENotificationType.GetPlatformCapabilitiesAPI ||
 						eventType == ENotificationType.DirectoryChangedEvent ||
 						eventType == ENotificationType.ClipboardChangedEvent)
 					{
@@ -361,12 +361,12 @@ namespace albeBex.Remote
 					WebRtcInterface.EMessagePriority priority;
 					switch (eventType)
 					{
-						case ENotificationType.CapabilitiesEvent:
+						case ENotificationType.GetPlatformCapabilitiesAPI:
 						case ENotificationType.DirectoryChangedEvent:
 						case ENotificationType.ClipboardChangedEvent:
 							priority = WebRtcInterface.EMessagePriority.High;
 							break;
-						case ENotificationType.OpenWithViewerEvent:
+						case ENotificationType.ApplicationEventsStartAPI:
 							priority = WebRtcInterface.EMessagePriority.Medium;
 							// Opening a viewer also pushes every cached store application and
 							// switches to sending new ones immediately.
@@ -376,8 +376,8 @@ namespace albeBex.Remote
 							priority = WebRtcInterface.EMessagePriority.Medium;
 							break;
 						case ENotificationType.DownloadFileComplete:
-						case ENotificationType.OpenLocalComplete:
-						case ENotificationType.GetFileThumbnailComplete:
+						case ENotificationType.ClientOpenAPI:
+						case ENotificationType.FileThumbnailAPI:
 						case ENotificationType.BroadcastMessageEvent:
 							priority = WebRtcInterface.EMessagePriority.Low;
 							break;
@@ -389,7 +389,7 @@ namespace albeBex.Remote
 							Messages.EMessageType.ClientEvent, 0, msgString, EmptyArraySegment, fSendBufferedAmount, debugLogInfo, 0, priority);
 					// A full event queue is tolerated and not logged; the message is simply not
 					// sent.
-					if (rc != EErrorCode.Success && rc != EErrorCode.EventQueueFull)
+					if (rc != EErrorCode.Success && rc != EErrorCode.UnableToQueueRequest_QueueFull)
 					{
 						VsLogger.LogError(LOGTAG, $"Error queuing message to send on socket. eventType: {eventType}, errorCode: {rc}");
 						return;
@@ -406,11 +406,11 @@ namespace albeBex.Remote
 		public void TransportApiEventHandler(EErrorCode errorCode, ENotificationType eventType, object eventObject, Int32 callerCallbackId,
 			Int32 requestId)
 		{
-			if (errorCode != EErrorCode.NoError)
+			if (errorCode != EErrorCode.Success)
 			{
 				VsLogger.LogWarning(LOGTAG, $"WebRtc Event error: eventType: {eventType}, errorCode: {errorCode}");
 			}
-			else if (eventType != ENotificationType.OnDataBufferedAmountChanged)
+			else if (eventType != ENotificationType.WebRtcMessageSentAPI)
 			{
 				VsLogger.LogInformation(LOGTAG, $"WebRtc Event: eventType: {eventType}");
 			}
@@ -418,9 +418,9 @@ namespace albeBex.Remote
 			{
 				switch (eventType)
 				{
-					case ENotificationType.ConnectionChanged:
+					case ENotificationType.WebRtcConnectAPI:
 						{
-							if (errorCode == EErrorCode.NoError)
+							if (errorCode == EErrorCode.Success)
 							{
 								RemoteSystemMain.fsm.EventReceivedWebRtcConnect();
 							}
@@ -430,16 +430,16 @@ namespace albeBex.Remote
 							}
 							break;
 						}
-					case ENotificationType.ConnectionDropped:
+					case ENotificationType.WebRtcDisconnected:
 						{
 							// A dropped connection runs the full teardown without waiting for
 							// worker threads.
 							Stop(false);
 							break;
 						}
-					case ENotificationType.MediaServerTokensGenerated:
+					case ENotificationType.WebRtcGetTokensApi:
 						{
-							if (errorCode == EErrorCode.NoError)
+							if (errorCode == EErrorCode.Success)
 							{
 								RemoteSystemMain.fsm.EventReceivedMediaServerTokens(eventObject);
 							}
@@ -449,9 +449,9 @@ namespace albeBex.Remote
 							}
 							break;
 						}
-					case ENotificationType.ClientServerConnectionComplete:
+					case ENotificationType.WebRtcDataStreamOpen:
 						{
-							if (errorCode == EErrorCode.NoError)
+							if (errorCode == EErrorCode.Success)
 							{
 								RemoteSystemMain.fsm.EventReceivedDataStreamOpen();
 							}
@@ -544,18 +544,18 @@ namespace albeBex.Remote
 				lastRemotePreferredVideoCodec = remotePreferredVideoCodec;
 
 				clientCaps = null;   //make sure this is cleared since it is no longer valid
-				RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.WaitingForClientToConnect) ;
+				RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.STATUS_AVAILABLE) ;
 
 				// A new interface replaces any earlier one without disconnecting it.
 				WebRtcAPI = new WebRtcInterface();
-				WebRtcAPI.Initialize(ELiveSwitchClientProcessType.Server, clientHeadsetType, RemoteSystemMain.configManager.GetConfigGuid(), RemoteSystemMain.configManager.GetConfigEmail(), RemoteSystemMain.cloudManager.cloudAPI?.GetLoginSessionId(),
+				WebRtcAPI.Initialize(ELiveSwitchClientProcessType.RemoteServerWindowsUserMode, clientHeadsetType, RemoteSystemMain.configManager.GetConfigGuid(), RemoteSystemMain.configManager.GetConfigEmail(), RemoteSystemMain.cloudManager.cloudAPI?.GetLoginSessionId(),
 					null, null, TransportApiEventHandler,
 					CallbackMessageReceived, CallbackMicrophoneDataReceivedFromClient, CallbackWebcamDataReceivedFromClient,
 					(Int32)0, (Int32)0, remotePreferredVideoCodec );
 
 				// Token generation is asynchronous; its result comes back through
 				// TransportApiEventHandler as MediaServerTokensGenerated.
-				if (WebRtcAPI.GetTokenParameters(ref getTokenParameters) == EErrorCode.NoError)
+				if (WebRtcAPI.GetTokenParameters(out getTokenParameters) == EErrorCode.Success)
 				{
 					WebRtcAPI.GetTokens(getTokenParameters, (Int32)0);
 				}
@@ -577,8 +577,8 @@ namespace albeBex.Remote
 
 			// The reconnection-prevention message is skipped only when there was no interface; any
 			// other disconnect result, errors included, still sends it.
-			EErrorCode rc = WebRtcAPI == null ? EErrorCode.NotInitialized : WebRtcAPI.Disconnect(0);
-			if (rc != EErrorCode.NotInitialized)
+			EErrorCode rc = WebRtcAPI == null ? EErrorCode.NotConnected : WebRtcAPI.Disconnect(0);
+			if (rc != EErrorCode.NotConnected)
 			{
 				SignalRPeerToPeerMessaging.RemoteDesktopPreventReconnectionMessage niceCommunication = new SignalRPeerToPeerMessaging.RemoteDesktopPreventReconnectionMessage(RemoteSystemMain.cloudManager.connectionInfo);
 				rc = RemoteSystemMain.cloudManager.cloudAPI.SendToEmailAddress(niceCommunication, RemoteSystemMain.configManager.GetConfigEmail());
@@ -649,13 +649,13 @@ namespace albeBex.Remote
 					// with obj left null.
 					if (obj == null) return; //no sense going further
 				}
-				if (messageType == Messages.EMessageType.RemoteRenderClientStaticSettings)
+				if (messageType == Messages.EMessageType.ClientStaticSettings)
 				{
 					Messages.MessageData.ClientStaticSettings clientStaticSettingsMsg = (Messages.MessageData.ClientStaticSettings)obj;
 					clientStaticSettings = clientStaticSettingsMsg.clientStaticSettings;
 					VsLogger.LogInformation(LOGTAG, $"ClientStaticSettings received: {clientStaticSettings}");
 				}
-				else if (messageType == Messages.EMessageType.RemoteRenderClientCapabilities)
+				else if (messageType == Messages.EMessageType.ClientCapabilities)
 				{
 					Messages.MessageData.ClientCapabilities clientCapsMsg = (Messages.MessageData.ClientCapabilities)obj;
 					clientCaps = clientCapsMsg.clientCaps;

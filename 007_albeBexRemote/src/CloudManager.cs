@@ -45,13 +45,13 @@ namespace albeBex.Remote
 				diagnosticInfo += " None";
 			else
 			{
-				if ((userRoles & CloudInterface.roleConsumer) > 0)
+				if ((userRoles & (int)EUserRoles.Consumer) > 0)
 					diagnosticInfo += " Consumer";
-				if ((userRoles & CloudInterface.roleAlpha) > 0)
+				if ((userRoles & (int)EUserRoles.Alpha) > 0)
 					diagnosticInfo += " Alpha";
-				if ((userRoles & CloudInterface.roleBeta) > 0)
+				if ((userRoles & (int)EUserRoles.Beta) > 0)
 					diagnosticInfo += " Beta";
-				if ((userRoles & CloudInterface.roleAlbeBex) > 0)
+				if ((userRoles & (int)EUserRoles.albeBex) > 0)
 					diagnosticInfo += " albeBex";
 			}
 			diagnosticInfo += "</div><br>";
@@ -81,7 +81,7 @@ namespace albeBex.Remote
 			{
 				switch (eventType)
 				{
-					case ENotificationType.RemoteDesktopDetectionRequest:
+					case ENotificationType.CloudRemoteGetStatus:
 						if (eventObject != null)
 						{
 							RemoteDesktopDetectionRequest request = (RemoteDesktopDetectionRequest)eventObject;
@@ -96,7 +96,7 @@ namespace albeBex.Remote
 							cloudAPI.SendToConnectionId(new RemoteDesktopDetectionResponse(connectionInfo), request.signalRConnectionId);
 						}
 						break;
-					case ENotificationType.RemoteDesktopConnectionRequest:
+					case ENotificationType.CloudRemoteConnect:
 						if (eventObject != null)
 						{
 							// Each client sends one request (automatic or manual, doesn't distinguish between explicit manual connection,
@@ -138,15 +138,15 @@ namespace albeBex.Remote
 							}
 						}
 						break;
-					case ENotificationType.RemoteDesktopDisconnectionMessage:
+					case ENotificationType.CloudRemoteDisconnect:
 						Console.WriteLine("Received disconnection message");
 						VsLogger.LogDebug(LOGTAG, "Received disconnection message");
 						// Disconnect does nothing unless a client is currently marked as
 						// connected.
 						Disconnect();
 						break;
-					case ENotificationType.CloudSignedIn:
-						if (errorCode == EErrorCode.EC_NONE)
+					case ENotificationType.CloudSignInAPI:
+						if (errorCode == EErrorCode.Success)
 						{
 							VsLogger.LogInformation(LOGTAG, "Cloud sign in success");
 							// Roles are requested only after sign-in succeeds; until they arrive,
@@ -173,16 +173,16 @@ namespace albeBex.Remote
 							CloudSendConnectionInfoToAllDevices();
 						}
 						break;
-					case ENotificationType.CloudExpired:
+					case ENotificationType.CloudOauthTokenExpired:
 						VsLogger.LogWarning(LOGTAG, string.Format("Cloud Oauth Token Expired: rc: {0}", errorCode.ToString()));
 						break;
-					case ENotificationType.CloudUserRolesUpdated:
-						if (errorCode == EErrorCode.EC_NONE)
+					case ENotificationType.CloudGetUserRolesAPI:
+						if (errorCode == EErrorCode.Success)
 						{
 							OnUserRolesUpdated((int)eventObject);
 						}
 						break;
-					case ENotificationType.CloudRemoteSignOutRequest:
+					case ENotificationType.CloudClientForcedRemoteSignOut:
 						{
 							var args = eventObject as RemoteDesktopSignOutRequestMessage;
 							if (args != null)
@@ -202,7 +202,7 @@ namespace albeBex.Remote
 							}
 						}
 						break;
-					case ENotificationType.CloudRemoteTeamSpaceUpdated:
+					case ENotificationType.CloudUpdateRemoteTeamSpace:
 						{
 							var guid = eventObject as string;
 							// A null or empty guid means the team space was removed; it is still
@@ -318,7 +318,7 @@ namespace albeBex.Remote
 		/// <summary>
 		/// Defaults to the consumer role until the cloud reports the real bitmask.
 		/// </summary>
-		private int userRoles = CloudInterface.roleConsumer;
+		private int userRoles = (int)EUserRoles.Consumer;
 
 		private void OnUserRolesUpdated(int userRolesBitmask)
 		{
@@ -331,11 +331,11 @@ namespace albeBex.Remote
 		}
 		public bool isRoleAlbeBex()
 		{
-			return (userRoles & CloudInterface.roleAlbeBex) > 0;
+			return (userRoles & (int)EUserRoles.albeBex) > 0;
 		}
 		public bool isRoleBeta()
 		{
-			return (userRoles & CloudInterface.roleBeta) > 0;
+			return (userRoles & (int)EUserRoles.Beta) > 0;
 		}
 		#endregion sign in/out
 
@@ -353,7 +353,7 @@ namespace albeBex.Remote
 				{
 					// don't UpdateStatus(STARTING_UP), which would change remote to service, stopping the VR client connection
 					// force error case, forcing VR client disconnect
-					connectionInfo.status = RemoteConnectionInfo.ERemoteServerStatus.ERROR;
+					connectionInfo.status = RemoteConnectionInfo.ERemoteServerStatus.STATUS_UNCONFIGURED;
 					CloudSendConnectionInfoToAllDevices();
 
 					// could be in middle of changing cloud accounts, so ALWAYS sign out
@@ -389,7 +389,7 @@ namespace albeBex.Remote
 			try
 			{
 				// STARTING_UP clears the connected flag without clearing connectionIdOfVRClient.
-				if (newStatus == RemoteConnectionInfo.ERemoteServerStatus.STARTING_UP)
+				if (newStatus == RemoteConnectionInfo.ERemoteServerStatus.STATUS_UNCONFIGURED)
 				{
 					connectedToVRClient = false;
 				}

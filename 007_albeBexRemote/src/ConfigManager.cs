@@ -35,11 +35,11 @@ namespace albeBex.Remote
 				// Any exception is swallowed by the empty catch, so a failed read leaves the
 				// previous configuration in place.
 				EErrorCode errorCode = managerAPI.ReadConfiguration(out RemoteServiceConfiguration newConfiguration);
-				if (errorCode != EErrorCode.EC_NONE)
+				if (errorCode != EErrorCode.Success)
 				{
 					if (!loggedMissingOrInvalidConfiguration)
 					{
-						if (errorCode == EErrorCode.EC_INVALID_DATA)
+						if (errorCode == EErrorCode.RegistryEntryNotFound)
 							VsLogger.LogInformation(LOGTAG, "Configuration not found");
 						else
 							VsLogger.LogInformation(LOGTAG, $"Could not read configuration {errorCode}");
@@ -89,7 +89,7 @@ namespace albeBex.Remote
 		// This will also write the configuration as signed out with no other settings (friendly name, etc.).
 		public EErrorCode HandleUserSignOut()
 		{
-			EErrorCode errorCode = EErrorCode.EC_NONE;
+			EErrorCode errorCode = EErrorCode.Success;
 			try
 			{
 				VsLogger.LogInformation(LOGTAG, "Saving signout state");
@@ -97,10 +97,10 @@ namespace albeBex.Remote
 				// Email, guid and domain are written empty; the friendly name is read back first
 				// so it survives sign-out.
 				errorCode = managerAPI.WriteConfiguration(new RemoteServiceConfiguration("", "", "", RemoteSystemMain.configManager.GetConfigFriendlyName(), isConfigured: true, isCleanSignOut: true,
-					cloudType: (int)cloudInterface.ECloudType.OLD_CLOUD)); //signing out needs to be on OLD_CLOUD not changed to NEW_CLOUD by CloudManager.
+					cloudType: (int)CloudInterface.ECloudType.OLD_CLOUD)); //signing out needs to be on OLD_CLOUD not changed to NEW_CLOUD by CloudManager.
 
 				// not only is this cheaper than reading back the configuration again, but I don't want to reintroduce some timing window in which the configuration is valid while there's a login attempt in progress
-				if (errorCode == EErrorCode.EC_NONE) 
+				if (errorCode == EErrorCode.Success) 
 				{
 					lock (configurationLock)
 					{
@@ -208,7 +208,7 @@ namespace albeBex.Remote
 					// when no configuration has been read, nothing is stored.
 					configuration.teamSpaceGuidAutoConnect = guid;
 					EErrorCode errCode = managerAPI.WriteConfiguration(configuration);
-					if (errCode == EErrorCode.EC_NONE)
+					if (errCode == EErrorCode.Success)
 					{
 						VsLogger.LogDebug(LOGTAG, "SetTeamSpaceAutoJoinGuid() success.");
 					}

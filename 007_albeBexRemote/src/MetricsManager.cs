@@ -42,9 +42,9 @@ namespace albeBex.Remote
             }
 
             if (getStatsThread == null)
-                return EErrorCode.WEBRTC_CONNECTION_NOT_ACTIVE;
+                return EErrorCode.NotConnected;
 
-            return EErrorCode.ERROR_OK;
+            return EErrorCode.Success;
         }
 
         public void WebRtcNewConnection(IWebRtcAPI webRtcAPI_)
@@ -104,7 +104,7 @@ namespace albeBex.Remote
 
             while (!getStatsThreadManualResetEvent.WaitOne(kMillisecondsSecondsBetweenUpdatingStats))
             {
-                if (webRtcAPI.GetMetrics(ref m) == EErrorCode.ERROR_OK)
+                if (webRtcAPI.GetMetrics(out m) == EErrorCode.Success)
                 {
                     // The change flags are sticky: once any poll differs from the last snapshot
                     // they stay true until CloseSession reports and clears them.
@@ -125,7 +125,7 @@ namespace albeBex.Remote
             {
                 // Takes the first snapshot before reporting the start, so the cloud receives real
                 // values instead of the empty ones CloseSession left.
-                webRtcAPI.GetMetrics(ref mostRecentMetrics);
+                webRtcAPI.GetMetrics(out mostRecentMetrics);
             }
 
             RemoteSystemMain.cloudManager.cloudAPI.ClientRemoteSessionStarted(

@@ -69,25 +69,25 @@ namespace albeBex.Remote
             switch (GetCurrentStateId())
             {
                 case (int)ERemoteStates.WaitClientInitiate:
-                    return ClientDataTypes.EServerStatus.eServerStatusReady;
+                    return ClientDataTypes.EServerStatus.Available;
                 case (int)ERemoteStates.WaitMediaServerToken:
                 case (int)ERemoteStates.WaitWebRtcConnect:
                 case (int)ERemoteStates.Connected:
                 case (int)ERemoteStates.TeamSpace:
-                    return ClientDataTypes.EServerStatus.eServerStatusConnected;
+                    return ClientDataTypes.EServerStatus.Connected;
                 case (int)ERemoteStates.WaitConfig:
-                    return ClientDataTypes.EServerStatus.eServerStatusWaitingForCredentials;
+                    return ClientDataTypes.EServerStatus.WaitConfigFile;
                 case (int)ERemoteStates.WaitCloudToken:
-                    return ClientDataTypes.EServerStatus.eServerStatusWaitingForJWT;
+                    return ClientDataTypes.EServerStatus.WaitSignIn;
                 case (int)ERemoteStates.Initializing:
                 case (int)ERemoteStates.UnrecoverableError:
                 case (int)ERemoteStates.Stopping:
-                    return ClientDataTypes.EServerStatus.eServerStatusStopped;
+                    return ClientDataTypes.EServerStatus.NotRunning;
                 case (int)ERemoteStates.Disabled:
-                    return ClientDataTypes.EServerStatus.eServerStatusDisabled;
+                    return ClientDataTypes.EServerStatus.Disabled;
                 // States not listed above, such as future additions, report as stopped.
                 default:
-                    return ClientDataTypes.EServerStatus.eServerStatusStopped;
+                    return ClientDataTypes.EServerStatus.NotRunning;
             }
         }
 

@@ -1,11 +1,11 @@
-using albeBex.BaseLibrary.FSM;
+using albeBex.BaseLibrary;
 
 namespace albeBex.Remote
 {
     /// <summary>
     /// Connected state; entering it performs no action.
     /// </summary>
-    class StateConnected : StateHandler
+    class StateConnected : FSM.StateHandler
     {
         public override string GetStateName()
         {

@@ -1,13 +1,13 @@
 using System.Diagnostics;
 using System.Threading;
-using albeBex.BaseLibrary.FSM;
+using albeBex.BaseLibrary;
 
 namespace albeBex.Remote
 {
     /// <summary>
     /// Terminal state: stops the managers in order, then kills the process after a pause.
     /// </summary>
-    class StateStopping : StateHandler
+    class StateStopping : FSM.StateHandler
     {
         public override string GetStateName()
         {

@@ -1,13 +1,13 @@
 using static albeBex.ClientDataTypes;
 using System.Security.Cryptography;
-using albeBex.BaseLibrary.FSM;
+using albeBex.BaseLibrary;
 
 namespace albeBex.Remote
 {
     /// <summary>
     /// Waits 15 seconds, then moves to stopping, so the process exits.
     /// </summary>
-    class StateUnrecoverableError : StateHandler
+    class StateUnrecoverableError : FSM.StateHandler
     {
         const int KTimerID = 99;
 
@@ -26,7 +26,7 @@ namespace albeBex.Remote
         public override void OnTimer(int timerId)
         {
             if (KTimerID == timerId)
-                ChangeState((int)FSM.EStates.StateStopping, null);
+                ChangeState((int)MyFSM.ERemoteStates.Stopping, null);
         }
     }
 }

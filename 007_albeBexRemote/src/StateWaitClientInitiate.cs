@@ -1,4 +1,4 @@
-using albeBex.BaseLibrary.FSM;
+using albeBex.BaseLibrary;
 
 using static albeBex.SignalRPeerToPeerMessaging;
 
@@ -7,7 +7,7 @@ namespace albeBex.Remote
     /// <summary>
     /// Hosting state waiting for a headset's connect request.
     /// </summary>
-    class StateWaitClientInitiate : StateHandler
+    class StateWaitClientInitiate : FSM.StateHandler
     {
         public override string GetStateName()
         {
@@ -18,26 +18,26 @@ namespace albeBex.Remote
             
         public override void OnEntry(object parameters)
         {
-            RemoteSystemMain.cloudManager.SetConnectionStatus(ClientDataTypes.RemoteConnectionInfo.ERemoteServerStatus.ServerHosting);
+            RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.STATUS_AVAILABLE);
         }
 
         public override void OnEvent(int eventId, object eventParameters)
         {
-            if(eventId == (int)RemoteClientManager.EEvents.RemoteConnectRequestOpening)
+            if(eventId == (int)MyFSM.FSMCustomStimulusId.ReceivedClientConnectionRequest)
             {
                 // The request message is forwarded as the next state's parameters.
-                ChangeState((int)FSM.EStates.StateWaitMediaServerToken, eventParameters);
+                ChangeState((int)MyFSM.ERemoteStates.WaitMediaServerToken, eventParameters);
             }
-            else if(eventId == (int)RemoteSystemConfiguration.EEvents.ParametersParsed)
+            else if(eventId == (int)MyFSM.FSMCustomStimulusId.ConfigUpdated)
             {
                 if(RemoteSystemMain.configManager.GetIsConnectionsDisabled())
                 {
-                    ChangeState((int)FSM.EStates.StateConnectionsDisabled, null);
+                    ChangeState((int)MyFSM.ERemoteStates.Disabled, null);
                 }
             }
-            else if(eventId == (int)RemoteSystemConfiguration.EEvents.RemoteTeamSpaceGuidChanged && !string.IsNullOrEmpty(RemoteSystemMain.configManager.GetTeamSpaceAutoJoinGuid()))
+            else if(eventId == (int)MyFSM.FSMCustomStimulusId.TeamSpaceChanged && !string.IsNullOrEmpty(RemoteSystemMain.configManager.GetTeamSpaceAutoJoinGuid()))
             {
-                ChangeState((int)FSM.EStates.StateCreateTeamSpaceAutoJoin, null);
+                ChangeState((int)MyFSM.ERemoteStates.TeamSpace, null);
             }
         }
     }

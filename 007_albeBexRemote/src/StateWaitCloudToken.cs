@@ -1,5 +1,5 @@
 using static albeBex.ClientDataTypes;
-using albeBex.BaseLibrary.FSM;
+using albeBex.BaseLibrary;
 
 namespace albeBex.Remote
 {
@@ -7,7 +7,7 @@ namespace albeBex.Remote
     /// Waits until the cloud is both signed in and SignalR connected, then goes to team space
     /// auto-join when a guid is configured, otherwise to waiting for a client.
     /// </summary>
-    class StateWaitCloudToken : StateHandler
+    class StateWaitCloudToken : FSM.StateHandler
     {
         public override string GetStateName()
         {
@@ -25,11 +25,11 @@ namespace albeBex.Remote
                 {
                     if (!string.IsNullOrEmpty(RemoteSystemMain.configManager.GetTeamSpaceAutoJoinGuid()))
                     {
-                        ChangeState((int)FSM.EStates.StateCreateTeamSpaceAutoJoin, null);
+                        ChangeState((int)MyFSM.ERemoteStates.TeamSpace, null);
                     }
                     else
                     {
-                        ChangeState((int)FSM.EStates.StateWaitClientInitiate, null);
+                        ChangeState((int)MyFSM.ERemoteStates.WaitClientInitiate, null);
                     }
                 }
             }
@@ -42,25 +42,25 @@ namespace albeBex.Remote
         public override void OnEvent(int eventId, object eventParameters)
         {
             // Either event may complete the pair, so both conditions are re-checked together.
-            if ((eventId == (int)CloudManager.EEvents.CloudSignInApi) || ((int)CloudManager.EEvents.CloudSignalREvent == eventId))
+            if ((eventId == (int)MyFSM.FSMCustomStimulusId.SignInSuccess) || ((int)MyFSM.FSMCustomStimulusId.SignalRConnected == eventId))
             {
                 if (RemoteSystemMain.cloudManager.IsSignalRConnected() && RemoteSystemMain.cloudManager.IsCloudSignedIn())
                 {
                     if (!string.IsNullOrEmpty(RemoteSystemMain.configManager.GetTeamSpaceAutoJoinGuid()))
                     {
-                        ChangeState((int)FSM.EStates.StateCreateTeamSpaceAutoJoin, null);
+                        ChangeState((int)MyFSM.ERemoteStates.TeamSpace, null);
                     }
                     else
                     {
-                        ChangeState((int)FSM.EStates.StateWaitClientInitiate, null);
+                        ChangeState((int)MyFSM.ERemoteStates.WaitClientInitiate, null);
                     }
                 }
             }
-            else if (eventId == (int)RemoteSystemConfiguration.EEvents.ParametersParsed)
+            else if (eventId == (int)MyFSM.FSMCustomStimulusId.ConfigUpdated)
             {
                 if (RemoteSystemMain.configManager.GetIsConnectionsDisabled())
                 {
-                    ChangeState((int)FSM.EStates.StateConnectionsDisabled, null);
+                    ChangeState((int)MyFSM.ERemoteStates.Disabled, null);
                 }
             }
         }

@@ -1,4 +1,4 @@
-using albeBex.BaseLibrary.FSM;
+using albeBex.BaseLibrary;
 using static albeBex.ClientDataTypes;
 
 namespace albeBex.Remote
@@ -7,7 +7,7 @@ namespace albeBex.Remote
     /// Retries reading configuration once a second until it has been read, then branches on whether
     /// connections are disabled.
     /// </summary>
-    class StateWaitConfig : StateHandler
+    class StateWaitConfig : FSM.StateHandler
     {
         const int KTimerID = 1;
         public override string GetStateName()
@@ -24,11 +24,11 @@ namespace albeBex.Remote
             {
                 if (RemoteSystemMain.configManager.GetIsConnectionsDisabled())
                 {
-                    ChangeState((int)FSM.EStates.StateConnectionsDisabled, null);
+                    ChangeState((int)MyFSM.ERemoteStates.Disabled, null);
                 }
                 else
                 {
-                    ChangeState((int)FSM.EStates.StateWaitValidateConfig, null);
+                    ChangeState((int)MyFSM.ERemoteStates.WaitCloudToken, null);
                 }
             }
             else
@@ -43,17 +43,17 @@ namespace albeBex.Remote
         {
             // Also takes the config read by the parse event, so the timer is not the only way out
             // of this state.
-            if (eventId == (int)RemoteSystemConfiguration.EEvents.ParametersParsed)
+            if (eventId == (int)MyFSM.FSMCustomStimulusId.ConfigUpdated)
             {
                 if (RemoteSystemMain.configManager.isConfigRead())
                 {
                     if (RemoteSystemMain.configManager.GetIsConnectionsDisabled())
                     {
-                        ChangeState((int)FSM.EStates.StateConnectionsDisabled, null);
+                        ChangeState((int)MyFSM.ERemoteStates.Disabled, null);
                     }
                     else
                     {
-                        ChangeState((int)FSM.EStates.StateWaitValidateConfig, null);
+                        ChangeState((int)MyFSM.ERemoteStates.WaitCloudToken, null);
                     }
                 }
             }

@@ -1,4 +1,4 @@
-using albeBex.BaseLibrary.FSM;
+using albeBex.BaseLibrary;
 using static albeBex.SignalRPeerToPeerMessaging;
 using static albeBex.WebRtcInterface;
 
@@ -8,7 +8,7 @@ namespace albeBex.Remote
     /// Requests media server tokens for the headset and passes them on to the connect state; a
     /// missing or wrong-typed payload goes to the server error state.
     /// </summary>
-    class StateWaitMediaServerToken : StateHandler
+    class StateWaitMediaServerToken : FSM.StateHandler
     {
         public override string GetStateName()
         {
@@ -27,28 +27,28 @@ namespace albeBex.Remote
             else
             {
                 VsLogger.LogError("FSM", "StateWaitMediaServerToken::OnEntry() Invalid parameters - was not SignalRPeerToPeerMessaging.RemoteDesktopConnectionRequestMessage");
-                ChangeState((int)FSM.EStates.StateServerError, null);
+                ChangeState((int)MyFSM.ERemoteStates.UnrecoverableError, null);
             }
         }
 
         public override void OnEvent(int eventId, object eventParameters)
         {
-            if (eventId == (int)RemoteClientManager.EEvents.WebRtcTokensRecieved)
+            if (eventId == (int)MyFSM.FSMCustomStimulusId.ReceivedMediaServerTokens)
             {
                 if (eventParameters is SLiveSwitchTokens tokens)
                 {
-                    ChangeState((int)FSM.EStates.StateWaitWebRtcConnect, tokens);
+                    ChangeState((int)MyFSM.ERemoteStates.WaitWebRtcConnect, tokens);
                 }
                 else
                 {
                     VsLogger.LogError("FSM", "WebRtcGenerateTokensApi eventObject was unexpected type");
-                    ChangeState((int)FSM.EStates.StateServerError, null);
+                    ChangeState((int)MyFSM.ERemoteStates.UnrecoverableError, null);
                 }
             }
-            else if(eventId == (int)RemoteClientManager.EEvents.WebRtcTokensErrorRecieved)
+            else if(eventId == (int)MyFSM.FSMCustomStimulusId.ErrorGettingWebRtcTokens)
             {
                 VsLogger.LogError("FSM", "Could not get WebRtc connection tokens");
-                ChangeState((int)FSM.EStates.StateServerError, null);
+                ChangeState((int)MyFSM.ERemoteStates.UnrecoverableError, null);
             }
         }
     }

@@ -1,4 +1,4 @@
-using albeBex.BaseLibrary.FSM;
+using albeBex.BaseLibrary;
 using static albeBex.WebRtcInterface;
 using static albeBex.ClientDataTypes;
 
@@ -8,11 +8,11 @@ namespace albeBex.Remote
     /// Moves on only after both the ICE connected event and the data channel open event have
     /// arrived, in either order; an ICE failure goes straight to error.
     /// </summary>
-    class StateWaitWebRtcConnect : StateHandler
+    class StateWaitWebRtcConnect : FSM.StateHandler
     {
         bool fReceivedConnect = false;
         bool fReceivedDataChannelOpen = false;
-        public SLiveSwitchTokens webRtcTokens = null;
+        public SLiveSwitchTokens webRtcTokens;
 
         public override string GetStateName()
         {
@@ -29,31 +29,31 @@ namespace albeBex.Remote
             fReceivedDataChannelOpen = false;
             webRtcTokens = (SLiveSwitchTokens)parameters;
             // Anything other than pending means the connection attempt could not start.
-            if (RemoteSystemMain.clientManager.ConnectToWebRtcClient(webRtcTokens) != EErrorCode.PENDING)
+            if (RemoteSystemMain.clientManager.ConnectToWebRtcClient(webRtcTokens) != EErrorCode.RequestQueued)
             {
-                ChangeState((int)FSM.EStates.StateServerError, null);
+                ChangeState((int)MyFSM.ERemoteStates.UnrecoverableError, null);
             }
             return;
         }
 
         public override void OnEvent(int eventId, object eventParameters)
         {
-            if (eventId == (int)RemoteClientManager.EEvents.WebRtcIceCandidateConnectionStateConnected)
+            if (eventId == (int)MyFSM.FSMCustomStimulusId.ReceivedWebRtcConnect)
             {
                 fReceivedConnect = true;
             }
-            else if (eventId == (int)RemoteClientManager.EEvents.WebRtcDataChannelOpen)
+            else if (eventId == (int)MyFSM.FSMCustomStimulusId.ReceivedDataStreamOpen)
             {
                 fReceivedDataChannelOpen = true;
             }
-            else if (eventId == (int)RemoteClientManager.EEvents.WebRtcIceCandidateConnectionStateFailed)
+            else if (eventId == (int)MyFSM.FSMCustomStimulusId.ErrorClientConnect)
             {
-                ChangeState((int)FSM.EStates.StateServerError, null);
+                ChangeState((int)MyFSM.ERemoteStates.UnrecoverableError, null);
                 return;
             }
             if (fReceivedConnect && fReceivedDataChannelOpen)
             {
-                ChangeState((int)FSM.EStates.StateWebRtcConnected, null);
+                ChangeState((int)MyFSM.ERemoteStates.Connected, null);
             }
         }
     }

@@ -19,7 +19,7 @@ namespace albeBex.Remote
 
 		public override void OnEntry(object parameters)
 		{
-			RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.NotConnected);
+			RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.STATUS_DISABLED);
 			// One-shot and re-armed in OnTimer, so there is one pending timer at a time.
 			SetOneShotTimer(KTimerID, KMillisecondsInSecond);
 		}
@@ -65,7 +65,7 @@ namespace albeBex.Remote
         public override void OnEntry(object parameters)
         {
             base.OnEntry(parameters);
-            RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.Setup);
+            RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.STATUS_BUSY);
             MeetingManager.Start(RemoteSystemMain.configManager.GetTeamSpaceAutoJoinGuid());
         }
 

@@ -142,9 +142,9 @@ tr:nth-child(even) {
                 var info = new RemoteStartApplication(openType, filename, args, runAsAdmin, requestId);
 
                 string jsonData =
-                    JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerStartApplication, EErrorCode.NONE, info).messageSpecificData);
+                    JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerStartApplication, EErrorCode.Success, info).messageSpecificData);
 
-                return transportPipes[tidTray].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, jsonData, null, 0, true, "eventType: ManagerStartApplication");
+                return transportPipes[tidTray].WriteMsg(EMessageType.ClientEvent, requestId, false, jsonData, null, 0, true, "eventType: ManagerStartApplication");
             }
             catch (Exception e)
             {
@@ -157,7 +157,7 @@ tr:nth-child(even) {
         /// Fire-and-forget: when no tray is connected the event is silently dropped, apart from a
         /// debug log.
         /// </summary>
-        public void SendClientForcedLogoutEventToTray(int requestId)
+        public void SendClientForcedLogoutEventToTray(int requestId = 0)
         {
             if (tidTray == TRAY_NOT_CONNECTED)
             {
@@ -169,9 +169,9 @@ tr:nth-child(even) {
                 try
                 {
                     string jsonData =
-                        JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerClientForcedSignOut, EErrorCode.NONE).messageSpecificData);
+                        JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerClientForcedSignOut, EErrorCode.Success).messageSpecificData);
 
-                    transportPipes[tidTray].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, jsonData, null, 0, true, "eventType: ManagerClientForcedSignOut");
+                    transportPipes[tidTray].WriteMsg(EMessageType.ClientEvent, requestId, false, jsonData, null, 0, true, "eventType: ManagerClientForcedSignOut");
                 }
                 catch (Exception e)
                 {
@@ -180,7 +180,7 @@ tr:nth-child(even) {
             }
         }
 
-        public void SendRemoteTeamSpaceUpdateToTray(string teamSpaceGuid, int requestId)
+        public void SendRemoteTeamSpaceUpdateToTray(string teamSpaceGuid, int requestId = 0)
         {
             if (tidTray == TRAY_NOT_CONNECTED)
             {
@@ -193,14 +193,14 @@ tr:nth-child(even) {
                     string jsonData =
                         JsonConvert.SerializeObject(MessageData.ClientEvent.Build(
                                 requestId,
-                                ENotificationType.PushRemoteTeamSpaceChanged,
-                                EErrorCode.NONE,
+                                ENotificationType.ManagerUpdateRemoteTeamSpace,
+                                EErrorCode.Success,
                                 teamSpaceGuid
                                 ).messageSpecificData);
 
                     // The log label on this write reads as a forced sign-out even though the event
                     // is a team space change.
-                    transportPipes[tidTray].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, jsonData, null, 0, true, "eventType: ManagerClientForcedSignOut");
+                    transportPipes[tidTray].WriteMsg(EMessageType.ClientEvent, requestId, false, jsonData, null, 0, true, "eventType: ManagerClientForcedSignOut");
                 }
                 catch (Exception e)
                 {
@@ -224,30 +224,30 @@ tr:nth-child(even) {
                 string strData;
                 switch (messageType)
                 {
-                    case EMessageType.ManagerStopServerAPI:
+                    case EMessageType.ManagerStopServer:
                         VsLogger.LogNotice(LOGTAG, "StopServer request received");
 
                         RemoteSystemMain.clientManager?.DisconnectUser();
 
-                        strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerLogonServerStopped, EErrorCode.NONE).messageSpecificData);
+                        strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerStopServerAPI, EErrorCode.Success).messageSpecificData);
 
-                        transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData, null, 0, true, "eventType: ManagerStopServerAPI");
+                        transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData, null, 0, true, "eventType: ManagerStopServerAPI");
 
                         // The pause gives the reply time to reach the tray before the application
                         // is stopped.
                         System.Threading.Thread.Sleep(1000);
                         RemoteSystemMain.StopApplication();
                         break;
-                    case EMessageType.ManagerDisconnectUserAPI:
+                    case EMessageType.ManagerDisconnectUser:
                         VsLogger.LogNotice(LOGTAG, "DisconnectUser request received");
 
                         RemoteSystemMain.clientManager?.DisconnectUser();
 
-                        strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerUserDisconnected, EErrorCode.NONE).messageSpecificData);
+                        strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerDisconnectUserAPI, EErrorCode.Success).messageSpecificData);
 
-                        transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData,null, 0, true, "eventType: ManagerDisconnectUserAPI");
+                        transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData,null, 0, true, "eventType: ManagerDisconnectUserAPI");
                         break;
-                    case EMessageType.ManagerGetInformationRequestAPI:
+                    case EMessageType.ManagerGetInformation:
                         // Any endpoint that sends an information request becomes the tray target
                         // for pushed events, so the last caller wins.
                         tidTray = tid;
@@ -261,36 +261,36 @@ tr:nth-child(even) {
                                 var status = new RemoteServerStatus(RemoteSystemMain.fsm.GetServerState(), RemoteSystemMain.configManager.GetConfigEmail(),
                                         RemoteSystemMain.cloudManager.GetUserRoles());
 
-                                strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerStatus, EErrorCode.NONE, status).messageSpecificData);
+                                strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerGetStatusAPI, EErrorCode.Success, status).messageSpecificData);
 
-                                transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData, null, 0, false, "eventType: ManagerStatus");
+                                transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData, null, 0, false, "eventType: ManagerStatus");
                             }
                             if (request.getMetrics)
                             {
                                 WebRtcMetrics metrics = new WebRtcMetrics();
                                 var res = RemoteSystemMain.metricsManager.GetMetrics(ref metrics);
-                                strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerMetricsInformation, res, metrics).messageSpecificData);
-                                transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData,null, 0, false, "eventType: ManagerGetMetricsAPI");
+                                strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerGetMetricsAPI, res, metrics).messageSpecificData);
+                                transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData,null, 0, false, "eventType: ManagerGetMetricsAPI");
                             }
                             if (request.getCapabilities)
                             {
                                 // Stays as platform-not-recognised unless a client is connected
                                 // and reports capabilities; the capabilities object is serialized
                                 // either way.
-                                var res = EErrorCode.PLT_PLATFORM_NOT_RECOGNIZED;
+                                var res = EErrorCode.ClientCapsNotSet;
                                 if (RemoteSystemMain.clientManager.GetConnectedClientCapabilities(out var capabilities))
                                 {
-                                    res = EErrorCode.NONE;
+                                    res = EErrorCode.Success;
                                     // Each display's codec is filled in from the live WebRtc
                                     // session before the reply is built.
                                     foreach(DisplayCapability display in capabilities.displays)
                                     {
-                                        RemoteSystemMain.clientManager.WebRtcAPI.TryGetVideoCodecForDisplay((uint)display.captureIndex, display.isPrimary, ref display.videoCodec);
+                                        RemoteSystemMain.clientManager.WebRtcAPI.TryGetVideoCodecForDisplay((uint)display.captureIndex, display.isPrimary, out display.videoCodec);
                                     }
                                 }
 
-                                strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerCapabilitiesInformation, res, capabilities).messageSpecificData);
-                                transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData,null, 0, false, "eventType: ManagerGetPlatformCapabilitiesAPI");
+                                strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerGetPlatformCapabilitiesAPI, res, capabilities).messageSpecificData);
+                                transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData,null, 0, false, "eventType: ManagerGetPlatformCapabilitiesAPI");
                             }
                             if (request.getDiagnostics)
                             {
@@ -301,35 +301,33 @@ tr:nth-child(even) {
                                     RemoteSystemMain.GetDiagnostics()
                                     + RemoteSystemMain.cloudManager.GetDiagnostics()
                                     + RemoteSystemMain.clientManager.GetDiagnostics());
-                                strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerDebugInformation, EErrorCode.NONE, strDiagnostics).messageSpecificData);
+                                strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerDebugInformationAPI, EErrorCode.Success, strDiagnostics).messageSpecificData);
 
-                                transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData, null, 0, false, "eventType: ManagerDebugInformationAPI");
+                                transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData, null, 0, false, "eventType: ManagerDebugInformationAPI");
                             }
                         }
                         break;
-                    case EMessageType.ManagerUserSignOutAPI:
+                    case EMessageType.ManagerUserSignOut:
                         VsLogger.LogNotice(LOGTAG, "UserSignOut request received");
 
                         var errSignOut = RemoteSystemMain.OnUserSignedOut();
 
-                        // Unlike the other replies, this one serializes the whole event rather
-                        // than only its message-specific data.
-                        strData = MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerUserSignOut, errSignOut).ObjectToJSON();
+                        strData = Messages.ObjectToJSON(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerUserSignOutAPI, errSignOut).messageSpecificData);
 
-                        transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData, null, 0, true, "eventType: ManagerUserSignOutAPI");
+                        transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData, null, 0, true, "eventType: ManagerUserSignOutAPI");
 
                         break;
-                    case EMessageType.ManagerUpdateConfigurationAPI:
+                    case EMessageType.ManagerUpdateConfiguration:
                         VsLogger.LogInformation(LOGTAG, "UpdateConfiguration request received");
 
-                        var errUpdateConfiguration = EErrorCode.PLT_INVALID_ARGUMENT;
+                        var errUpdateConfiguration = EErrorCode.InvalidParameter;
 
                         if (ClientDataTypes.RemoteServiceConfiguration.FromJSON(rxJsonBuffer, out var newConfig))
                         {
                             errUpdateConfiguration = managerAPI.WriteConfiguration(newConfig);
                             // The running configuration is reloaded only after a successful write,
                             // so a failed write leaves the in-memory values unchanged.
-                            if (errUpdateConfiguration == EErrorCode.NONE)
+                            if (errUpdateConfiguration == EErrorCode.Success)
                             {
                                 //  Read what was written back into the configuration manager.
                                 RemoteSystemMain.configManager.ReadConfiguration();
@@ -339,24 +337,24 @@ tr:nth-child(even) {
                         // Notified whether or not the update succeeded.
                         AlbeBexDLL.OnRemoteServerConfigurationChange(RemoteSystemMain.clientManager.IsClientConnected());
 
-                        strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerUpdateConfiguration, errUpdateConfiguration).messageSpecificData);
+                        strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerUpdateConfigurationAPI, errUpdateConfiguration).messageSpecificData);
 
-                        transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData, null, 0, true, "eventType: ManagerUpdateConfigurationAPI");
+                        transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData, null, 0, true, "eventType: ManagerUpdateConfigurationAPI");
                         break;
                         
-                    case EMessageType.ManagerStoreApplicationAPI:
+                    case EMessageType.ManagerStoreApplication:
                         VsLogger.LogDebug(LOGTAG, "ManagerStoreApplication received");
                         // The reply carries this code whether or not the payload parsed.
-                        EErrorCode errStoreApplication = EErrorCode.PLT_INVALID_ARGUMENT;
+                        EErrorCode errStoreApplication = EErrorCode.InvalidParameter;
 
                         if (VStoreApplication.FromJSON(rxJsonBuffer, out var appsContainer))
                         {
                             RemoteSystemMain.clientManager?.OnNewStoreApplication(appsContainer);
                         }
 
-                        strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerApplicationReceived, errStoreApplication).messageSpecificData);
+                        strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerStoreApplicationAPI, errStoreApplication).messageSpecificData);
 
-                        transportPipes[tid].WriteMsg(EMessageType.ManagerEventAPI, requestId, false, strData, null, 0, true, "eventType: ManagerStoreApplicationAPI");
+                        transportPipes[tid].WriteMsg(EMessageType.ClientEvent, requestId, false, strData, null, 0, true, "eventType: ManagerStoreApplicationAPI");
                         break;
                     case EMessageType.ManagerStartApplicationAPI:
                         VsLogger.LogDebug(LOGTAG, "ManagerStartApplicationAPI received");

@@ -14,6 +14,12 @@ namespace albeBex
 
     public class CloudInterface : ICloudAPI
     {
+        public enum ECloudType
+        {
+            OLD_CLOUD,
+            NEW_CLOUD
+        }
+
         private const string LOGTAG = "ICloudAPI";
 
         private const int MILLISECONDS_WAIT_FOR_SIGNIN_RESPONSE = 45000;

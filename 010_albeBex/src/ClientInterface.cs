@@ -79,10 +79,10 @@ namespace albeBex
         {
             if (clientCaps != null)
             {
-                return EErrorCode.CLIENT_CAPABILITIES_ALREADY_SET;
+                return EErrorCode.ClientCapsAlreadySet;
             }
             clientCaps = clientCaps_;
-            return EErrorCode.SUCCESS;
+            return EErrorCode.Success;
         }
 
         /// <summary>
@@ -144,17 +144,17 @@ namespace albeBex
         {
             if (channelState == EChannelState.OpenPending)
             {
-                return EErrorCode.ALREADY_OPEN_PENDING;
+                return EErrorCode.ChannelOpenInProcess;
             }
             if (channelState == EChannelState.Open)  
             {
-                return EErrorCode.ALREADY_OPEN;
+                return EErrorCode.ChannelAlreadyOpen;
             }
             // A new EventManager is built on every accepted open, so events still queued from an
             // earlier session are discarded with the old manager.
             eventManager = new EventManager(fOnlyCallbackDuringUnityPoll, eventCallbackDelegate_, callerCallbackId_, clientMessageMetrics.messageMetrics);
             channelState = EChannelState.OpenPending;
-            return EErrorCode.SUCCESS;
+            return EErrorCode.Success;
 
         }
 
@@ -172,16 +172,16 @@ namespace albeBex
         {
             if (clientCaps == null)
             {
-                return EErrorCode.CLIENT_CAPABILITIES_NOT_SET;
+                return EErrorCode.ClientCapsNotSet;
             }
             else if (email == null || email.Length == 0 || channel == null || channel.Length == 0)
             {
-                return EErrorCode.INVALID_PARAMETERS;
+                return EErrorCode.InvalidParameter;
             }
             else
             {
                 EErrorCode errorCode = CommonOpen(fOnlyCallbackDuringUnityPoll, eventCallbackDelegate_, callerCallbackId_);
-                if (errorCode != EErrorCode.SUCCESS)
+                if (errorCode != EErrorCode.Success)
                 {
                     return errorCode;
                 }
@@ -189,7 +189,7 @@ namespace albeBex
                 // input methods branch on it.
                 isLocal = false;
                 remoteRequestManager = new RemoteRequestManager(clientCaps, clientStaticSettings, eventManager, requestQueue, email, channel, loginSessionId, localMediaCreator, remoteMediaCreator, SetInterfaceState, clientMessageMetrics);
-                return EErrorCode.SUCCESS_ASYNCH;
+                return EErrorCode.RequestQueued;
             }
         }
 
@@ -205,12 +205,12 @@ namespace albeBex
             }
             else if (clientCaps == null)
             {
-                return EErrorCode.CLIENT_CAPABILITIES_NOT_SET;
+                return EErrorCode.ClientCapsNotSet;
             }
             else
             {
                 var errorCode = CommonOpen(fOnlyCallbackDuringUnityPoll, eventCallbackDelegate_, callerCallbackId_);
-                if (errorCode != EErrorCode.SUCCESS)
+                if (errorCode != EErrorCode.Success)
                 {
                     return errorCode;
                 }
@@ -221,9 +221,9 @@ namespace albeBex
                 // alive. Any later open attempt then returns ALREADY_OPEN_PENDING.
                 if (!requestQueue.TryAdd(MessageData.OpenLocal.Build()))
                 {
-                    return EErrorCode.REQUEST_QUEUE_FULL;
+                    return EErrorCode.UnableToQueueRequest_QueueFull;
                 }
-                return EErrorCode.SUCCESS_ASYNCH;
+                return EErrorCode.RequestQueued;
             }
         }
 
@@ -235,38 +235,38 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.Close.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.SendDebugCommand(int type, bool bool0, bool bool1, int int0, int int1, float float0, float float1, string string0, string string1, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.DebugCommand.Build(requestId, type, bool0, bool1, int0, int1, float0, float1, string0, string1)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
         EErrorCode IClientAPI.UpdateClientDynamicSettings(ClientDynamicSettings clientDynamicSettings, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ClientDynamicSettings.Build(requestId, clientDynamicSettings)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         private readonly ClientMessageMetrics clientMessageMetrics = new ClientMessageMetrics();
@@ -280,7 +280,7 @@ namespace albeBex
             metrics = new WebRtcMetrics();
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             // This call assumes a remote session: in a local session remoteRequestManager is null.
             return remoteRequestManager.WebRtcAPI.GetMetrics(out metrics);
@@ -290,26 +290,26 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.VirtualMicrophoneStart.Build(requestId, isFloat, channelCount, bitsPerSample, samplesPerSecond)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.VirtualMicrophoneStop(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.VirtualMicrophoneStop.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -322,13 +322,13 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.VirtualWebcamStart.Build(requestId, width_, height_, targetFPS_, flipVertically_)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (isLocal)
             {
@@ -367,7 +367,7 @@ namespace albeBex
             {
                 VsLogger.LogError("ClientInterface", "VirtualWebcamSendData() should not be called when connected to remote");
             }
-            return EErrorCode.SUCCESS;
+            return EErrorCode.Success;
         }
 
         /// <summary>
@@ -379,63 +379,63 @@ namespace albeBex
             localMedia = null;
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!isLocal)
             {
                 localMedia = remoteRequestManager.WebRtcAPI.GetWebcamLocalMedia();
             }
-            return EErrorCode.SUCCESS;
+            return EErrorCode.Success;
         }
 
         EErrorCode IClientAPI.VirtualWebcamStop(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.VirtualWebcamStop.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.ClientMinimize(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ClientMinimize.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
         EErrorCode IClientAPI.ClientMaximize(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ClientMaximize.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
         EErrorCode IClientAPI.ClientShow(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ClientShow.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -445,26 +445,26 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.NetworkReceivedFrameInfo.Build(requestId, frameId, dirtyBlockId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.GetPlatformCapabilities(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.GetPlatformCapabilities.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -475,30 +475,30 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return EErrorCode.CLIENT_NOT_OPEN;
+                return EErrorCode.ChannelNotOpen;
             }
             if (!enablePerformanceMetrics && !enableMessagingMetrics)
             {
-                return EErrorCode.INVALID_PARAMETERS;
+                return EErrorCode.InvalidParameter;
             }
             if (!requestQueue.TryAdd(MessageData.MetricsStart.Build(requestId, intervalInSeconds, enablePerformanceMetrics, enableMessagingMetrics)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MetricsStop(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.MetricsStop.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -508,7 +508,7 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             return (EErrorCode)(-1); //not implemented in Standard version
         }
@@ -520,26 +520,26 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ApplicationEventsStart.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.ApplicationEventsStop(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ApplicationEventsStop.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -551,28 +551,28 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             // Stream start accepts GUIDs below 4096, unlike StreamUpdate and ApplicationClose.
             if (appGuid >= 0xFFF00000u)
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             // scalePercentage is a fraction from 0.1 to 1.0 inclusive, not 10 to 100. aspectRatio
             // must be from 0.1 to 10.0 inclusive. A NaN value passes both of these comparisons.
             if ((scalePercentage > 1.0) || (scalePercentage < 0.1))
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if ((aspectRatio < 0.1) || (aspectRatio > 10.0))
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if (!requestQueue.TryAdd(MessageData.StreamStart.Build(requestId, appGuid, scalePercentage, aspectRatio)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -582,236 +582,236 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (appGuid < 4096 || appGuid >= 0xFFF00000u)
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if ((scalePercentage > 1.0) || (scalePercentage < 0.1))
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if ((aspectRatio < 0.1) || (aspectRatio > 10.0))
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if (!requestQueue.TryAdd(MessageData.StreamUpdate.Build(requestId, appGuid, scalePercentage, aspectRatio)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.StreamStop(uint appGuid, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (appGuid >= 0xFFF00000u)
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if (!requestQueue.TryAdd(MessageData.StreamStop.Build(requestId, appGuid)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.StreamPauseAll(bool stopRendering, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.StreamPauseAll.Build(requestId, stopRendering)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
         EErrorCode IClientAPI.StreamResumeAll(bool restoreApps, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.StreamResumeAll.Build(requestId, restoreApps)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.HeadsetOff(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.HeadsetOff.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.HeadsetOn(bool restoreApps, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.HeadsetOn.Build(requestId, restoreApps)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.SendSAS(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.SendSAS.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MouseEventsEnable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.MouseEventsControl.Build(requestId, true)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MouseEventsDisable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.MouseEventsControl.Build(requestId, false)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MouseButtonPassthruEnable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.MousePassthruControl.Build(requestId, true)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MouseButtonPassthruDisable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.MousePassthruControl.Build(requestId, false)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MouseTrailsEnable(int numberTrails, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.MouseTrailsControl.Build(requestId, true, numberTrails)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MouseTrailsDisable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.MouseTrailsControl.Build(requestId, false, 0)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.KeyboardEventsEnable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.KeyboardEventsControl.Build(requestId, true)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.KeyboardEventsDisable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.KeyboardEventsControl.Build(requestId, false)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.KeyboardPassthruEnable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.KeyboardPassthruControl.Build(requestId, true)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.KeyboardPassthruDisable(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.KeyboardPassthruControl.Build(requestId, false)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -822,19 +822,19 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             Messages messages = MessageData.MouseSetPosition.Build(requestId, appGuid, x, y);
             if (isLocal)
             {//for local implementation, this should immediately go directly to Windows
                 localRequestManager.ProcessRequest_MouseSetPosition(messages);
-                return EErrorCode.SUCCESS;
+                return EErrorCode.Success;
             }
             else if (!requestQueue.TryAdd(messages))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -845,28 +845,28 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             Messages messages = MessageData.MouseScroll.Build(requestId, appGuid, direction, amount, bitmaskModifierKeys);
             if (!requestQueue.TryAdd(messages))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MousePositionScroll(uint appGuid, int x, int y, EScrollAxis direction, int amount, int bitmaskModifierKeys, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             Messages messages = MessageData.MousePositionScroll.Build(requestId, appGuid, x, y, direction, amount, bitmaskModifierKeys);
             if (!requestQueue.TryAdd(messages))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -876,38 +876,38 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             Messages messages = MessageData.MouseClick.Build(requestId, appGuid, button, clickType, bitmaskModifierKeys);
             if (isLocal)
             {//for local implementation, this should immediately go directly to Windows
                 localRequestManager.ProcessRequest_MouseClick(messages);
-                return EErrorCode.SUCCESS;
+                return EErrorCode.Success;
             }
             else if (!requestQueue.TryAdd(messages))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.MousePositionClick(uint appGuid, int x, int y, EMouseButton button, EMouseClickType clickType, int bitmaskModifierKeys, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             Messages messages = MessageData.MousePositionClick.Build(requestId, appGuid, x, y, button, clickType, bitmaskModifierKeys);
             if (isLocal)
             {//for local implementation, this should immediately go directly to Windows
                 localRequestManager.ProcessRequest_MousePositionClick(messages);
-                return EErrorCode.SUCCESS;
+                return EErrorCode.Success;
             }
             else if (!requestQueue.TryAdd(messages))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -918,19 +918,19 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             Messages messages = MessageData.KeyPush.Build(requestId, appGuid, virtualKeyCode, upDown);
             if (isLocal)
             {//for local implementation, this should immediately go directly to Windows
                 localRequestManager.ProcessRequest_KeyPush(messages);
-                return EErrorCode.SUCCESS;
+                return EErrorCode.Success;
             }
             else if (!requestQueue.TryAdd(messages))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -940,88 +940,88 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (appGuid < 0xFFF00000u)
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if (!requestQueue.TryAdd(MessageData.ApplicationLaunchByGuid.Build(requestId, appGuid, runAsAdmin)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.ApplicationLaunchByFilename(string filename, string parameters, bool runAsAdmin, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ApplicationLaunchByFilename.Build(requestId, filename, parameters, runAsAdmin)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.ApplicationClose(uint appGuid, bool forceClose, int waitTimeBeforeForceCloseMS, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             // Same window as StreamUpdate: 1 << 12 is 4096, and the top reserved range is
             // excluded.
             if (appGuid < (1 << 12) || appGuid >= 0xFFF00000u)
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if (!requestQueue.TryAdd(MessageData.ApplicationClose.Build(requestId, appGuid, forceClose, waitTimeBeforeForceCloseMS)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.GetAudioDevices(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.GetAudioDevices.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.SetAudioDevice(string deviceId, bool isDefaultDevice, bool isDefaultCommunicationsDevice, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.SetAudioDevice.Build(requestId, deviceId, isDefaultDevice, isDefaultCommunicationsDevice)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.AudioGetState(string deviceId, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.AudioGetState.Build(requestId, deviceId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -1031,30 +1031,30 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (value > 100)
             {
-                return (EErrorCode.INVALID_PARAMETERS);
+                return (EErrorCode.InvalidParameter);
             }
             if (!requestQueue.TryAdd(MessageData.AudioSetVolume.Build(requestId, deviceId, value)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.AudioSetMuteState(string deviceId, bool newMuteState, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.AudioSetMuteState.Build(requestId, deviceId, newMuteState)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -1065,225 +1065,225 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
-            if (audioEncoding != EAudioEncoding.PCM_16_BITS)
+            if (audioEncoding != EAudioEncoding.PCM_Integer)
             {
                 return (EErrorCode)(-1);
             }
             if (!requestQueue.TryAdd(MessageData.AudioCaptureStreamStart.Build(requestId, deviceId == null ? "" : deviceId, audioEncoding)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.AudioCaptureStreamStop(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.AudioCaptureStreamStop.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.ClipboardGetText(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ClipboardGetText.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.ClipboardSetText(string text, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.ClipboardSetText.Build(requestId, text)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileExists(string filename, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileExists.Build(requestId, filename)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileCopy(string existingFilename, string copyFilename, bool overwrite, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileCopy.Build(requestId, existingFilename, copyFilename, overwrite)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileDelete(string filename, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileDelete.Build(requestId, filename)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileMove(string oldFilename, string newFilename, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileMove.Build(requestId, oldFilename, newFilename)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileInformation(string filename, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileInformation.Build(requestId, filename)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileThumbnail(string filename, int width, int height, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileThumbnail.Build(requestId, filename, width, height)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileSize(string filename, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileSize.Build(requestId, filename)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileReadAllBytes(string filename, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileReadAllBytes.Build(requestId, filename)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileReadAllLines(string filename, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileReadAllLines.Build(requestId, filename)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileReadAllText(string filename, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileReadAllText.Build(requestId, filename)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileWriteAllBytes(string filename, byte[] array, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileWriteAllBytes.Build(requestId, filename, array)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileOpen(string filename, FileMode mode, FileAccess access, FileShare share, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileOpen.Build(requestId, filename, mode, access, share)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileSeek(int filestreamId, long offset, SeekOrigin origin, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileSeek.Build(requestId, filestreamId, offset, origin)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>
@@ -1294,117 +1294,117 @@ namespace albeBex
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileRead.Build(requestId, filestreamId, array, offset, count)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileWrite(int filestreamId, byte[] array, int offset, int count, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileWrite.Build(requestId, filestreamId, array, offset, count)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.FileClose(int filestreamId, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.FileClose.Build(requestId, filestreamId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.DirectoryGetDrives(int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.DirectoryGetDrives.Build(requestId)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.DirectoryExists(string directoryPath, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.DirectoryExists.Build(requestId, directoryPath)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.DirectoryGetFileSystemEntries(string path, string searchPattern, bool fDirectoriesOnly, bool fFilesOnly, bool fSearchSubdirectories, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.DirectoryGetFileSystemEntries.Build(requestId, path, searchPattern, fDirectoriesOnly, fFilesOnly, fSearchSubdirectories)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.DirectoryCreate(string path, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.DirectoryCreate.Build(requestId, path)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.DirectoryDelete(string path, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.DirectoryDelete.Build(requestId, path)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         EErrorCode IClientAPI.DirectoryGetSpecialFolderPath(Environment.SpecialFolder folder, int requestId)
         {
             if (channelState != EChannelState.Open)
             {
-                return (EErrorCode.CLIENT_NOT_OPEN);
+                return (EErrorCode.ChannelNotOpen);
             }
             if (!requestQueue.TryAdd(MessageData.DirectoryGetSpecialFolderPath.Build(requestId, folder)))
             {
-                return EErrorCode.REQUEST_QUEUE_FULL;
+                return EErrorCode.UnableToQueueRequest_QueueFull;
             }
-            return EErrorCode.SUCCESS_ASYNCH;
+            return EErrorCode.RequestQueued;
         }
 
         /// <summary>

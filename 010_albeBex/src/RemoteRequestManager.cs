@@ -92,13 +92,13 @@ namespace albeBex
 			long start = clientMetrics.GetElapsedMilliseconds();
 
 			EErrorCode rc;
-			rc = WebRtcAPI.Initialize(ELiveSwitchClientProcessType.LST_WEBRTC_CLIENT, clientCaps.headsetType, channel, email, loginSessionId,
+			rc = WebRtcAPI.Initialize(ELiveSwitchClientProcessType.Client, clientCaps.headsetType, channel, email, loginSessionId,
 				  localMediaCreator, remoteMediaCreator,
 				 TransportApiEventHandler, CallbackMessageReceived,
 				  null, null,0,0,0);
 
 
-			if (rc != EErrorCode.NO_ERROR)
+			if (rc != EErrorCode.Success)
 			{
 				VsLogger.LogError(LOGTAG, string.Format("Error calling WebRtcAPI.Initialize.  rc: {0}", rc));
 				OnPreConnectFailure(rc, null);
@@ -106,8 +106,8 @@ namespace albeBex
 			}
 
 			LiveSwitchManager.SLiveSwitchTokenGenerationArgs webRtcTokenGenerationArgs = default(LiveSwitchManager.SLiveSwitchTokenGenerationArgs);
-			rc = WebRtcAPI.GetTokenParameters(ref webRtcTokenGenerationArgs);
-			if (rc != EErrorCode.NO_ERROR)
+			rc = WebRtcAPI.GetTokenParameters(out webRtcTokenGenerationArgs);
+			if (rc != EErrorCode.Success)
 			{
 				VsLogger.LogError(LOGTAG, string.Format("Error calling WebRtcAPI.GetTokenParameters.  rc: {0}", rc));
 				OnPreConnectFailure(rc, null);
@@ -117,7 +117,7 @@ namespace albeBex
 			rc = WebRtcAPI.GetTokens(webRtcTokenGenerationArgs, 0);
 			// GetTokens is asynchronous, so RESULT_ASYNC_CALL_PENDING is the success value here.
 			// Even NO_ERROR counts as a failure.
-			if (rc != EErrorCode.RESULT_ASYNC_CALL_PENDING)
+			if (rc != EErrorCode.RequestQueued)
 			{
 				VsLogger.LogError(LOGTAG, string.Format("Error calling WebRtcAPI.GetTokens.  rc: {0}", rc));
 				OnPreConnectFailure(rc, null);
@@ -134,7 +134,7 @@ namespace albeBex
 		{
 			// SEND_MESSAGE fires for every outgoing message, so it is left out of the logs to
 			// avoid flooding them.
-			if (eventType != (ENotificationType)WebRtcInterface.WEBRTC_API_NOTIFICATION_START + (int)WebRtcInterface.ENotificationWebRtcApiEventCodes.SEND_MESSAGE)
+			if (eventType != ENotificationType.WebRtcMessageSentAPI)
 			{
 				Console.WriteLine($"WebRtc Event Received: eventType: {eventType}, errorCode: {errorCode}");
 				VsLogger.LogDebug(LOGTAG, $"WebRtc Event Received: eventType: {eventType}, errorCode: {errorCode}");
@@ -142,21 +142,21 @@ namespace albeBex
 			
 			switch (eventType)
 			{
-				case (ENotificationType) WebRtcInterface.WEBRTC_API_NOTIFICATION_START + (int) WebRtcInterface.ENotificationWebRtcApiEventCodes.CONNECT:
-					if (errorCode != EErrorCode.NO_ERROR)
+				case ENotificationType.WebRtcConnectAPI:
+					if (errorCode != EErrorCode.Success)
 					{
 						VsLogger.LogError(LOGTAG, $"Error callback - API: WebRtcAPI.WebRtcConnectAPI, errorCode: {errorCode}");
 						Stop(false, eventObject as ConnectionFailureInfo);
 					}
 					break;
-				case (ENotificationType)WebRtcInterface.WEBRTC_API_NOTIFICATION_START + (int)WebRtcInterface.ENotificationWebRtcApiEventCodes.OPEN:
+				case ENotificationType.WebRtcDataStreamOpen:
 					// eventObject is cast without a check, so it must be an
 					// ELiveSwitchClientProcessType for OPEN. Only the server process type has any
 					// effect here.
 					switch ((ELiveSwitchClientProcessType)eventObject)
 					{
-						case ELiveSwitchClientProcessType.LST_WEBRTC_SERVER:
-							if (errorCode != EErrorCode.NO_ERROR)
+						case ELiveSwitchClientProcessType.RemoteServerWindowsUserMode:
+							if (errorCode != EErrorCode.Success)
 							{
 								VsLogger.LogError(LOGTAG, $"Error callback - API: WebRtcAPI.WebRtcDataStreamOpen, errorCode: {errorCode}");
 								Stop(false);
@@ -169,21 +169,21 @@ namespace albeBex
 							break;
 					}
 					break;
-				case (ENotificationType)WebRtcInterface.WEBRTC_API_NOTIFICATION_START + (int)WebRtcInterface.ENotificationWebRtcApiEventCodes.SEND_MESSAGE:
-					if (errorCode != EErrorCode.NO_ERROR)
+				case ENotificationType.WebRtcMessageSentAPI:
+					if (errorCode != EErrorCode.Success)
 					{
 						VsLogger.LogError(LOGTAG, $"Error callback - API: WebRtcAPI.SendMessage, errorCode: {errorCode}");
 					}
 					break;
-				case (ENotificationType)WebRtcInterface.WEBRTC_API_NOTIFICATION_START + (int)WebRtcInterface.ENotificationWebRtcApiEventCodes.CONNECTION_FAILURE:
+				case ENotificationType.WebRtcDisconnected:
 					Stop(false, eventObject as ConnectionFailureInfo);
 					break;
-				case (ENotificationType)WebRtcInterface.WEBRTC_API_NOTIFICATION_START + (int)WebRtcInterface.ENotificationWebRtcApiEventCodes.GET_TOKENS:
+				case ENotificationType.WebRtcGetTokensApi:
 
 					// Only a successful call that actually carries an SLiveSwitchTokens value
 					// moves on to Connect. Success with any other payload is treated as invalid
 					// tokens.
-					if (errorCode == EErrorCode.NO_ERROR && eventObject is WebRtcInterface.SLiveSwitchTokens)
+					if (errorCode == EErrorCode.Success && eventObject is WebRtcInterface.SLiveSwitchTokens)
 					{
 						WebRtcInterface.SLiveSwitchTokens receivedTokens = (WebRtcInterface.SLiveSwitchTokens)eventObject;
 						webRtcTokens = receivedTokens;
@@ -194,7 +194,7 @@ namespace albeBex
 
 						WebRtcAPI.Connect(webRtcTokens.clientRegistrationToken, webRtcTokens.joinChannelToken, LS_ONPREM_TIMEOUT_MS_NONE);
 					}
-					else if (errorCode != EErrorCode.NO_ERROR)
+					else if (errorCode != EErrorCode.Success)
 					{
 						VsLogger.LogError(LOGTAG, $"Error callback - API: WebRtcAPI.GetTokens, errorCode: {errorCode}");
 						Stop(false, eventObject as ConnectionFailureInfo);
@@ -218,7 +218,7 @@ namespace albeBex
 		private void OnPreConnectFailure(EErrorCode errorCode, SocketConnectErrorInformation optionalEvent)
 		{
 			eventManager.SilentlyDiscardNewEvents();
-			eventManager.QueueEvent(ENotificationType.opening, errorCode, optionalEvent, 0, true);
+			eventManager.QueueEvent(ENotificationType.ClientOpenRemoteAPI, errorCode, optionalEvent, 0, true);
 			eventManager.SpinAndWaitForQueuesToEmpty(2000);
 			interfaceStateChangeDelegate.Invoke(false);
 		}
@@ -247,7 +247,7 @@ namespace albeBex
 
 			// quickly push to let clients know we are done
 			eventManager.SilentlyDiscardNewEvents();
-			eventManager.QueueEvent(ENotificationType.closed_event, EErrorCode.NO_ERROR, connectionFailureInfo, 0, true);
+			eventManager.QueueEvent(ENotificationType.RemoteDisconnectedEvent, EErrorCode.Success, connectionFailureInfo, 0, true);
 			eventManager.SpinAndWaitForQueuesToEmpty(2000);
 			
 			// stop all blocking operations for sending and receiving event threads
@@ -268,7 +268,7 @@ namespace albeBex
 				// start the threads which send and receive messages
 				interfaceStateChangeDelegate.Invoke(true);
 
-				eventManager.QueueEvent(ENotificationType.opening, EErrorCode.NO_ERROR, null, 0, true);
+				eventManager.QueueEvent(ENotificationType.ClientOpenRemoteAPI, EErrorCode.Success, null, 0, true);
 
 				while(true)
 				{
@@ -300,8 +300,8 @@ namespace albeBex
 								// The closing event is queued before Stop runs. Stop then discards
 								// new events and spins until the queues drain, so closing is
 								// delivered ahead of closed_event.
-								case Messages.EMessageType.C2RExitRequest:
-									eventManager.QueueEvent(ENotificationType.closing, EErrorCode.NO_ERROR, null, request.requestId, false);
+								case Messages.EMessageType.Close:
+									eventManager.QueueEvent(ENotificationType.ClientCloseAPI, EErrorCode.Success, null, request.requestId, false);
 									// don't stop right away or we won't send up the queued message...
 									Stop(true);
 									return;
@@ -314,7 +314,7 @@ namespace albeBex
 										// jsons data could be null in cases when message does not carry jsons file (e.g. RequestReceivedFrameInfo)
 										if (request.messageSpecificData != null)
 										{
-											if (Helpers.ObjectToJson(request.messageSpecificData, ref jsonData) == false)
+											if (Helpers.ObjectToJson(request.messageSpecificData, out jsonData) == false)
 											{
 												VsLogger.LogError(LOGTAG, $"Error sending message.  eRequestType: {request.eMessageType}"); 
 												// This break leaves only the switch, so a message
@@ -324,11 +324,11 @@ namespace albeBex
 											}
 										}
 										
-										EErrorCode rc = WebRtcAPI.SendMessage(ELiveSwitchClientProcessType.LST_WEBRTC_SERVER, request.eMessageType, request.requestId,
-											  jsonData, EmptyArraySegment, isReliable, "", 0, WebRtcInterface.EMessagePriority.EMP_NORMAL);
+										EErrorCode rc = WebRtcAPI.SendMessage(ELiveSwitchClientProcessType.RemoteServerWindowsUserMode, request.eMessageType, request.requestId,
+											  jsonData, EmptyArraySegment, isReliable, "", 0, WebRtcInterface.EMessagePriority.Medium);
 										
 										// write the message to the stream
-										if (EErrorCode.RESULT_ASYNC_CALL_PENDING == rc)
+										if (EErrorCode.RequestQueued == rc)
 										{
 											// Count the messages being sent to remote
 											clientMetrics.messageMetrics.txMessages++;
@@ -338,10 +338,10 @@ namespace albeBex
 											// EC_INVALID_STATE is logged only the first time it
 											// occurs in this thread. Every other error code is
 											// logged every time.
-											if((rc != EErrorCode.EC_INVALID_STATE || !displayedWaitForIDRFrameError))
+											if((rc != EErrorCode.NotConnected || !displayedWaitForIDRFrameError))
 												VsLogger.LogError(LOGTAG, $"Error sending message on socket.  eRequestType: {request.eMessageType}, eErrorCode: {rc}");
 
-											if (rc == EErrorCode.EC_INVALID_STATE)
+											if (rc == EErrorCode.NotConnected)
 												displayedWaitForIDRFrameError = true;
 										}
 									}
@@ -394,7 +394,7 @@ namespace albeBex
 		/// </summary>
 		void CallbackMessageReceived(int callbackId, Messages.EMessageType messageType, int requestIdFromMessage, ArraySegment<byte> jsonData, ArraySegment<byte> binaryData)
 		{
-			if (messageType != Messages.EMessageType.S2CClientEvent)
+			if (messageType != Messages.EMessageType.ClientEvent)
 			{
 				VsLogger.LogError(LOGTAG, $"Invalid message received - unknown message type (expected ClientEvent): messageType: {messageType}");
 				return;
@@ -411,7 +411,7 @@ namespace albeBex
 				// the only messages coming from remote are ClientEvent messages
 				// this callback should only be called with the Messages.EMessageType.ClientEvent_e
 				
-				Messages.MessageData.ClientEvent clientEvent = (Messages.MessageData.ClientEvent)Messages.JSONToObject(Messages.EMessageType.S2CClientEvent, jsonData);
+				Messages.MessageData.ClientEvent clientEvent = (Messages.MessageData.ClientEvent)Messages.JSONToObject(Messages.EMessageType.ClientEvent, jsonData);
 
 				ENotificationType  eventType    = (ENotificationType)clientEvent.notificationType;
 				EErrorCode         errorCode    = (EErrorCode)         clientEvent.errorCode;
@@ -424,8 +424,8 @@ namespace albeBex
 					(eventType != ENotificationType.profile_set_changed) &&
 					(eventType != ENotificationType.profile_changed) &&
 					(eventType != ENotificationType.dirty_rect_complete) &&
-					(eventType != ENotificationType.FrameAvailable) &&
-					(eventType != ENotificationType.AudioPacket)
+					(eventType != ENotificationType.NetworkImageData) &&
+					(eventType != ENotificationType.NetworkAudioDataOpus)
 				)
 				{
 					VsLogger.LogDebug(LOGTAG, string.Format("Received ClientEvent from remote:  NotificationType: {0}, status: {1}, rid: {2}", eventType, errorCode, requestId));
@@ -438,13 +438,13 @@ namespace albeBex
 				clientMetrics.messageMetrics.rxMessages++;
 
 				// Reset Jpeg metric counter
-				if(eventType != ENotificationType.FrameAvailable)
+				if(eventType != ENotificationType.NetworkImageData)
 				{
 					metrics_jpegsInARow = 0;
 				}
 
 				// if we are audio data marshal the binary data and store it in our AudioDataOpus event
-				if(eventType == ENotificationType.AudioPacket)
+				if(eventType == ENotificationType.NetworkAudioDataOpus)
 				{
 					// get the network audio data
 					NetworkAudioDataOpus    netAudioData = (NetworkAudioDataOpus)eventData;
@@ -458,8 +458,8 @@ namespace albeBex
 					// post the client audio data upstream
 					eventData = audioDataOpus;
 					// the only thing that matters is that this is a new event type (but whatever we do here needs to make sense for that event type)
-					eventType = ENotificationType.AudioPacketOpus; 
-				} else if(eventType == ENotificationType.AppRunningNetwork)
+					eventType = ENotificationType.AudioDataOpus; 
+				} else if(eventType == ENotificationType.NetworkAppRunningEvent)
 				{
 					// get the network app running data
 					NetworkAppRunningEvent   netAppRunning = (NetworkAppRunningEvent)eventData;
@@ -469,8 +469,8 @@ namespace albeBex
 					// post the client event upstream
 					eventData = appRunning;
 					// the only thing that matters is that this is a new event type (but whatever we do here needs to make sense for that event type)
-					eventType = ENotificationType.app_running; 
-				} else if(eventType == ENotificationType.AppLaunchableNetwork)
+					eventType = ENotificationType.AppRunningEvent; 
+				} else if(eventType == ENotificationType.NetworkAppLaunchableEvent)
 				{
 					NetworkAppLaunchableEvent appLaunchable = (NetworkAppLaunchableEvent)eventData;
 					// A zero means "no duplicate" and is replaced with uint.MaxValue.
@@ -482,8 +482,8 @@ namespace albeBex
 					// post the client event upstream
 					eventData = appLaunchableEvent;
 					// the only thing that matters is that this is a new event type (but whatever we do here needs to make sense for that event type)
-					eventType = ENotificationType.app_launchable; 
-				} else if(eventType == ENotificationType.FrameAvailable)
+					eventType = ENotificationType.AppLaunchableEvent; 
+				} else if(eventType == ENotificationType.NetworkImageData)
 				{
 					// get the network image data
 					NetworkImageData    netImgData = (NetworkImageData)eventData;
@@ -495,7 +495,7 @@ namespace albeBex
 					uint metrics_sizeDecompressed = 0;
 					EImageEncoding metrics_format = netImgData.imageEncoding;
 
-					if (netImgData.imageEncoding == EImageEncoding.JPEG)
+					if (netImgData.imageEncoding == EImageEncoding.JPG)
 					{
 						// we need to decompress the jpeg into raw DDS texture format
 						metrics_jpegsInARow++;
@@ -512,7 +512,7 @@ namespace albeBex
 							// These fields are set before the size check and the ImageData
 							// construction, because both read the decoded format rather than the
 							// one received.
-							netImgData.pixelFormat = EPixelFormat.PF_A8R8G8B8;
+							netImgData.pixelFormat = EPixelFormat.BGRA;
 							netImgData.pixelSize  = 4;
 							netImgData.imageEncoding = EImageEncoding.RAW;
 
@@ -522,7 +522,7 @@ namespace albeBex
 								VsLogger.LogError(LOGTAG, $"Invalid image size received from network: width: {netImgData.width}, height: {netImgData.height}");
 								return;
 							}
-							imageDataPtr = AlbeBexDLL.JpegDecompressArrayOffset(binaryData.Array, binaryData.Offset, compressedSize, IntPtr.Zero, netImgData.width, netImgData.height, EPixelFormat.PF_A8R8G8B8, false);
+							imageDataPtr = AlbeBexDLL.JpegDecompressArrayOffset(binaryData.Array, binaryData.Offset, compressedSize, IntPtr.Zero, netImgData.width, netImgData.height, EPixelFormat.BGRA, false);
 							if(imageDataPtr != IntPtr.Zero)
 							{
 								outImage = new ImageData(	netImgData.appGuid,
@@ -555,7 +555,7 @@ namespace albeBex
 								return;
 							}
 						}
-						else if (clientCaps.headsetType == THEIA_CLIENT_MESSAGE_RECEIVE_HEADSET_TYPE.LEAP_MOTION)
+						else if (clientCaps.headsetType == EHeadsetType.LeapMotion)
 						{
 							// This path passes the JPEG bytes through undecoded, so the encoding
 							// stays JPEG and the decompressed-size metric stays 0.
@@ -595,7 +595,7 @@ namespace albeBex
 
 							// Android path
 						
-							netImgData.pixelFormat = EPixelFormat.PF_A8B8G8R8;
+							netImgData.pixelFormat = EPixelFormat.RGBA;
 							netImgData.pixelSize  = 4;
 							netImgData.imageEncoding = EImageEncoding.RAW;
 							if (!IsDecodableImageSize(netImgData.width, netImgData.height, netImgData.pixelSize))
@@ -603,7 +603,7 @@ namespace albeBex
 								VsLogger.LogError(LOGTAG, $"Invalid image size received from network: width: {netImgData.width}, height: {netImgData.height}");
 								return;
 							}
-							imageDataPtr = RemoteRequestManager.JpegDecompressAndroidArrayOffset(binaryData.Array, binaryData.Offset, (int)compressedSize, IntPtr.Zero, netImgData.width, netImgData.height, EPixelFormat.PF_A8B8G8R8, false);
+							imageDataPtr = RemoteRequestManager.JpegDecompressAndroidArrayOffset(binaryData.Array, binaryData.Offset, (int)compressedSize, IntPtr.Zero, netImgData.width, netImgData.height, EPixelFormat.RGBA, false);
 							if(imageDataPtr != IntPtr.Zero)
 							{
 								outImage = new ImageData(	netImgData.appGuid,
@@ -647,7 +647,7 @@ namespace albeBex
 						{
 							// convert type
 							netImgData.imageEncoding = EImageEncoding.RAW;
-							netImgData.pixelFormat = EPixelFormat.PF_A8B8G8R8;
+							netImgData.pixelFormat = EPixelFormat.RGBA;
 							netImgData.pixelSize  = 4;
 						} else {
 							// raw image data stored in a jpg
@@ -711,7 +711,7 @@ namespace albeBex
 					eventData = outImage;
 
 					// Convert the type to image_frame as a local client can only assume it is an image_frame update
-					eventType = ENotificationType.image_frame;
+					eventType = ENotificationType.ImageData;
 
 					// Count the time it takes to decompress/convert the image
 					long metrics_jpegDecompressTimeMs = clientMetrics.GetElapsedMilliseconds() - metrics_jpegDecompressStart;
