@@ -309,6 +309,9 @@ namespace albeBex.Messaging
                     // Internal-only events handled in .NET messaging dll
                     // Get API - handled internal to .NET library
                     case ENotificationType.eNotificationTypeNetworkAPIImmediateRequest:
+                    // The service's diagnostics page and team space guid for the tray
+                    case ENotificationType.ManagerDebugInformationAPI:
+                    case ENotificationType.ManagerUpdateRemoteTeamSpace:
                         // Only parse if json string is not null or empty.
                         return !string.IsNullOrEmpty(json)
                             ? JsonConvert.DeserializeObject<string>(json)

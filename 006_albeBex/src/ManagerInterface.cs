@@ -244,6 +244,18 @@ namespace albeBex
                                 case ENotificationType.ClientAndCloudSocketsConnectNotification:
                                 case ENotificationType.ClientRatingNotification:
                                 case ENotificationType.ManagerGetStatusAPI:
+                                // the replies and requests the service sends to the tray
+                                case ENotificationType.ManagerGetMetricsAPI:
+                                case ENotificationType.ManagerGetPlatformCapabilitiesAPI:
+                                case ENotificationType.ManagerDebugInformationAPI:
+                                case ENotificationType.ManagerStopServerAPI:
+                                case ENotificationType.ManagerDisconnectUserAPI:
+                                case ENotificationType.ManagerUserSignOutAPI:
+                                case ENotificationType.ManagerUpdateConfigurationAPI:
+                                case ENotificationType.ManagerStoreApplicationAPI:
+                                case ENotificationType.ManagerStartApplication:
+                                case ENotificationType.ManagerClientForcedSignOut:
+                                case ENotificationType.ManagerUpdateRemoteTeamSpace:
                                     // These notifications pass along the payload decoded from
                                     // objectDataAsJson, together with the service's requestId so
                                     // the caller can match it to its request.
