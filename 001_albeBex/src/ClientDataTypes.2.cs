@@ -2592,6 +2592,7 @@ namespace albeBex
 			public bool isCleanSignOut;
 			public int cloudType;
 
+			[JsonConstructor]
 			public RemoteServiceConfiguration(string email_, string guid_, string vwaasDomain_, string friendlyName_, bool enableAtBoot_, bool keepFromSleeping_, int numberVirtualMonitors_, bool isVirtualMonitorPersisted_, bool isConnectionsDisabled_, bool isGPUCaptureEnabled_, bool isLogoutIfSessionLockedOnConnect_, bool isVirtualMachine_, string teamSpaceGuidAutoConnect_)
 			{
 				email = email_;

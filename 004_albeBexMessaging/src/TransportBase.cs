@@ -317,11 +317,12 @@ namespace albeBex.Messaging
         {
             if (this.listenThread != null && this.listenThread.IsAlive)
             {
-                // Joining the current thread would deadlock forever, since this join has no
-                // timeout.
+                // Joining the current thread would deadlock. Under Mono the pipe servers of one name
+                // share a socket that stays open while another instance listens, so closing this
+                // one may not wake its listener: wait a second, as for the other threads.
                 if (Thread.CurrentThread.ManagedThreadId != this.listenThreadId)
                 {
-                    this.listenThread.Join();
+                    this.listenThread.Join(1000);
                 }
                 else
                 {

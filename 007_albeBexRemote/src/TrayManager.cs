@@ -344,12 +344,12 @@ tr:nth-child(even) {
                         
                     case EMessageType.ManagerStoreApplication:
                         VsLogger.LogDebug(LOGTAG, "ManagerStoreApplication received");
-                        // The reply carries this code whether or not the payload parsed.
                         EErrorCode errStoreApplication = EErrorCode.InvalidParameter;
 
                         if (VStoreApplication.FromJSON(rxJsonBuffer, out var appsContainer))
                         {
                             RemoteSystemMain.clientManager?.OnNewStoreApplication(appsContainer);
+                            errStoreApplication = EErrorCode.Success;
                         }
 
                         strData = JsonConvert.SerializeObject(MessageData.ClientEvent.Build(requestId, ENotificationType.ManagerStoreApplicationAPI, errStoreApplication).messageSpecificData);

@@ -95,7 +95,8 @@ namespace albeBexExample
                     ok = Expect(ENotificationType.ManagerUpdateConfigurationAPI);
                     break;
                 case "storeapp":
-                    manager.UpdateStoreApplication(new VStoreApplication { description = args[2], fileName = args[3], isStoreApplication = true }, 6);
+                    manager.UpdateStoreApplication(new VStoreApplication { description = args[2], fileName = args[3], isStoreApplication = true,
+                        packageInfo = new VStoreApplicationFromHelperApp { PackageFamilyName = args[2], Id = "App", DisplayName = args[2], launchCommand = args[3] } }, 6);
                     ok = Expect(ENotificationType.ManagerStoreApplicationAPI);
                     break;
                 case "listen":

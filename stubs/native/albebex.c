@@ -55,7 +55,14 @@ void ProcessInitialize(log_cb callback, bool isRemoteServer)
 }
 void ProcessExit(void) { say('I', "ProcessExit"); }
 void SessionShutdown(void) { say('I', "SessionShutdown"); audio_open = false; }
-void GetActiveSession(bool *isConnected, uint32_t *sessionId) { *isConnected = true; *sessionId = 1; }
+/* This process runs on session 1; the active session is 1 unless ALBEBEX_ACTIVE_SESSION names another
+ * (as when the user switches to another Windows session). */
+void GetActiveSession(bool *isConnected, uint32_t *sessionId)
+{
+    const char *s = getenv("ALBEBEX_ACTIVE_SESSION");
+    *isConnected = true;
+    *sessionId = s ? (uint32_t)atoi(s) : 1;
+}
 bool IsCurrentProcessOnActiveSession(uint32_t sessionId) { return sessionId == 1; }
 void OnRemoteServerConfigurationChange(bool isClientConnected) { say('D', "OnRemoteServerConfigurationChange(%d)", isClientConnected); }
 void TurnOffTopmostOnAllWindows(void) { say('D', "TurnOffTopmostOnAllWindows"); }
