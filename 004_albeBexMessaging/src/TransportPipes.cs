@@ -222,7 +222,8 @@ namespace albeBex.Messaging
                     // If we are using a server pipe stream (not a client stream), and the 
                     // remote machine disconnects, read will return 0 bytes instead of triggering an exception.
                     // Lets look for and trigger the correct exception when we are using a server stream...
-                    if (this.pipeStream == this.pipeServerStream && this.pipeServerStream.IsConnected == false)
+                    // Elsewhere (Mono) 0 bytes is the end of the stream, while IsConnected stays true.
+                    if ((this.pipeStream == this.pipeServerStream && this.pipeServerStream.IsConnected == false) || Environment.OSVersion.Platform != PlatformID.Win32NT)
                     {
                         throw new System.IO.IOException("Pipe was disconnected - discovered by test");
                     }

@@ -8,7 +8,7 @@ namespace albeBexExample
 {
     /// <summary>
     /// Does the callers' part of the library, to try the remote server out:
-    ///   tray configure EMAIL DEVICEID NAME DOMAIN   write the server's configuration (as the installer/tray does)
+    ///   tray configure EMAIL DEVICEID NAME DOMAIN [disabled]   write the server's configuration (as the tray does)
     ///   tray info | disconnect | signout | stop     ask the running server over its pipe
     ///   tray update NAME                            change the friendly name and have the server read it again
     ///   tray storeapp NAME FILE                     hand the server a Store application
@@ -57,7 +57,7 @@ namespace albeBexExample
         {
             if (args[1] == "configure")
             {
-                var config = new RemoteServiceConfiguration(args[2], args[3], args[5], args[4], true, true, 1, false, false, true, false, false, "");
+                var config = new RemoteServiceConfiguration(args[2], args[3], args[5], args[4], true, true, 1, false, args.Length > 6 && args[6] == "disabled", true, false, false, "");
                 EErrorCode written = manager.WriteConfiguration(config);
                 Console.WriteLine($"WriteConfiguration: {written}");
                 return written == EErrorCode.Success ? 0 : 1;
