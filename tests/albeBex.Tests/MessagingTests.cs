@@ -121,10 +121,11 @@ namespace albeBex.Tests
         {
             var delivered = new BlockingCollection<ENotificationType>();
             var gate = new ManualResetEventSlim();
-            var events = new EventManager(false, (error, type, data, callerId, requestId) => { gate.Wait(); delivered.Add(type); }, 7, new MetricsMessages());
+            var holding = new ManualResetEventSlim();
+            var events = new EventManager(false, (error, type, data, callerId, requestId) => { holding.Set(); gate.Wait(); delivered.Add(type); }, 7, new MetricsMessages());
             // the first event holds the delivery thread while the others queue up behind it
             events.QueueEvent(ENotificationType.ClientOpenAPI, EErrorCode.Success, null, 0);
-            Thread.Sleep(200);
+            Assert.True(holding.Wait(5000));
             foreach (var e in Events) events.QueueEvent(e.type, EErrorCode.Success, e.data, 1);
             gate.Set();
 
