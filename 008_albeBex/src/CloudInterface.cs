@@ -121,7 +121,7 @@ namespace albeBex
 
         /// <summary>
         /// SignInHelper only records the parameters and flags a request. The pump thread sends it
-        /// on its next tick, and the outcome arrives later as SIGN_IN_RESPONSE.
+        /// on its next tick, and the outcome arrives later as CloudSignInAPI.
         /// </summary>
         private EErrorCode SignInHelper(string email, string guid, string vwaasDomain, string singleSignOnCode, string singleSignOnState, bool startSignalR, bool fTryOneTime, bool fKeepSignedInOnFailure, bool sendMfaEmail, EHeadsetType headsetType, ReleaseChannel releaseChannel)
         {
@@ -427,7 +427,7 @@ namespace albeBex
                 callerCallbackId
             );
             // When the caller asked to stay signed in, an expired token queues a fresh sign-in for
-            // the pump thread. Otherwise only AUTH_EXPIRED is reported.
+            // the pump thread. Otherwise only CloudOauthTokenExpired is reported.
             if (_fKeepSignedInOnFailure)
             {
                 signInState = ESignInState.REQUESTED;

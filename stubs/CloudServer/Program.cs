@@ -183,5 +183,10 @@ app.MapPost("/api/v1.3/liveswitch/generateclientjointoken", (HttpContext c, Json
 
 app.MapHub<CloudHub>("/api/v1.3/signalr/server", o => o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents);
 
+// Test hooks, no part of the cloud: set the roles of an email; the metrics figures received from an email.
+app.MapPost("/_test/roles", (string email, List<string> list) => { roles[email] = list; return Json(new { ok = true }); });
+app.MapGet("/_test/metrics", (string email) => Json(metrics.Where(m => string.Equals(m.Value.Email, email, StringComparison.OrdinalIgnoreCase))
+    .Select(m => new { id = m.Key, start = m.Value.Start, stop = m.Value.Stop })));
+
 Console.WriteLine($"cloud stand-in on {root} (127.0.0.1), gateway {gateway}, downloads {downloads}");
 app.Run();

@@ -1,0 +1,37 @@
+using System;
+using albeBex;
+using albeBex.MeetingNetworking.ServiceBus;
+using static albeBex.ClientDataTypes;
+using static albeBex.SignalRPeerToPeerMessaging;
+
+// Test helper: a second cloud caller. Signs in with the email args[0] to the domain args[1], prints the
+// sign-in and SignalR events, and answers each detection request with a detection response, sent to the
+// requester's connection id, that names the sender it saw. Runs until its input closes.
+static class Program
+{
+    static void Main(string[] args)
+    {
+        // the library logs to no console: under Mono its finalizers still log once the console is closed at exit
+        VsLogger.SetPlatformCapabilities(new VsLogger.LoggerPlatformCapabilities(false, false, false, 10000L, false, 0L, false, null, "none"));
+        ICloudAPI cloud = new CloudInterface();
+        cloud.Open("CloudPeer", (error, type, data, callerId, requestId) =>
+        {
+            if (type == ENotificationType.CloudSignInAPI || type == ENotificationType.CloudSignalRStarted)
+                Console.WriteLine($"{type} {error} {data}");
+        }, 0);
+        ReceiveMessageNotify.Subscribe((sender, e) =>
+        {
+            var model = (ReceiveMessageModel)e;
+            if (TryGetMessageInfoFromHeader(model.header, out EMessageType type, out var from) && type == EMessageType.RemoteDesktopDetectionRequest
+                && model.TryDeserializeMessageAndVerifyLoginSessionId(out RemoteDesktopDetectionRequest request))
+            {
+                Console.WriteLine("request from " + from.User.EmailAddress);
+                cloud.SendToConnectionId(new RemoteDesktopDetectionResponse(new RemoteConnectionInfo { friendlyName = from.User.EmailAddress }), request.signalRConnectionId);
+            }
+        });
+        cloud.SignIn(args[0], Guid.NewGuid().ToString(), args[1], true, true, false, null, null, false);
+        Console.In.ReadToEnd();
+        cloud.Close();
+        Environment.Exit(0);
+    }
+}
