@@ -31,7 +31,7 @@ namespace albeBex.Updater
         private const string defaultMoreInfoUri = "https://www.albebex.example/downloads";
         private string remoteUri = defaultRemoteUri;
         private string moreInfoUri = defaultMoreInfoUri;
-        private readonly string currentVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
+        private readonly string currentVersion = (System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly()).GetName().Version.ToString();
         private const int downloadFileTimeoutInMS = 60 * 1000;
         private AppEventDelegate eventCallbackDelegate = null;
         private int callerCallbackId = 0;
@@ -287,6 +287,7 @@ namespace albeBex.Updater
 
             if (!CheckServerForUpdate())
             {
+                eventCallbackDelegate?.Invoke(EErrorCode.UpdaterNoUpdateAvailable, ENotificationType.UpdaterUpdateNowAPI, null, callerCallbackId, 0);
                 return;
             }
             isUpdatePending = false;
@@ -487,7 +488,7 @@ namespace albeBex.Updater
                 return errorCode;
             }
 
-            if (remoteConfig.GetChecksum() != downloadedChecksum)
+            if (!string.Equals(remoteConfig.GetChecksum(), downloadedChecksum, StringComparison.OrdinalIgnoreCase))
             {
                 VsLogger.LogError(LOGTAG, $"Checksum compare failed - localFilename: {localFilename}");
                 return EErrorCode.UpdaterChecksumMismatch;
@@ -543,7 +544,7 @@ namespace albeBex.Updater
                     break;
                 }
 
-                if (localUpdateState != LocalUpdateState.DoNotUpdateOrCheck)
+                if (localConfig.localUpdateState != LocalUpdateState.DoNotUpdateOrCheck)
                 {
                     //
                     // Update Pending will be cleared when all the downloads are done and the installer manager has triggered a prompt
