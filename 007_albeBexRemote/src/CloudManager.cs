@@ -81,7 +81,7 @@ namespace albeBex.Remote
 			{
 				switch (eventType)
 				{
-					case ENotificationType.RemoteDesktopDetectionRequest:
+					case ENotificationType.CloudRemoteGetStatus:
 						if (eventObject != null)
 						{
 							RemoteDesktopDetectionRequest request = (RemoteDesktopDetectionRequest)eventObject;
@@ -96,7 +96,7 @@ namespace albeBex.Remote
 							cloudAPI.SendToConnectionId(new RemoteDesktopDetectionResponse(connectionInfo), request.signalRConnectionId);
 						}
 						break;
-					case ENotificationType.RemoteDesktopConnectionRequest:
+					case ENotificationType.CloudRemoteConnect:
 						if (eventObject != null)
 						{
 							// Each client sends one request (automatic or manual, doesn't distinguish between explicit manual connection,
@@ -138,14 +138,14 @@ namespace albeBex.Remote
 							}
 						}
 						break;
-					case ENotificationType.RemoteDesktopDisconnectionMessage:
+					case ENotificationType.CloudRemoteDisconnect:
 						Console.WriteLine("Received disconnection message");
 						VsLogger.LogDebug(LOGTAG, "Received disconnection message");
 						// Disconnect does nothing unless a client is currently marked as
 						// connected.
 						Disconnect();
 						break;
-					case ENotificationType.CloudSignedIn:
+					case ENotificationType.CloudSignInAPI:
 						if (errorCode == EErrorCode.EC_NONE)
 						{
 							VsLogger.LogInformation(LOGTAG, "Cloud sign in success");
@@ -173,16 +173,16 @@ namespace albeBex.Remote
 							CloudSendConnectionInfoToAllDevices();
 						}
 						break;
-					case ENotificationType.CloudExpired:
+					case ENotificationType.CloudOauthTokenExpired:
 						VsLogger.LogWarning(LOGTAG, string.Format("Cloud Oauth Token Expired: rc: {0}", errorCode.ToString()));
 						break;
-					case ENotificationType.CloudUserRolesUpdated:
+					case ENotificationType.CloudGetUserRolesAPI:
 						if (errorCode == EErrorCode.EC_NONE)
 						{
 							OnUserRolesUpdated((int)eventObject);
 						}
 						break;
-					case ENotificationType.CloudRemoteSignOutRequest:
+					case ENotificationType.CloudClientForcedRemoteSignOut:
 						{
 							var args = eventObject as RemoteDesktopSignOutRequestMessage;
 							if (args != null)
@@ -202,7 +202,7 @@ namespace albeBex.Remote
 							}
 						}
 						break;
-					case ENotificationType.CloudRemoteTeamSpaceUpdated:
+					case ENotificationType.CloudUpdateRemoteTeamSpace:
 						{
 							var guid = eventObject as string;
 							// A null or empty guid means the team space was removed; it is still
