@@ -328,7 +328,14 @@ public static class VsLogger
         {
             if (caps.logToConsole)
             {
-                Console.WriteLine(line);
+                try
+                {
+                    Console.WriteLine(line);
+                }
+                catch (Exception)
+                {
+                    // the console is gone at process exit (Mono closes it before finalizers log)
+                }
             }
             if (caps.logToFile && !string.IsNullOrEmpty(caps.logDirectory) && !logFileClosedForGood)
             {
