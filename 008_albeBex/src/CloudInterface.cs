@@ -14,6 +14,12 @@ namespace albeBex
 
     public class CloudInterface : ICloudAPI
     {
+        public enum ECloudType
+        {
+            OLD_CLOUD,
+            NEW_CLOUD
+        }
+
         private const string LOGTAG = "ICloudAPI";
 
         private const int MILLISECONDS_WAIT_FOR_SIGNIN_RESPONSE = 45000;
@@ -121,7 +127,7 @@ namespace albeBex
 
         /// <summary>
         /// SignInHelper only records the parameters and flags a request. The pump thread sends it
-        /// on its next tick, and the outcome arrives later as SIGN_IN_RESPONSE.
+        /// on its next tick, and the outcome arrives later as CloudSignInAPI.
         /// </summary>
         private EErrorCode SignInHelper(string email, string guid, string vwaasDomain, string singleSignOnCode, string singleSignOnState, bool startSignalR, bool fTryOneTime, bool fKeepSignedInOnFailure, bool sendMfaEmail, EHeadsetType headsetType, ReleaseChannel releaseChannel)
         {
@@ -427,7 +433,7 @@ namespace albeBex
                 callerCallbackId
             );
             // When the caller asked to stay signed in, an expired token queues a fresh sign-in for
-            // the pump thread. Otherwise only AUTH_EXPIRED is reported.
+            // the pump thread. Otherwise only CloudOauthTokenExpired is reported.
             if (_fKeepSignedInOnFailure)
             {
                 signInState = ESignInState.REQUESTED;
