@@ -61,7 +61,9 @@ namespace albeBex.Platform
 
         private bool isOpen = false;
         private int requestCount = 0;
-        private readonly Dictionary<uint, uint> streams = new Dictionary<uint, uint>();     // streaming desktop appGuid -> last frameId
+        private readonly HashSet<uint> streams = new HashSet<uint>();                       // streaming desktop appGuids
+        private const uint MaxFramesNotAcknowledged = 30;   // a remote client acknowledges every 10th frameId (NetworkReceivedFrameInfo)
+        private uint frameId = 0;
         private bool streamsPaused = false;
         private readonly int frameIntervalMs;
         private long nextFrameMs = 0;
@@ -216,8 +218,8 @@ namespace albeBex.Platform
             html += string.Format("Client Capabilities:<blockquote>{0}</blockquote>Client Static Settings:<blockquote>{1}</blockquote>", clientCaps.ToHtml(), clientStaticSettings);
             lock (streams)
             {
-                html += string.Format("streams (appGuid: last frameId): {0}, paused: {1}, frameIntervalMs: {2}, lastFrameIdReceived: {3}<br>",
-                    string.Join(", ", streams.Select(s => string.Format("0x{0:X}: {1}", s.Key, s.Value))), streamsPaused, frameIntervalMs, lastFrameIdReceived);
+                html += string.Format("streams: {0}, paused: {1}, frameIntervalMs: {2}, frameId: {3}, lastFrameIdReceived: {4}<br>",
+                    string.Join(", ", streams.Select(s => string.Format("0x{0:X}", s))), streamsPaused, frameIntervalMs, frameId, lastFrameIdReceived);
             }
             html += string.Format("mouseEvents: {0}, mousePassthru: {1}, keyboardEvents: {2}, keyboardPassthru: {3}, mouseTrails: {4}, metricsIntervalMs: {5}<br>",
                 mouseEventsEnabled, mousePassthruEnabled, keyboardEventsEnabled, keyboardPassthruEnabled, mouseTrailsEnabled, metricsIntervalMs);
@@ -276,10 +278,11 @@ namespace albeBex.Platform
 
         private void SendFrames()
         {
-            if (streamsPaused) return;
+            // A remote client that stopped acknowledging gets no more frames until it catches up.
+            if (streamsPaused || (isOnRemoteServer && frameId - lastFrameIdReceived >= MaxFramesNotAcknowledged)) return;
             lock (streams)
             {
-                foreach (uint appGuid in streams.Keys.ToList())
+                foreach (uint appGuid in streams)
                 {
                     int width, height;
                     IntPtr frame = AlbeBexDLL.DesktopCaptureFrame((int)appGuid, out width, out height);
@@ -287,8 +290,7 @@ namespace albeBex.Platform
                     byte[] pixels = new byte[width * height * 4];
                     Marshal.Copy(frame, pixels, 0, pixels.Length);
                     AlbeBexDLL.MemoryRelease(frame, true);
-                    uint frameId = ++streams[appGuid];
-                    eventManager.QueueEvent(ENotificationType.ImageData, EErrorCode.Success, new ImageData(appGuid, frameId, uint.MaxValue, 0, 0, width, height,
+                    eventManager.QueueEvent(ENotificationType.ImageData, EErrorCode.Success, new ImageData(appGuid, ++frameId, uint.MaxValue, 0, 0, width, height,
                         EImageType.NewFrame, EImageEncoding.RAW, EPixelFormat.BGRA, 4, 0, false, false, true, true, pixels.Length, true, pixels, IntPtr.Zero, false), 0);
                 }
             }
@@ -404,11 +406,11 @@ namespace albeBex.Platform
                                 Answer(request, EErrorCode.AppNotFound);
                             else if (!AlbeBexDLL.GetDisplayCapabilities((int)r.appGuid, out x, out y, out width, out height, out dpi, out isPrimary))
                                 Answer(request, EErrorCode.DisplayIndexInvalid);
-                            else if (streams.ContainsKey(r.appGuid))
+                            else if (streams.Contains(r.appGuid))
                                 Answer(request, EErrorCode.AppAlreadyStreaming);
                             else
                             {
-                                lock (streams) streams[r.appGuid] = 0;
+                                lock (streams) streams.Add(r.appGuid);
                                 Answer(request, EErrorCode.Success);
                                 SendEventToClient(ENotificationType.StreamStartEvent, EErrorCode.Success, new StreamStartEvent(r.appGuid, (int)r.appGuid, x, y, width, height), request.requestId, true);
                             }
@@ -416,7 +418,7 @@ namespace albeBex.Platform
                         break;
                     case EMessageType.StreamUpdate:
                         // A desktop keeps its display's size, so there is nothing to change.
-                        Answer(request, streams.ContainsKey(((MessageData.StreamUpdate)data).appGuid) ? EErrorCode.Success : EErrorCode.AppNotStreaming);
+                        Answer(request, streams.Contains(((MessageData.StreamUpdate)data).appGuid) ? EErrorCode.Success : EErrorCode.AppNotStreaming);
                         break;
                     case EMessageType.StreamStop:
                         lock (streams)

@@ -78,6 +78,19 @@ namespace albeBex.Tests
         }
 
         [Fact]
+        public void FramesWaitForTheClientsAcknowledgement()
+        {
+            Send(MessageData.StreamStart.Build(8, 0, 1.0, 1.0));
+            Expect(ENotificationType.StreamStartAPI, 8);
+            uint last = 0;
+            while (last < 100 && events.TryTake(out var e, 1000))
+                if (e.type == ENotificationType.ImageData) last = ((ImageData)e.data).frameId;
+            Assert.Equal(30u, last);    // none acknowledged: 30 frames, then no more
+            Send(MessageData.NetworkReceivedFrameInfo.Build(0, 30, uint.MaxValue));
+            Assert.Equal(31u, ((ImageData)Expect(ENotificationType.ImageData, 0).data).frameId);
+        }
+
+        [Fact]
         public void MouseMoveIsGivenBackByGetLastMousePosition()
         {
             Send(MessageData.MouseSetPosition.Build(6, 0, 321, 123));
