@@ -22,7 +22,7 @@ namespace albeBex.Tests
         public string Output { get { lock (output) return string.Join("\n", output); } }
 
         /// <summary>Writes the server's configuration through the example's tray part.</summary>
-        public string Configure(bool disabled = false) => Tray($"configure {Email} {Guid.NewGuid()} Desk localhost:44300" + (disabled ? " disabled" : ""));
+        public string Configure(bool disabled = false) => Tray($"configure {Email} {Guid.NewGuid()} Desk {SignedInCloud.Host}" + (disabled ? " disabled" : ""));
 
         public string Tray(string command) => ProgramRunner.Run(Example, "tray " + command, Registry).output;
 
