@@ -639,7 +639,7 @@ namespace albeBex
                         onFinished: success =>
                         {
                             // The disconnect result is always reported with request id 0; the
-                            // caller's request id is only echoed through MayDisconnectResult, and
+                            // caller's request id is only echoed through WebRtcDisconnectAPI, and
                             // only for manual disconnects.
                             InvokeEventCallback(EErrorCode.Success,
                                 ENotificationType.WebRtcDisconnected,
@@ -673,9 +673,9 @@ namespace albeBex
         /// <summary>
         /// Sends a message to the remote/client. This will invoke MessageReceivedDelegate on the recepient & return 
         /// a Success on the caller. The int is the request_id that the Caller wants to return with when this message 
-        /// is delivered.  This will get sent back on a VsMessageDelivered_t
+        /// is delivered.  This will get sent back on a WebRtcMessageSentAPI
         /// </summary>
-        /// <returns>[Pending] if the message was queued. [GeneralFailure] Otherwise</returns>
+        /// <returns>[RequestQueued] if the message was queued, [NotConnected] before joining, [WebRtcInternalError] otherwise</returns>
         EErrorCode IWebRtcAPI.SendMessage(
             ELiveSwitchClientProcessType processToSendTo,
             Messages.EMessageType messageType,

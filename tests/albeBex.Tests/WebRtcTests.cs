@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Text;
+using Xunit;
+
+namespace albeBex.Tests
+{
+    /// <summary>WebRTC sessions between two processes (tests/WebRtcPeer), through the cloud and LiveSwitch stand-ins.</summary>
+    public class WebRtcTests
+    {
+        /// <summary>One end of a session: a WebRtcPeer process, its printed lines and its command input.</summary>
+        sealed class Peer : IDisposable
+        {
+            static readonly string Exe = ProgramRunner.ExePath("tests/WebRtcPeer", "WebRtcPeer.exe");
+            readonly Process process;
+            readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+            readonly StringBuilder seen = new StringBuilder();
+
+            public Peer(params string[] args)
+            {
+                var info = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args))
+                {
+                    UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                };
+                process = Process.Start(info);
+                process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+            }
+
+            public void Send(string command) => process.StandardInput.WriteLine(command);
+
+            /// <summary>Waits up to 30 s for the line, skipping the others.</summary>
+            public void Expect(string line)
+            {
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (lines.TryTake(out var next, TimeSpan.FromTicks(Math.Max(0, (until - DateTime.UtcNow).Ticks))))
+                {
+                    seen.AppendLine(next);
+                    if (next == line) return;
+                }
+                Assert.Fail("no line \"" + line + "\" in:\n" + seen);
+            }
+
+            public void Dispose()
+            {
+                process.StandardInput.Close();
+                if (!process.WaitForExit(10000)) process.Kill();
+            }
+        }
+
+        static string NewEmail() => "webrtc-" + Guid.NewGuid().ToString("N") + "@example.com";
+
+        [Fact]
+        public void ServerOffersToClientAndBothExchangeMessagesVideoAndAudioUntilOneDisconnects()
+        {
+            string email = NewEmail(), channel = Guid.NewGuid().ToString();
+            using (var server = new Peer("server", email, SignedInCloud.Host, channel))
+            using (var client = new Peer("client", email, SignedInCloud.Host, channel))
+            {
+                server.Expect("WebRtcDataStreamOpen Success Client");
+                client.Expect("WebRtcDataStreamOpen Success RemoteServerWindowsUserMode");
+
+                server.Send("send ClientEvent 7 {\"a\":1} 010203");
+                client.Expect("message ClientEvent 7 {\"a\":1} 010203");
+                client.Send("send ClientCapabilities 8 {\"b\":2} FF");
+                server.Expect("message ClientCapabilities 8 {\"b\":2} FF");
+
+                server.Send("video 64 48");
+                client.Expect("video 64x48");
+                client.Send("audio 960"); // 20 ms of 48 kHz mono, which reaches the virtual microphone as 48 kHz stereo
+                server.Expect("microphone 48000 2 3840");
+
+                client.Send("disconnect");
+                client.Expect("WebRtcDisconnectAPI Success ");
+                server.Expect("WebRtcDisconnected Success DataStreamFailed");
+            }
+        }
+
+        [Fact]
+        public void ConnectWithAJoinTokenTheGatewayRefusesReportsTheChannelCouldNotBeJoined()
+        {
+            using (var client = new Peer("client", NewEmail(), SignedInCloud.Host, Guid.NewGuid().ToString(), "not.signed"))
+                client.Expect("WebRtcConnectAPI WebRtcInternalError CouldNotJoinLiveSwitchChannel");
+        }
+    }
+}
