@@ -6,7 +6,7 @@ using static albeBex.SignalRPeerToPeerMessaging;
 
 // Test helper: a second cloud caller. Signs in with the email args[0] to the domain args[1], prints the
 // sign-in and SignalR events, and answers each detection request with a detection response, sent to the
-// requester's connection id, that names the sender it saw. Runs until its input closes.
+// requester's connection id, that names the sender it saw. Sends what its input lines ask (below) until the input closes.
 static class Program
 {
     static void Main(string[] args)
@@ -30,7 +30,15 @@ static class Program
             }
         });
         cloud.SignIn(args[0], Guid.NewGuid().ToString(), args[1], true, true, false, null, null, false);
-        Console.In.ReadToEnd();
+        // what the cloud sends the user's remote computer: a forced sign-out, or the team space to join (none: leave it)
+        for (string line; (line = Console.ReadLine()) != null;)
+        {
+            string[] w = line.Split(' ');
+            if (w[0] == "signout")
+                cloud.SendToEmailAddress(new RemoteDesktopSignOutRequestMessage(false), args[0]);
+            else if (w[0] == "teamspace")
+                cloud.SendToEmailAddress(new RemoteTeamSpaceAutoJoinMessage { teamSpaceGuid = w.Length > 1 ? w[1] : null }, args[0]);
+        }
         cloud.Close();
         Environment.Exit(0);
     }

@@ -126,6 +126,39 @@ namespace albeBex.Tests
         }
 
         [Fact]
+        public void FollowsTheCloudsTeamSpaceAndSignOut()
+        {
+            using (var server = new RemoteServer())
+            {
+                server.Configure();
+                server.Start();
+                Assert.True(server.WaitFor("-> StateWaitClientInitiate"), server.Output);
+                using (var cloud = new CloudPeer(server.Email))
+                {
+                    cloud.Line("CloudSignalRStarted");
+                    // R16: the team space to join is saved, broadcast, and its meeting joined; removing it leaves
+                    cloud.Send("teamspace 6d3e9c1a-team");
+                    Assert.True(server.WaitFor("Joined team space meeting"), server.Output);
+                    Assert.Matches("TeamSpace set.[^$]*Sending connection info", server.Output);
+                    cloud.Send("teamspace");
+                    Assert.True(server.WaitFor("Leaving team space meeting"), server.Output);
+                    Assert.True(server.WaitFor("StateTeamSpace -> StateWaitConfig"), server.Output);
+                    Assert.True(server.WaitFor("-> StateWaitClientInitiate", 10), server.Output);
+
+                    // R13: a sign-out forced by the cloud reaches the tray
+                    string tray = null;
+                    var listen = new Thread(() => tray = server.Tray("listen 8"));
+                    listen.Start();
+                    Thread.Sleep(3000);
+                    cloud.Send("signout");
+                    listen.Join();
+                    Assert.Contains("ManagerClientForcedSignOut Success", tray);
+                    Assert.True(server.WaitFor("-> StateWaitConfig"), server.Output);
+                }
+            }
+        }
+
+        [Fact]
         public void StopsWhenNoLongerOnTheActiveSession()
         {
             using (var server = new RemoteServer())
