@@ -3,8 +3,9 @@
 # LiveSwitch gateway (stubs/LiveSwitchGateway), both on 127.0.0.1.
 #   stubs/standins.sh start   builds them, makes the certificate, starts both in the background
 #   stubs/standins.sh stop
-# Ports: CLOUD_PORT (HTTPS, default 44300), GATEWAY_PORT (default 44380). The programs reach the cloud
-# through the registry value `domain` = localhost:$CLOUD_PORT.
+# Ports: CLOUD_PORT (HTTPS, default 44300), GATEWAY_PORT (default 44380); the cloud also takes 443 for the legacy hosts
+# (meeting.example and the like), which this script adds to /etc/hosts. The programs reach the cloud through the registry
+# value `domain` = localhost:$CLOUD_PORT.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 run="$here/.run"
@@ -52,7 +53,10 @@ start() {
     cp "$run/cloud.crt" "$trusted" || { echo "run as root: the certificate goes into the machine's trust store" >&2; exit 1; }
     update-ca-certificates >/dev/null 2>&1
   fi
-  # START: the cloud (stubs/CloudServer), https://localhost:$CLOUD_PORT on 127.0.0.1
+  # LEGACY HOSTS: the code's legacy password login calls https://meeting.example (no port, so 443) and names
+  # message.example and sso.example; this machine's hosts file points them at 127.0.0.1, where the cloud also listens on 443
+  grep -qw "meeting.example" /etc/hosts || echo "127.0.0.1 meeting.example message.example sso.example" >> /etc/hosts
+  # START: the cloud (stubs/CloudServer), https://localhost:$CLOUD_PORT (and :443) on 127.0.0.1
   dotnet build "$here/CloudServer/CloudServer.csproj" -c Release -o "$run/cloud" -nologo -v q >"$run/cloud.build.log" 2>&1 \
     || { cat "$run/cloud.build.log" >&2; exit 1; }
   CLOUD_CERT="$run/cloud.crt" CLOUD_KEY="$run/cloud.key" DOWNLOADS_DIR="${DOWNLOADS_DIR:-$run/downloads}" \

@@ -55,7 +55,7 @@ public class CloudHub : Hub
                 Connections.Values.Where(c => to.Contains(c.Email, StringComparer.OrdinalIgnoreCase)),
             SendType.SEND_TO_SIGNALR_CONNECTION_ID => Connections.Values.Where(c => to.Contains(c.Id)),
             SendType.BROADCAST_TO_ALL => Connections.Values,
-            // Teams, meetings and directories are not kept by this stand-in: nobody to deliver to.
+            // Teams are not kept by this stand-in, and no job sends to a meeting or a directory: nobody to deliver to.
             _ => Enumerable.Empty<Connection>(),
         };
         var ids = targets.Select(c => c.Id).ToList();

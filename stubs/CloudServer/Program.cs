@@ -1,6 +1,8 @@
 // Stand-in for the product's cloud service, which can't be had: sign-in (domain providers, OIDC discovery, token
 // endpoint), the REST calls the programs make, the SignalR hub and a downloads folder, all on
-// https://127.0.0.1:$CLOUD_PORT (default 44300) with the certificate that stubs/standins.sh makes.
+// https://127.0.0.1:$CLOUD_PORT (default 44300) with the certificate that stubs/standins.sh makes, and on 127.0.0.1:443 for
+// the legacy hosts the code names without a port (https://meeting.example, which stubs/standins.sh points here).
+// The client classes' calls are in ClientApi.cs.
 // Environment: CLOUD_PORT, CLOUD_CERT / CLOUD_KEY (PEM files), GATEWAY_PORT (default 44380), LIVESWITCH_APPLICATION_ID,
 // LIVESWITCH_SHARED_SECRET, DOWNLOADS_DIR, CLOUD_TOKEN_SECONDS (access token lifetime, default 3600),
 // CLOUD_CLIENT_ID / CLOUD_CLIENT_SECRET (the OAuth client, default the code's YOUR_CLIENT_ID / YOUR_CLIENT_SECRET).
@@ -31,7 +33,11 @@ long lastMetricsId = 0;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
-builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert)));
+builder.WebHost.ConfigureKestrel(k =>
+{
+    k.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert));
+    k.Listen(IPAddress.Loopback, 443, l => l.UseHttps(cert));
+});
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
 builder.Services.AddSignalR(o =>
 {
@@ -53,11 +59,13 @@ app.UseStaticFiles(new StaticFileOptions
     ServeUnknownFileTypes = true, DefaultContentType = "application/octet-stream",
 });
 
-// Bearer check for the REST API and the hub (header, or access_token in the query); identity calls are open.
+// Bearer check for the REST API and the hub (header, or access_token in the query); identity calls, the legacy token
+// endpoint and registration are open.
+var open = new[] { "/api/v1.3/identity/", "/api/v1.3/oauth2/token", "/api/v1.3/account/register" };
 app.Use(async (c, next) =>
 {
     var path = c.Request.Path.Value ?? "";
-    if (path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase) && !path.StartsWith("/api/v1.3/identity/", StringComparison.OrdinalIgnoreCase))
+    if (path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase) && !open.Any(o => path.StartsWith(o, StringComparison.OrdinalIgnoreCase)))
     {
         var auth = c.Request.Headers.Authorization.ToString();
         var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : c.Request.Query["access_token"].ToString();
@@ -104,8 +112,9 @@ app.MapGet("/.well-known/openid-configuration/jwks", () =>
     return Json(new { keys = new[] { new { kty = "RSA", use = "sig", alg = "RS256", kid, e = Tokens.B64Url(p.Exponent), n = Tokens.B64Url(p.Modulus) } } });
 });
 
-// Sign-in step 3: the token endpoint (email grant for sign-in, refresh grant later).
-app.MapPost("/connect/token", async (HttpContext c) =>
+// Sign-in step 3: the token endpoint (email grant for sign-in, refresh grant later); also the legacy endpoint of the
+// password login on the REST root.
+var token = async (HttpContext c) =>
 {
     var form = c.Request.HasFormContentType ? await c.Request.ReadFormAsync() : FormCollection.Empty;
     string id = form["client_id"], secret = form["client_secret"];
@@ -126,7 +135,11 @@ app.MapPost("/connect/token", async (HttpContext c) =>
         if (email == "") return OAuthError(400, "invalid_request", "email required");
         if (device == "") return OAuthError(400, "invalid_request", "device_guid required");
         s = Tokens.SignIn(email, device, form["scope"].ToString());
-        roles.TryAdd(email, new List<string> { "User" });
+    }
+    else if (grant == "password")
+    {
+        if (!ClientApi.CheckPassword(form["username"], form["password"])) return OAuthError(400, "invalid_grant", "wrong email or password");
+        s = Tokens.SignIn(form["username"], form["device_guid"], "");
     }
     else if (grant == "refresh_token")
     {
@@ -135,14 +148,18 @@ app.MapPost("/connect/token", async (HttpContext c) =>
     }
     else return OAuthError(400, "unsupported_grant_type", $"grant_type '{grant}' not supported");
 
+    roles.TryAdd(s.Email, new List<string> { "User" });
+    ClientApi.UserOf(s.Email).LastLogin = DateTimeOffset.Now;
     Console.WriteLine($"token {grant} {s.Email} device={s.DeviceId} sid={s.Sid} domain={form["domain"]}");
     c.Response.Headers.CacheControl = "no-store";
     return Json(new
     {
-        access_token = s.AccessToken, token_type = "Bearer", expires_in = Tokens.Lifetime, refresh_token = s.RefreshToken,
-        scope = s.Scope, username = s.Email, sid = s.Sid.ToString(),
+        ok = true, access_token = s.AccessToken, token_type = "Bearer", expires_in = Tokens.Lifetime, refresh_token = s.RefreshToken,
+        scope = s.Scope, username = s.Email, sid = s.Sid.ToString(), login_session_id = s.Sid.ToString(),
     });
-});
+};
+app.MapPost("/connect/token", token);
+app.MapPost("/api/v1.3/oauth2/token", token);
 
 // REST calls of the programs (all Bearer-checked above).
 app.MapGet("/api/v1.3/account/getuserroles", (HttpContext c) =>
@@ -180,6 +197,8 @@ app.MapPost("/api/v1.3/liveswitch/generateclientregistertoken", (HttpContext c, 
     Json(LiveSwitchTokens.Issue("register", Caller(c), body)));
 app.MapPost("/api/v1.3/liveswitch/generateclientjointoken", (HttpContext c, JsonElement body) =>
     Json(LiveSwitchTokens.Issue("join", Caller(c), body)));
+
+ClientApi.Map(app, roles);
 
 app.MapHub<CloudHub>("/api/v1.3/signalr/server", o => o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents);
 
