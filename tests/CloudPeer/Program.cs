@@ -1,12 +1,15 @@
 using System;
 using albeBex;
+using albeBex.MeetingNetworking.Clients;
+using albeBex.MeetingNetworking.Models;
 using albeBex.MeetingNetworking.ServiceBus;
 using static albeBex.ClientDataTypes;
 using static albeBex.SignalRPeerToPeerMessaging;
 
 // Test helper: a second cloud caller. Signs in with the email args[0] to the domain args[1], prints the
 // sign-in and SignalR events, and answers each detection request with a detection response, sent to the
-// requester's connection id, that names the sender it saw. Runs until its input closes.
+// requester's connection id, that names the sender it saw. Prints the meeting notifications it gets; an input line
+// "join SESSION" joins that meeting (shared files then come in through UpdateSharedFile). Runs until its input closes.
 static class Program
 {
     static void Main(string[] args)
@@ -29,8 +32,12 @@ static class Program
                 cloud.SendToConnectionId(new RemoteDesktopDetectionResponse(new RemoteConnectionInfo { friendlyName = from.User.EmailAddress }), request.signalRConnectionId);
             }
         });
+        MeetingStateNotify.Subscribe((sender, e) => { var m = (MeetingStateModel)e; Console.WriteLine($"meeting {m.state} {m.email} {m.sessionId}"); });
+        MeetingSharedFileStateNotify.Subscribe((sender, e) => { var m = (MeetingSharedFileStateModel)e; Console.WriteLine($"shared {m.email} {m.url}"); });
         cloud.SignIn(args[0], Guid.NewGuid().ToString(), args[1], true, true, false, null, null, false);
-        Console.In.ReadToEnd();
+        for (string line; (line = Console.ReadLine()) != null;)
+            if (line.StartsWith("join "))
+                MeetingApi.Join(new MeetingJoinRequest { session_id = line.Substring(5), state = "HeadsetConnected" }, result => Console.WriteLine($"joined {result.ok} {result.session_id}"));
         cloud.Close();
         Environment.Exit(0);
     }

@@ -25,10 +25,19 @@ namespace albeBex.Tests
         public SignedInCloud()
         {
             Cloud.Open("CloudTests", (error, type, data, callerId, requestId) => events.Add((error, type, data)), 0);
+            SignIn();
+        }
+
+        /// <summary>Signs in (again, once signed out) and keeps the signed-in and SignalR-connected events, which may come in either order.</summary>
+        public void SignIn()
+        {
+            SignInEvents.Clear();
             Cloud.SignIn(Email, Guid.NewGuid().ToString(), Host, true, true, false, null, null, false);
-            while (SignInEvents.LastOrDefault().type != ENotificationType.CloudSignalRStarted)
+            while (SignInEvents.Select(e => e.type).Distinct().Count() < 2)
                 SignInEvents.Add(Next(ENotificationType.CloudSignInAPI, ENotificationType.CloudSignalRStarted));
         }
+
+        public (EErrorCode error, ENotificationType type, object data) SignInEvent(ENotificationType type) => SignInEvents.Single(e => e.type == type);
 
         public void Dispose() => Cloud.Close();
 
@@ -70,6 +79,9 @@ namespace albeBex.Tests
             process.BeginOutputReadLine();
         }
 
+        /// <summary>A command line to the peer.</summary>
+        public void Send(string line) => process.StandardInput.WriteLine(line);
+
         /// <summary>The next line the peer prints that starts with prefix (its log lines are passed over).</summary>
         public string Line(string prefix)
         {
@@ -85,7 +97,7 @@ namespace albeBex.Tests
         }
     }
 
-    public class CloudTests : IClassFixture<SignedInCloud>
+    public partial class CloudTests : IClassFixture<SignedInCloud>
     {
         readonly SignedInCloud signedIn;
         ICloudAPI Cloud => signedIn.Cloud;
@@ -93,12 +105,14 @@ namespace albeBex.Tests
         public CloudTests(SignedInCloud signedIn) { this.signedIn = signedIn; }
 
         [Fact]
-        public void SignInGivesSignedInThenSignalRConnectedAndTheRolesFollow()
+        public void SignInGivesSignedInAndSignalRConnectedAndTheRolesFollow()
         {
-            Assert.Equal(new[] { ENotificationType.CloudSignInAPI, ENotificationType.CloudSignalRStarted }, signedIn.SignInEvents.Select(e => e.type).ToArray());
-            Assert.Equal((EErrorCode.Success, (object)Cloud.GetLoginSessionId()), (signedIn.SignInEvents[0].error, signedIn.SignInEvents[0].data));
+            Assert.Equal(2, signedIn.SignInEvents.Count);
+            var signIn = signedIn.SignInEvent(ENotificationType.CloudSignInAPI);
+            Assert.Equal((EErrorCode.Success, (object)Cloud.GetLoginSessionId()), (signIn.error, signIn.data));
             Assert.True(long.TryParse(Cloud.GetLoginSessionId(), out _));
-            Assert.Equal((EErrorCode.Success, (object)Cloud.GetSignalRConnectionId()), (signedIn.SignInEvents[1].error, signedIn.SignInEvents[1].data));
+            var signalR = signedIn.SignInEvent(ENotificationType.CloudSignalRStarted);
+            Assert.Equal((EErrorCode.Success, (object)Cloud.GetSignalRConnectionId()), (signalR.error, signalR.data));
             Assert.NotEmpty(Cloud.GetSignalRConnectionId());
 
             SignedInCloud.Hook("/_test/roles?email=" + signedIn.Email, "[\"User\",\"Staff\",\"betateam\"]");

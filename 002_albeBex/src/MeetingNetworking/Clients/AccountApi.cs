@@ -493,8 +493,7 @@ namespace albeBex.MeetingNetworking.Clients
             Action<AddRolesResult> callback,
             object customData = null)
         {
-            // Sent with no content type, unlike the JSON-encoded POSTs above.
-            HttpContextType httpContextType = HttpContextType.NONE;
+            HttpContextType httpContextType = HttpContextType.APP_JSON;
             albeBexHttp.RequestApiCall("api/v1.3/account/addroles", HttpMethod.POST, httpContextType, HttpAuthType.BEARER, model, callback, customData);
         }
         public static void RemoveRoles(
@@ -502,7 +501,7 @@ namespace albeBex.MeetingNetworking.Clients
             Action<RemoveRolesResult> callback,
             object customData = null)
         {
-            HttpContextType httpContextType = HttpContextType.NONE;
+            HttpContextType httpContextType = HttpContextType.APP_JSON;
             albeBexHttp.RequestApiCall("api/v1.3/account/removeroles", HttpMethod.POST, httpContextType, HttpAuthType.BEARER, model, callback, customData);
         }
 

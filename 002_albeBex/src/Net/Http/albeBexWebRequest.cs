@@ -801,6 +801,8 @@ namespace albeBex.Net.Http
                 if (count == 0 || (req._bytesRead >= req._contentLength))
                 {
                     req._apiResult = new DownloadFileResult { ok = true, file_path = req._downloadFilePath, file_length = req._bytesRead, rate_kbper_second = req._downloadRateKBPerSecond };
+                    // the file is closed before the caller hears that it is complete
+                    req.Dispose();
                     QueueRequestSuccess(req);
                 }
                 else
@@ -1156,7 +1158,7 @@ namespace albeBex.Net.Http
 
                                             if (fileinfo.Exists)
                                             {
-                                                filename = fileinfo.Name;
+                                                filename = model.filename ?? fileinfo.Name;
                                                 mimetype = model.file_mime_type;
                                                 discription = model.file_discription;
                                                 ok = true;
@@ -1494,7 +1496,7 @@ namespace albeBex.Net.Http
                 {
                     return;
                 }
-                filename = fileinfo.Name;
+                filename = model.filename ?? fileinfo.Name;
                 mimetype = model.file_mime_type;
                 discription = model.file_discription;
                 filelength = fileinfo.Length;

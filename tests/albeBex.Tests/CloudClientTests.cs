@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using albeBex.MeetingNetworking.Clients;
+using albeBex.MeetingNetworking.Models;
+using Xunit;
+using static albeBex.ClientDataTypes;
+
+namespace albeBex.Tests
+{
+    /// <summary>The headset app's client classes (AccountApi, DirectoryApi, MeetMeApi, MeetingApi, FileApi) against the cloud stand-in.</summary>
+    public partial class CloudTests
+    {
+        /// <summary>Starts a call and waits for the result its callback gets.</summary>
+        static T Call<T>(Action<Action<T>> call) where T : ResultApiModel
+        {
+            var result = new TaskCompletionSource<T>();
+            call(r => result.TrySetResult(r));
+            Assert.True(result.Task.Wait(30000), "no result");
+            return result.Task.Result;
+        }
+
+        /// <summary>Registers a new user named first (last name Tester) with that password; gives the email.</summary>
+        static string Register(string first, string password = "secret")
+        {
+            string email = first.ToLowerInvariant() + "-" + Guid.NewGuid().ToString("N") + "@example.com";
+            var registered = Call<RegisterUserResult>(cb => AccountApi.RegisterUser(new RegisterUserRequest { email = email, password = password, confirm_password = password, first_name = first, last_name = "Tester" }, cb));
+            Assert.Equal((true, first + " Tester"), (registered.ok, registered.display_name));
+            return email;
+        }
+
+        [Fact]
+        public void AccountDataPrivacyAndPinOfTheSignedInUser()
+        {
+            // public and private data: add, modify, delete, get
+            var kinds = new (Action<AddOrModifyUserDataRequest, Action<AddOrModifyUserDataResult>, object> add, Action<DeleteUserDataRequest, Action<DeleteUserDataResult>, object> delete, Action<GetUserDataRequest, Action<GetUserDataResult>, object> get)[]
+            {
+                (AccountApi.AddOrModifyUserPublicData, AccountApi.DeleteUserPublicData, AccountApi.GetUserPublicData),
+                (AccountApi.AddOrModifyUserPrivateData, AccountApi.DeleteUserPrivateData, AccountApi.GetUserPrivateData),
+            };
+            foreach (var (add, delete, get) in kinds)
+            {
+                var first = Call<AddOrModifyUserDataResult>(cb => add(new AddOrModifyUserDataRequest { group_name = "game", key_value = new Dictionary<string, string> { ["level"] = "3", ["color"] = "red" } }, cb, null));
+                var second = Call<AddOrModifyUserDataResult>(cb => add(new AddOrModifyUserDataRequest { group_name = "game", key_value = new Dictionary<string, string> { ["level"] = "4" } }, cb, null));
+                Assert.Equal((2, 0, 0, 1), (first.added_count, first.modified_count, second.added_count, second.modified_count));
+                Assert.Equal(1, Call<DeleteUserDataResult>(cb => delete(new DeleteUserDataRequest { group_name = "game", keys = new List<string> { "color", "size" } }, cb, null)).deleted_count);
+                var got = Call<GetUserDataResult>(cb => get(new GetUserDataRequest { email = signedIn.Email, group_name = "game" }, cb, null));
+                Assert.Equal((true, signedIn.Email), (got.ok, got.email));
+                Assert.Equal(new Dictionary<string, string> { ["level"] = "4" }, got.key_value);
+            }
+
+            string key = "motd-" + Guid.NewGuid().ToString("N");
+            Assert.Equal(1, Call<AddOrModifyGlobalDataResult>(cb => AccountApi.AddOrModifyGlobalData(new AddOrModifyGlobalDataRequest { key_value = new Dictionary<string, string> { [key] = "hello" } }, cb)).added_count);
+            Assert.Equal("hello", Call<GetGlobalDataResult>(cb => AccountApi.GetGlobalData(new GetGlobalDataRequest { keys = new List<string> { key } }, cb)).key_value[key]);
+            Assert.Equal(1, Call<DeleteGlobalDataResult>(cb => AccountApi.DeleteGlobalData(new DeleteGlobalDataRequest { keys = new List<string> { key } }, cb)).deleted_count);
+            Assert.Empty(Call<GetGlobalDataResult>(cb => AccountApi.GetGlobalData(new GetGlobalDataRequest { keys = new List<string> { key } }, cb)).key_value);
+
+            Assert.True(Call<SearchabilityPrivacyResult>(cb => AccountApi.SetSearchabilityPrivacy(new SearchabilityPrivacyRequest { searchability_privacy = 1 }, cb)).ok);
+            Assert.True(Call<PresencePrivacyResult>(cb => AccountApi.SetPresencePrivacy(new PresencePrivacyRequest { presence_privacy = 2 }, cb)).ok);
+            var info = Call<RegisterUserInfoResult>(cb => AccountApi.GetUserInfo(cb));
+            Assert.Equal((true, signedIn.Email, 1, 2), (info.ok, info.email, info.searchability_privacy, info.presence_privacy));
+
+            // a PIN is set, then changing it needs the current one
+            Func<int> pinState = () => Call<GetLoginPinStateResult>(cb => AccountApi.GetLoginPinState(new GetLoginPinStateRequest(), cb)).pin_state;
+            Assert.Equal(0, pinState());
+            Assert.True(Call<ChangeLoginPinOptionResult>(cb => AccountApi.ChangeLoginPinOption(new ChangeLoginPinOptionRequest { pin_action = 1, new_pin = "1234" }, cb)).ok);
+            Assert.Equal(1, pinState());
+            Assert.False(Call<ChangeLoginPinOptionResult>(cb => AccountApi.ChangeLoginPinOption(new ChangeLoginPinOptionRequest { pin_action = 2, current_pin = "9999" }, cb)).ok);
+            Assert.True(Call<ChangeLoginPinOptionResult>(cb => AccountApi.ChangeLoginPinOption(new ChangeLoginPinOptionRequest { pin_action = 2, current_pin = "1234" }, cb)).ok);
+            Assert.Equal(0, pinState());
+        }
+
+        [Fact]
+        public void ARegisteredUserLogsInWithItsPasswordChangesItsRolesAndLogsOutAfterWhichCallsAreRefused()
+        {
+            string email = Register("Robin", "s3cret");
+            try
+            {
+                // the legacy password login goes to the fixed host https://meeting.example
+                Assert.False(Call<AccessTokenResult>(cb => AccountApi.PasswordLogin(new GrantPasswordTokenRequest { username = email, password = "wrong" }, cb)).ok);
+                var login = Call<AccessTokenResult>(cb => AccountApi.PasswordLogin(new GrantPasswordTokenRequest { username = email, password = "s3cret", device_guid = Guid.NewGuid().ToString() }, cb));
+                Assert.Equal((true, email), (login.ok, login.username));
+                var info = Call<RegisterUserInfoResult>(cb => AccountApi.GetUserInfo(cb));
+                Assert.Equal((email, "Robin Tester"), (info.email, info.display_name));
+                Assert.Equal(new[] { "User" }, info.roles);
+                // another user's private data stays private
+                var other = Call<GetUserDataResult>(cb => AccountApi.GetUserPrivateData(new GetUserDataRequest { email = signedIn.Email, group_name = "game" }, cb));
+                Assert.Equal((false, 403), (other.ok, other.errno));
+
+                Assert.Equal(new[] { "User", "betateam", "Staff" }, Call<RolesResult>(cb => AccountApi.GetAvailableRoles(cb)).roles);
+                var added = Call<AddRolesResult>(cb => AccountApi.AddRoles(new RolesRequest { email = email, roles = new List<string> { "betateam", "Staff" } }, cb));
+                Assert.Equal(new[] { "betateam", "Staff" }, added.roles_added);
+                Assert.Equal(new[] { "User", "betateam", "Staff" }, added.roles);
+                Assert.False(Call<AddRolesResult>(cb => AccountApi.AddRoles(new RolesRequest { email = email, roles = new List<string> { "Owner" } }, cb)).ok);
+                var removed = Call<RemoveRolesResult>(cb => AccountApi.RemoveRoles(new RolesRequest { email = email, roles = new List<string> { "Staff" } }, cb));
+                Assert.Equal(new[] { "Staff" }, removed.roles_removed);
+                Assert.Equal(new[] { "User", "betateam" }, removed.roles);
+
+                Assert.True(Call<DeviceLogoutResult>(cb => AccountApi.DeviceLogout(new DeviceLogoutRequest(), cb)).ok);
+                // signed out: a call that needs a sign-in is not sent, it fails here as unauthorized
+                var refused = Call<RegisterUserInfoResult>(cb => AccountApi.GetUserInfo(cb));
+                Assert.Equal((false, 401, "unauthorized"), (refused.ok, refused.errno, refused.error));
+            }
+            finally
+            {
+                // the other tests' sign-in back
+                Assert.Equal(EErrorCode.RequestQueued, Cloud.QuitApp());
+                signedIn.Next(ENotificationType.CloudQuitAppAPI);
+                signedIn.SignIn();
+            }
+        }
+
+        [Fact]
+        public void DirectoryAddsKnownEmailsFindsGetsAndDeletesThem()
+        {
+            string contact = Register("Kim");
+            var added = Call<AddEmailsToDirectoryResult>(cb => DirectoryApi.AddEmailsToDirectory(new AddEmailsToDirectoryRequest { emails = new List<string> { contact, "nobody-" + Guid.NewGuid().ToString("N") + "@example.com" }, tag = "team" }, cb));
+            Assert.Equal((1, contact, "Kim"), (added.added_count, added.contacts.Single().email, added.contacts.Single().first_name));
+            Assert.Equal(contact, Call<GetDirectoryResult>(cb => DirectoryApi.GetDirectory(new GetDirectoryRequest { tag = "team" }, cb)).contacts.Single().email);
+            Assert.Equal(contact, Call<SearchForEmailResult>(cb => DirectoryApi.SearchForEmail(new SearchForEmailRequest { email = contact }, cb)).contacts.Single().email);
+            Assert.Equal(1, Call<DeleteEmailsFromDirectoryResult>(cb => DirectoryApi.DeleteEmailsFromDirectory(new DeleteEmailsFromDirectoryRequest { emails = new List<string> { contact }, tag = "team" }, cb)).deleted_count);
+            Assert.Empty(Call<GetDirectoryResult>(cb => DirectoryApi.GetDirectory(new GetDirectoryRequest { tag = "team" }, cb)).contacts);
+        }
+
+        [Fact]
+        public void AMeetMeRoomIsCreatedRenamedListedJoinedAndDeleted()
+        {
+            var room = Call<CreateMeetMeRoomResult>(cb => MeetMeApi.CreateRoom(new CreateMeetMeRoomRequest { name = "Stand-up" }, cb));
+            Assert.True(Call<RenameMeetMeRoomResult>(cb => MeetMeApi.RenameRoom(new RenameMeetMeRoomRequest { id = room.id, name = "Retro" }, cb)).ok);
+            Assert.Contains(Call<GetMyMeetMeRoomsResult>(cb => MeetMeApi.GetMyRooms(cb)).rooms, r => r.id == room.id && r.name == "Retro");
+            var joined = Call<JoinMeetMeRoomResult>(cb => MeetMeApi.JoinRoom(new JoinMeetMeRoomRequest { id = room.id }, cb));
+            Assert.NotEmpty(joined.session_id);
+            Assert.Equal(signedIn.Email, joined.attendees.Single().email);
+            Assert.True(Call<DeleteMeetMeRoomResult>(cb => MeetMeApi.DeleteRoom(new DeleteMeetMeRoomRequest { id = room.id }, cb)).ok);
+            Assert.DoesNotContain(Call<GetMyMeetMeRoomsResult>(cb => MeetMeApi.GetMyRooms(cb)).rooms, r => r.id == room.id);
+            Assert.False(Call<JoinMeetMeRoomResult>(cb => MeetMeApi.JoinRoom(new JoinMeetMeRoomRequest { id = room.id }, cb)).ok);
+        }
+
+        [Fact]
+        public void AMeetingsSharedFileReachesTheOtherParticipantWhoDownloadsIt()
+        {
+            string peerEmail = "peer-" + Guid.NewGuid().ToString("N") + "@example.com";
+            using (var peer = new CloudPeer(peerEmail))
+            {
+                Assert.StartsWith("CloudSignalRStarted Success", peer.Line("CloudSignalRStarted"));
+                string session = Call<MeetingCreateResult>(cb => MeetingApi.Create(new MeetingCreateRequest { meeting_name = "review" }, cb)).session_id;
+                Assert.Equal(session, Call<MeetingJoinResult>(cb => MeetingApi.Join(new MeetingJoinRequest { session_id = session, state = "HeadsetConnected" }, cb)).session_id);
+                peer.Send("join " + session);
+                Assert.Equal("joined True " + session, peer.Line("joined"));
+
+                byte[] bytes = Guid.NewGuid().ToByteArray().Concat(Enumerable.Range(0, 70000).Select(i => (byte)i)).ToArray();
+                string file = Path.Combine(Path.GetTempPath(), "shared-" + Guid.NewGuid().ToString("N") + ".bin");
+                File.WriteAllBytes(file, bytes);
+                var uploaded = Call<UploadFileResult>(cb => MeetingApi.UploadSharedFile(new UploadFile { file_pathname = file, state = 1 }, cb));
+                Assert.True(uploaded.ok, uploaded.error);
+                Assert.EndsWith("-" + Path.GetFileName(file), uploaded.url); // the file's own name, not that of the copy made to send it
+                Assert.Equal($"shared {signedIn.Email} {uploaded.url}", peer.Line("shared"));
+                // the peer downloads it into its meeting folder, the same one as here
+                string received = Path.Combine(MeetingApi.DownloadPath, session, Path.GetFileName(uploaded.url));
+                for (int i = 0; i < 100 && !(File.Exists(received) && File.ReadAllBytes(received).SequenceEqual(bytes)); i++) Thread.Sleep(100);
+                Assert.Equal(bytes, File.ReadAllBytes(received));
+
+                Assert.Equal(session, Call<MeetingExitResult>(cb => MeetingApi.Exit(new MeetingExitRequest { session_id = session }, cb)).session_id);
+                Assert.Equal($"meeting 2 {signedIn.Email} {session}", peer.Line("meeting 2"));
+            }
+        }
+
+        [Fact]
+        public void AnUploadedFileDownloadsAsTheSameBytes()
+        {
+            byte[] bytes = Guid.NewGuid().ToByteArray();
+            string file = Path.Combine(Path.GetTempPath(), "upload-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllBytes(file, bytes);
+            var uploaded = Call<UploadFileResult>(cb => FileApi.UploadFile(new UploadFile { file_pathname = file }, cb));
+            Assert.True(uploaded.ok, uploaded.error);
+            string name = Path.GetFileName(uploaded.url);
+            var downloaded = Call<DownloadFileResult>(cb => FileApi.DownloadFile(new DownloadFileByQueryStringRequest { query_string = new Dictionary<string, string> { [FileApi.FILENAME] = name } }, cb));
+            Assert.Equal((true, bytes.Length), (downloaded.ok, (int)downloaded.file_length));
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(FileApi.DownloadPath, name)));
+        }
+    }
+}
