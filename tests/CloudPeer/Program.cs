@@ -1,12 +1,16 @@
 using System;
 using albeBex;
+using albeBex.MeetingNetworking.Clients;
+using albeBex.MeetingNetworking.Models;
 using albeBex.MeetingNetworking.ServiceBus;
 using static albeBex.ClientDataTypes;
 using static albeBex.SignalRPeerToPeerMessaging;
 
 // Test helper: a second cloud caller. Signs in with the email args[0] to the domain args[1], prints the
 // sign-in and SignalR events, and answers each detection request with a detection response, sent to the
-// requester's connection id, that names the sender it saw. Sends what its input lines ask (below) until the input closes.
+// requester's connection id, that names the sender it saw. Prints the meeting notifications it gets. Input lines, until
+// the input closes: "join SESSION" joins that meeting (shared files then come in through UpdateSharedFile); what the
+// cloud sends the user's remote computer: "signout" (forced sign-out), "teamspace [GUID]" (the team space to join, or none).
 static class Program
 {
     static void Main(string[] args)
@@ -29,12 +33,15 @@ static class Program
                 cloud.SendToConnectionId(new RemoteDesktopDetectionResponse(new RemoteConnectionInfo { friendlyName = from.User.EmailAddress }), request.signalRConnectionId);
             }
         });
+        MeetingStateNotify.Subscribe((sender, e) => { var m = (MeetingStateModel)e; Console.WriteLine($"meeting {m.state} {m.email} {m.sessionId}"); });
+        MeetingSharedFileStateNotify.Subscribe((sender, e) => { var m = (MeetingSharedFileStateModel)e; Console.WriteLine($"shared {m.email} {m.url}"); });
         cloud.SignIn(args[0], Guid.NewGuid().ToString(), args[1], true, true, false, null, null, false);
-        // what the cloud sends the user's remote computer: a forced sign-out, or the team space to join (none: leave it)
         for (string line; (line = Console.ReadLine()) != null;)
         {
             string[] w = line.Split(' ');
-            if (w[0] == "signout")
+            if (w[0] == "join")
+                MeetingApi.Join(new MeetingJoinRequest { session_id = w[1], state = "HeadsetConnected" }, result => Console.WriteLine($"joined {result.ok} {result.session_id}"));
+            else if (w[0] == "signout")
                 cloud.SendToEmailAddress(new RemoteDesktopSignOutRequestMessage(false), args[0]);
             else if (w[0] == "teamspace")
                 cloud.SendToEmailAddress(new RemoteTeamSpaceAutoJoinMessage { teamSpaceGuid = w.Length > 1 ? w[1] : null }, args[0]);
