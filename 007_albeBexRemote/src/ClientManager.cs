@@ -187,7 +187,7 @@ namespace albeBex.Remote
 						activeData = new ArraySegment<byte>(ad.dataAsArray, 0, (int)ad.dataLength );
 					}
 					if (WebRtcAPI.SendMessage(ELiveSwitchClientProcessType.Client,
-							Messages.EMessageType.ClientEvent, 0, nAD_string, activeData, false, "Audio", 0, WebRtcInterface.EMessagePriority.High) != EErrorCode.Success)
+							Messages.EMessageType.ClientEvent, 0, nAD_string, activeData, false, "Audio", 0, WebRtcInterface.EMessagePriority.High) != EErrorCode.RequestQueued)
 					{
 						VsLogger.LogError(LOGTAG, $"Error queueing NetworkAudioDataOpus message to send on socket");
 						return;
@@ -208,7 +208,7 @@ namespace albeBex.Remote
 						activeData = new ArraySegment<byte>(event_.icon, 0, event_.iconLength);
 					}
 					if (WebRtcAPI.SendMessage(ELiveSwitchClientProcessType.Client,
-										Messages.EMessageType.ClientEvent, 0, nevent_string, activeData, true, $"eventType: NetworkAppLaunchableEvent, appGuid: 0x{nevent.appGuid:X}", 0, WebRtcInterface.EMessagePriority.Low) != EErrorCode.Success)
+										Messages.EMessageType.ClientEvent, 0, nevent_string, activeData, true, $"eventType: NetworkAppLaunchableEvent, appGuid: 0x{nevent.appGuid:X}", 0, WebRtcInterface.EMessagePriority.Low) != EErrorCode.RequestQueued)
 					{
 						VsLogger.LogError(LOGTAG, $"Error queueing NetworkAppLaunchableEvent message to send on socket");
 						return;
@@ -229,7 +229,7 @@ namespace albeBex.Remote
 						activeData = new ArraySegment<byte>(event_.icon, 0, event_.iconLength);
 					}
 					if (WebRtcAPI.SendMessage(ELiveSwitchClientProcessType.Client,
-										Messages.EMessageType.ClientEvent, 0, nevent_string, activeData, true, $"eventType: NetworkAppRunningEvent, appGuid: 0x{nevent.appGuid:X}", 0, WebRtcInterface.EMessagePriority.Medium) != EErrorCode.Success)
+										Messages.EMessageType.ClientEvent, 0, nevent_string, activeData, true, $"eventType: NetworkAppRunningEvent, appGuid: 0x{nevent.appGuid:X}", 0, WebRtcInterface.EMessagePriority.Medium) != EErrorCode.RequestQueued)
 					{
 						VsLogger.LogError(LOGTAG, $"Error queueing NetworkAppRunningEvent message to send on socket");
 						return;
@@ -322,7 +322,7 @@ namespace albeBex.Remote
 							activeData = new ArraySegment<byte>(ad.dataAsArray, 0, ad.dataLength);
 						}
 						if (WebRtcAPI.SendMessage(ELiveSwitchClientProcessType.Client,
-											Messages.EMessageType.ClientEvent, 0, nAD_string, activeData, false, "NetworkImageData", 0, WebRtcInterface.EMessagePriority.High) != EErrorCode.Success)
+											Messages.EMessageType.ClientEvent, 0, nAD_string, activeData, false, "NetworkImageData", 0, WebRtcInterface.EMessagePriority.High) != EErrorCode.RequestQueued)
 						{
 							VsLogger.LogError(LOGTAG, $"Error queueing NetworkImageData message to send on socket");
 							return;
@@ -389,7 +389,7 @@ namespace albeBex.Remote
 							Messages.EMessageType.ClientEvent, 0, msgString, EmptyArraySegment, fSendBufferedAmount, debugLogInfo, 0, priority);
 					// A full event queue is tolerated and not logged; the message is simply not
 					// sent.
-					if (rc != EErrorCode.Success && rc != EErrorCode.UnableToQueueRequest_QueueFull)
+					if (rc != EErrorCode.RequestQueued && rc != EErrorCode.UnableToQueueRequest_QueueFull)
 					{
 						VsLogger.LogError(LOGTAG, $"Error queuing message to send on socket. eventType: {eventType}, errorCode: {rc}");
 						return;
@@ -582,7 +582,7 @@ namespace albeBex.Remote
 			{
 				SignalRPeerToPeerMessaging.RemoteDesktopPreventReconnectionMessage niceCommunication = new SignalRPeerToPeerMessaging.RemoteDesktopPreventReconnectionMessage(RemoteSystemMain.cloudManager.connectionInfo);
 				rc = RemoteSystemMain.cloudManager.cloudAPI.SendToEmailAddress(niceCommunication, RemoteSystemMain.configManager.GetConfigEmail());
-				if (rc != EErrorCode.Success)
+				if (rc != EErrorCode.RequestQueued)
 				{
 					VsLogger.LogError(LOGTAG, $"SendToEmailAddress failed: rc: {rc}");
 				}
