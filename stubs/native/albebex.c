@@ -1,9 +1,9 @@
 /* Stand-in for the native albeBex DLL ("vWindows.dll", declared in 005 AlbeBexDLL.cs) under Mono on Linux.
  * It plays the Windows desktop: the process is on the active session, capture hands out a plain
  * image (gradient, a moving bar, a square at the mouse), injected input and audio playback are
- * only recorded, the virtual webcam keeps the last frame's size, JPEG goes through libturbojpeg,
- * two Start Menu applications are found (every file has the same plain icon), the clipboard holds
- * text. Desktop size: ALBEBEX_DESKTOP_SIZE=WxH (default 1280x720). */
+ * only recorded, the virtual webcam keeps the last frame's size (key pushes, the opening of playback
+ * and webcam frames are logged), JPEG goes through libturbojpeg, two Start Menu applications are
+ * found (every file has the same plain icon), the clipboard holds text. Desktop size: ALBEBEX_DESKTOP_SIZE=WxH (default 1280x720). */
 #include <pthread.h>
 #include <stdarg.h>
 #include <stdbool.h>
@@ -223,8 +223,8 @@ void InputMouseScroll(int axis, int amount, int modifiers)
 }
 void InputKeyPush(int virtualKeyCode, int upDown)
 {
-    (void)upDown;
     pthread_mutex_lock(&lock); key_events++; last_key = virtualKeyCode; pthread_mutex_unlock(&lock);
+    say('D', "InputKeyPush(0x%x, %d)", virtualKeyCode, upDown);
 }
 void InputTouchClick(int display, int x, int y, int eventType)
 {
@@ -267,6 +267,7 @@ void VirtualWebcamSendRGBData(const uint8_t *rgb24, int w, int h)
 {
     (void)rgb24;
     pthread_mutex_lock(&lock); cam_w = w; cam_h = h; cam_frames++; pthread_mutex_unlock(&lock);
+    say('D', "VirtualWebcamSendRGBData(%dx%d)", w, h);
 }
 void VirtualWebcamGetFrameInfo(int *w, int *h, int *frames)
 {

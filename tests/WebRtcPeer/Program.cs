@@ -4,20 +4,21 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using albeBex;
+using albeBexExample;
 using albeBex.LiveSwitch;
-using FM.LiveSwitch;
 using static albeBex.ClientDataTypes;
 using Messages = albeBex.Messaging.Messages;
 
 // Test helper: one end of a WebRTC session, in a process of its own (LiveSwitchManager.DefaultClient is per
 // process). args: server|client, email, cloud domain, channel id[, a join token to connect with instead of the issued
 // one]. Signs in to the cloud, gets the LiveSwitch tokens, connects and prints what arrives: WebRTC events,
-// messages, the size of each video frame (client) and microphone audio (server). Commands, one a line:
+// messages, the size of each video frame (client) and microphone audio (server); the client has the headset app's media
+// (the example's). Commands, one a line:
 //   send TYPE REQUESTID JSON HEX | video WIDTH HEIGHT (server) | audio SAMPLES (client) | disconnect
 static class Program
 {
     static readonly IWebRtcAPI webRtc = new WebRtcInterface();
-    static AlbebexLocalMediaBase clientMedia;
+    static HeadsetLocalMedia clientMedia;
 
     static void Print(string line) { lock (webRtc) Console.WriteLine(line); }
 
@@ -37,8 +38,8 @@ static class Program
         var peer = server ? ELiveSwitchClientProcessType.Client : ELiveSwitchClientProcessType.RemoteServerWindowsUserMode;
         webRtc.Initialize(server ? ELiveSwitchClientProcessType.RemoteServerWindowsUserMode : ELiveSwitchClientProcessType.Client,
             EHeadsetType.PC_2D, args[3], args[1], cloud.GetLoginSessionId(),
-            server ? null : (LiveSwitchManager.LocalMediaCreatorDelegate)((type, codec) => clientMedia = new ClientLocalMedia(type, codec)),
-            server ? null : (LiveSwitchManager.RemoteMediaCreatorDelegate)((clientTag, tag) => new ClientRemoteMedia(tag.DataType, tag.VideoCodec)),
+            server ? null : (LiveSwitchManager.LocalMediaCreatorDelegate)((type, codec) => clientMedia = new HeadsetLocalMedia(type, codec)),
+            server ? null : (LiveSwitchManager.RemoteMediaCreatorDelegate)((clientTag, tag) => new HeadsetRemoteMedia(tag.DataType, tag.VideoCodec, buffer => Print($"video {buffer.Width}x{buffer.Height}"))),
             (error, type, data, callerId, requestId) =>
             {
                 Print($"{type} {error} {(data is ConnectionFailureInfo failure ? failure.failureReason : data)}");
@@ -67,32 +68,10 @@ static class Program
                 handle.Free();
             }
             else if (w[0] == "audio")
-                ((MicrophoneAudioSource)clientMedia.AudioSource).HandleFrame(new ArraySegment<float>(new float[int.Parse(w[1])]));
+                clientMedia.Microphone.HandleFrame(new ArraySegment<float>(new float[int.Parse(w[1])]));
             else if (w[0] == "disconnect")
                 webRtc.Disconnect(0);
         }
         Environment.Exit(0);
-    }
-
-    // The headset app's media: its microphone goes out, the remote desktop's video comes in to a view.
-    class ClientLocalMedia : AlbebexLocalMediaBase
-    {
-        public ClientLocalMedia(ELiveSwitchConnectionDataType type, EVideoCodec codec) : base(type, codec, false) { Initialize(); }
-        protected override AudioSource CreateAudioSource(AudioConfig config) => new MicrophoneAudioSource(48000);
-    }
-
-    class ClientRemoteMedia : MinoNixMediaBase
-    {
-        public ClientRemoteMedia(ELiveSwitchConnectionDataType type, EVideoCodec codec) : base(type, codec) { Initialize(); }
-        protected override ViewSink<object> CreateViewSink() => new FrameSink();
-    }
-
-    class FrameSink : ViewSink<object>
-    {
-        public override string Label => "view";
-        public override object View => null;
-        public override bool ViewMirror { get; set; }
-        public override LayoutScale ViewScale { get; set; }
-        protected override void RenderBuffer(VideoBuffer buffer) => Print($"video {buffer.Width}x{buffer.Height}");
     }
 }

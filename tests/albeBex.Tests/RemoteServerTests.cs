@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace albeBex.Tests
@@ -16,13 +18,14 @@ namespace albeBex.Tests
         public static readonly string Example = ProgramRunner.ExePath("examples/albeBexExample", "albeBexExample.exe");
         public readonly string Registry = Path.Combine(Path.GetTempPath(), "albebex-server-" + Guid.NewGuid().ToString("N"));
         public readonly string Email = $"remote-{Guid.NewGuid():N}@example.com";
+        public readonly string DeviceGuid = Guid.NewGuid().ToString();
         readonly List<string> output = new List<string>();
         Process process;
 
         public string Output { get { lock (output) return string.Join("\n", output); } }
 
         /// <summary>Writes the server's configuration through the example's tray part.</summary>
-        public string Configure(bool disabled = false) => Tray($"configure {Email} {Guid.NewGuid()} Desk {SignedInCloud.Host}" + (disabled ? " disabled" : ""));
+        public string Configure(bool disabled = false) => Tray($"configure {Email} {DeviceGuid} Desk {SignedInCloud.Host}" + (disabled ? " disabled" : ""));
 
         public string Tray(string command) => ProgramRunner.Run(Example, "tray " + command, Registry).output;
 
@@ -154,6 +157,78 @@ namespace albeBex.Tests
                     listen.Join();
                     Assert.Contains("ManagerClientForcedSignOut Success", tray);
                     Assert.True(server.WaitFor("-> StateWaitConfig"), server.Output);
+                }
+            }
+        }
+
+        /// <summary>The server's sessions as the cloud stand-in received their metrics: (start, stop) of each.</summary>
+        static (bool start, bool stop)[] Sessions(RemoteServer server) =>
+            JArray.Parse(SignedInCloud.Hook("/_test/metrics?email=" + server.Email)).Select(s => (s["start"].Type == JTokenType.String, s["stop"].Type == JTokenType.String)).ToArray();
+
+        static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "albebex-headset-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        [Fact]
+        public void AHeadsetFindsTheServerConnectsUsesTheDesktopAndClosesAndTheServerThenTakesTheNext()
+        {
+            using (var server = new RemoteServer())
+            {
+                server.Configure();
+                server.Start();
+                Assert.True(server.WaitFor("-> StateWaitClientInitiate"), server.Output);
+                string outDir = NewFolder(), serverDir = NewFolder();
+                using (var headset = new Peer(RemoteServer.Example, "headset", server.Email, SignedInCloud.Host, outDir, serverDir))
+                {
+                    headset.Expect("signed in as " + server.Email);
+                    // R4: the answer to a detection request names the server's status and device (the LiveSwitch channel)
+                    headset.Expect($"server found: Desk, Available, device {server.DeviceGuid}");
+                    // R5, R6 and L2: the request is accepted, the two join the channel and the data channel opens
+                    headset.Expect("connection request accepted");
+                    headset.Expect("opened");
+                    Assert.True(server.WaitFor("StateWaitWebRtcConnect -> StateConnected"), server.Output);
+
+                    // R7 and L3: the client's requests are carried out on the server and answered; a JPEG frame decodes to the size stated
+                    headset.Expect("stream 0: 1280x720");
+                    headset.Expect($"frame 1: 1280x720 saved to {outDir}/frame.png");
+                    using (var frame = Image.FromFile(Path.Combine(outDir, "frame.png")))
+                        Assert.Equal(new Size(1280, 720), frame.Size);
+                    headset.Expect("mouse at 200,100");
+                    headset.Expect("key 0x41 pushed");
+                    headset.Expect($"file {serverDir}/albeBexExample.txt: 16 bytes written, read back the same");
+                    Assert.Equal("from the headset", File.ReadAllText(Path.Combine(serverDir, "albeBexExample.txt")));
+                    headset.Expect($"directory {serverDir}: albeBexExample.txt");
+                    headset.Expect("microphone: 20 ms sent");
+                    headset.Expect("webcam: 64x48 frame sent");
+                    headset.Expect("press Enter to close");
+                    Assert.True(server.WaitFor(@"albeBexDLL: InputKeyPush\(0x41, 2\)"), server.Output);
+                    Assert.True(server.WaitFor("albeBexDLL: AudioPlaybackStream opened"), server.Output);
+                    Assert.True(server.WaitFor(@"albeBexDLL: VirtualWebcamSendRGBData\(64x48\)"), server.Output);
+                    Assert.DoesNotContain("Error queu", server.Output);
+
+                    // R5: a second headset is refused while this one is connected
+                    using (var second = new Peer(RemoteServer.Example, "headset", server.Email, SignedInCloud.Host, outDir, serverDir))
+                    {
+                        second.Expect("connection request refused: Already connected to different client");
+                        Assert.Equal(1, second.Exit());
+                    }
+
+                    // R8: the session's start reached the cloud
+                    Assert.Equal(new[] { (true, false) }, Sessions(server));
+
+                    // R9: the client closes, the server tidies up and waits again
+                    headset.Send("");
+                    headset.Expect("closed");
+                    Assert.Equal(0, headset.Exit());
+                }
+                Assert.True(server.WaitFor("OnConnectionDropped"), server.Output);
+                Assert.True(server.WaitFor("StateConnected -> StateWaitConfig[^$]*-> StateWaitClientInitiate"), server.Output);
+                for (int i = 0; i < 50 && !Sessions(server)[0].stop; i++) Thread.Sleep(100);
+                Assert.Equal(new[] { (true, true) }, Sessions(server));
+
+                using (var next = new Peer(RemoteServer.Example, "headset", server.Email, SignedInCloud.Host, NewFolder(), serverDir))
+                {
+                    next.Send("");
+                    next.Expect("connection request accepted");
+                    next.Expect("closed");
                 }
             }
         }
