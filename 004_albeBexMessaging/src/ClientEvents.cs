@@ -295,6 +295,8 @@ namespace albeBex.Messaging
 
                     // A request for API from Python to .NET when running both in process
                     case ENotificationType.ManagerGetPlatformCapabilitiesAPI:
+                    // The remote server's answer to GetPlatformCapabilities (also sent when the session opens)
+                    case ENotificationType.GetPlatformCapabilitiesAPI:
                         // A null json returns null directly without calling the deserializer and
                         // without a log entry. Any non-null text, even an empty one, is still
                         // handed to the parser.

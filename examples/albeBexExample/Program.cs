@@ -221,8 +221,11 @@ namespace albeBexExample
                     (type, codec) => media = new HeadsetLocalMedia(type, codec), (clientTag, tag) => new HeadsetRemoteMedia(tag.DataType, tag.VideoCodec),
                     false, OnHeadsetEvent, 0, DateTime.Now.Ticks, Guid.NewGuid().ToString()), ENotificationType.ClientOpenRemoteAPI);
                 Console.WriteLine("opened");
+                // the server tells its displays once the session is open; the first is streamed
+                var desktop = (PlatformCapabilities)Await(ENotificationType.GetPlatformCapabilitiesAPI).data;
+                Console.WriteLine("displays: " + string.Join(", ", desktop.displays.Select(d => $"{d.monitorName} {d.monitorWidth}x{d.monitorHeight}")));
 
-                var stream = (StreamStartEvent)Answer(client.StreamStart(0, 1.0, 1.0, 1), ENotificationType.StreamStartEvent);
+                var stream = (StreamStartEvent)Answer(client.StreamStart((uint)desktop.displays[0].captureIndex, 1.0, 1.0, 1), ENotificationType.StreamStartEvent);
                 Console.WriteLine($"stream {stream.appGuid}: {stream.width}x{stream.height}");
                 var frame = (ImageData)Await(ENotificationType.ImageData).data;
                 Answer(client.StreamStop(0, 2), ENotificationType.StreamStopAPI);

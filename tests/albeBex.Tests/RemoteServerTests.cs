@@ -187,6 +187,7 @@ namespace albeBex.Tests
                     Assert.True(server.WaitFor("StateWaitWebRtcConnect -> StateConnected"), server.Output);
 
                     // R7 and L3: the client's requests are carried out on the server and answered; a JPEG frame decodes to the size stated
+                    headset.Expect("displays: DISPLAY1 1280x720");
                     headset.Expect("stream 0: 1280x720");
                     headset.Expect($"frame 1: 1280x720 saved to {outDir}/frame.png");
                     using (var frame = Image.FromFile(Path.Combine(outDir, "frame.png")))
