@@ -90,8 +90,6 @@ namespace albeBex.Tests
             throw new TimeoutException("the peer printed no " + prefix);
         }
 
-        public void Send(string command) => process.StandardInput.WriteLine(command);
-
         public void Dispose()
         {
             process.StandardInput.Close();
