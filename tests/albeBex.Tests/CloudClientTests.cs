@@ -100,9 +100,9 @@ namespace albeBex.Tests
                 Assert.Equal(new[] { "User", "betateam" }, removed.roles);
 
                 Assert.True(Call<DeviceLogoutResult>(cb => AccountApi.DeviceLogout(new DeviceLogoutRequest(), cb)).ok);
-                // signed out: a call that needs a sign-in is not sent, it fails here as unauthorized
+                // signed out: a call that needs a sign-in is refused as unauthorized (here, or by the cloud if it was already on its way)
                 var refused = Call<RegisterUserInfoResult>(cb => AccountApi.GetUserInfo(cb));
-                Assert.Equal((false, 401, "unauthorized"), (refused.ok, refused.errno, refused.error));
+                Assert.Equal((false, 401, "unauthorized"), (refused.ok, refused.errno, refused.error?.ToLowerInvariant()));
             }
             finally
             {

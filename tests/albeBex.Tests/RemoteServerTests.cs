@@ -107,7 +107,7 @@ namespace albeBex.Tests
                 Assert.True(server.WaitFor(@"SetThreadExecutionState\(0x8"), server.Output);
 
                 string info = server.Tray("info");
-                Assert.Contains("ManagerGetStatusAPI Success: status: Available, connectedParty: " + server.Email, info);
+                Assert.True(info.Contains("ManagerGetStatusAPI Success: status: Available, connectedParty: " + server.Email), info + server.Output);
                 Assert.Contains("albeBex Remote Diagnostics", info);
 
                 Assert.Contains("ManagerStoreApplicationAPI Success", server.Tray("storeapp Notes /usr/bin/true"));
