@@ -16,7 +16,7 @@ public static class VsLogger
 {
     /// <summary>
     /// Each value is the character code of the letter written to the log, as in
-    /// ClientDataTypes.LOG_SEVERITY. Error, Warning and Debug are the names 009 AlbeBexLogProvider uses.
+    /// ClientDataTypes.LOG_SEVERITY.
     /// </summary>
     public enum LOG_SEVERITY
     {
@@ -29,9 +29,6 @@ public static class VsLogger
         INFORMATION = 'I',
         DEBUG = 'D',
         METADATA = 'M',
-        Error = ERROR,
-        Warning = WARNING,
-        Debug = DEBUG,
     }
 
     public class LoggerPlatformCapabilities
