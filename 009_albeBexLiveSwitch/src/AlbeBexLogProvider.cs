@@ -58,7 +58,7 @@ namespace albeBex.LiveSwitch
                     // Exception is non-null in this branch, so the null placeholder text is never
                     // used.
                     var fullErrorMessage = $"Exception: {logEvent.Message}\r\n{(logEvent.Exception == null ? "*** Exception Parameter was null ***" : logEvent.Exception.ToString())}";
-                    VsLogger.LogEvent(VsLogger.LOG_SEVERITY.ERROR, kLogTag, FilterOutEmailAndGuid(fullErrorMessage), scope, 0, null, null, false, null);
+                    VsLogger.LogEvent(ClientDataTypes.LOG_SEVERITY.ERROR, kLogTag, FilterOutEmailAndGuid(fullErrorMessage), scope, 0, null, null, false, null);
                 }
             }
             else
@@ -66,17 +66,17 @@ namespace albeBex.LiveSwitch
                 switch (logEvent.Level)
                 {
                     case LogLevel.Warn:
-                        VsLogger.LogEvent(VsLogger.LOG_SEVERITY.WARNING, kLogTag, FilterOutEmailAndGuid(logEvent.Message), scope, 0, null, null, false, null); break;
+                        VsLogger.LogEvent(ClientDataTypes.LOG_SEVERITY.WARNING, kLogTag, FilterOutEmailAndGuid(logEvent.Message), scope, 0, null, null, false, null); break;
 
                     case LogLevel.Error:
                     case LogLevel.Fatal: 
-                        VsLogger.LogEvent(VsLogger.LOG_SEVERITY.ERROR, kLogTag, FilterOutEmailAndGuid(logEvent.Message), scope, 0, null, null, false, null); break;
+                        VsLogger.LogEvent(ClientDataTypes.LOG_SEVERITY.ERROR, kLogTag, FilterOutEmailAndGuid(logEvent.Message), scope, 0, null, null, false, null); break;
 
                     // Verbose, None, Debug, Info and unknown levels all go out as Debug.
                     case LogLevel.Verbose: 
                     case LogLevel.None:
                     default:
-                        VsLogger.LogEvent(VsLogger.LOG_SEVERITY.DEBUG, kLogTag, FilterOutEmailAndGuid(logEvent.Message), scope, 0, null, null, false, null); break;
+                        VsLogger.LogEvent(ClientDataTypes.LOG_SEVERITY.DEBUG, kLogTag, FilterOutEmailAndGuid(logEvent.Message), scope, 0, null, null, false, null); break;
                 }
             }
         }

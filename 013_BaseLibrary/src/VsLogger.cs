@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using LOG_SEVERITY = albeBex.ClientDataTypes.LOG_SEVERITY;
 
 /// <summary>
 /// Process-wide logger. Every line carries the time, the severity letter, the thread and the tag:
@@ -14,23 +15,6 @@ using System.Threading;
 /// </summary>
 public static class VsLogger
 {
-    /// <summary>
-    /// Each value is the character code of the letter written to the log, as in
-    /// ClientDataTypes.LOG_SEVERITY.
-    /// </summary>
-    public enum LOG_SEVERITY
-    {
-        EMERGENCY = 'X',
-        ALERT = 'A',
-        CRITICAL = 'C',
-        ERROR = 'E',
-        WARNING = 'W',
-        NOTICE = 'N',
-        INFORMATION = 'I',
-        DEBUG = 'D',
-        METADATA = 'M',
-    }
-
     public class LoggerPlatformCapabilities
     {
         internal readonly bool   runningInUnityEditor;  // true: every line also goes to the Unity delegate

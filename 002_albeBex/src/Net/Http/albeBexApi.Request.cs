@@ -177,17 +177,17 @@ namespace albeBex.Net.Http
       // Skipping two frames names the method that called the caller of LogDebug or LogError.
       StackTrace stackTrace = new StackTrace(new StackFrame(2));
       string callerName = stackTrace.GetFrame(0).GetMethod().Name;
-      Log(VsLogger.LOG_SEVERITY.DEBUG, tag, label, message, callerName);
+      Log(ClientDataTypes.LOG_SEVERITY.DEBUG, tag, label, message, callerName);
     }
 
     public void LogError(string tag, string label, string message)
     {
       StackTrace stackTrace = new StackTrace(new StackFrame(2));
       string callerName = stackTrace.GetFrame(0).GetMethod().Name;
-      Log(VsLogger.LOG_SEVERITY.ERROR, tag, label, message, callerName);
+      Log(ClientDataTypes.LOG_SEVERITY.ERROR, tag, label, message, callerName);
     }
 
-    public void Log(VsLogger.LOG_SEVERITY severity, string tag, string label, string message, string callerName)
+    public void Log(ClientDataTypes.LOG_SEVERITY severity, string tag, string label, string message, string callerName)
     {
       // _method is used as an index into HttpMethodString, so the enum order must match that
       // array.
