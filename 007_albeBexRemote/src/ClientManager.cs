@@ -544,7 +544,7 @@ namespace albeBex.Remote
 				lastRemotePreferredVideoCodec = remotePreferredVideoCodec;
 
 				clientCaps = null;   //make sure this is cleared since it is no longer valid
-				RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.STATUS_AVAILABLE) ;
+				RemoteSystemMain.cloudManager.SetConnectionStatus(RemoteConnectionInfo.ERemoteServerStatus.STATUS_BUSY) ;
 
 				// A new interface replaces any earlier one without disconnecting it.
 				WebRtcAPI = new WebRtcInterface();
