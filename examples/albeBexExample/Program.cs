@@ -258,6 +258,10 @@ namespace albeBexExample
                 pixels.Free();
                 Console.WriteLine("webcam: 64x48 frame sent");
 
+                // a program started on the server's desktop: the server has the tray start it and passes its result on
+                client.ApplicationLaunchByFilename("/bin/true", "", false, 12);
+                Console.WriteLine("application started on the server: " + Await(ENotificationType.ApplicationLaunchByFilenameAPI).error);
+
                 Console.WriteLine("press Enter to close");
                 Console.ReadLine();
                 Answer(client.ClientClose(11), ENotificationType.ClientCloseAPI);

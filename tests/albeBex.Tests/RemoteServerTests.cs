@@ -176,6 +176,10 @@ namespace albeBex.Tests
                 server.Start();
                 Assert.True(server.WaitFor("-> StateWaitClientInitiate"), server.Output);
                 string outDir = NewFolder(), serverDir = NewFolder();
+                // the tray, which starts programs for the server in the user's session
+                string tray = null;
+                var listen = new Thread(() => tray = server.Tray("listen 15"));
+                listen.Start();
                 using (var headset = new Peer(RemoteServer.Example, "headset", server.Email, SignedInCloud.Host, outDir, serverDir))
                 {
                     headset.Expect("signed in as " + server.Email);
@@ -199,6 +203,10 @@ namespace albeBex.Tests
                     headset.Expect($"directory {serverDir}: albeBexExample.txt");
                     headset.Expect("microphone: 20 ms sent");
                     headset.Expect("webcam: 64x48 frame sent");
+                    // R15: the start of a program is passed to the tray, and the tray's result back
+                    headset.Expect("application started on the server: Success");
+                    listen.Join();
+                    Assert.Contains("ManagerStartApplication Success", tray);
                     headset.Expect("press Enter to close");
                     Assert.True(server.WaitFor(@"albeBexDLL: InputKeyPush\(0x41, 2\)"), server.Output);
                     Assert.True(server.WaitFor("albeBexDLL: AudioPlaybackStream opened"), server.Output);
