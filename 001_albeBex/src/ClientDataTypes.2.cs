@@ -2654,11 +2654,11 @@ namespace albeBex
 			}
 
 			/// <summary>
-			/// Decodes a whole pipe buffer of UTF-8 JSON.
+			/// Decodes the first jsonLength bytes of a pipe buffer: UTF-8 JSON.
 			/// </summary>
-			public static bool FromJSON(byte[] json, out RemoteServiceConfiguration result)
+			public static bool FromJSON(byte[] json, int jsonLength, out RemoteServiceConfiguration result)
 			{
-				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json), out result);
+				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json, 0, jsonLength), out result);
 			}
 
 			/// <summary>
@@ -2723,11 +2723,11 @@ namespace albeBex
 		public class RemoteStartApplicationResult
 		{
 			/// <summary>
-			/// Decodes a whole pipe buffer of UTF-8 JSON.
+			/// Decodes the first jsonLength bytes of a pipe buffer: UTF-8 JSON.
 			/// </summary>
-			public static bool FromJSON(byte[] json, out RemoteStartApplicationResult result)
+			public static bool FromJSON(byte[] json, int jsonLength, out RemoteStartApplicationResult result)
 			{
-				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json), out result);
+				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json, 0, jsonLength), out result);
 			}
 
 			public EErrorCode resultCode;
@@ -2786,11 +2786,11 @@ namespace albeBex
 		public class VStoreApplication
         {
 			/// <summary>
-			/// Decodes a whole pipe buffer of UTF-8 JSON.
+			/// Decodes the first jsonLength bytes of a pipe buffer: UTF-8 JSON.
 			/// </summary>
-			public static bool FromJSON(byte[] json, out VStoreApplication result)
+			public static bool FromJSON(byte[] json, int jsonLength, out VStoreApplication result)
 			{
-				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json), out result);
+				return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json, 0, jsonLength), out result);
 			}
 
 			public bool fSentToClient;

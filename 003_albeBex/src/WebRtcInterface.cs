@@ -732,7 +732,7 @@ namespace albeBex
                     binaryWriter.Write(0);
 
                     // jsonBytes
-                    var jsonBytes = !String.IsNullOrEmpty(jsonString) ? Encoding.ASCII.GetBytes(jsonString) : null;
+                    var jsonBytes = !String.IsNullOrEmpty(jsonString) ? Encoding.UTF8.GetBytes(jsonString) : null;
                     binaryWriter.Write(jsonBytes != null ? jsonBytes.Length : 0);
                     if (jsonBytes != null)
                     {

@@ -244,6 +244,10 @@ namespace albeBex.Messaging
 
                     case ENotificationType.AppLaunchableEvent:
                         return JsonConvert.DeserializeObject<AppLaunchableEvent>(json);
+                    // The remote server's answer to an application launch: the started process's pid
+                    case ENotificationType.ApplicationLaunchByFilenameAPI:
+                    case ENotificationType.ApplicationLaunchByGuidAPI:
+                        return JsonConvert.DeserializeObject<int>(json);
                     case ENotificationType.AppRunningEvent:
                         return JsonConvert.DeserializeObject<AppRunningEvent>(json);
                     case ENotificationType.AppClosedEvent:

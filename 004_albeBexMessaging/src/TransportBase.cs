@@ -853,8 +853,7 @@ namespace albeBex.Messaging
 
         /// <summary>
         /// Queues a message for the write thread and returns without waiting. It returns false when
-        /// the queue is full or an exception occurs. JSON is converted as ASCII, so characters
-        /// outside ASCII become '?'.
+        /// the queue is full or an exception occurs. JSON is sent as UTF-8.
         /// </summary>
         public bool WriteMsg(Messages.EMessageType messageType, int requestId, bool encryptMessage,
             string jsonString, byte[] binaryData, int binaryDataLength,
@@ -866,7 +865,7 @@ namespace albeBex.Messaging
             }
             try
             {
-                byte[] jsonData = jsonString != null && jsonString.Length > 0 ? Encoding.ASCII.GetBytes(jsonString) : null;
+                byte[] jsonData = jsonString != null && jsonString.Length > 0 ? Encoding.UTF8.GetBytes(jsonString) : null;
 
                 // Encryption applies only when both the caller asks for it and EnableEncryption
                 // succeeded. Otherwise the message is sent unencrypted and flagged as such.
@@ -883,9 +882,7 @@ namespace albeBex.Messaging
                     {
                         try
                         {
-                            // jsonString.Length equals the byte count only because ASCII gives one
-                            // byte per character.
-                            encryptedJsonData = encryptManager.Encrypt(jsonData, jsonString.Length);
+                            encryptedJsonData = encryptManager.Encrypt(jsonData, jsonData.Length);
                             encryptedJsonDataLength = encryptedJsonData.Length;
                         }
                         catch

@@ -656,7 +656,7 @@ namespace albeBex.Platform
                         FileAttributes a = info.Attributes;
                         Answer(request, EErrorCode.Success, new FileInformationAPI(r.filename)
                         {
-                            size = info.Length,
+                            size = Directory.Exists(r.filename) ? 0 : info.Length,   // a folder has no length
                             creationTime = info.CreationTime,
                             lastAccessTime = info.LastAccessTime,
                             lastWriteTime = info.LastWriteTime,

@@ -41,9 +41,9 @@ namespace albeBex
                 getDiagnostics = getDiagnostics_;
             }
 
-            public static bool FromJSON(byte[] json, out ManagerGetInformationRequest result)
+            public static bool FromJSON(byte[] json, int jsonLength, out ManagerGetInformationRequest result)
             {
-                return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json), out result);
+                return albeBex.BaseLibrary.Helpers.JsonToObject(System.Text.Encoding.UTF8.GetString(json, 0, jsonLength), out result);
             }
         }
         #endregion

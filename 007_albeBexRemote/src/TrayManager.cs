@@ -254,7 +254,7 @@ tr:nth-child(even) {
 
                         // Each flag requested produces its own separate reply message, all sharing
                         // this request id; a request that fails to parse gets no reply at all.
-                        if (ManagerInterface.ManagerGetInformationRequest.FromJSON(rxJsonBuffer, out var request))
+                        if (ManagerInterface.ManagerGetInformationRequest.FromJSON(rxJsonBuffer, rxJsonBufferLength, out var request))
                         {
                             if (request.getStatus)
                             {
@@ -322,7 +322,7 @@ tr:nth-child(even) {
 
                         var errUpdateConfiguration = EErrorCode.InvalidParameter;
 
-                        if (ClientDataTypes.RemoteServiceConfiguration.FromJSON(rxJsonBuffer, out var newConfig))
+                        if (ClientDataTypes.RemoteServiceConfiguration.FromJSON(rxJsonBuffer, rxJsonBufferLength, out var newConfig))
                         {
                             errUpdateConfiguration = managerAPI.WriteConfiguration(newConfig);
                             // The running configuration is reloaded only after a successful write,
@@ -346,7 +346,7 @@ tr:nth-child(even) {
                         VsLogger.LogDebug(LOGTAG, "ManagerStoreApplication received");
                         EErrorCode errStoreApplication = EErrorCode.InvalidParameter;
 
-                        if (VStoreApplication.FromJSON(rxJsonBuffer, out var appsContainer))
+                        if (VStoreApplication.FromJSON(rxJsonBuffer, rxJsonBufferLength, out var appsContainer))
                         {
                             RemoteSystemMain.clientManager?.OnNewStoreApplication(appsContainer);
                             errStoreApplication = EErrorCode.Success;
@@ -360,7 +360,7 @@ tr:nth-child(even) {
                         VsLogger.LogDebug(LOGTAG, "ManagerStartApplicationAPI received");
 
                         // This message is a result coming back from the tray, so no reply is sent.
-                        if (RemoteStartApplicationResult.FromJSON(rxJsonBuffer, out var startResult))
+                        if (RemoteStartApplicationResult.FromJSON(rxJsonBuffer, rxJsonBufferLength, out var startResult))
                         {
                             RemoteSystemMain.clientManager?.SendClientLaunchApplicationResults(startResult);
                         }

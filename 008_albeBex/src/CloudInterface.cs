@@ -576,6 +576,18 @@ namespace albeBex
                     }
                     break;
 
+                case ENotificationType.CloudRemotePreventReconnection:
+                    {
+                        bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopPreventReconnectionMessage messageObj);
+                        eventCallbackDelegate(
+                            success ? EErrorCode.Success : EErrorCode.CloudOtherError,
+                            ENotificationType.CloudRemotePreventReconnection,
+                            success ? messageObj : null,
+                            callerCallbackId
+                        );
+                    }
+                    break;
+
                 case ENotificationType.CloudClientForcedRemoteSignOut:
                     {
                         bool success = messageEventArgs.message.JsonToObject(out SignalRPeerToPeerMessaging.RemoteDesktopSignOutRequestMessage messageObj);

@@ -39,9 +39,10 @@ namespace albeBexExample
         {
             if (args.Length == 5 && args[0] == "headset")
                 return Headset(args[1], args[2], args[3], args[4]);
-            if (args.Length < 2 || args[0] != "tray")
+            if (args.Length < 2 || args[0] != "tray" || (args[1] == "configure" && args.Length < 6))
             {
                 Console.WriteLine("usage: albeBexExample tray configure|info|disconnect|signout|stop|update|storeapp|listen ...");
+                Console.WriteLine("       albeBexExample tray configure EMAIL DEVICEGUID NAME DOMAIN [disabled]");
                 Console.WriteLine("       albeBexExample headset EMAIL DOMAIN OUTDIR SERVERDIR");
                 return 2;
             }
@@ -59,6 +60,7 @@ namespace albeBexExample
                 EErrorCode result = EErrorCode.Success;
                 try { pid = Process.Start(start.filename, start.args ?? "").Id; }
                 catch (Exception) { result = EErrorCode.Exception; }
+                Console.WriteLine($"started {start.filename}: {result}, pid {pid}");
                 manager.SendStartApplicationAPI(new RemoteStartApplicationResult(result, pid, start.notifyType, start.filename, start.args, start.requestId));
             }
         }
@@ -260,7 +262,8 @@ namespace albeBexExample
 
                 // a program started on the server's desktop: the server has the tray start it and passes its result on
                 client.ApplicationLaunchByFilename("/bin/true", "", false, 12);
-                Console.WriteLine("application started on the server: " + Await(ENotificationType.ApplicationLaunchByFilenameAPI).error);
+                var launched = Await(ENotificationType.ApplicationLaunchByFilenameAPI);
+                Console.WriteLine($"application started on the server: {launched.error}, pid {launched.data}");
 
                 Console.WriteLine("press Enter to close");
                 Console.ReadLine();

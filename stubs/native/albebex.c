@@ -76,11 +76,56 @@ struct metrics {
     int physKB, freeVirtPct, availPct, usedPct, processors, cpuPct, perCpu[12];
     int disksFreePct, disksFreeKB, appDiskFreePct, appDiskFreeKB, procCpu, procCpuUser, procCpuPriv, procMemKB;
 };
+/* CPU figures: the busy share of the jiffies in /proc/stat (all CPUs, then each of the first 12) and this process's
+ * user and kernel jiffies (/proc/self/stat) against all CPUs' jiffies, since the last call (the first: since boot). */
+static unsigned long long cpu_last_total[13], cpu_last_idle[13], proc_last_user, proc_last_sys;
+static int busy_pct(int i, unsigned long long total, unsigned long long idle)
+{
+    unsigned long long dt = total - cpu_last_total[i], di = idle - cpu_last_idle[i];
+    cpu_last_total[i] = total; cpu_last_idle[i] = idle;
+    return dt ? (int)((dt - di) * 100 / dt) : 0;
+}
+static void cpu_metrics(struct metrics *m)
+{
+    char line[512];
+    unsigned long long v[8], t, total = 0, all_dt = 0, user, sys;
+    int cpu, j;
+    FILE *f = fopen("/proc/stat", "r");
+    if (!f) return;
+    while (fgets(line, sizeof line, f) && !strncmp(line, "cpu", 3)) {
+        cpu = line[3] == ' ' ? -1 : atoi(line + 3);
+        memset(v, 0, sizeof v);
+        sscanf(strchr(line, ' '), "%llu %llu %llu %llu %llu %llu %llu %llu", &v[0], &v[1], &v[2], &v[3], &v[4], &v[5], &v[6], &v[7]);
+        t = 0;
+        for (j = 0; j < 8; j++) t += v[j];
+        if (cpu < 0) { total = t; all_dt = t - cpu_last_total[0]; m->cpuPct = busy_pct(0, t, v[3] + v[4]); }
+        else if (cpu < 12) m->perCpu[cpu] = busy_pct(cpu + 1, t, v[3] + v[4]);
+    }
+    fclose(f);
+    if (!total || !(f = fopen("/proc/self/stat", "r"))) return;
+    /* fields 14 and 15 (utime, stime), after the command name in parentheses */
+    if (fgets(line, sizeof line, f) && strrchr(line, ')')
+        && sscanf(strrchr(line, ')') + 2, "%*c %*d %*d %*d %*d %*d %*u %*u %*u %*u %*u %llu %llu", &user, &sys) == 2 && all_dt) {
+        m->procCpuUser = (int)((user - proc_last_user) * 100 / all_dt);
+        m->procCpuPriv = (int)((sys - proc_last_sys) * 100 / all_dt);
+        m->procCpu = m->procCpuUser + m->procCpuPriv;
+        proc_last_user = user; proc_last_sys = sys;
+    }
+    fclose(f);
+}
 void GetPerformanceMetrics(struct metrics *m)
 {
-    long pages = sysconf(_SC_PHYS_PAGES), avail = sysconf(_SC_AVPHYS_PAGES), page = sysconf(_SC_PAGESIZE);
+    long pages = sysconf(_SC_PHYS_PAGES), avail = sysconf(_SC_AVPHYS_PAGES), page = sysconf(_SC_PAGESIZE), rss = 0;
     struct statvfs fs;
+    FILE *statm;
     memset(m, 0, sizeof *m);
+    pthread_mutex_lock(&lock);
+    cpu_metrics(m);
+    pthread_mutex_unlock(&lock);
+    if ((statm = fopen("/proc/self/statm", "r"))) {
+        if (fscanf(statm, "%*s %ld", &rss) == 1) m->procMemKB = (int)(rss * (page / 1024));
+        fclose(statm);
+    }
     m->physKB = (int)(pages * (page / 1024));
     m->availPct = pages > 0 ? (int)(avail * 100 / pages) : 0;
     m->freeVirtPct = m->availPct;

@@ -10,7 +10,8 @@ using static albeBex.SignalRPeerToPeerMessaging;
 // sign-in and SignalR events, and answers each detection request with a detection response, sent to the
 // requester's connection id, that names the sender it saw. Prints the meeting notifications it gets. Input lines, until
 // the input closes: "join SESSION" joins that meeting (shared files then come in through UpdateSharedFile); what the
-// cloud sends the user's remote computer: "signout" (forced sign-out), "teamspace [GUID]" (the team space to join, or none).
+// cloud sends the user's remote computer: "signout" (forced sign-out), "teamspace [GUID]" (the team space to join, or none),
+// "prevent NAME" (the remote computer NAME refuses reconnection).
 static class Program
 {
     static void Main(string[] args)
@@ -45,6 +46,8 @@ static class Program
                 cloud.SendToEmailAddress(new RemoteDesktopSignOutRequestMessage(false), args[0]);
             else if (w[0] == "teamspace")
                 cloud.SendToEmailAddress(new RemoteTeamSpaceAutoJoinMessage { teamSpaceGuid = w.Length > 1 ? w[1] : null }, args[0]);
+            else if (w[0] == "prevent")
+                cloud.SendToEmailAddress(new RemoteDesktopPreventReconnectionMessage(new RemoteConnectionInfo { friendlyName = w[1] }), args[0]);
         }
         cloud.Close();
         Environment.Exit(0);

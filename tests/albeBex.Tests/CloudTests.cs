@@ -149,6 +149,18 @@ namespace albeBex.Tests
         }
 
         [Fact]
+        public void TheRemoteComputersRefusalToReconnectReachesTheSameUsersCaller()
+        {
+            using (var peer = new CloudPeer(signedIn.Email))
+            {
+                Assert.StartsWith("CloudSignalRStarted Success", peer.Line("CloudSignalRStarted"));
+                peer.Send("prevent Desk");
+                var prevented = signedIn.Next(ENotificationType.CloudRemotePreventReconnection, ENotificationType.CloudUnknownMessage);
+                Assert.Equal((ENotificationType.CloudRemotePreventReconnection, "Desk"), (prevented.type, ((RemoteDesktopPreventReconnectionMessage)prevented.data).connectionInfo.friendlyName));
+            }
+        }
+
+        [Fact]
         public void SignInWithAnEmptyEmailFails()
         {
             using (var peer = new CloudPeer(""))

@@ -21,7 +21,7 @@ namespace albeBex.Tests
                 {
                     byte[] bytes = new byte[binaryLength];
                     if (binaryLength > 0) Array.Copy(binary, bytes, binaryLength);
-                    Received.Add((type, requestId, Encoding.ASCII.GetString(json ?? new byte[0], 0, jsonLength), bytes));
+                    Received.Add((type, requestId, Encoding.UTF8.GetString(json ?? new byte[0], 0, jsonLength), bytes));
                 };
             }
             public byte[] Memory(object id, Messages.EMessageType type, int size, object o, out int tag) { tag = 0; return new byte[size]; }
@@ -40,8 +40,9 @@ namespace albeBex.Tests
 
         static void Exchange(TransportBase server, Endpoint serverSide, TransportBase client, Endpoint clientSide, bool encrypt)
         {
-            Assert.True(client.WriteMsg(Messages.EMessageType.ClientEvent, 11, encrypt, "{\"a\":1}", new byte[] { 1, 2, 3 }, 3, false, null));
-            serverSide.Expect(Messages.EMessageType.ClientEvent, 11, "{\"a\":1}", new byte[] { 1, 2, 3 });
+            // the JSON goes as UTF-8
+            Assert.True(client.WriteMsg(Messages.EMessageType.ClientEvent, 11, encrypt, "{\"a\":\"café ✓\"}", new byte[] { 1, 2, 3 }, 3, false, null));
+            serverSide.Expect(Messages.EMessageType.ClientEvent, 11, "{\"a\":\"café ✓\"}", new byte[] { 1, 2, 3 });
             Assert.True(server.WriteMsg(Messages.EMessageType.Close, 12, encrypt, "{\"b\":2}", null, 0, false, null));
             clientSide.Expect(Messages.EMessageType.Close, 12, "{\"b\":2}", new byte[0]);
         }

@@ -204,9 +204,11 @@ namespace albeBex.Tests
                     headset.Expect("microphone: 20 ms sent");
                     headset.Expect("webcam: 64x48 frame sent");
                     // R15: the start of a program is passed to the tray, and the tray's result back
-                    headset.Expect("application started on the server: Success");
                     listen.Join();
                     Assert.Contains("ManagerStartApplication Success", tray);
+                    string pid = Regex.Match(tray, @"started /bin/true: Success, pid ([1-9]\d*)").Groups[1].Value;
+                    Assert.NotEmpty(pid);
+                    headset.Expect("application started on the server: Success, pid " + pid);
                     headset.Expect("press Enter to close");
                     Assert.True(server.WaitFor(@"albeBexDLL: InputKeyPush\(0x41, 2\)"), server.Output);
                     Assert.True(server.WaitFor("albeBexDLL: AudioPlaybackStream opened"), server.Output);
