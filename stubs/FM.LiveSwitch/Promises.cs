@@ -51,7 +51,8 @@ namespace FM.LiveSwitch
                 }
                 catch (Exception exception)
                 {
-                    Log.Write(LogLevel.Error, "A promise callback threw.", exception);
+                    // a callback cut short because its process exits (its thread aborted) did not fail
+                    if (!(exception is ThreadAbortException)) Log.Write(LogLevel.Error, "A promise callback threw.", exception);
                     next.Reject(exception);
                 }
             };

@@ -179,8 +179,8 @@ namespace FM.LiveSwitch.StandIn
                 if (pending.TryRemove(req, out var reply)) reply.Reject(closed);
             }
             while (queue.TryTake(out var item)) item.Written?.Reject(closed);
-            // a link whose process exits (its threads aborted) was not lost
-            if (report && !(exception is ThreadAbortException))
+            // a link whose process exits (its threads aborted, a read's abort wrapped in an IOException) was not lost
+            if (report && !(exception is ThreadAbortException || exception?.InnerException is ThreadAbortException))
             {
                 Log.Write(LogLevel.Warn, "Lost the link to the LiveSwitch gateway.", exception);
                 Log.Guard("Link lost", () => onLost(this, closed));
