@@ -1,9 +1,14 @@
 // Stand-in for the product's cloud service, which can't be had: the REST calls of the headset app's client classes
 // (AccountApi, DirectoryApi, MeetMeApi, MeetingApi, FileApi), doing their work on state kept in memory: users with their
-// data groups, privacy, PIN and directory lists; global data; meet-me rooms; meetings and their participants (login
-// sessions); uploaded files; and the SignalR notifications the meeting calls cause (MeetingStateChanged,
+// data groups, privacy, PIN, persona, profile image, recent meetings and directory lists; global data; meet-me rooms;
+// meetings and their participants (login sessions); uploaded files; the mail the cloud would send (an outbox, printed and
+// readable through a test hook); and the SignalR notifications the meeting calls cause (MeetingStateChanged,
 // MeetingSharedFileStateChanged, UpdateSharedFile) to the other participants' hub connections.
 // Replies are HTTP 200 with {ok:true, ...}, or {ok:false, error, errno} when a rule refuses the call.
+// Mail: a confirmation on request, a password reset code, and a new meet-me room's link to its owner
+// (api/v1.3/meetme/j?id=..&token=..). A deleted account's email can't sign in again until it registers again.
+// meetingname2displayname takes a user's email or a meet-me room's id (a room's meeting is named by its id) and gives
+// the user's display name or the room's name.
 // Meanings the code leaves to the server, fixed here: searchability_privacy 0 = found by searchforemail, other = not;
 // presence_privacy 0 = shown as connected, other = not; pin_action 1 = set or change the PIN, 2 = remove it (current_pin
 // must match a PIN that is set); pin_state 0 = no PIN, 1 = a PIN is set.
@@ -13,29 +18,32 @@ using Microsoft.AspNetCore.SignalR;
 public sealed class User
 {
     public int Id;
-    public string Email, Password, FirstName, LastName, Gender, BirthYear, Language, Pin;
+    public string Email, Password, FirstName, LastName, Gender, BirthYear, Language, Pin, Persona, ImageUrl, ResetCode;
     public int Searchability, Presence;
     public bool AcceptedTos;
     public DateTimeOffset Created = DateTimeOffset.Now;
     public DateTimeOffset? Updated, LastLogin;
     public readonly Dictionary<string, Dictionary<string, string>> Public = new(), Private = new(); // group -> keys
     public readonly Dictionary<string, List<string>> Directory = new(); // tag ("" for none) -> emails
+    public readonly List<string> Recent = new(); // ids of the meetings joined, newest first
 }
 
 public sealed record Participant(string Email, long Sid, string State, DateTimeOffset Joined);
 public sealed class Meeting { public string Id, Name, TeamSpace; public readonly List<Participant> Participants = new(); }
-public sealed class Room { public long Id; public string Owner, Name, SessionId; }
+public sealed class Room { public long Id; public string Owner, Name, SessionId, Token; }
 
 // Request bodies (JSON, property names as the client's models declare them).
 public record Registration(string email, string password, string confirm_password, string first_name, string last_name,
-    string gender, string birth_year, string language, int searchability_privacy, int presence_privacy, bool accepted_tos);
+    string gender, string birth_year, string language, string persona_id, int searchability_privacy, int presence_privacy, bool accepted_tos);
+public record AccountRequest(string email, string device_guid, string new_password, string confirm_password, string code,
+    string persona_id, string meeting_name, int count, Dictionary<string, string> key_value);
 public record DataRequest(string email, string group_name, Dictionary<string, string> key_value, List<string> keys);
 public record PrivacyRequest(int searchability_privacy, int presence_privacy);
 public record PinRequest(int pin_action, string current_pin, string new_pin);
 public record RolesRequest(string email, List<string> roles);
 public record DirectoryRequest(List<string> emails, string tag, string email);
-public record RoomRequest(long id, string name);
-public record MeetingRequest(string meeting_name, string session_id, string guid, string state);
+public record RoomRequest(long id, string name, string token);
+public record MeetingRequest(string meeting_name, string session_id, string guid, string state, string team_name, string channel_name);
 
 public static class ClientApi
 {
@@ -46,6 +54,8 @@ public static class ClientApi
     static readonly Dictionary<long, Room> rooms = new();
     static readonly Dictionary<string, Meeting> meetings = new();
     static readonly Dictionary<string, (string Type, byte[] Bytes)> files = new();
+    static readonly List<(string To, string Subject, string Body)> outbox = new();
+    static readonly HashSet<string> deleted = new(StringComparer.OrdinalIgnoreCase);
     static long lastId;
 
     // The user record of an email, made on first use (a sign-in with the email grant needs no registration).
@@ -56,6 +66,20 @@ public static class ClientApi
             if (!users.TryGetValue(email, out var u)) users[email] = u = new User { Id = (int)++lastId, Email = email };
             return u;
         }
+    }
+
+    // An account deleted and not registered again.
+    public static bool Deleted(string email) { lock (gate) return deleted.Contains(email); }
+
+    // The mail sent to an email, oldest first.
+    public static object[] MailTo(string email)
+    {
+        lock (gate) return outbox.Where(m => Same(m.To, email)).Select(m => (object)new { subject = m.Subject, body = m.Body }).ToArray();
+    }
+    static void Mail(string to, string subject, string body)
+    {
+        outbox.Add((to, subject, body));
+        Console.WriteLine($"mail to {to}: {subject}: {body}");
     }
 
     // The legacy password grant: a registered email and its password.
@@ -87,14 +111,33 @@ public static class ClientApi
 
     static object Contact(User u) => new
     {
-        email = u.Email, first_name = u.FirstName, last_name = u.LastName, image_original_url = (string)null,
+        email = u.Email, first_name = u.FirstName, last_name = u.LastName, image_original_url = u.ImageUrl,
         searchability_privacy = u.Searchability, presence_privacy = u.Presence,
         connected = u.Presence == 0 && CloudHub.Connections.Values.Any(c => Same(c.Email, u.Email)), headsetState = 0, team_space_role = 0,
     };
 
+    // The fields of user info that UpdateUserInfo sets, by their names there.
+    static readonly Dictionary<string, Func<User, string>> infoFields = new()
+    {
+        ["first_name"] = u => u.FirstName, ["last_name"] = u => u.LastName, ["gender"] = u => u.Gender, ["birth_year"] = u => u.BirthYear,
+        ["language"] = u => u.Language,
+    };
+    static void SetInfo(User u, string key, string value)
+    {
+        if (key == "first_name") u.FirstName = value; else if (key == "last_name") u.LastName = value;
+        else if (key == "gender") u.Gender = value; else if (key == "birth_year") u.BirthYear = value; else u.Language = value;
+    }
+
     public static void Map(WebApplication app, ConcurrentDictionary<string, List<string>> roles)
     {
         var hub = app.Services.GetRequiredService<IHubContext<CloudHub>>();
+        Dictionary<string, object> Info(User u) => new()
+        {
+            ["ok"] = true, ["display_name"] = DisplayName(u), ["first_name"] = u.FirstName, ["last_name"] = u.LastName, ["gender"] = u.Gender,
+            ["birth_year"] = u.BirthYear, ["language"] = u.Language, ["persona_id"] = u.Persona, ["image_original_url"] = u.ImageUrl,
+            ["searchability_privacy"] = u.Searchability, ["presence_privacy"] = u.Presence, ["roles"] = roles.GetValueOrDefault(u.Email) ?? new List<string>(),
+            ["accepted_tos"] = u.AcceptedTos, ["email"] = u.Email, ["created"] = u.Created, ["updated"] = u.Updated, ["last_login"] = u.LastLogin,
+        };
 
         // ACCOUNT
         app.MapPost("/api/v1.3/account/register", (Registration r) =>
@@ -106,24 +149,118 @@ public static class ClientApi
                 var u = UserOf(r.email.Trim());
                 if (u.Password != null) return Fail(409, "email already registered");
                 (u.Password, u.FirstName, u.LastName, u.Gender, u.BirthYear, u.Language) = (r.password, r.first_name, r.last_name, r.gender, r.birth_year, r.language);
-                (u.Searchability, u.Presence, u.AcceptedTos, u.Updated) = (r.searchability_privacy, r.presence_privacy, r.accepted_tos, DateTimeOffset.Now);
+                (u.Searchability, u.Presence, u.AcceptedTos, u.Updated, u.Persona) = (r.searchability_privacy, r.presence_privacy, r.accepted_tos, DateTimeOffset.Now, r.persona_id);
+                deleted.Remove(u.Email);
                 Console.WriteLine($"register {u.Email}");
                 return Ok(new { ok = true, customer_id = u.Id.ToString(), display_name = DisplayName(u) });
             }
         });
         app.MapGet("/api/v1.3/account/userinfo", (HttpContext c) =>
         {
+            lock (gate) return Ok(Info(Me(c)));
+        });
+        // The registered users, ordered by a user info field (default: as they registered), asc or desc. A refusal is an
+        // error status: the client reads the body as a plain array.
+        app.MapGet("/api/v1.3/account/allusers", (string order_by, string sort) =>
+        {
+            if (order_by != null && !Info(new User { Email = "" }).ContainsKey(order_by)) return Results.Json(new { ok = false, error = $"unknown order_by '{order_by}'", errno = 400 }, statusCode: 400);
+            if (sort != null && sort != "asc" && sort != "desc") return Results.Json(new { ok = false, error = $"sort is asc or desc, not '{sort}'", errno = 400 }, statusCode: 400);
+            lock (gate)
+            {
+                var all = users.Values.Where(u => u.Password != null).OrderBy(u => u.Id).Select(Info).ToList();
+                var by = Comparer<object>.Create((a, b) => a is string x && b is string y ? string.Compare(x, y, StringComparison.OrdinalIgnoreCase) : Comparer<object>.Default.Compare(a as IComparable, b as IComparable));
+                if (order_by != null) all = all.OrderBy(i => i[order_by], by).ToList();
+                if (sort == "desc") all.Reverse();
+                return Results.Json(all);
+            }
+        });
+        app.MapPost("/api/v1.3/account/updatepersona", (HttpContext c, AccountRequest r) =>
+        {
+            if (string.IsNullOrWhiteSpace(r.persona_id)) return Fail(400, "persona_id required");
+            lock (gate) { var u = Me(c); (u.Persona, u.Updated) = (r.persona_id, DateTimeOffset.Now); return Ok(new { ok = true, persona_id = u.Persona }); }
+        });
+        // Sets the listed user info fields; counts those whose value changed.
+        app.MapPost("/api/v1.3/account/updateuserinfo", (HttpContext c, AccountRequest r) =>
+        {
+            if (r.key_value == null || r.key_value.Count == 0) return Fail(400, "key_value required");
+            var unknown = r.key_value.Keys.FirstOrDefault(k => !infoFields.ContainsKey(k));
+            if (unknown != null) return Fail(400, $"unknown user info field '{unknown}'");
             lock (gate)
             {
                 var u = Me(c);
-                return Ok(new
-                {
-                    ok = true, display_name = DisplayName(u), first_name = u.FirstName, last_name = u.LastName, gender = u.Gender,
-                    birth_year = u.BirthYear, language = u.Language, image_original_url = (string)null,
-                    searchability_privacy = u.Searchability, presence_privacy = u.Presence, roles = roles.GetValueOrDefault(u.Email) ?? new List<string>(),
-                    accepted_tos = u.AcceptedTos, email = u.Email, created = u.Created, updated = u.Updated, last_login = u.LastLogin,
-                });
+                int updated = 0;
+                foreach (var (k, v) in r.key_value.Where(kv => infoFields[kv.Key](u) != kv.Value)) { SetInfo(u, k, v); updated++; }
+                if (updated > 0) u.Updated = DateTimeOffset.Now;
+                return Ok(new { ok = true, updated_count = updated });
             }
+        });
+        app.MapPost("/api/v1.3/account/meetingname2displayname", (AccountRequest r) =>
+        {
+            if (string.IsNullOrWhiteSpace(r.meeting_name)) return Fail(400, "meeting_name required");
+            lock (gate)
+            {
+                if (users.TryGetValue(r.meeting_name, out var u)) return Ok(new { ok = true, display_name = DisplayName(u) });
+                if (long.TryParse(r.meeting_name, out var id) && rooms.TryGetValue(id, out var room)) return Ok(new { ok = true, display_name = room.Name });
+                return Fail(404, "no user or room of this meeting name");
+            }
+        });
+        app.MapPost("/api/v1.3/account/recentmeetinglist", (HttpContext c, AccountRequest r) =>
+        {
+            if (r.count < 1) return Fail(400, "count required");
+            lock (gate)
+                return Ok(new { ok = true, meeting_names = Me(c).Recent.Where(meetings.ContainsKey).Take(r.count).Select(id => meetings[id].Name ?? id).ToList() });
+        });
+
+        // Open calls (no sign-in): an unknown email is refused.
+        User Registered(string email) => users.TryGetValue(email ?? "", out var u) && u.Password != null ? u : null;
+        app.MapPost("/api/v1.3/account/resendemailforaccountconfirmation", (AccountRequest r) =>
+        {
+            lock (gate)
+            {
+                if (Registered(r.email) is not { } u) return Fail(404, "email not registered");
+                Mail(u.Email, "account confirmation", $"confirm your account{(string.IsNullOrEmpty(r.device_guid) ? "" : " and device " + r.device_guid)}");
+                return Ok();
+            }
+        });
+        app.MapPost("/api/v1.3/account/emailforgotpasswordresetcode", (AccountRequest r) =>
+        {
+            lock (gate)
+            {
+                if (Registered(r.email) is not { } u) return Fail(404, "email not registered");
+                u.ResetCode = System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000000).ToString("D6");
+                Mail(u.Email, "password reset code", u.ResetCode);
+                return Ok();
+            }
+        });
+        // With the code mailed last, once.
+        app.MapPost("/api/v1.3/account/forgotpasswordreset", (AccountRequest r) =>
+        {
+            if (string.IsNullOrEmpty(r.new_password) || string.IsNullOrEmpty(r.code)) return Fail(400, "new_password and code required");
+            if (r.new_password != r.confirm_password) return Fail(400, "passwords differ");
+            lock (gate)
+            {
+                if (Registered(r.email) is not { } u) return Fail(404, "email not registered");
+                if (u.ResetCode == null || u.ResetCode != r.code) return Fail(403, "wrong code");
+                (u.Password, u.ResetCode, u.Updated) = (r.new_password, null, DateTimeOffset.Now);
+                Console.WriteLine($"password reset {u.Email}");
+                return Ok();
+            }
+        });
+        // The caller's account and what is its own: its sign-ins end, it leaves directory lists, its rooms go.
+        app.MapPost("/api/v1.3/account/delete", (HttpContext c) =>
+        {
+            var email = Caller(c).Email;
+            lock (gate)
+            {
+                users.Remove(email);
+                deleted.Add(email);
+                roles.TryRemove(email, out _);
+                foreach (var list in users.Values.SelectMany(u => u.Directory.Values)) list.RemoveAll(e => Same(e, email));
+                foreach (var room in rooms.Values.Where(r => Same(r.Owner, email)).ToList()) rooms.Remove(room.Id);
+            }
+            Tokens.Revoke(email);
+            Console.WriteLine($"delete {email}");
+            return Ok();
         });
 
         // Public data can be read by any user, private data only by its owner.
@@ -250,6 +387,9 @@ public static class ClientApi
         {
             m.Participants.RemoveAll(p => p.Sid == s.Sid);
             m.Participants.Add(new Participant(s.Email, s.Sid, state, DateTimeOffset.Now));
+            var recent = UserOf(s.Email).Recent;
+            recent.Remove(m.Id);
+            recent.Insert(0, m.Id);
             Console.WriteLine($"meeting join {s.Email} {m.Id}");
             Notify(m, s.Sid, "MeetingStateChanged", new { email = s.Email, sessionId = m.Id, state = 1 });
             return m;
@@ -263,6 +403,21 @@ public static class ClientApi
                 var m = !string.IsNullOrEmpty(r.session_id) ? meetings.GetValueOrDefault(r.session_id)
                     : !string.IsNullOrEmpty(r.guid) ? meetings.Values.FirstOrDefault(x => x.TeamSpace == r.guid) ?? NewMeeting(null, r.guid) : null;
                 return m == null ? Fail(404, "meeting not found") : Ok(new { ok = true, session_id = Join(Caller(c), m, r.state).Id });
+            }
+        });
+        // A team's channel in a meeting of that name the caller is in (the one joined last).
+        app.MapPost("/api/v1.3/meeting/join.channel", (HttpContext c, MeetingRequest r) =>
+        {
+            if (string.IsNullOrWhiteSpace(r.team_name) || string.IsNullOrWhiteSpace(r.channel_name) || string.IsNullOrWhiteSpace(r.meeting_name))
+                return Fail(400, "team_name, channel_name and meeting_name required");
+            var s = Caller(c);
+            lock (gate)
+            {
+                var m = meetings.Values.Where(x => x.Name == r.meeting_name && x.Participants.Any(p => p.Sid == s.Sid))
+                    .OrderByDescending(x => x.Participants.First(p => p.Sid == s.Sid).Joined).FirstOrDefault();
+                if (m == null) return Fail(403, "not in a meeting of this name");
+                Console.WriteLine($"meeting join.channel {s.Email} {r.team_name}/{r.channel_name} {m.Id}");
+                return Ok(new { ok = true, session_id = m.Id });
             }
         });
         app.MapPost("/api/v1.3/meeting/exit", (HttpContext c, MeetingRequest r) =>
@@ -299,6 +454,13 @@ public static class ClientApi
             var (_, f, bytes) = await ReadUpload(c);
             if (f == null) return Fail(400, "no file");
             lock (gate) return Ok(new { ok = true, url = Store(c, f, bytes) });
+        });
+        // The caller's profile image: its url becomes the user's image_original_url.
+        app.MapPost("/api/v1.3/file/upload/profile", async (HttpContext c) =>
+        {
+            var (_, f, bytes) = await ReadUpload(c);
+            if (f == null) return Fail(400, "no file");
+            lock (gate) return Ok(new { ok = true, url = Me(c).ImageUrl = Store(c, f, bytes) });
         });
         app.MapGet("/api/v1.3/file/download/{name?}", (string name, string filename) =>
         {
@@ -337,8 +499,9 @@ public static class ClientApi
             if (string.IsNullOrWhiteSpace(r.name)) return Fail(400, "name required");
             lock (gate)
             {
-                var room = new Room { Id = ++lastId, Owner = Caller(c).Email, Name = r.name };
+                var room = new Room { Id = ++lastId, Owner = Caller(c).Email, Name = r.name, Token = Tokens.B64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(12)) };
                 rooms[room.Id] = room;
+                Mail(room.Owner, $"meet-me room {room.Id}", $"{c.Request.Scheme}://{c.Request.Host}/api/v1.3/meetme/j?id={room.Id}&token={room.Token}");
                 return Ok(new { ok = true, id = room.Id, name = room.Name });
             }
         });
@@ -351,15 +514,19 @@ public static class ClientApi
         {
             lock (gate) { if (OwnRoom(c, r.id, out _) is { } refused) return refused; rooms.Remove(r.id); return Ok(); }
         });
-        app.MapPost("/api/v1.3/meetme/joinroom", (HttpContext c, RoomRequest r) =>
+        IResult JoinRoom(HttpContext c, long id, string token)
         {
             lock (gate)
             {
-                if (!rooms.TryGetValue(r.id, out var room)) return Fail(404, "room not found");
-                var m = Join(Caller(c), meetings.GetValueOrDefault(room.SessionId ?? "") ?? NewMeeting(room.Name), "Joined");
+                if (!rooms.TryGetValue(id, out var room)) return Fail(404, "room not found");
+                if (token != null && token != room.Token) return Fail(403, "wrong token"); // none: by id, as the owner's app joins
+                var m = Join(Caller(c), meetings.GetValueOrDefault(room.SessionId ?? "") ?? NewMeeting(room.Id.ToString()), "Joined");
                 room.SessionId = m.Id;
                 return Ok(new { ok = true, session_id = m.Id, attendees = m.Participants.Select(p => new { date_joined = p.Joined, email = p.Email, state = p.State }).ToList() });
             }
-        });
+        }
+        app.MapPost("/api/v1.3/meetme/joinroom", (HttpContext c, RoomRequest r) => JoinRoom(c, r.id, r.token));
+        // The room's link (mailed to its owner when made): its id and token.
+        app.MapGet("/api/v1.3/meetme/j", (HttpContext c, long? id, string token) => JoinRoom(c, id ?? 0, token ?? ""));
     }
 }

@@ -60,8 +60,9 @@ app.UseStaticFiles(new StaticFileOptions
 });
 
 // Bearer check for the REST API and the hub (header, or access_token in the query); identity calls, the legacy token
-// endpoint and registration are open.
-var open = new[] { "/api/v1.3/identity/", "/api/v1.3/oauth2/token", "/api/v1.3/account/register" };
+// endpoint, registration and the calls of a user who can't sign in are open.
+var open = new[] { "/api/v1.3/identity/", "/api/v1.3/oauth2/token", "/api/v1.3/account/register", "/api/v1.3/account/resendemailforaccountconfirmation",
+    "/api/v1.3/account/emailforgotpasswordresetcode", "/api/v1.3/account/forgotpasswordreset" };
 app.Use(async (c, next) =>
 {
     var path = c.Request.Path.Value ?? "";
@@ -134,6 +135,7 @@ var token = async (HttpContext c) =>
         string email = form["email"].ToString().Trim(), device = form["device_guid"].ToString().Trim();
         if (email == "") return OAuthError(400, "invalid_request", "email required");
         if (device == "") return OAuthError(400, "invalid_request", "device_guid required");
+        if (ClientApi.Deleted(email)) return OAuthError(400, "invalid_grant", "account deleted");
         s = Tokens.SignIn(email, device, form["scope"].ToString());
     }
     else if (grant == "password")
@@ -202,10 +204,12 @@ ClientApi.Map(app, roles);
 
 app.MapHub<CloudHub>("/api/v1.3/signalr/server", o => o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents);
 
-// Test hooks, no part of the cloud: set the roles of an email; the metrics figures received from an email.
+// Test hooks, no part of the cloud: set the roles of an email; the metrics figures received from an email; the mail sent
+// to an email.
 app.MapPost("/_test/roles", (string email, List<string> list) => { roles[email] = list; return Json(new { ok = true }); });
 app.MapGet("/_test/metrics", (string email) => Json(metrics.Where(m => string.Equals(m.Value.Email, email, StringComparison.OrdinalIgnoreCase))
     .Select(m => new { id = m.Key, start = m.Value.Start, stop = m.Value.Stop })));
+app.MapGet("/_test/mail", (string email) => Json(ClientApi.MailTo(email)));
 
 Console.WriteLine($"cloud stand-in on {root} (127.0.0.1), gateway {gateway}, downloads {downloads}");
 app.Run();

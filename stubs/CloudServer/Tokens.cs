@@ -52,9 +52,12 @@ public static class Tokens
     }
 
     // Ends a login session: every access and refresh token of its sid stops working.
-    public static void Revoke(long sid)
+    public static void Revoke(long sid) => Revoke(s => s.Sid == sid);
+    // Ends every login session of an email.
+    public static void Revoke(string email) => Revoke(s => string.Equals(s.Email, email, StringComparison.OrdinalIgnoreCase));
+    static void Revoke(Func<Session, bool> which)
     {
-        foreach (var kv in byAccess) if (kv.Value.Sid == sid) byAccess.TryRemove(kv.Key, out _);
-        foreach (var kv in byRefresh) if (kv.Value.Sid == sid) byRefresh.TryRemove(kv.Key, out _);
+        foreach (var kv in byAccess) if (which(kv.Value)) byAccess.TryRemove(kv.Key, out _);
+        foreach (var kv in byRefresh) if (which(kv.Value)) byRefresh.TryRemove(kv.Key, out _);
     }
 }

@@ -6,6 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using albeBex.MeetingNetworking.Clients;
 using albeBex.MeetingNetworking.Models;
+using albeBex.Net.Http;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static albeBex.ClientDataTypes;
 
@@ -31,6 +33,9 @@ namespace albeBex.Tests
             Assert.Equal((true, first + " Tester"), (registered.ok, registered.display_name));
             return email;
         }
+
+        /// <summary>The mail the cloud sent to an email (its stand-in's outbox), newest last.</summary>
+        static JArray MailTo(string email) => JArray.Parse(SignedInCloud.Hook("/_test/mail?email=" + Uri.EscapeDataString(email)));
 
         [Fact]
         public void AccountDataPrivacyAndPinOfTheSignedInUser()
@@ -111,6 +116,107 @@ namespace albeBex.Tests
                 signedIn.Next(ENotificationType.CloudQuitAppAPI);
                 signedIn.SignIn();
             }
+        }
+
+        [Fact]
+        public void AForgottenPasswordIsResetWithTheMailedCodeAndADeletedAccountIsGone()
+        {
+            string email = Register("Alex", "old-pw");
+            Func<string, AccessTokenResult> login = password => Call<AccessTokenResult>(cb => AccountApi.PasswordLogin(new GrantPasswordTokenRequest { username = email, password = password, device_guid = Guid.NewGuid().ToString() }, cb));
+            try
+            {
+                Assert.True(Call<ResendEmailForAccountConfirmationResult>(cb => AccountApi.ResendEmailForAccountConfirmation(new ResendEmailForAccountConfirmationRequest { email = email }, cb)).ok);
+                Assert.Equal("account confirmation", (string)MailTo(email).Last()["subject"]);
+                var unknown = Call<EmailForgotPasswordResetCodeResult>(cb => AccountApi.EmailForgotPasswordResetCode(new EmailForgotPasswordResetCodeRequest { email = "nobody-" + email }, cb));
+                Assert.Equal((false, 404), (unknown.ok, unknown.errno));
+                Assert.True(Call<EmailForgotPasswordResetCodeResult>(cb => AccountApi.EmailForgotPasswordResetCode(new EmailForgotPasswordResetCodeRequest { email = email }, cb)).ok);
+                string code = (string)MailTo(email).Last()["body"];
+                Func<string, ForgotPasswordResetResult> reset = withCode => Call<ForgotPasswordResetResult>(cb => AccountApi.ForgotPasswordReset(new ForgotPasswordResetRequest { email = email, new_password = "new-pw", confirm_password = "new-pw", code = withCode }, cb));
+                var wrong = reset("x" + code);
+                Assert.Equal((false, 403), (wrong.ok, wrong.errno));
+                Assert.True(reset(code).ok);
+                Assert.False(login("old-pw").ok);
+                Assert.True(login("new-pw").ok);
+
+                var users = AllUsers(new RegisterUserInfoRequest { order_by = "email", sort = "desc" });
+                Assert.Equal(users.Select(u => u.email).OrderByDescending(e => e, StringComparer.OrdinalIgnoreCase), users.Select(u => u.email));
+                Assert.Equal("Alex", users.Single(u => u.email == email).first_name);
+                Assert.True(Call<DeleteAccountResult>(cb => AccountApi.Delete(new DeleteAccountRequest(), cb)).ok);
+                Assert.False(login("new-pw").ok);
+            }
+            finally
+            {
+                Assert.Equal(EErrorCode.RequestQueued, Cloud.QuitApp());
+                signedIn.Next(ENotificationType.CloudQuitAppAPI);
+                signedIn.SignIn();
+            }
+            Assert.DoesNotContain(AllUsers(null), u => u.email == email);
+            Assert.Equal(404, Call<GetUserDataResult>(cb => AccountApi.GetUserPublicData(new GetUserDataRequest { email = email }, cb)).errno);
+        }
+
+        /// <summary>AccountApi.GetAllUsers, read to its end.</summary>
+        static List<RegisterUserInfoResult> AllUsers(RegisterUserInfoRequest model) => Task.Run(async () =>
+        {
+            var users = new List<RegisterUserInfoResult>();
+            await foreach (var user in AccountApi.GetAllUsers(model)) users.Add(user);
+            return users;
+        }).Result;
+
+        [Fact]
+        public void ProfileChangesReadBackAndAMeetingNameGivesItsUsersOrRoomsDisplayName()
+        {
+            Assert.Equal("explorer", Call<UpdateUserPersonaResult>(cb => AccountApi.UpdateUserPersona(new UpdateUserPersonaRequest { persona_id = "explorer" }, cb)).persona_id);
+            var info = Call<UpdateUserInfoResult>(cb => AccountApi.UpdateUserInfo(new UpdateUserInfoRequest { key_value = new Dictionary<string, string> { ["first_name"] = "Sam", ["language"] = "de" } }, cb));
+            Assert.Equal((true, 2), (info.ok, info.updated_count));
+            Assert.False(Call<UpdateUserInfoResult>(cb => AccountApi.UpdateUserInfo(new UpdateUserInfoRequest { key_value = new Dictionary<string, string> { ["shoe_size"] = "9" } }, cb)).ok);
+            byte[] bytes = Guid.NewGuid().ToByteArray();
+            string file = Path.Combine(Path.GetTempPath(), "face-" + Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(file, bytes);
+            var image = Call<UploadFileResult>(cb => FileApi.UploadProfileImage(new UploadFile { file_pathname = file }, cb));
+            Assert.True(image.ok, image.error);
+            var me = Call<RegisterUserInfoResult>(cb => AccountApi.GetUserInfo(cb));
+            Assert.Equal(("Sam", "de", "Sam", image.url), (me.first_name, me.language, me.display_name, me.image_original_url));
+            Assert.True(Call<DownloadFileResult>(cb => FileApi.DownloadFileByUrl(new DownloadFileByUrlPathRequest { url = image.url }, cb)).ok);
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(FileApi.DownloadPath, Path.GetFileName(image.url))));
+
+            Func<string, MeetingName2DisplayNameResult> displayName = name => Call<MeetingName2DisplayNameResult>(cb => AccountApi.MeetingName2DisplayName(new MeetingNameRequest { meeting_name = name }, cb));
+            var room = Call<CreateMeetMeRoomResult>(cb => MeetMeApi.CreateRoom(new CreateMeetMeRoomRequest { name = "Lounge" }, cb));
+            Assert.Equal(("Sam", "Lounge"), (displayName(signedIn.Email).display_name, displayName(room.id.ToString()).display_name));
+            var nobody = displayName("nobody");
+            Assert.Equal((false, 404), (nobody.ok, nobody.errno));
+            Call<DeleteMeetMeRoomResult>(cb => MeetMeApi.DeleteRoom(new DeleteMeetMeRoomRequest { id = room.id }, cb));
+        }
+
+        [Fact]
+        public void RecentMeetingsAreTheJoinedOnesNewestFirstAndAChannelJoinIsForAMeetingTheCallerIsIn()
+        {
+            string[] names = { "first-" + Guid.NewGuid().ToString("N"), "second-" + Guid.NewGuid().ToString("N"), "never-" + Guid.NewGuid().ToString("N") };
+            string[] sessions = names.Select(name => Call<MeetingCreateResult>(cb => MeetingApi.Create(new MeetingCreateRequest { meeting_name = name }, cb)).session_id).ToArray();
+            foreach (string session in sessions.Take(2))
+                Assert.True(Call<MeetingJoinResult>(cb => MeetingApi.Join(new MeetingJoinRequest { session_id = session, state = "HeadsetConnected" }, cb)).ok);
+            Func<int, List<string>> recent = count => Call<RecentMeetingListResult>(cb => AccountApi.GetRecentMeetingList(new RecentMeetingListRequest { count = count }, cb)).meeting_names;
+            Assert.Equal(new[] { names[1], names[0] }, recent(2));
+            Assert.Equal(new[] { names[1] }, recent(1));
+
+            Func<string, MeetingJoinChannelResult> joinChannel = name => Call<MeetingJoinChannelResult>(cb => MeetingApi.JoinChannel(new MeetingJoinChannelRequest { team_name = "crew", channel_name = "voice", meeting_name = name }, cb));
+            Assert.Equal(sessions[0], joinChannel(names[0]).session_id);
+            var notIn = joinChannel(names[2]);
+            Assert.Equal((false, 403), (notIn.ok, notIn.errno));
+            foreach (string session in sessions.Take(2)) Call<MeetingExitResult>(cb => MeetingApi.Exit(new MeetingExitRequest { session_id = session }, cb));
+        }
+
+        [Fact]
+        public void AMeetMeRoomsMailedLinkJoinsItAndAWrongTokenIsRefused()
+        {
+            var room = Call<CreateMeetMeRoomResult>(cb => MeetMeApi.CreateRoom(new CreateMeetMeRoomRequest { name = "Lobby" }, cb));
+            var link = albeBexWebRequest.GetQueryParametersFromUrl((string)MailTo(signedIn.Email).Last(m => (string)m["subject"] == "meet-me room " + room.id)["body"]);
+            Func<string, JoinMeetMeRoomResult> join = token => Call<JoinMeetMeRoomResult>(cb => MeetMeApi.UnregisteredUserJoinRoom(new JoinMeetMeRoomRequest { id = long.Parse(link["id"]), token = token }, cb));
+            var refused = join("x" + link["token"]);
+            Assert.Equal((false, 403), (refused.ok, refused.errno));
+            var joined = join(link["token"]);
+            Assert.True(joined.ok, joined.error);
+            Assert.Equal(signedIn.Email, joined.attendees.Single().email);
+            Call<DeleteMeetMeRoomResult>(cb => MeetMeApi.DeleteRoom(new DeleteMeetMeRoomRequest { id = room.id }, cb));
         }
 
         [Fact]

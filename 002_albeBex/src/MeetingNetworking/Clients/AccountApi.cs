@@ -122,7 +122,7 @@ namespace albeBex.MeetingNetworking.Clients
             Action<RecentMeetingListResult> callback,
             object customData = null)
         {
-            var httpContextType = HttpContextType.NONE;
+            var httpContextType = HttpContextType.APP_JSON;
             albeBexHttp.RequestApiCall("api/v1.3/account/recentmeetinglist", HttpMethod.POST, httpContextType, HttpAuthType.BEARER, model, callback, customData);
         }
         public static void UpdateUserPersona(

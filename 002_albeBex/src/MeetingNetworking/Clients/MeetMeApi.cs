@@ -84,7 +84,7 @@ namespace albeBex.MeetingNetworking.Clients
 			var query_values = RequestApiModel.ToFormUrlEncoded(parameters);
 
 			// The model is still passed along with the query so the result handling receives it.
-			albeBexHttp.RequestApiCall("api/v1.3/meetme/j?" + query_values, HttpMethod.GET_ASYNC, HttpContextType.NONE, HttpAuthType.BEARER, model, callback, customData);
+			albeBexHttp.RequestApiCall("api/v1.3/meetme/j?" + query_values, HttpMethod.GET, HttpContextType.NONE, HttpAuthType.BEARER, model, callback, customData);
 		}
 	}
 }
