@@ -78,6 +78,27 @@ namespace albeBex
         [DllImport(DLL)] public static extern void VirtualWebcamSendRGBData(byte[] rgb24, int width, int height);
         [DllImport(DLL)] public static extern void VirtualWebcamGetFrameInfo(out int width, out int height, out int frameCount);
 
+        // Audio endpoints (deviceId "" is the default playback device); false for an unknown device
+        /// <summary>Called once per device (deviceId, description, friendlyName are UTF-16); returns false to stop the enumeration.</summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public delegate bool ENUMAUDIODEVICES_FUNC(IntPtr deviceId, IntPtr description, IntPtr friendlyName, [MarshalAs(UnmanagedType.U1)] bool isRecording,
+            [MarshalAs(UnmanagedType.U1)] bool isEnabled, [MarshalAs(UnmanagedType.U1)] bool isDefault, [MarshalAs(UnmanagedType.U1)] bool isDefaultCommunications);
+        /// <summary>Returns the number of devices reported.</summary>
+        [DllImport(DLL)] public static extern int AudioEnumDevices(ENUMAUDIODEVICES_FUNC enumCallback);
+        [DllImport(DLL, CharSet = CharSet.Unicode)] [return: MarshalAs(UnmanagedType.U1)]
+        public static extern bool AudioSetDefaultDevice(string deviceId, [MarshalAs(UnmanagedType.U1)] bool isDefault, [MarshalAs(UnmanagedType.U1)] bool isDefaultCommunications);
+        /// <summary>volume is 0 to 100.</summary>
+        [DllImport(DLL, CharSet = CharSet.Unicode)] [return: MarshalAs(UnmanagedType.U1)]
+        public static extern bool AudioGetState(string deviceId, out uint volume, [MarshalAs(UnmanagedType.U1)] out bool isMuted);
+        [DllImport(DLL, CharSet = CharSet.Unicode)] [return: MarshalAs(UnmanagedType.U1)] public static extern bool AudioSetVolume(string deviceId, uint volume);
+        [DllImport(DLL, CharSet = CharSet.Unicode)] [return: MarshalAs(UnmanagedType.U1)] public static extern bool AudioSetMute(string deviceId, [MarshalAs(UnmanagedType.U1)] bool isMuted);
+        /// <summary>Starts capturing what the device plays, as interleaved 16-bit PCM; one stream at a time.</summary>
+        [DllImport(DLL, CharSet = CharSet.Unicode)] [return: MarshalAs(UnmanagedType.U1)]
+        public static extern bool AudioCaptureStart(string deviceId, out int sampleRate, out int channels);
+        /// <summary>Fills frame with the next frameBytes of the capture once played; returns frameBytes, or 0 when not yet.</summary>
+        [DllImport(DLL)] public static extern int AudioCaptureRead([Out] byte[] frame, int frameBytes);
+        [DllImport(DLL)] public static extern void AudioCaptureStop();
+
         // Clipboard
         [DllImport(DLL, CharSet = CharSet.Unicode)] public static extern void ClipboardSetText(string text);
         /// <summary>UTF-16 text, IntPtr.Zero on failure.</summary>

@@ -249,6 +249,7 @@ namespace albeBex.Platform
                             nextFrameMs = now + frameIntervalMs;
                             SendFrames();
                         }
+                        SendAudio();
                         if (metricsIntervalMs > 0 && now >= nextMetricsMs)
                         {
                             nextMetricsMs = now + metricsIntervalMs;
@@ -273,6 +274,7 @@ namespace albeBex.Platform
                     stream.Dispose();
                 }
                 fileStreams.Clear();
+                if (audioCaptureDeviceId != null) AlbeBexDLL.AudioCaptureStop();
             }
         }
 
@@ -293,6 +295,99 @@ namespace albeBex.Platform
                     eventManager.QueueEvent(ENotificationType.ImageData, EErrorCode.Success, new ImageData(appGuid, ++frameId, uint.MaxValue, 0, 0, width, height,
                         EImageType.NewFrame, EImageEncoding.RAW, EPixelFormat.BGRA, 4, 0, false, false, true, true, pixels.Length, true, pixels, IntPtr.Zero, false), 0);
                 }
+            }
+        }
+
+        // Audio: the PC's audio endpoints through the native DLL, and the capture of what one plays, sent to the
+        // client as AudioDataOpus events of 20 ms of PCM (the remote server's ClientManager passes them on).
+        private string audioCaptureDeviceId;                                                // null: not streaming
+        private uint audioSequenceNumber;
+        private int audioSampleRate, audioChannels;
+
+        private void ProcessAudioRequest(Messages request)
+        {
+            object data = request.messageSpecificData;
+            switch (request.eMessageType)
+            {
+                case EMessageType.GetAudioDevices:
+                    {
+                        List<AudioDevice> devices = new List<AudioDevice>();
+                        AlbeBexDLL.AudioEnumDevices((id, description, name, isRecording, isEnabled, isDefault, isDefaultCommunications) =>
+                        {
+                            devices.Add(new AudioDevice { deviceId = Marshal.PtrToStringUni(id), description = Marshal.PtrToStringUni(description), friendlyName = Marshal.PtrToStringUni(name),
+                                isRecording = isRecording, isEnabled = isEnabled, isDefaultDevice = isDefault, isDefaultCommunicationDevice = isDefaultCommunications });
+                            return true;
+                        });
+                        SendEventToClient(ENotificationType.AudioDevicesListEvent, devices.Count > 0 ? EErrorCode.Success : EErrorCode.AudioNoDevicesOnSystem,
+                            new AudioDevicesListEvent(devices), request.requestId, true);
+                    }
+                    break;
+                case EMessageType.SetAudioDevice:
+                    {
+                        var r = (MessageData.SetAudioDevice)data;
+                        Answer(request, AlbeBexDLL.AudioSetDefaultDevice(r.deviceId ?? "", r.isDefaultDevice, r.isDefaultCommunicationsDevice) ? EErrorCode.Success : EErrorCode.AudioDeviceNotFound);
+                    }
+                    break;
+                case EMessageType.AudioGetState:
+                    {
+                        string deviceId = ((MessageData.AudioGetState)data).deviceId ?? "";
+                        uint volume;
+                        bool isMuted;
+                        if (AlbeBexDLL.AudioGetState(deviceId, out volume, out isMuted))
+                            Answer(request, EErrorCode.Success, new AudioState(deviceId, volume, isMuted));
+                        else
+                            Answer(request, EErrorCode.AudioDeviceNotFound);
+                    }
+                    break;
+                case EMessageType.AudioSetVolume:
+                    {
+                        var r = (MessageData.AudioSetVolume)data;
+                        Answer(request, AlbeBexDLL.AudioSetVolume(r.deviceId ?? "", r.volume) ? EErrorCode.Success : EErrorCode.AudioDeviceNotFound);
+                    }
+                    break;
+                case EMessageType.AudioSetMuteState:
+                    {
+                        var r = (MessageData.AudioSetMuteState)data;
+                        Answer(request, AlbeBexDLL.AudioSetMute(r.deviceId ?? "", r.newMuteState) ? EErrorCode.Success : EErrorCode.AudioDeviceNotFound);
+                    }
+                    break;
+                case EMessageType.AudioCaptureStreamStart:
+                    {
+                        string deviceId = ((MessageData.AudioCaptureStreamStart)data).deviceId ?? "";
+                        if (audioCaptureDeviceId != null)
+                            Answer(request, EErrorCode.AudioAlreadyStreaming);
+                        else if (!AlbeBexDLL.AudioCaptureStart(deviceId, out audioSampleRate, out audioChannels))
+                            Answer(request, EErrorCode.AudioDeviceNotFound);
+                        else
+                        {
+                            audioCaptureDeviceId = deviceId;
+                            Answer(request, EErrorCode.Success);
+                        }
+                    }
+                    break;
+                case EMessageType.AudioCaptureStreamStop:
+                    if (audioCaptureDeviceId == null)
+                    {
+                        Answer(request, EErrorCode.AudioNotStreaming);
+                        break;
+                    }
+                    AlbeBexDLL.AudioCaptureStop();
+                    audioCaptureDeviceId = null;
+                    Answer(request, EErrorCode.Success);
+                    break;
+            }
+        }
+
+        private void SendAudio()
+        {
+            if (audioCaptureDeviceId == null) return;
+            int samplesPerFrame = audioSampleRate / 50;
+            byte[] frame = new byte[samplesPerFrame * audioChannels * 2];
+            while (AlbeBexDLL.AudioCaptureRead(frame, frame.Length) == frame.Length)
+            {
+                eventManager.QueueEvent(ENotificationType.AudioDataOpus, EErrorCode.Success, new AudioDataOpus(audioCaptureDeviceId, ++audioSequenceNumber,
+                    (uint)audioSampleRate, (uint)audioChannels, (uint)samplesPerFrame, (uint)frame.Length, frame), 0);
+                frame = new byte[frame.Length];
             }
         }
 
@@ -534,19 +629,14 @@ namespace albeBex.Platform
                         Answer(request, EErrorCode.AppNotFound);
                         break;
 
-                    // Audio: the native DLL offers playback of the client's microphone only, no device.
                     case EMessageType.GetAudioDevices:
-                        SendEventToClient(ENotificationType.AudioDevicesListEvent, EErrorCode.AudioNoDevicesOnSystem, new AudioDevicesListEvent(new List<AudioDevice>()), request.requestId, true);
-                        break;
                     case EMessageType.SetAudioDevice:
                     case EMessageType.AudioGetState:
                     case EMessageType.AudioSetVolume:
                     case EMessageType.AudioSetMuteState:
                     case EMessageType.AudioCaptureStreamStart:
-                        Answer(request, EErrorCode.AudioNoDevicesOnSystem);
-                        break;
                     case EMessageType.AudioCaptureStreamStop:
-                        Answer(request, EErrorCode.AudioNotStreaming);
+                        ProcessAudioRequest(request);
                         break;
                     case EMessageType.VirtualMicrophoneStart:
                         SendEventToClient(ENotificationType.StartVirtualMicrophoneAPI, EErrorCode.Success, null, request.requestId, true);

@@ -12,6 +12,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/statvfs.h>
+#include <time.h>
 #include <unistd.h>
 #include <turbojpeg.h>
 
@@ -272,6 +273,125 @@ void VirtualWebcamSendRGBData(const uint8_t *rgb24, int w, int h)
 void VirtualWebcamGetFrameInfo(int *w, int *h, int *frames)
 {
     pthread_mutex_lock(&lock); *w = cam_w; *h = cam_h; *frames = cam_frames; pthread_mutex_unlock(&lock);
+}
+
+/* Audio endpoints as Windows has them: two playback devices and one recording device, each with its volume
+ * (0-100) and mute state, kept for the life of the process; the id "" names the default playback device.
+ * A capture stream gives what its device plays as time passes, in whole frames of 16-bit stereo PCM at
+ * 48 kHz: a 440 Hz triangle tone scaled by the volume, silent when muted (a recording device plays nothing). */
+typedef bool (*audio_cb)(const uint16_t *deviceId, const uint16_t *description, const uint16_t *friendlyName,
+    bool isRecording, bool isEnabled, bool isDefault, bool isDefaultCommunications);
+static struct audio_device {
+    const char *id, *description, *name;
+    bool recording, enabled, isDefault, isDefaultComm, muted;
+    uint32_t volume;
+} audio_devices[] = {
+    { "{0.0.0.00000000}.{5f1c2a10-0001-4a00-9000-000000000001}", "Speakers", "Speakers (High Definition Audio Device)", false, true, true, true, false, 80 },
+    { "{0.0.0.00000000}.{5f1c2a10-0002-4a00-9000-000000000002}", "Headphones", "Headphones (USB Audio Device)", false, true, false, false, false, 60 },
+    { "{0.0.1.00000000}.{5f1c2a10-0003-4a00-9000-000000000003}", "Microphone", "Microphone (High Definition Audio Device)", true, true, true, true, false, 70 },
+};
+#define AUDIO_DEVICES (int)(sizeof audio_devices / sizeof audio_devices[0])
+static struct audio_device *capture_device;
+static struct timespec capture_start;
+static long long capture_samples;   /* samples per channel handed out since the start */
+
+static struct audio_device *audio_find(const uint16_t *id)
+{
+    struct audio_device *d;
+    int j;
+    for (d = audio_devices; id && d < audio_devices + AUDIO_DEVICES; d++) {
+        if (!id[0]) {
+            if (!d->recording && d->isDefault) return d;
+            continue;
+        }
+        for (j = 0; id[j] && id[j] == (unsigned char)d->id[j]; j++) ;
+        if (!id[j] && !d->id[j]) return d;
+    }
+    return NULL;
+}
+int AudioEnumDevices(audio_cb callback)
+{
+    uint16_t id[64], description[32], name[64];
+    int i;
+    for (i = 0; i < AUDIO_DEVICES; i++) {
+        struct audio_device d;
+        pthread_mutex_lock(&lock); d = audio_devices[i]; pthread_mutex_unlock(&lock);
+        if (!callback(widen(d.id, id), widen(d.description, description), widen(d.name, name), d.recording, d.enabled, d.isDefault, d.isDefaultComm))
+            return i + 1;
+    }
+    return AUDIO_DEVICES;
+}
+/* The device becomes the default (communications) one of its kind, playback or recording. */
+bool AudioSetDefaultDevice(const uint16_t *id, bool isDefault, bool isDefaultCommunications)
+{
+    struct audio_device *d = audio_find(id);
+    int i;
+    if (!d) return false;
+    pthread_mutex_lock(&lock);
+    for (i = 0; i < AUDIO_DEVICES; i++)
+        if (audio_devices[i].recording == d->recording) {
+            if (isDefault) audio_devices[i].isDefault = &audio_devices[i] == d;
+            if (isDefaultCommunications) audio_devices[i].isDefaultComm = &audio_devices[i] == d;
+        }
+    pthread_mutex_unlock(&lock);
+    return true;
+}
+bool AudioGetState(const uint16_t *id, uint32_t *volume, bool *muted)
+{
+    struct audio_device *d = audio_find(id);
+    if (!d) return false;
+    pthread_mutex_lock(&lock); *volume = d->volume; *muted = d->muted; pthread_mutex_unlock(&lock);
+    return true;
+}
+bool AudioSetVolume(const uint16_t *id, uint32_t volume)
+{
+    struct audio_device *d = audio_find(id);
+    if (!d || volume > 100) return false;
+    pthread_mutex_lock(&lock); d->volume = volume; pthread_mutex_unlock(&lock);
+    return true;
+}
+bool AudioSetMute(const uint16_t *id, bool muted)
+{
+    struct audio_device *d = audio_find(id);
+    if (!d) return false;
+    pthread_mutex_lock(&lock); d->muted = muted; pthread_mutex_unlock(&lock);
+    return true;
+}
+bool AudioCaptureStart(const uint16_t *id, int *sampleRate, int *channels)
+{
+    struct audio_device *d = audio_find(id);
+    if (!d) return false;
+    pthread_mutex_lock(&lock);
+    capture_device = d; capture_samples = 0;
+    clock_gettime(CLOCK_MONOTONIC, &capture_start);
+    pthread_mutex_unlock(&lock);
+    *sampleRate = 48000; *channels = 2;
+    say('D', "AudioCaptureStart(%s)", d->description);
+    return true;
+}
+/* Fills frame with the next size bytes once the device has played them; returns size, or 0 when not yet. */
+int AudioCaptureRead(int16_t *frame, int size)
+{
+    struct timespec now;
+    long long played, n;
+    int i, amplitude;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    pthread_mutex_lock(&lock);
+    played = (now.tv_sec - capture_start.tv_sec) * 48000LL + (now.tv_nsec - capture_start.tv_nsec) * 48LL / 1000000;
+    if (!capture_device || played - capture_samples < size / 4) { pthread_mutex_unlock(&lock); return 0; }
+    amplitude = capture_device->recording || capture_device->muted ? 0 : 16000 * (int)capture_device->volume / 100;
+    for (i = 0; i < size / 4; i++) {
+        n = (capture_samples + i) * 440 % 48000;    /* phase of the tone, 0..47999 */
+        frame[2 * i] = frame[2 * i + 1] = (int16_t)(amplitude * (n < 24000 ? n - 12000 : 36000 - n) / 12000);
+    }
+    capture_samples += size / 4;
+    pthread_mutex_unlock(&lock);
+    return size;
+}
+void AudioCaptureStop(void)
+{
+    pthread_mutex_lock(&lock); capture_device = NULL; pthread_mutex_unlock(&lock);
+    say('D', "AudioCaptureStop");
 }
 
 /* Clipboard: UTF-16 text; ClipboardGetText hands out a copy, released with MemoryRelease(p, true). */

@@ -138,6 +138,18 @@ namespace albeBex.Tests
         }
 
         [Fact]
+        public void AnUnknownAudioDeviceIsNotFoundAndStartsNoCapture()
+        {
+            const string unknown = "{0.0.0.00000000}.{00000000-0000-0000-0000-000000000000}";
+            Send(MessageData.AudioGetState.Build(40, unknown));
+            Assert.Equal(EErrorCode.AudioDeviceNotFound, Expect(ENotificationType.AudioGetStateAPI, 40).error);
+            Send(MessageData.AudioCaptureStreamStart.Build(41, unknown, EAudioEncoding.PCM_Integer));
+            Assert.Equal(EErrorCode.AudioDeviceNotFound, Expect(ENotificationType.AudioCaptureStreamStartAPI, 41).error);
+            Send(MessageData.AudioCaptureStreamStop.Build(42));
+            Assert.Equal(EErrorCode.AudioNotStreaming, Expect(ENotificationType.AudioCaptureStreamStopAPI, 42).error);
+        }
+
+        [Fact]
         public void DebugPageOnLocalhostShowsTheRequestManagersHtml()
         {
             string page = null;
