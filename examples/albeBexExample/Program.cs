@@ -133,9 +133,17 @@ namespace albeBexExample
         static readonly List<(EErrorCode error, ENotificationType type, object data)> arrived = new List<(EErrorCode, ENotificationType, object)>();
         static string frameFile;       // where the first desktop frame goes
         static bool frameSaved;
+        static long audioBytes, audioPeak;   // the server's audio received, and its loudest sample
 
         static void OnHeadsetEvent(EErrorCode error, ENotificationType type, object data, int callerId, int requestId)
         {
+            if (data is AudioDataOpus audio)
+            {
+                lock (arrived)
+                    for (int i = 0; i + 1 < audio.dataLength; i += 2, audioBytes += 2)
+                        audioPeak = Math.Max(audioPeak, Math.Abs((long)BitConverter.ToInt16(audio.dataAsArray, i)));
+                return;
+            }
             if (data is ImageData image)
             {
                 // the first desktop frame is kept as a picture; each frame's decoded pixels are released once seen
@@ -257,6 +265,22 @@ namespace albeBexExample
                 ((FrameVideoSource)webcam.VideoSource).HandleFrame(pixels.AddrOfPinnedObject(), 64 * 48 * 4, 64, 48);
                 pixels.Free();
                 Console.WriteLine("webcam: 64x48 frame sent");
+
+                // the server's audio devices; a volume set and read back; about a second of what the default one plays (16-bit PCM)
+                var devices = ((AudioDevicesListEvent)Answer(client.GetAudioDevices(13), ENotificationType.AudioDevicesListEvent)).devices;
+                Console.WriteLine("audio devices: " + string.Join(", ", devices.Select(d => d.friendlyName + (d.isRecording ? " (recording)" : "") + (d.isDefaultDevice ? " (default)" : ""))));
+                var speakers = devices.First(d => !d.isRecording && d.isDefaultDevice);
+                Answer(client.AudioSetVolume(speakers.deviceId, 40, 14), ENotificationType.AudioSetVolumeAPI);
+                var state = (AudioState)Answer(client.AudioGetState(speakers.deviceId, 15), ENotificationType.AudioGetStateAPI);
+                Console.WriteLine($"volume of {speakers.friendlyName}: set to 40, read back {state.masterVolume}");
+                Answer(client.AudioCaptureStreamStart(speakers.deviceId, EAudioEncoding.PCM_Integer, 16), ENotificationType.AudioCaptureStreamStartAPI);
+                Thread.Sleep(1000);
+                Answer(client.AudioCaptureStreamStop(17), ENotificationType.AudioCaptureStreamStopAPI);
+                long received;
+                lock (arrived) received = audioBytes;
+                Console.WriteLine($"audio capture: {received} bytes in about 1 s");
+                Thread.Sleep(500);
+                lock (arrived) Console.WriteLine($"audio capture: peak {audioPeak}, {audioBytes - received} bytes after the stop");
 
                 // a program started on the server's desktop: the server has the tray start it and passes its result on
                 client.ApplicationLaunchByFilename("/bin/true", "", false, 12);

@@ -203,6 +203,9 @@ namespace albeBex.Tests
                     headset.Expect($"directory {serverDir}: albeBexExample.txt");
                     headset.Expect("microphone: 20 ms sent");
                     headset.Expect("webcam: 64x48 frame sent");
+                    // the server's audio: a volume set and read back, its sound at that volume, and none after the stop
+                    headset.Expect("volume of Speakers (High Definition Audio Device): set to 40, read back 40");
+                    headset.Expect("audio capture: peak 6400, 0 bytes after the stop");
                     // R15: the start of a program is passed to the tray, and the tray's result back
                     headset.Expect("application started on the server: Success");
                     listen.Join();
