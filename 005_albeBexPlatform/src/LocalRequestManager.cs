@@ -318,8 +318,10 @@ namespace albeBex.Platform
                                 isRecording = isRecording, isEnabled = isEnabled, isDefaultDevice = isDefault, isDefaultCommunicationDevice = isDefaultCommunications });
                             return true;
                         });
-                        SendEventToClient(ENotificationType.AudioDevicesListEvent, devices.Count > 0 ? EErrorCode.Success : EErrorCode.AudioNoDevicesOnSystem,
-                            new AudioDevicesListEvent(devices), request.requestId, true);
+                        // the request is answered (GetAudioDevicesAPI), then the list follows as its event
+                        EErrorCode listed = devices.Count > 0 ? EErrorCode.Success : EErrorCode.AudioNoDevicesOnSystem;
+                        Answer(request, listed);
+                        SendEventToClient(ENotificationType.AudioDevicesListEvent, listed, new AudioDevicesListEvent(devices), request.requestId, true);
                     }
                     break;
                 case EMessageType.SetAudioDevice:
