@@ -51,6 +51,30 @@ namespace albeBex
         /// <summary>One frame of the display as BGRA (4 bytes a pixel, rows top down); IntPtr.Zero for a bad index.</summary>
         [DllImport(DLL)] public static extern IntPtr DesktopCaptureFrame(int displayIndex, out int width, out int height);
 
+        // Running applications (the shell's windows) and the input hooks
+        /// <summary>Called once per window of a running application; returns false to stop the enumeration.</summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public delegate bool ENUMRUNNINGAPPLICATIONS_FUNC(int window, uint pid, IntPtr moduleName, IntPtr description, IntPtr caption, IntPtr fileName,
+            int displayIndex, int x, int y, int width, int height);
+        /// <summary>A process started on this desktop (its launch returned pid): its window is listed from now on.</summary>
+        [DllImport(DLL)] public static extern void ShellProcessStarted(int pid);
+        /// <summary>Lists the windows whose processes are still running; returns the number reported.</summary>
+        [DllImport(DLL)] public static extern int vEnumRunningApplications(ENUMRUNNINGAPPLICATIONS_FUNC enumCallback);
+        /// <summary>One frame of the window as BGRA (4 bytes a pixel, rows top down); IntPtr.Zero once it is gone.</summary>
+        [DllImport(DLL)] public static extern IntPtr WindowCaptureFrame(int window, out int width, out int height);
+        /// <summary>Asks the window's process to close and, with forceClose, ends it after waitMs; false when the window is gone.</summary>
+        [DllImport(DLL)] [return: MarshalAs(UnmanagedType.U1)] public static extern bool WindowClose(int window, [MarshalAs(UnmanagedType.U1)] bool forceClose, int waitMs);
+        /// <summary>Hooks the mouse's clicks and scrolls and the keys; without passthru the hooked input does not reach the desktop.</summary>
+        [DllImport(DLL)] public static extern void InputHookControl([MarshalAs(UnmanagedType.U1)] bool mouseEvents, [MarshalAs(UnmanagedType.U1)] bool mousePassthru,
+            [MarshalAs(UnmanagedType.U1)] bool keyboardEvents, [MarshalAs(UnmanagedType.U1)] bool keyboardPassthru);
+        /// <summary>
+        /// The next hooked input, false when there is none. A key: code is its virtual key code, type its EPushDirection. A
+        /// mouse button: code is the EMouseButton, type the EMouseClickType; a scroll: code is -1, axis and amount are set.
+        /// </summary>
+        [DllImport(DLL)] [return: MarshalAs(UnmanagedType.U1)]
+        public static extern bool InputHookNextEvent([MarshalAs(UnmanagedType.U1)] out bool isKey, out int displayIndex, out int x, out int y, out int code, out int type,
+            out int scrollAxis, out int amount, out int bitmaskModifierKey);
+
         // JPEG
         [DllImport(DLL)] public static extern int JpegGetMaxCompressBufferSize(int width, int height);
         /// <summary>dstSize holds the capacity of dst on entry and the JPEG size on return; IntPtr.Zero on error.</summary>

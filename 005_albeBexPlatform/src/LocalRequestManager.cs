@@ -61,7 +61,7 @@ namespace albeBex.Platform
 
         private bool isOpen = false;
         private int requestCount = 0;
-        private readonly HashSet<uint> streams = new HashSet<uint>();                       // streaming desktop appGuids
+        private readonly Dictionary<uint, double> streams = new Dictionary<uint, double>(); // streaming desktop and window appGuids, with their scale
         private const uint MaxFramesNotAcknowledged = 30;   // a remote client acknowledges every 10th frameId (NetworkReceivedFrameInfo)
         private uint frameId = 0;
         private bool streamsPaused = false;
@@ -74,6 +74,10 @@ namespace albeBex.Platform
         private uint lastFrameIdReceived = 0;
         private readonly Dictionary<int, FileStream> fileStreams = new Dictionary<int, FileStream>();
         private int nextFileStreamId = 1;
+        private readonly Dictionary<uint, RunningApplication> runningApplications = new Dictionary<uint, RunningApplication>();
+        private uint nextRunningApplicationGuid = FIRST_WINDOW_APPGUID;
+        private bool applicationEventsEnabled = false;
+        private long nextRunningApplicationsMs = 0;
 
         /// <summary>
         /// reserved_: both callers pass false and nothing says what it selects.
@@ -110,6 +114,7 @@ namespace albeBex.Platform
             VsLogger.LogDebug(LOGTAG, string.Format("Stop(fWaitForThreads: {0})", fWaitForThreads));
             cancellationToken.Cancel();
             applicationsCancellation.Cancel();
+            AlbeBexDLL.InputHookControl(false, false, false, false);
             if (fWaitForThreads && Thread.CurrentThread != requestThread)
             {
                 requestThread.Join();
@@ -145,6 +150,8 @@ namespace albeBex.Platform
 
         public void SendClientLaunchApplicationResults(ENotificationType notifyType, EErrorCode resultCode, int pid, int requestId)
         {
+            if (resultCode == EErrorCode.Success && pid > 0)
+                AlbeBexDLL.ShellProcessStarted(pid);
             SendEventToClient(notifyType, resultCode, pid, requestId, true);
         }
 
@@ -162,7 +169,7 @@ namespace albeBex.Platform
                         ECaptureType.GPU, true, dpi, dpi / 96.0, isTooLarge, isPrimary, EMonitorType.Normal, 0));
                 }
             }
-            // Only desktops stream here, so there are no application slots.
+            // Windows stream in software without slots, as many as are asked for.
             pc = new PlatformCapabilities(KMaxSlotWidth, KMaxSlotHeight, 0, 0, displays, true, VIRTUAL_WEBCAM_WIDTH, VIRTUAL_WEBCAM_HEIGHT);
         }
 
@@ -219,7 +226,7 @@ namespace albeBex.Platform
             lock (streams)
             {
                 html += string.Format("streams: {0}, paused: {1}, frameIntervalMs: {2}, frameId: {3}, lastFrameIdReceived: {4}<br>",
-                    string.Join(", ", streams.Select(s => string.Format("0x{0:X}", s))), streamsPaused, frameIntervalMs, frameId, lastFrameIdReceived);
+                    string.Join(", ", streams.Keys.Select(s => string.Format("0x{0:X}", s))), streamsPaused, frameIntervalMs, frameId, lastFrameIdReceived);
             }
             html += string.Format("mouseEvents: {0}, mousePassthru: {1}, keyboardEvents: {2}, keyboardPassthru: {3}, mouseTrails: {4}, metricsIntervalMs: {5}<br>",
                 mouseEventsEnabled, mousePassthruEnabled, keyboardEventsEnabled, keyboardPassthruEnabled, mouseTrailsEnabled, metricsIntervalMs);
@@ -258,6 +265,12 @@ namespace albeBex.Platform
                         {
                             SendMouseMove();
                         }
+                        if (now >= nextRunningApplicationsMs)
+                        {
+                            nextRunningApplicationsMs = now + 500;
+                            UpdateRunningApplications();
+                        }
+                        SendHookedInput();
                     }
                     catch (OperationCanceledException)
                     {
@@ -282,16 +295,18 @@ namespace albeBex.Platform
             if (streamsPaused || (isOnRemoteServer && frameId - lastFrameIdReceived >= MaxFramesNotAcknowledged)) return;
             lock (streams)
             {
-                foreach (uint appGuid in streams)
+                foreach (KeyValuePair<uint, double> stream in streams)
                 {
-                    int width, height;
-                    IntPtr frame = AlbeBexDLL.DesktopCaptureFrame((int)appGuid, out width, out height);
+                    uint appGuid = stream.Key;
+                    int width = 0, height = 0;
+                    RunningApplication application;
+                    IntPtr frame = IsDesktopAppGuid(appGuid) ? AlbeBexDLL.DesktopCaptureFrame((int)appGuid, out width, out height)
+                        : runningApplications.TryGetValue(appGuid, out application) ? AlbeBexDLL.WindowCaptureFrame(application.window, out width, out height) : IntPtr.Zero;
                     if (frame == IntPtr.Zero) continue;
-                    byte[] pixels = new byte[width * height * 4];
-                    Marshal.Copy(frame, pixels, 0, pixels.Length);
+                    byte[] pixels = ScaledFrame(frame, ref width, ref height, stream.Value);
                     AlbeBexDLL.MemoryRelease(frame, true);
                     eventManager.QueueEvent(ENotificationType.ImageData, EErrorCode.Success, new ImageData(appGuid, ++frameId, uint.MaxValue, 0, 0, width, height,
-                        EImageType.NewFrame, EImageEncoding.RAW, EPixelFormat.BGRA, 4, 0, false, false, true, true, pixels.Length, true, pixels, IntPtr.Zero, false), 0);
+                        EImageType.NewFrame, EImageEncoding.RAW, EPixelFormat.BGRA, 4, 0, false, false, true, IsDesktopAppGuid(appGuid), pixels.Length, true, pixels, IntPtr.Zero, false), 0);
                 }
             }
         }
@@ -305,6 +320,129 @@ namespace albeBex.Platform
                 trailX = x;
                 trailY = y;
                 SendEventToClient(ENotificationType.MouseMoveEvent, EErrorCode.Success, new MouseMoveEvent(false, x, y), 0);
+            }
+        }
+
+        // Running applications: the windows the native DLL lists, each known by an appGuid of its own (FIRST_WINDOW_APPGUID up).
+        private class RunningApplication
+        {
+            public uint appGuid, pid;
+            public int window, displayIndex, x, y, width, height, iconWidth, iconHeight;
+            public string description, caption, moduleName;
+            public EImageEncoding iconEncoding;
+            public byte[] icon;
+
+            public AppRunningEvent Event(EReasonRunning reason)
+            {
+                return new AppRunningEvent(appGuid, description, caption, moduleName, pid, appGuid, iconEncoding, iconWidth, iconHeight, icon != null ? icon.Length : 0, icon, reason, false, false);
+            }
+        }
+
+        /// <summary>
+        /// Every 500 ms: a client that asked for application events hears of each application that started (AppRunningEvent) and each
+        /// that ended (AppClosedEvent); a streamed window that ended stops its stream (StreamStopEvent).
+        /// </summary>
+        private void UpdateRunningApplications()
+        {
+            HashSet<uint> running = new HashSet<uint>();
+            AlbeBexDLL.vEnumRunningApplications((window, pid, moduleName, description, caption, fileName, displayIndex, x, y, width, height) =>
+            {
+                RunningApplication application = runningApplications.Values.FirstOrDefault(a => a.window == window);
+                if (application == null)
+                {
+                    application = new RunningApplication() { appGuid = nextRunningApplicationGuid++, window = window, pid = pid, moduleName = Marshal.PtrToStringUni(moduleName),
+                        description = Marshal.PtrToStringUni(description), caption = Marshal.PtrToStringUni(caption) };
+                    LoadIcon(application, Marshal.PtrToStringUni(fileName));
+                    runningApplications[application.appGuid] = application;
+                    if (applicationEventsEnabled)
+                        SendEventToClient(ENotificationType.AppRunningEvent, EErrorCode.Success, application.Event(EReasonRunning.UserStarted), 0, true);
+                }
+                application.displayIndex = displayIndex; application.x = x; application.y = y; application.width = width; application.height = height;
+                running.Add(application.appGuid);
+                return true;
+            });
+            foreach (uint appGuid in runningApplications.Keys.Where(g => !running.Contains(g)).ToList())
+            {
+                runningApplications.Remove(appGuid);
+                bool streamed;
+                lock (streams) streamed = streams.Remove(appGuid);
+                if (streamed)
+                    SendEventToClient(ENotificationType.StreamStopEvent, EErrorCode.Success, new StreamStopEvent(appGuid), 0, true);
+                if (applicationEventsEnabled)
+                    SendEventToClient(ENotificationType.AppClosedEvent, EErrorCode.Success, new AppClosedEvent(appGuid), 0, true);
+            }
+        }
+
+        /// <summary>ApplicationEventsStart: the applications running now, then AppRunningInitialCompleteEvent.</summary>
+        private void StartRunningApplicationEvents()
+        {
+            UpdateRunningApplications();
+            applicationEventsEnabled = true;
+            foreach (RunningApplication application in runningApplications.Values)
+                SendEventToClient(ENotificationType.AppRunningEvent, EErrorCode.Success, application.Event(EReasonRunning.RunningAtConnection), 0, true);
+            SendEventToClient(ENotificationType.AppRunningInitialCompleteEvent, EErrorCode.Success, null, 0, true);
+        }
+
+        /// <summary>The icon of the application's file, as the launchable applications get theirs.</summary>
+        private void LoadIcon(RunningApplication application, string fileName)
+        {
+            int width, height, allocatedBytes;
+            IntPtr buffer = AlbeBexDLL.GetIconByteBufferFromFilepath(fileName, out width, out height, out allocatedBytes);
+            if (buffer == IntPtr.Zero) return;
+            application.iconWidth = width;
+            application.iconHeight = height;
+            if (isOnRemoteServer)
+            {
+                application.icon = BaseLibrary.Helpers.FormatRawImageData(width, height, allocatedBytes, buffer, System.Drawing.Imaging.ImageFormat.Png);
+                application.iconEncoding = EImageEncoding.PNG;
+            }
+            else
+            {
+                application.icon = new byte[allocatedBytes];
+                Marshal.Copy(buffer, application.icon, 0, allocatedBytes);
+                application.iconEncoding = EImageEncoding.RAW;
+            }
+            AlbeBexDLL.GetIconByteBufferFromFilepathFreeMemory(buffer);
+        }
+
+        private static int Scaled(int size, double scale)
+        {
+            return Math.Max(1, (int)Math.Round(size * scale));
+        }
+
+        /// <summary>A BGRA frame at its stream's scale (nearest pixel); width and height become the scaled size.</summary>
+        private static byte[] ScaledFrame(IntPtr frame, ref int width, ref int height, double scale)
+        {
+            byte[] pixels = new byte[width * height * 4];
+            Marshal.Copy(frame, pixels, 0, pixels.Length);
+            int scaledWidth = Scaled(width, scale), scaledHeight = Scaled(height, scale);
+            if (scaledWidth == width && scaledHeight == height) return pixels;
+            byte[] scaled = new byte[scaledWidth * scaledHeight * 4];
+            for (int y = 0; y < scaledHeight; y++)
+            {
+                int row = (int)((long)y * height / scaledHeight) * width;
+                for (int x = 0; x < scaledWidth; x++)
+                    Buffer.BlockCopy(pixels, (row + (int)((long)x * width / scaledWidth)) * 4, scaled, (y * scaledWidth + x) * 4, 4);
+            }
+            width = scaledWidth;
+            height = scaledHeight;
+            return scaled;
+        }
+
+        /// <summary>The clicks, scrolls and keys the native DLL's hooks saw, as MouseEvent and KeyboardEvent.</summary>
+        private void SendHookedInput()
+        {
+            bool isKey;
+            int displayIndex, x, y, code, type, scrollAxis, amount, modifiers;
+            while (AlbeBexDLL.InputHookNextEvent(out isKey, out displayIndex, out x, out y, out code, out type, out scrollAxis, out amount, out modifiers))
+            {
+                bool alt = (modifiers & MODKEY_ALT) != 0, shift = (modifiers & MODKEY_SHIFT) != 0, control = (modifiers & MODKEY_CONTROL) != 0;
+                if (isKey)
+                    SendEventToClient(ENotificationType.KeyboardEvent, EErrorCode.Success, new KeyboardEvent((EPushDirection)type, false, code, 0, false, true, alt, type == (int)EPushDirection.Up,
+                        alt, shift, control, false, false, false, code >= 0x30 && code <= 0x5A ? ((char)code).ToString() : ""), 0);
+                else
+                    SendEventToClient(ENotificationType.MouseEvent, EErrorCode.Success, new MouseEvent(true, displayIndex, x, y, code >= 0, (EMouseButton)Math.Max(code, 0), (EMouseClickType)type,
+                        code < 0, (EScrollAxis)scrollAxis, amount, alt, control, shift, false), 0);
             }
         }
 
@@ -396,29 +534,43 @@ namespace albeBex.Platform
                         Answer(request, EErrorCode.Success);
                         break;
 
-                    // Streams: the desktops (appGuid = display index); no application window is known here.
+                    // Streams: the desktops (appGuid = display index) and the windows of running applications, at their scale.
                     case EMessageType.StreamStart:
                         {
                             var r = (MessageData.StreamStart)data;
-                            int x, y, width, height, dpi;
+                            int displayIndex = (int)r.appGuid, x = 0, y = 0, width = 0, height = 0, dpi;
                             bool isPrimary;
-                            if (!IsDesktopAppGuid(r.appGuid))
+                            RunningApplication application = null;
+                            if (!IsDesktopAppGuid(r.appGuid) && !runningApplications.TryGetValue(r.appGuid, out application))
                                 Answer(request, EErrorCode.AppNotFound);
-                            else if (!AlbeBexDLL.GetDisplayCapabilities((int)r.appGuid, out x, out y, out width, out height, out dpi, out isPrimary))
+                            else if (application == null && !AlbeBexDLL.GetDisplayCapabilities(displayIndex, out x, out y, out width, out height, out dpi, out isPrimary))
                                 Answer(request, EErrorCode.DisplayIndexInvalid);
-                            else if (streams.Contains(r.appGuid))
+                            else if (streams.ContainsKey(r.appGuid))
                                 Answer(request, EErrorCode.AppAlreadyStreaming);
                             else
                             {
-                                lock (streams) streams.Add(r.appGuid);
+                                if (application != null)
+                                {
+                                    displayIndex = application.displayIndex; x = application.x; y = application.y; width = application.width; height = application.height;
+                                }
+                                lock (streams) streams[r.appGuid] = r.scalePercentage;
                                 Answer(request, EErrorCode.Success);
-                                SendEventToClient(ENotificationType.StreamStartEvent, EErrorCode.Success, new StreamStartEvent(r.appGuid, (int)r.appGuid, x, y, width, height), request.requestId, true);
+                                SendEventToClient(ENotificationType.StreamStartEvent, EErrorCode.Success, new StreamStartEvent(r.appGuid, displayIndex, x, y,
+                                    Scaled(width, r.scalePercentage), Scaled(height, r.scalePercentage)), request.requestId, true);
                             }
                         }
                         break;
                     case EMessageType.StreamUpdate:
-                        // A desktop keeps its display's size, so there is nothing to change.
-                        Answer(request, streams.Contains(((MessageData.StreamUpdate)data).appGuid) ? EErrorCode.Success : EErrorCode.AppNotStreaming);
+                        {
+                            var r = (MessageData.StreamUpdate)data;
+                            bool streaming;
+                            lock (streams)
+                            {
+                                streaming = streams.ContainsKey(r.appGuid);
+                                if (streaming) streams[r.appGuid] = r.scalar;
+                            }
+                            Answer(request, streaming ? EErrorCode.Success : EErrorCode.AppNotStreaming, new StreamUpdateAPI(r.appGuid));
+                        }
                         break;
                     case EMessageType.StreamStop:
                         lock (streams)
@@ -483,18 +635,22 @@ namespace albeBex.Platform
                         break;
                     case EMessageType.MouseEventsControl:
                         mouseEventsEnabled = ((MessageData.MouseEventsControl)data).fEnable;
+                        AlbeBexDLL.InputHookControl(mouseEventsEnabled, mousePassthruEnabled, keyboardEventsEnabled, keyboardPassthruEnabled);
                         SendEventToClient(mouseEventsEnabled ? ENotificationType.MouseEventsEnableAPI : ENotificationType.MouseEventsDisableAPI, EErrorCode.Success, null, request.requestId, true);
                         break;
                     case EMessageType.MousePassthruControl:
                         mousePassthruEnabled = ((MessageData.MousePassthruControl)data).fEnable;
+                        AlbeBexDLL.InputHookControl(mouseEventsEnabled, mousePassthruEnabled, keyboardEventsEnabled, keyboardPassthruEnabled);
                         SendEventToClient(mousePassthruEnabled ? ENotificationType.MouseButtonPassthruEnableAPI : ENotificationType.MouseButtonPassthruDisableAPI, EErrorCode.Success, null, request.requestId, true);
                         break;
                     case EMessageType.KeyboardEventsControl:
                         keyboardEventsEnabled = ((MessageData.KeyboardEventsControl)data).fEnable;
+                        AlbeBexDLL.InputHookControl(mouseEventsEnabled, mousePassthruEnabled, keyboardEventsEnabled, keyboardPassthruEnabled);
                         SendEventToClient(keyboardEventsEnabled ? ENotificationType.KeyboardEventsEnableAPI : ENotificationType.KeyboardEventsDisableAPI, EErrorCode.Success, null, request.requestId, true);
                         break;
                     case EMessageType.KeyboardPassthruControl:
                         keyboardPassthruEnabled = ((MessageData.KeyboardPassthruControl)data).fEnable;
+                        AlbeBexDLL.InputHookControl(mouseEventsEnabled, mousePassthruEnabled, keyboardEventsEnabled, keyboardPassthruEnabled);
                         SendEventToClient(keyboardPassthruEnabled ? ENotificationType.KeyboardPassthruEnableAPI : ENotificationType.KeyboardPassthruDisableAPI, EErrorCode.Success, null, request.requestId, true);
                         break;
                     case EMessageType.MouseTrailsControl:
@@ -507,8 +663,10 @@ namespace albeBex.Platform
                     case EMessageType.ApplicationEventsStart:
                         launchableApplications.Update(SendEventToClient, applicationsCancellation);
                         Answer(request, EErrorCode.Success);
+                        StartRunningApplicationEvents();
                         break;
                     case EMessageType.ApplicationEventsStop:
+                        applicationEventsEnabled = false;
                         applicationsCancellation.Cancel();
                         applicationsCancellation = new CancellationTokenSource();
                         Answer(request, EErrorCode.Success);
@@ -530,8 +688,13 @@ namespace albeBex.Platform
                         }
                         break;
                     case EMessageType.ApplicationClose:
-                        // Running applications are not listed here (no AppRunningEvent), so none can be closed.
-                        Answer(request, EErrorCode.AppNotFound);
+                        {
+                            // its AppClosedEvent follows once the application has ended
+                            var r = (MessageData.ApplicationClose)data;
+                            RunningApplication application;
+                            Answer(request, runningApplications.TryGetValue(r.appGuid, out application) && AlbeBexDLL.WindowClose(application.window, r.forceClose, r.waitTimeBeforeForceCloseMS)
+                                ? EErrorCode.Success : EErrorCode.AppNotFound);
+                        }
                         break;
 
                     // Audio: the native DLL offers playback of the client's microphone only, no device.

@@ -5,6 +5,7 @@
  * and webcam frames are logged), JPEG goes through libturbojpeg, two Start Menu applications are
  * found (every file has the same plain icon), the clipboard holds text. Desktop size: ALBEBEX_DESKTOP_SIZE=WxH (default 1280x720). */
 #include <pthread.h>
+#include <signal.h>
 #include <stdarg.h>
 #include <stdbool.h>
 #include <stdint.h>
@@ -204,7 +205,179 @@ void *JpegDecompressAndroidArrayOffset(const uint8_t *jpeg, int offset, int size
     return JpegDecompressArrayOffset(jpeg, offset, (uint32_t)size, dst, w, h, pf, upsideDown);
 }
 
-/* Input: recorded, not delivered anywhere. */
+/* Running applications, as the Windows shell sees them: each process started on this desktop (the server
+ * hands over the pid its launch returned) has a window of its own on display 0, a rectangle whose
+ * picture is plain (a title bar over a colour of its own). The processes are real: they are found in
+ * /proc (their name, program and command line), a window goes once its process has ended, and closing
+ * one asks its process to end (SIGTERM, as WM_CLOSE) and, when forced, ends it (SIGKILL) after a wait. */
+typedef bool (*running_cb)(int window, uint32_t pid, const uint16_t *moduleName, const uint16_t *description, const uint16_t *caption,
+    const uint16_t *fileName, int displayIndex, int x, int y, int width, int height);
+struct window { int id, pid, x, y, w, h; unsigned long long start; };
+static struct window windows[32];
+static int window_count, window_ids = 0x10000;
+
+/* The start time of a live process (0 when it has ended or is a zombie). */
+static unsigned long long process_start(int pid)
+{
+    char path[64], buf[1024], *p, state;
+    unsigned long long start = 0;
+    FILE *f;
+    size_t n;
+    snprintf(path, sizeof path, "/proc/%d/stat", pid);
+    if (!(f = fopen(path, "r"))) return 0;
+    n = fread(buf, 1, sizeof buf - 1, f);
+    fclose(f);
+    buf[n] = 0;
+    if (!(p = strrchr(buf, ')')) || sscanf(p + 2, "%c %*d %*d %*d %*d %*d %*u %*u %*u %*u %*u %*u %*u %*d %*d %*d %*d %*d %*d %llu", &state, &start) != 2) return 0;
+    return state == 'Z' || state == 'X' ? 0 : start;
+}
+static struct window *find_window(int id)
+{
+    int i;
+    for (i = 0; i < window_count; i++)
+        if (windows[i].id == id && process_start(windows[i].pid) == windows[i].start) return &windows[i];
+    return NULL;
+}
+void ShellProcessStarted(int pid)
+{
+    unsigned long long start = process_start(pid);
+    int n;
+    desktop_size();
+    pthread_mutex_lock(&lock);
+    if (start && window_count < 32) {
+        n = window_ids % 4;
+        windows[window_count++] = (struct window){ window_ids++, pid, 60 + 40 * n, 40 + 30 * n, desk_w / 2, desk_h / 2, start };
+    }
+    pthread_mutex_unlock(&lock);
+    say('D', "ShellProcessStarted(%d): %s", pid, start ? "window created" : "no such process");
+}
+static void read_text(const char *path, char *text, size_t size, bool args)
+{
+    FILE *f = fopen(path, "r");
+    size_t n = f ? fread(text, 1, size - 1, f) : 0, i;
+    if (f) fclose(f);
+    while (n > 0 && (text[n - 1] == '\n' || text[n - 1] == 0)) n--;
+    for (i = 0; args && i < n; i++) if (!text[i]) text[i] = ' ';
+    text[n] = 0;
+}
+int vEnumRunningApplications(running_cb callback)
+{
+    char path[64], comm[64], exe[256], cmdline[256], *base;
+    uint16_t module[256], name[64], caption[256], file[256];
+    struct window found[32];
+    int i, n = 0, count;
+    pthread_mutex_lock(&lock);
+    for (i = 0; i < window_count; i++)
+        if (process_start(windows[i].pid) == windows[i].start) windows[n++] = windows[i];
+    window_count = count = n;
+    memcpy(found, windows, sizeof found);
+    pthread_mutex_unlock(&lock);
+    for (i = 0; i < count; i++) {
+        snprintf(path, sizeof path, "/proc/%d/comm", found[i].pid);
+        read_text(path, comm, sizeof comm, false);
+        snprintf(path, sizeof path, "/proc/%d/cmdline", found[i].pid);
+        read_text(path, cmdline, sizeof cmdline, true);
+        snprintf(path, sizeof path, "/proc/%d/exe", found[i].pid);
+        n = (int)readlink(path, exe, sizeof exe - 1);
+        exe[n > 0 ? n : 0] = 0;
+        base = strrchr(exe, '/');
+        if (!callback(found[i].id, (uint32_t)found[i].pid, widen(base ? base + 1 : exe, module), widen(comm, name), widen(cmdline, caption), widen(exe, file),
+                      0, found[i].x, found[i].y, found[i].w, found[i].h))
+            return i + 1;
+    }
+    return count;
+}
+/* BGRA, w x h: a 24-pixel title bar over a colour made from the pid. */
+uint8_t *WindowCaptureFrame(int window, int *w, int *h)
+{
+    struct window *found, copy;
+    uint8_t *img, *p;
+    int x, y;
+    *w = *h = 0;
+    pthread_mutex_lock(&lock);
+    found = find_window(window);
+    if (found) copy = *found;
+    pthread_mutex_unlock(&lock);
+    if (!found || !(img = malloc((size_t)copy.w * copy.h * 4))) return NULL;
+    for (y = 0, p = img; y < copy.h; y++)
+        for (x = 0; x < copy.w; x++, p += 4) {
+            bool bar = y < 24;
+            p[0] = bar ? 120 : (uint8_t)(copy.pid * 37);
+            p[1] = bar ? 40 : (uint8_t)(copy.pid * 91);
+            p[2] = bar ? 20 : (uint8_t)(copy.pid * 53);
+            p[3] = 255;
+        }
+    *w = copy.w; *h = copy.h;
+    return img;
+}
+struct closing { int pid, waitMs; unsigned long long start; };
+static void *force_close(void *arg)
+{
+    struct closing c = *(struct closing *)arg;
+    free(arg);
+    usleep((useconds_t)c.waitMs * 1000);
+    if (process_start(c.pid) == c.start) {
+        kill(c.pid, SIGKILL);
+        say('D', "WindowClose: process %d ended", c.pid);
+    }
+    return NULL;
+}
+bool WindowClose(int window, bool forceClose, int waitMs)
+{
+    struct window *found;
+    struct closing *c;
+    pthread_t thread;
+    int pid = 0;
+    unsigned long long start = 0;
+    pthread_mutex_lock(&lock);
+    if ((found = find_window(window))) { pid = found->pid; start = found->start; }
+    pthread_mutex_unlock(&lock);
+    if (!pid) return false;
+    say('D', "WindowClose(%d, %d, %d): process %d asked to close", window, forceClose, waitMs, pid);
+    kill(pid, SIGTERM);
+    if (forceClose && (c = malloc(sizeof *c))) {
+        *c = (struct closing){ pid, waitMs > 0 ? waitMs : 0, start };
+        if (pthread_create(&thread, NULL, force_close, c) == 0) pthread_detach(thread);
+        else free(c);
+    }
+    return true;
+}
+
+/* Hooks: with mouse or keyboard events on, each click, scroll and key given as input is queued for the
+ * server (as Windows' low-level hooks see injected input); without its passthru it stops there and
+ * does not reach the desktop. */
+struct hooked { int isKey, display, x, y, code, type, axis, amount, modifiers; };   /* code: the button (-1 for a scroll) or the key */
+static struct hooked hooked[64];
+static int hooked_first, hooked_count;
+static bool hook_mouse, hook_mouse_passthru, hook_keys, hook_keys_passthru;
+void InputHookControl(bool mouseEvents, bool mousePassthru, bool keyboardEvents, bool keyboardPassthru)
+{
+    pthread_mutex_lock(&lock);
+    hook_mouse = mouseEvents; hook_mouse_passthru = mousePassthru; hook_keys = keyboardEvents; hook_keys_passthru = keyboardPassthru;
+    if (!hook_mouse && !hook_keys) hooked_count = 0;
+    pthread_mutex_unlock(&lock);
+}
+/* Called with the lock held; true when the input stops at the hook. */
+static bool hook(int isKey, int code, int type, int axis, int amount, int modifiers)
+{
+    if (isKey ? !hook_keys : !hook_mouse) return false;
+    if (hooked_count < 64)
+        hooked[(hooked_first + hooked_count++) % 64] = (struct hooked){ isKey, mouse_display, mouse_x, mouse_y, code, type, axis, amount, modifiers };
+    return !(isKey ? hook_keys_passthru : hook_mouse_passthru);
+}
+bool InputHookNextEvent(bool *isKey, int *display, int *x, int *y, int *code, int *type, int *axis, int *amount, int *modifiers)
+{
+    struct hooked e;
+    pthread_mutex_lock(&lock);
+    if (hooked_count == 0) { pthread_mutex_unlock(&lock); return false; }
+    e = hooked[hooked_first];
+    hooked_first = (hooked_first + 1) % 64; hooked_count--;
+    pthread_mutex_unlock(&lock);
+    *isKey = e.isKey; *display = e.display; *x = e.x; *y = e.y; *code = e.code; *type = e.type; *axis = e.axis; *amount = e.amount; *modifiers = e.modifiers;
+    return true;
+}
+
+/* Input: recorded (unless a hook stops it), not delivered anywhere. */
 void InputMouseSetPosition(int display, int x, int y)
 {
     pthread_mutex_lock(&lock);
@@ -213,17 +386,15 @@ void InputMouseSetPosition(int display, int x, int y)
 }
 void InputMouseClick(int button, int clickType, int modifiers)
 {
-    (void)button; (void)clickType; (void)modifiers;
-    pthread_mutex_lock(&lock); mouse_events++; pthread_mutex_unlock(&lock);
+    pthread_mutex_lock(&lock); if (!hook(0, button, clickType, 0, 0, modifiers)) mouse_events++; pthread_mutex_unlock(&lock);
 }
 void InputMouseScroll(int axis, int amount, int modifiers)
 {
-    (void)axis; (void)amount; (void)modifiers;
-    pthread_mutex_lock(&lock); mouse_events++; pthread_mutex_unlock(&lock);
+    pthread_mutex_lock(&lock); if (!hook(0, -1, 0, axis, amount, modifiers)) mouse_events++; pthread_mutex_unlock(&lock);
 }
 void InputKeyPush(int virtualKeyCode, int upDown)
 {
-    pthread_mutex_lock(&lock); key_events++; last_key = virtualKeyCode; pthread_mutex_unlock(&lock);
+    pthread_mutex_lock(&lock); if (!hook(1, virtualKeyCode, upDown, 0, 0, 0)) { key_events++; last_key = virtualKeyCode; } pthread_mutex_unlock(&lock);
     say('D', "InputKeyPush(0x%x, %d)", virtualKeyCode, upDown);
 }
 void InputTouchClick(int display, int x, int y, int eventType)
