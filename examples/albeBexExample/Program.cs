@@ -133,6 +133,7 @@ namespace albeBexExample
         static readonly List<(EErrorCode error, ENotificationType type, object data)> arrived = new List<(EErrorCode, ENotificationType, object)>();
         static string frameFile;       // where the first desktop frame goes
         static bool frameSaved;
+        static bool programStarted;    // the tray started the program the headset asked for
 
         static void OnHeadsetEvent(EErrorCode error, ENotificationType type, object data, int callerId, int requestId)
         {
@@ -145,8 +146,9 @@ namespace albeBexExample
                 frameSaved = true;
                 if (image.dataAsIntPtrFreeWhenDone)
                     AlbeBexDLL.MemoryRelease(image.dataAsIntPtr, true);
-                if (!first) return;
             }
+            if (type == ENotificationType.ApplicationLaunchByFilenameAPI)
+                programStarted = error == EErrorCode.Success;
             lock (arrived)
             {
                 arrived.Add((error, type, data));
@@ -259,8 +261,36 @@ namespace albeBexExample
                 Console.WriteLine("webcam: 64x48 frame sent");
 
                 // a program started on the server's desktop: the server has the tray start it and passes its result on
-                client.ApplicationLaunchByFilename("/bin/true", "", false, 12);
+                client.ApplicationLaunchByFilename("/bin/sleep", "30", false, 12);
                 Console.WriteLine("application started on the server: " + Await(ENotificationType.ApplicationLaunchByFilenameAPI).error);
+
+                // it runs there as an application with a window of its own: listed, its window streamed (then at half its size), closed
+                Answer(client.ApplicationEventsStart(0, 13), ENotificationType.ApplicationEventsStartAPI);
+                ImageData last = frame;
+                if (programStarted)
+                {
+                    var app = (AppRunningEvent)Await(ENotificationType.AppRunningEvent, a => ((AppRunningEvent)a).moduleName == "sleep").data;
+                    Console.WriteLine($"running on the server: {app.caption} (pid {app.pid}, appGuid 0x{app.appGuid:X}, {app.reason})");
+                    var window = (StreamStartEvent)Answer(client.StreamStart(app.appGuid, 1.0, 1.0, 14), ENotificationType.StreamStartEvent);
+                    var shot = (ImageData)Await(ENotificationType.ImageData, i => ((ImageData)i).appGuid == app.appGuid).data;
+                    Answer(client.StreamUpdate(app.appGuid, 0.5, 1.0, 15), ENotificationType.StreamUpdateAPI);
+                    last = (ImageData)Await(ENotificationType.ImageData, i => ((ImageData)i).appGuid == app.appGuid && ((ImageData)i).width != shot.width).data;
+                    Console.WriteLine($"window stream: {window.width}x{window.height} at {window.x},{window.y}, frame {shot.width}x{shot.height}, after StreamUpdate(0.5) {last.width}x{last.height}");
+                    Answer(client.ApplicationClose(app.appGuid, true, 1000, 16), ENotificationType.ApplicationCloseAPI);
+                    Console.WriteLine($"StreamStopEvent {Await(ENotificationType.StreamStopEvent).data}, AppClosedEvent {Await(ENotificationType.AppClosedEvent).data}");
+                }
+                var half = (StreamStartEvent)Answer(client.StreamStart(0, 0.5, 1.0, 17), ENotificationType.StreamStartEvent);
+                var small = (ImageData)Await(ENotificationType.ImageData, i => ((ImageData)i).appGuid == 0 && ((ImageData)i).frameId > last.frameId).data;
+                Answer(client.StreamStop(0, 18), ENotificationType.StreamStopAPI);
+                Console.WriteLine($"desktop at scale 0.5: {half.width}x{half.height}, frame {small.width}x{small.height}");
+
+                // clicks and keys on the server's desktop come back as events
+                Answer(client.MouseEventsEnable(19), ENotificationType.MouseEventsEnableAPI);
+                client.MouseClick(0, EMouseButton.Primary, EMouseClickType.SingleClick, 0, 20);
+                Console.WriteLine("MouseEvent: " + Await(ENotificationType.MouseEvent).data);
+                Answer(client.KeyboardEventsEnable(21), ENotificationType.KeyboardEventsEnableAPI);
+                client.KeyPush(0, 0x42, EPushDirection.DownAndUp, 22);
+                Console.WriteLine(((KeyboardEvent)Await(ENotificationType.KeyboardEvent).data).ToStringUnredacted());
 
                 Console.WriteLine("press Enter to close");
                 Console.ReadLine();
