@@ -270,7 +270,7 @@ namespace albeBexExample
                 if (programStarted)
                 {
                     var app = (AppRunningEvent)Await(ENotificationType.AppRunningEvent, a => ((AppRunningEvent)a).moduleName == "sleep").data;
-                    Console.WriteLine($"running on the server: {app.caption} (pid {app.pid}, appGuid 0x{app.appGuid:X}, {app.reason})");
+                    Console.WriteLine($"running on the server: {app.caption} ({app.moduleName}, appGuid 0x{app.appGuid:X}, {app.reason})");
                     var window = (StreamStartEvent)Answer(client.StreamStart(app.appGuid, 1.0, 1.0, 14), ENotificationType.StreamStartEvent);
                     var shot = (ImageData)Await(ENotificationType.ImageData, i => ((ImageData)i).appGuid == app.appGuid).data;
                     Answer(client.StreamUpdate(app.appGuid, 0.5, 1.0, 15), ENotificationType.StreamUpdateAPI);

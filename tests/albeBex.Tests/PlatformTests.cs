@@ -138,6 +138,24 @@ namespace albeBex.Tests
         }
 
         [Fact]
+        public void AnApplicationStartedLaterIsReportedThenItsEndAndItCanNoLongerBeClosed()
+        {
+            Send(MessageData.ApplicationEventsStart.Build(40));
+            Expect(ENotificationType.AppRunningInitialCompleteEvent, 0);
+            using (var sleep = System.Diagnostics.Process.Start("/bin/sleep", "30"))
+            {
+                // as ClientManager passes on the tray's result of a launch
+                manager.SendClientLaunchApplicationResults(ENotificationType.ApplicationLaunchByFilenameAPI, EErrorCode.Success, sleep.Id, 41);
+                var running = (AppRunningEvent)Expect(ENotificationType.AppRunningEvent, 0).data;
+                Assert.Equal(((uint)sleep.Id, "sleep", EReasonRunning.UserStarted), (running.pid, running.moduleName, running.reason));
+                sleep.Kill();
+                Assert.Equal(running.appGuid, ((AppClosedEvent)Expect(ENotificationType.AppClosedEvent, 0).data).appGuid);
+                Send(MessageData.ApplicationClose.Build(42, running.appGuid, true, 0));
+                Assert.Equal(EErrorCode.AppNotFound, Expect(ENotificationType.ApplicationCloseAPI, 42).error);
+            }
+        }
+
+        [Fact]
         public void DebugPageOnLocalhostShowsTheRequestManagersHtml()
         {
             string page = null;

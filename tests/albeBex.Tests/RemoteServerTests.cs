@@ -207,6 +207,14 @@ namespace albeBex.Tests
                     headset.Expect("application started on the server: Success");
                     listen.Join();
                     Assert.Contains("ManagerStartApplication Success", tray);
+                    // the program runs there as an application with a window: listed, streamed at a scale, closed for real; every stream has its scale
+                    headset.Expect("running on the server: /bin/sleep 30 (sleep, appGuid 0x1000, RunningAtConnection)");
+                    headset.Expect("window stream: 640x360 at 60,40, frame 640x360, after StreamUpdate(0.5) 320x180");
+                    headset.Expect("StreamStopEvent appGuid: 0x1000, AppClosedEvent appGuid: 0x1000");
+                    headset.Expect("desktop at scale 0.5: 640x360, frame 640x360");
+                    // clicks and keys come back with mouse and keyboard events on
+                    headset.Expect("MouseEvent: position: DisplayIndex: 0 (200,100), button: Primary, clickType: SingleClick, alt: False, ctrl: False, shift: False, system: False");
+                    headset.Expect("KeyboardEvent: direction: DownAndUp, fSystemKey: False, virtualKeyCode: 42, fExtendedKeyPush: False, fInjected: True, fAltPressed: False, fTransitionRelease: False, unicodeKey: B");
                     headset.Expect("press Enter to close");
                     Assert.True(server.WaitFor(@"albeBexDLL: InputKeyPush\(0x41, 2\)"), server.Output);
                     Assert.True(server.WaitFor("albeBexDLL: AudioPlaybackStream opened"), server.Output);
