@@ -138,6 +138,18 @@ namespace albeBex.Tests
         }
 
         [Fact]
+        public void PerformanceMetricsComeEachIntervalWithThisMachinesCpuAndProcessFigures()
+        {
+            Send(MessageData.MetricsStart.Build(43, 1, true, false));
+            Assert.Equal(EErrorCode.Success, Expect(ENotificationType.MetricsStartAPI, 43).error);
+            var metrics = new[] { Expect(ENotificationType.MetricsEvent, 0), Expect(ENotificationType.MetricsEvent, 0) }.Select(e => ((MetricsEvent)e.data).data).ToArray();
+            Assert.Equal(Environment.ProcessorCount, metrics[1].numberProcessors);
+            long workingSetKB = System.Diagnostics.Process.GetCurrentProcess().WorkingSet64 / 1024;
+            Assert.InRange(metrics[1].processMemoryUsedKB, workingSetKB / 2, workingSetKB * 2);
+            Assert.True(metrics.Max(m => m.systemCpuPct) > 0 && metrics.Max(m => m.processorsCpuPct.Max()) > 0, "no CPU figures");
+        }
+
+        [Fact]
         public void AnUnknownAudioDeviceIsNotFoundAndStartsNoCapture()
         {
             const string unknown = "{0.0.0.00000000}.{00000000-0000-0000-0000-000000000000}";
