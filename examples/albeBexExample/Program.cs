@@ -42,7 +42,7 @@ namespace albeBexExample
             if (args.Length < 2 || args[0] != "tray" || (args[1] == "configure" && args.Length < 6))
             {
                 Console.WriteLine("usage: albeBexExample tray configure|info|disconnect|signout|stop|update|storeapp|listen ...");
-                Console.WriteLine("       albeBexExample tray configure EMAIL DEVICEGUID NAME DOMAIN [disabled]");
+                Console.WriteLine("       albeBexExample tray configure EMAIL DEVICEID NAME DOMAIN [disabled]");
                 Console.WriteLine("       albeBexExample headset EMAIL DOMAIN OUTDIR SERVERDIR");
                 return 2;
             }

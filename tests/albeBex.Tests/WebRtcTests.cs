@@ -41,11 +41,12 @@ namespace albeBex.Tests
             Assert.Fail("no line \"" + line + "\" in:\n" + seen);
         }
 
-        /// <summary>Ends its input and waits up to 10 s for it to exit; its exit code, -1 if it had to be killed.</summary>
+        /// <summary>Ends its input and waits up to 30 s for it to exit (the library's worker threads, stopped as their owners are
+        /// finalized, can hold an exit for 5 s or more); its exit code, -1 if it had to be killed.</summary>
         public int Exit()
         {
             process.StandardInput.Close();
-            if (process.WaitForExit(10000)) return process.ExitCode;
+            if (process.WaitForExit(30000)) return process.ExitCode;
             process.Kill();
             return -1;
         }
