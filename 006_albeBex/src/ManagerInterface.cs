@@ -727,7 +727,7 @@ namespace albeBex
                 return EErrorCode.ChannelNotOpen;
             }
 
-            // Once the channel is Open, this always returns CloudRequestError and sends nothing.
+            // Once the channel is Open, this always returns NotImplemented and sends nothing.
             return EErrorCode.NotImplemented;
         }
 
