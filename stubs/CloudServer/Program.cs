@@ -60,9 +60,9 @@ app.UseStaticFiles(new StaticFileOptions
 });
 
 // Bearer check for the REST API and the hub (header, or access_token in the query); identity calls, the legacy token
-// endpoint, registration and the calls of a user who can't sign in are open.
+// endpoint, registration, the calls of a user who can't sign in and the urls of uploaded files are open.
 var open = new[] { "/api/v1.3/identity/", "/api/v1.3/oauth2/token", "/api/v1.3/account/register", "/api/v1.3/account/resendemailforaccountconfirmation",
-    "/api/v1.3/account/emailforgotpasswordresetcode", "/api/v1.3/account/forgotpasswordreset" };
+    "/api/v1.3/account/emailforgotpasswordresetcode", "/api/v1.3/account/forgotpasswordreset", "/api/v1.3/file/download/" };
 app.Use(async (c, next) =>
 {
     var path = c.Request.Path.Value ?? "";

@@ -231,7 +231,7 @@ namespace albeBex.MeetingNetworking.Clients
 				}
 
 				// fetch file data from url 
-				albeBexHttp.RequestUrlCall<DownloadFileResult>(model.url, HttpMethod.GET_ASYNC, HttpContextType.NONE, HttpAuthType.BEARER, model, callback, state);
+				albeBexHttp.RequestUrlCall<DownloadFileResult>(model.url, HttpMethod.GET_ASYNC, HttpContextType.NONE, HttpAuthType.NONE, model, callback, state);
 				return;
 			}
 			catch (System.Exception e)

@@ -463,7 +463,7 @@ namespace albeBex.MeetingNetworking.Clients
 				}
 
 				// fetch file data from url 
-				albeBexHttp.RequestUrlCall(model.url, HttpMethod.GET_ASYNC, HttpContextType.NONE, HttpAuthType.BEARER, model, callback, state);
+				albeBexHttp.RequestUrlCall(model.url, HttpMethod.GET_ASYNC, HttpContextType.NONE, HttpAuthType.NONE, model, callback, state);
 				return;
 			}
 			catch (Exception e)
