@@ -119,6 +119,8 @@ namespace albeBex.MeetingNetworking.Hubs
         /// </summary>
         public void OnDestroy()
         {
+            if (_hubThread == null)
+                return;
             StopWorkerThreads();
             _hubThread = null;
             _chunksWorkItemThread = null;
@@ -237,7 +239,7 @@ namespace albeBex.MeetingNetworking.Hubs
         }
         protected void ChuncksCallback(object state)
         {
-            CleanUpChuncks();
+            AddCleanUpChucks();
         }
         protected void AddChunk(MessageHeader header, object chunk)
         {
@@ -298,8 +300,8 @@ namespace albeBex.MeetingNetworking.Hubs
             VsLogger.LogDebug(kLogTag, $"{name as string} exiting");
         }
         /// <summary>
-        /// Runs both from the timer and from the chunk queue. The snapshot index lets a sweep
-        /// resume where the previous call stopped.
+        /// Runs on the chunk worker thread, queued there by the timer. The snapshot index lets a
+        /// sweep resume where the previous call stopped.
         /// </summary>
         protected void CleanUpChuncks()
         {
@@ -530,7 +532,7 @@ namespace albeBex.MeetingNetworking.Hubs
                 // For "bytes 3500-3733/6265", chunkStart is 3500 and total is 6265. Only the range
                 // start is used as the write offset, and the range end is not checked against the
                 // length.
-                if (endRange.Length == 2 && int.TryParse(splitRange[1], out total) && total <= MAX_FILE_SZE_ALLOWED && int.TryParse(endRange[0], out chunkStart) && (chunkStart + contentLength) <= MAX_FILE_SZE_ALLOWED)
+                if (endRange.Length == 2 && int.TryParse(splitRange[1], out total) && total <= MAX_FILE_SZE_ALLOWED && int.TryParse(endRange[0], out chunkStart) && chunkStart <= MAX_FILE_SZE_ALLOWED - contentLength)
                 {
                     // Array: ["3500-3733", "6265"] for example
                     // Array: ["0-1022", "1023"] for example
@@ -598,8 +600,17 @@ namespace albeBex.MeetingNetworking.Hubs
 
             // The terminating empty fragment has nothing to write. It only triggers the completion
             // check.
-            if (contentLength != 0)
-                WriteSignalRMessage(signalRMessage, filePath, chunkStart);
+            if (contentLength != 0 && ((fragment != 0 && !fragments.ContainsKey(0)) || WriteSignalRMessage(signalRMessage, filePath, chunkStart) == 0))
+            {
+                fragments.Remove(fragment);
+                if (fragments.Count == 0)
+                {
+                    fragLoginSessionMessages.Remove(header.message_id);
+                    if (fragLoginSessionMessages.Count == 0)
+                        _chunksSession.Remove(header.login_session_id);
+                }
+                return;
+            }
 
             var sortedFragments = fragments.OrderBy(d => d.Key).ToList();
             var dictKeys = sortedFragments.Select(d => d.Key).ToList();
