@@ -48,7 +48,7 @@ namespace albeBex.Net.Http
         public static readonly bool kLogEveryWebRequest = false;
 
         public static readonly JsonSerializerSettings _jsonSettings = new JsonSerializerSettings {
-            TypeNameHandling = TypeNameHandling.All,
+            TypeNameHandling = TypeNameHandling.None,
             DateFormatHandling = DateFormatHandling.IsoDateFormat,
             DateTimeZoneHandling = DateTimeZoneHandling.Local,
             DateParseHandling =  DateParseHandling.DateTimeOffset
