@@ -822,6 +822,8 @@ namespace albeBex.Net.Http
                     StartConnectionThread(),
 				    Task.Delay(START_CONNECTION_TIMEOUT));
 
+                Interlocked.CompareExchange(ref _state, (int) ConnectionState.Disconnected, (int) ConnectionState.Connecting);
+
                 if(_state != (int) ConnectionState.Connected)
                 {
 					StartReconnectionThread();
