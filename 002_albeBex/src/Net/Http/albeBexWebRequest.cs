@@ -728,8 +728,9 @@ namespace albeBex.Net.Http
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. A ContentLength of 0, or -1 when the server sends no
-        /// length, is reported as success with file_length 0 and no body is read.
+        /// Runs on a thread-pool thread. A ContentLength of 0 is reported as success with
+        /// file_length 0 and no body is read. With -1, when the server sends no length, the body
+        /// is read until the stream ends.
         /// </summary>
         protected void HttpGetAsyncCallback(IAsyncResult asynchronousResult)
         {
@@ -742,13 +743,13 @@ namespace albeBex.Net.Http
                 req._readStream = req._webResponse.GetResponseStream();
                 req._contentLength = req._webResponse.ContentLength;
 
-                if (req._contentLength > 0)
+                if (req._contentLength != 0)
                 {
                     req._readStream.BeginRead(req._payload, 0, RX_BUFFER_SIZE, new AsyncCallback(ReadAsyncCallback), req);
                 }
                 else
                 {
-                    req._apiResult = new DownloadFileResult { file_path = req._downloadFilePath, file_length = 0, rate_kbper_second = 0.0d };
+                    req._apiResult = new DownloadFileResult { ok = true, file_path = req._downloadFilePath, file_length = 0, rate_kbper_second = 0.0d };
                     QueueRequestSuccess(req);
                 }
             }
@@ -798,7 +799,7 @@ namespace albeBex.Net.Http
                     req._downloadRateKBPerSecond = (req._bytesRead * 1000.0f) / ((DateTime.UtcNow - req._requestTimeUtc).TotalMilliseconds * 1024.0);
                 }
 
-                if (count == 0 || (req._bytesRead >= req._contentLength))
+                if (count == 0 || ((req._contentLength > 0) && (req._bytesRead >= req._contentLength)))
                 {
                     req._apiResult = new DownloadFileResult { ok = true, file_path = req._downloadFilePath, file_length = req._bytesRead, rate_kbper_second = req._downloadRateKBPerSecond };
                     // the file is closed before the caller hears that it is complete
@@ -927,7 +928,7 @@ namespace albeBex.Net.Http
         }
 
         /// <summary>
-        /// Returns null when readNow is false, when there is no response, or when reading fails.
+        /// Returns null when readNow is false or when there is no response. A failed read throws.
         /// The body is decoded with StreamReader's default UTF-8 detection.
         /// </summary>
         protected static string ResponseToString(WebResponse webResponse, bool readNow = true)
@@ -964,10 +965,8 @@ namespace albeBex.Net.Http
                     }
                     catch (Exception)
                     {
+                        throw e;
                     }
-                }
-                catch (Exception)
-                {
                 }
             }
             return null;
