@@ -104,9 +104,10 @@ namespace albeBex.Threading
                         }
                     };
 
-                    if (IsAlive())
+                    if (IsAlive() && _thread != Thread.CurrentThread)
                     {
                         // let running thread clean-up
+                        _quitThread = true;
                         SignalEvent();
                         if (!_thread.Join(THREAD_JOIN_TIMEOUT))
                         {
@@ -114,6 +115,7 @@ namespace albeBex.Threading
                             _thread.Abort();
                             _thread.Join(); // wait to make sure it's completely dead
                         }
+                        _quitThread = false;
                     }
 
                     _thread = new Thread(threadStart);
