@@ -286,6 +286,7 @@ namespace albeBex.Messaging
 				/// <summary>
 				/// Private, so senders can only create this message through Build.
 				/// </summary>
+				[JsonConstructor]
 				private StreamDroppedFrame(uint appGuid_)
 				{
 					appGuid = appGuid_;
@@ -2144,9 +2145,8 @@ namespace albeBex.Messaging
 						return MyDeserialize<MessageData.AudioCaptureStreamStop>(jsonData);
 
 					case EMessageType.StreamDroppedFrame:
-						// StreamDroppedFrame has only a private constructor and no
-						// [JsonConstructor] attribute. Whether it deserializes therefore depends
-						// on the serializer's default constructor-handling settings.
+						// StreamDroppedFrame has only a private constructor, and it is marked
+						// [JsonConstructor] so the deserializer can still create it.
 						return MyDeserialize<MessageData.StreamDroppedFrame>(jsonData);
 
 					case EMessageType.ClipboardSetText:
