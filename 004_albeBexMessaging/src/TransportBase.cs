@@ -537,6 +537,11 @@ namespace albeBex.Messaging
                                     // Output goes to a separate buffer, and jsonLength becomes the
                                     // decrypted length. Example: 32 encrypted bytes may decrypt to
                                     // 20, and 20 is what the callback receives.
+                                    if (this.curJsonDecryptBuffer == null)
+                                    {
+                                        this.classJsonDecryptBuffer = new byte[jsonLength];
+                                        this.curJsonDecryptBuffer = this.classJsonDecryptBuffer;
+                                    }
                                     this.encryptManager.Decrypt(this.curJsonReadBuffer, jsonLength, 
                                             this.curJsonDecryptBuffer, this.curJsonDecryptBuffer.Length, ref resultLength);
                                     jsonLength = (int)resultLength;
@@ -614,6 +619,11 @@ namespace albeBex.Messaging
                             {
                                 try
                                 {
+                                    if (this.curBinaryDecryptBuffer == null)
+                                    {
+                                        this.classBinaryDecryptBuffer = new byte[binaryLength];
+                                        this.curBinaryDecryptBuffer = this.classBinaryDecryptBuffer;
+                                    }
                                     this.encryptManager.Decrypt(this.curBinaryReadBuffer, binaryLength,
                                         this.curBinaryDecryptBuffer, this.curBinaryDecryptBuffer.Length, ref resultLength2);
                                     binaryLength = (int)resultLength2;
