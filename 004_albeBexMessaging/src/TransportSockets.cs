@@ -70,7 +70,13 @@ namespace albeBex.Messaging
                     // listener thread upon Disconnect
                     if (listenerSocket != null)
                     {
-                        listenerSocket.Shutdown(SocketShutdown.Both);
+                        try
+                        {
+                            listenerSocket.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (SocketException)
+                        {
+                        }
                         listenerSocket.Close();
                     }
                 }
