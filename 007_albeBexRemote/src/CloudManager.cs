@@ -249,9 +249,9 @@ namespace albeBex.Remote
 			{
 				if (connectedToVRClient)
 				{
-					// The disconnection message carries the client's id but is addressed to this
-					// server's own SignalR id.
-					RemoteSystemMain.cloudManager.cloudAPI.SendToConnectionId(new RemoteDesktopDisconnectionMessage(connectionIdOfVRClient), RemoteSystemMain.cloudManager.connectionInfo.signalRConnectionId);
+					// The disconnection message carries the client's id and is addressed to the
+					// client's SignalR id.
+					RemoteSystemMain.cloudManager.cloudAPI.SendToConnectionId(new RemoteDesktopDisconnectionMessage(connectionIdOfVRClient), connectionIdOfVRClient);
 					connectedToVRClient = false;
 					connectionIdOfVRClient = null;
 					Console.WriteLine("Disconnected");
