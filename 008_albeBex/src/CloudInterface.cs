@@ -89,6 +89,7 @@ namespace albeBex
             ServiceBusNotify<ReceiveMessageNotify>.Subscribe(HandleIncomingSignalRMessage);
             OauthToken.Instance.OnAccessTokenExpiredSubscribe(HandleOathTokenExpired);
 
+            fStopThread = false;
             cloudPumpThread = new Thread(() => { CloudPumpThread(); });
             cloudPumpThread.Start();
 
