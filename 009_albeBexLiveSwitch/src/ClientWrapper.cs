@@ -26,6 +26,7 @@ namespace albeBex.LiveSwitch
         /// fire on that same change.
         /// </summary>
         private Action onNextStateChangeOnly = () => { };
+        private readonly object onNextStateChangeLock = new object();
         public event Action<ChannelWrapper> onChannelJoined = (@as) => { };
         public event Action<ChannelWrapper> onChannelLeft = (@as) => { };
 
@@ -85,8 +86,12 @@ namespace albeBex.LiveSwitch
                 // The callback is swapped out before it is invoked. A deferred Register or
                 // Unregister may add a new one-shot callback, and that new one must wait for the
                 // following change and not be wiped or run now.
-                var onNextChangeOnly = onNextStateChangeOnly;
-                onNextStateChangeOnly = () => { };
+                Action onNextChangeOnly;
+                lock (onNextStateChangeLock)
+                {
+                    onNextChangeOnly = onNextStateChangeOnly;
+                    onNextStateChangeOnly = () => { };
+                }
                 onNextChangeOnly();
             };
         }
@@ -124,7 +129,7 @@ namespace albeBex.LiveSwitch
                 // follows that attempt, and it counts as failure if Unregister was called in
                 // between.
                 case FM.LiveSwitch.ClientState.Registering:
-                    onNextStateChangeOnly += () => {
+                    lock (onNextStateChangeLock) onNextStateChangeOnly += () => {
                         VsLogger.LogDebug(kLogTag, $"Previous registration attempt complete. State: {State}, shouldBeRegistered: {shouldBeRegistered}.");
 
                         if (State == FM.LiveSwitch.ClientState.Registered && shouldBeRegistered)
@@ -141,7 +146,7 @@ namespace albeBex.LiveSwitch
                     onFinished?.Invoke(true);
                     return;
                 case FM.LiveSwitch.ClientState.Unregistering:
-                    onNextStateChangeOnly += () => {
+                    lock (onNextStateChangeLock) onNextStateChangeOnly += () => {
                         VsLogger.LogDebug(kLogTag, $"Previous unregistration attempt complete. State: {State}, shouldBeRegistered: {shouldBeRegistered}.");
 
                         if (State == FM.LiveSwitch.ClientState.Unregistered && shouldBeRegistered)
@@ -181,7 +186,7 @@ namespace albeBex.LiveSwitch
                     onFinished?.Invoke(true);
                     return;
                 case FM.LiveSwitch.ClientState.Registering:
-                    onNextStateChangeOnly += () => {
+                    lock (onNextStateChangeLock) onNextStateChangeOnly += () => {
                         VsLogger.LogDebug(kLogTag, $"Previous registration attempt complete. State: {State}, shouldBeRegistered: {shouldBeRegistered}.");
 
                         if (State == FM.LiveSwitch.ClientState.Registered && !shouldBeRegistered)
@@ -207,7 +212,7 @@ namespace albeBex.LiveSwitch
                     });
                     return;
                 case FM.LiveSwitch.ClientState.Unregistering:
-                    onNextStateChangeOnly += () => {
+                    lock (onNextStateChangeLock) onNextStateChangeOnly += () => {
                         VsLogger.LogDebug(kLogTag, $"Previous unregistration attempt complete. State: {State}, shouldBeRegistered: {shouldBeRegistered}.");
 
                         if (State == FM.LiveSwitch.ClientState.Unregistered && !shouldBeRegistered)
