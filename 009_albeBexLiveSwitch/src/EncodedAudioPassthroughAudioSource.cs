@@ -17,6 +17,7 @@ namespace albeBex.LiveSwitch
 
         public override string Label { get { return null; } } // Only for use in MediaUI implementations
         readonly object raiseFrameLock = new object();
+        Task lastRaiseTask = Task.FromResult<object>(null);
 
         public EncodedAudioPassthroughAudioSource(DummyAudioEncoder dummyEncoder, int sampleFrequency, int channelCount) : base(new Pcm.Format(sampleFrequency, channelCount))
         {
@@ -63,8 +64,6 @@ namespace albeBex.LiveSwitch
             // The copy is queued before the placeholder frame is raised, so the encoder finds it
             // when the frame reaches it.
             var encodedCopy = audioBufferToCopy.DataBuffer.Copy(true);
-            dummyEncoder.QueueEncodedFrame(encodedCopy);
-            encodedCopy.Free(); // QueueEncodedFrame() keeps its own reference
 
             int durationMilliseconds = frame.Duration;
             // A zero or negative duration would give an empty placeholder buffer, so 20 ms is used
@@ -75,12 +74,14 @@ namespace albeBex.LiveSwitch
                 durationMilliseconds = 20;
             }
 
-            Task.Run(() =>
+            lock (raiseFrameLock) lastRaiseTask = lastRaiseTask.ContinueWith(_ =>
             {
                 // The lock stops two queued tasks from raising at once or resizing the shared
                 // buffer while another uses it.
                 lock (raiseFrameLock)
                 {
+                    dummyEncoder.QueueEncodedFrame(encodedCopy);
+                    encodedCopy.Free(); // QueueEncodedFrame() keeps its own reference
                     // Silent PCM frame of matching duration; the dummy encoder replaces it with the queued encoded data
                     int sampleBufferLength = (int)(durationMilliseconds / 1000f * OutputFormat.ClockRate * OutputFormat.ChannelCount * 2f);
                     if (dummySampleBuffer == null || dummySampleBuffer.Length != sampleBufferLength)
