@@ -108,6 +108,10 @@ namespace albeBex.LiveSwitch
 
         protected override Future<object> DoStart()
         {
+            if (encodeThread != null && encodeThread.IsAlive)
+            {
+                return PromiseBase<object>.ResolveNow();
+            }
             encodeThread = new Thread(() =>
             {
                 // Waits until the base class reports Started, because frames raised earlier would
