@@ -282,7 +282,11 @@ namespace albeBex
             {
                 return (EErrorCode.ChannelNotOpen);
             }
-            // This call assumes a remote session: in a local session remoteRequestManager is null.
+            // WebRTC metrics exist only in a remote session: in a local session remoteRequestManager is null.
+            if (isLocal)
+            {
+                return EErrorCode.NotImplemented;
+            }
             return remoteRequestManager.WebRtcAPI.GetMetrics(out metrics);
         }
 
