@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using albeBex.MeetingNetworking.Clients;
@@ -286,6 +288,34 @@ namespace albeBex.Tests
             var downloaded = Call<DownloadFileResult>(cb => FileApi.DownloadFile(new DownloadFileByQueryStringRequest { query_string = new Dictionary<string, string> { [FileApi.FILENAME] = name } }, cb));
             Assert.Equal((true, bytes.Length), (downloaded.ok, (int)downloaded.file_length));
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(FileApi.DownloadPath, name)));
+        }
+
+        [Fact]
+        public void AFileByUrlFromAHostThatSendsNoLengthDownloadsWholeWithoutTheUsersToken()
+        {
+            byte[] bytes = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using (var host = new HttpListener())
+            {
+                host.Prefixes.Add($"http://localhost:{port}/");
+                host.Start();
+                var served = Task.Run(() =>
+                {
+                    var context = host.GetContext();
+                    context.Response.SendChunked = true;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                    return context.Request.Headers["Authorization"];
+                });
+                string name = "chunked-" + Guid.NewGuid().ToString("N") + ".bin";
+                var downloaded = Call<DownloadFileResult>(cb => FileApi.DownloadFileByUrl(new DownloadFileByUrlPathRequest { url = $"http://localhost:{port}/{name}" }, cb));
+                Assert.Equal((true, bytes.Length), (downloaded.ok, (int)downloaded.file_length));
+                Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(FileApi.DownloadPath, name)));
+                Assert.Null(served.Result);
+            }
         }
     }
 }

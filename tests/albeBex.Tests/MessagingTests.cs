@@ -68,13 +68,16 @@ namespace albeBex.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void SocketServerAndClientExchangeFramedMessages(bool encrypt)
+        [InlineData(false, false)]
+        [InlineData(true, false)]
+        [InlineData(true, true)]
+        public void SocketServerAndClientExchangeFramedMessages(bool encrypt, bool serverReadBuffersOnly)
         {
             var serverSide = new Endpoint();
             var clientSide = new Endpoint();
-            var server = new TransportSockets(0, null, null, null, null, 0, serverSide.Error, null, serverSide.OnMessage, serverSide.Memory, serverSide.Free);
+            // read buffers given without decrypt buffers: the server decrypts into its own
+            byte[] jsonReadBuffer = serverReadBuffersOnly ? new byte[65536] : null, binaryReadBuffer = serverReadBuffersOnly ? new byte[65536] : null;
+            var server = new TransportSockets(0, jsonReadBuffer, binaryReadBuffer, null, null, 0, serverSide.Error, null, serverSide.OnMessage, serverSide.Memory, serverSide.Free);
             var client = new TransportSockets(1, null, null, null, null, 0, clientSide.Error, null, clientSide.OnMessage, clientSide.Memory, clientSide.Free);
             if (encrypt)
             {
