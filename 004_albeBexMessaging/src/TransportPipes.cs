@@ -147,7 +147,7 @@ namespace albeBex.Messaging
         public override EErrorCode ConnectToServer(List<string> remoteAddressList, int remotePort, SocketConnectErrorInformation donotuse)
         {
             VsLogger.LogError(LOGTAG, "Pipes do not support multiple addresses on Connect");
-            return (EErrorCode)(-1);
+            return EErrorCode.NotImplemented;
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace albeBex
         /// Placeholder event built with an error code of -1 and empty text, kept as a fixed
         /// instance. Nothing in this file reads it.
         /// </summary>
-        private readonly MessageData.ClientEvent dummyCE = new MessageData.ClientEvent(ENotificationType.ApplicationNotificationError, (EErrorCode)(-1), "", 0, 0);
+        private readonly MessageData.ClientEvent dummyCE = new MessageData.ClientEvent(ENotificationType.ApplicationNotificationError, EErrorCode.NotImplemented, "", 0, 0);
         private EventManager eventManager = null;
         private LocalRequestManager localRequestManager = null;
         private RemoteRequestManager remoteRequestManager = null;
@@ -160,7 +160,7 @@ namespace albeBex
 
         EErrorCode IClientAPI.ClientOpenVNC(ClientStaticSettings clientStaticSettings, string RemoteIPAddress, string username, string password, bool fOnlyCallbackDuringUnityPoll, AppEventDelegate eventCallbackDelegate, int callerCallbackId)
         {
-            return (EErrorCode)(-1); //not implemented in Standard version
+            return EErrorCode.NotImplemented; //not implemented in Standard version
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace albeBex
         {
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
-                return (EErrorCode)(-1);  //not implemented in Standard version
+                return EErrorCode.NotImplemented;  //not implemented in Standard version
             }
             else if (clientCaps == null)
             {
@@ -514,7 +514,7 @@ namespace albeBex
             {
                 return (EErrorCode.ChannelNotOpen);
             }
-            return (EErrorCode)(-1); //not implemented in Standard version
+            return EErrorCode.NotImplemented; //not implemented in Standard version
         }
 
         /// <summary>
@@ -1073,7 +1073,7 @@ namespace albeBex
             }
             if (audioEncoding != EAudioEncoding.PCM_Integer)
             {
-                return (EErrorCode)(-1);
+                return EErrorCode.NotImplemented;
             }
             if (!requestQueue.TryAdd(MessageData.AudioCaptureStreamStart.Build(requestId, deviceId == null ? "" : deviceId, audioEncoding)))
             {

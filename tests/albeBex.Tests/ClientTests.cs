@@ -13,8 +13,8 @@ namespace albeBex.Tests
             Assert.Equal(EErrorCode.ChannelNotOpen, client.StreamStart(0, 1.0, 1.0));
             // L4: local mode is for Windows only and VNC is not in this version; both answer -1
             AppEventDelegate ignore = (error, type, data, callerId, requestId) => { };
-            Assert.Equal((EErrorCode)(-1), client.ClientOpen(new ClientStaticSettings(false, true, false), false, ignore, 0, "", 0, ""));
-            Assert.Equal((EErrorCode)(-1), client.ClientOpenVNC(new ClientStaticSettings(false, true, false), "127.0.0.1", "user", "secret", false, ignore, 0));
+            Assert.Equal(EErrorCode.NotImplemented, client.ClientOpen(new ClientStaticSettings(false, true, false), false, ignore, 0, "", 0, ""));
+            Assert.Equal(EErrorCode.NotImplemented, client.ClientOpenVNC(new ClientStaticSettings(false, true, false), "127.0.0.1", "user", "secret", false, ignore, 0));
         }
     }
 }
