@@ -1,4 +1,4 @@
-/* Stand-in for the native albeBex DLL ("vWindows.dll", declared in 005 AlbeBexDLL.cs) under Mono on Linux.
+/* Stand-in for the native albeBex DLL ("vWindows.dll", declared in albeBex/AlbeBexDLL.cs) under Mono on Linux.
  * It plays the Windows desktop: the process is on the active session, capture hands out a plain
  * image (gradient, a moving bar, a square at the mouse), injected input and audio playback are
  * only recorded, the virtual webcam keeps the last frame's size (key pushes, the opening of playback

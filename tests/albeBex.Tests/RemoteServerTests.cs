@@ -14,7 +14,7 @@ namespace albeBex.Tests
     /// <summary>The remote server started as its README says, with the stand-ins running, and the example's tray part.</summary>
     public sealed class RemoteServer : IDisposable
     {
-        public static readonly string Exe = ProgramRunner.ExePath("007_albeBexRemote", "albeBexRemote.exe");
+        public static readonly string Exe = ProgramRunner.ExePath("albeBexRemote", "albeBexRemote.exe");
         public static readonly string Example = ProgramRunner.ExePath("examples/albeBexExample", "albeBexExample.exe");
         public readonly string Registry = Path.Combine(Path.GetTempPath(), "albebex-server-" + Guid.NewGuid().ToString("N"));
         public readonly string Email = $"remote-{Guid.NewGuid():N}@example.com";

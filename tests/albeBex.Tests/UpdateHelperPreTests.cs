@@ -7,7 +7,7 @@ namespace albeBex.Tests
 {
     public class UpdateHelperPreTests
     {
-        static readonly string Exe = ProgramRunner.ExePath("012_UpdateHelperPre", "UpdateHelperPre.exe");
+        static readonly string Exe = ProgramRunner.ExePath("UpdateHelperPre", "UpdateHelperPre.exe");
 
         [Fact]
         public void TooFewArgumentsExitWithTwo()
