@@ -470,19 +470,18 @@ namespace albeBex.Messaging
                             return;
                         }
 
-                        // The shift by MESSAGE_HEADER_SIZE is a 24-bit shift, putting byte 0 in
-                        // the top byte. Example: bytes 00 00 01 10 give 0x110 = 272.
-                        int headerLength = (headerBuffer[ 0] << TransportBase.MESSAGE_HEADER_SIZE) | (headerBuffer[ 1] << 16) | (headerBuffer[ 2] << 8) | (headerBuffer[ 3]);
+                        // Byte 0 is the top byte. Example: bytes 00 00 01 10 give 0x110 = 272.
+                        int headerLength = (headerBuffer[ 0] << 24) | (headerBuffer[ 1] << 16) | (headerBuffer[ 2] << 8) | (headerBuffer[ 3]);
                         // Flag bits match what WriteThread sets in byte 4 of the header it sends.
                         bool isEncrypted = (this.headerBuffer[4] & 0x80) != 0;
                         bool fLogMessage = (this.headerBuffer[4] & 0x40) != 0;
                         int resendCount = (this.headerBuffer[ 5] << 16) | (this.headerBuffer[ 6] << 8) | (this.headerBuffer[ 7]);
-                        Messages.EMessageType messageType = (Messages.EMessageType)((this.headerBuffer[ 8] << TransportBase.MESSAGE_HEADER_SIZE) | (this.headerBuffer[ 9] << 16) | (this.headerBuffer[10] << 8) | (this.headerBuffer[11]));
-                        int requestId = (this.headerBuffer[12] << TransportBase.MESSAGE_HEADER_SIZE) | (this.headerBuffer[13] << 16) | (this.headerBuffer[14] << 8) | (this.headerBuffer[15]);
+                        Messages.EMessageType messageType = (Messages.EMessageType)((this.headerBuffer[ 8] << 24) | (this.headerBuffer[ 9] << 16) | (this.headerBuffer[10] << 8) | (this.headerBuffer[11]));
+                        int requestId = (this.headerBuffer[12] << 24) | (this.headerBuffer[13] << 16) | (this.headerBuffer[14] << 8) | (this.headerBuffer[15]);
                         // A sender can set the top bit here, which makes the length negative. The
                         // "> 0" tests below then skip that payload entirely.
-                        int jsonLength = (this.headerBuffer[16] << TransportBase.MESSAGE_HEADER_SIZE) | (this.headerBuffer[17] << 16) | (this.headerBuffer[18] << 8) | (this.headerBuffer[19]);
-                        int binaryLength = (this.headerBuffer[20] << TransportBase.MESSAGE_HEADER_SIZE) | (this.headerBuffer[21] << 16) | (this.headerBuffer[22] << 8) | (this.headerBuffer[23]);
+                        int jsonLength = (this.headerBuffer[16] << 24) | (this.headerBuffer[17] << 16) | (this.headerBuffer[18] << 8) | (this.headerBuffer[19]);
+                        int binaryLength = (this.headerBuffer[20] << 24) | (this.headerBuffer[21] << 16) | (this.headerBuffer[22] << 8) | (this.headerBuffer[23]);
 
                         if (fLogMessage == true)
                         {
@@ -756,7 +755,7 @@ namespace albeBex.Messaging
                         int requestIdLocal = requestId;
 
                         // Construct the 24 byte header...
-                        headerBuffer[0] = (byte)((header_length & 0xff000000u) >> TransportBase.MESSAGE_HEADER_SIZE);
+                        headerBuffer[0] = (byte)((header_length & 0xff000000u) >> 24);
                         headerBuffer[1] = (byte)((header_length & 0xff0000u) >> 16);
                         headerBuffer[2] = (byte)((header_length & 0xff00u) >> 8);
                         headerBuffer[3] = (byte)((header_length & 0xff));
@@ -767,7 +766,7 @@ namespace albeBex.Messaging
                         headerBuffer[6] = (byte)((resendCount & 0xff00u) >> 8);
                         headerBuffer[7] = (byte)((resendCount & 0xff));
 
-                        headerBuffer[8] = (byte)((messageTypeLocal & 0xff000000u) >> TransportBase.MESSAGE_HEADER_SIZE);
+                        headerBuffer[8] = (byte)((messageTypeLocal & 0xff000000u) >> 24);
                         headerBuffer[9] = (byte)((messageTypeLocal & 0xff0000u) >> 16);
                         headerBuffer[10] = (byte)((messageTypeLocal & 0xff00u) >> 8);
                         headerBuffer[11] = (byte)((messageTypeLocal & 0xffu));
@@ -779,12 +778,12 @@ namespace albeBex.Messaging
 
                         // Written from the request's own length, while the body write below uses
                         // jsonDataLength, which is 0 when jsonData is null.
-                        headerBuffer[16] = (byte)((writeRequest.jsonDataLength & 0xff000000u) >> TransportBase.MESSAGE_HEADER_SIZE);
+                        headerBuffer[16] = (byte)((writeRequest.jsonDataLength & 0xff000000u) >> 24);
                         headerBuffer[17] = (byte)((writeRequest.jsonDataLength & 0xff0000u) >> 16);
                         headerBuffer[18] = (byte)((writeRequest.jsonDataLength & 0xff00u) >> 8);
                         headerBuffer[19] = (byte)((writeRequest.jsonDataLength & 0xffu));
 
-                        headerBuffer[20] = (byte)((binaryDataLength & 0xff000000u) >> TransportBase.MESSAGE_HEADER_SIZE);
+                        headerBuffer[20] = (byte)((binaryDataLength & 0xff000000u) >> 24);
                         headerBuffer[21] = (byte)((binaryDataLength & 0xff0000u) >> 16);
                         headerBuffer[22] = (byte)((binaryDataLength & 0xff00u) >> 8);
                         headerBuffer[23] = (byte)((binaryDataLength & 0xffu));
