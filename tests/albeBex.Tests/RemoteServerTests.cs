@@ -106,7 +106,7 @@ namespace albeBex.Tests
                 server.Configure();
                 server.Start();
                 Assert.True(server.WaitFor("-> StateWaitClientInitiate"), server.Output);
-                // R17: kept awake through the Windows API
+                // kept awake through the Windows API
                 Assert.True(server.WaitFor(@"SetThreadExecutionState\(0x8"), server.Output);
 
                 string info = server.Tray("info");
@@ -139,7 +139,7 @@ namespace albeBex.Tests
                 using (var cloud = new CloudPeer(server.Email))
                 {
                     cloud.Line("CloudSignalRStarted");
-                    // R16: the team space to join is saved, broadcast, and its meeting joined; removing it leaves
+                    // the team space to join is saved, broadcast, and its meeting joined; removing it leaves
                     cloud.Send("teamspace 6d3e9c1a-team");
                     Assert.True(server.WaitFor("Joined team space meeting"), server.Output);
                     Assert.Matches("TeamSpace set.[^$]*Sending connection info", server.Output);
@@ -148,7 +148,7 @@ namespace albeBex.Tests
                     Assert.True(server.WaitFor("StateTeamSpace -> StateWaitConfig"), server.Output);
                     Assert.True(server.WaitFor("-> StateWaitClientInitiate", 10), server.Output);
 
-                    // R13: a sign-out forced by the cloud reaches the tray
+                    // a sign-out forced by the cloud reaches the tray
                     string tray = null;
                     var listen = new Thread(() => tray = server.Tray("listen 8"));
                     listen.Start();
@@ -183,14 +183,14 @@ namespace albeBex.Tests
                 using (var headset = new Peer(RemoteServer.Example, "headset", server.Email, SignedInCloud.Host, outDir, serverDir))
                 {
                     headset.Expect("signed in as " + server.Email);
-                    // R4: the answer to a detection request names the server's status and device (the LiveSwitch channel)
+                    // the answer to a detection request names the server's status and device (the LiveSwitch channel)
                     headset.Expect($"server found: Desk, Available, device {server.DeviceGuid}");
-                    // R5, R6 and L2: the request is accepted, the two join the channel and the data channel opens
+                    // the request is accepted, the two join the channel and the data channel opens
                     headset.Expect("connection request accepted");
                     headset.Expect("opened");
                     Assert.True(server.WaitFor("StateWaitWebRtcConnect -> StateConnected"), server.Output);
 
-                    // R7 and L3: the client's requests are carried out on the server and answered; a JPEG frame decodes to the size stated
+                    // the client's requests are carried out on the server and answered; a JPEG frame decodes to the size stated
                     headset.Expect("displays: DISPLAY1 1280x720");
                     headset.Expect("stream 0: 1280x720");
                     headset.Expect($"frame 1: 1280x720 saved to {outDir}/frame.png");
@@ -206,7 +206,7 @@ namespace albeBex.Tests
                     // the server's audio: a volume set and read back, its sound at that volume, and none after the stop
                     headset.Expect("volume of Speakers (High Definition Audio Device): set to 40, read back 40");
                     headset.Expect("audio capture: peak 6400, 0 bytes after the stop");
-                    // R15: the start of a program is passed to the tray, and the tray's result back
+                    // the start of a program is passed to the tray, and the tray's result back
                     listen.Join();
                     Assert.Contains("ManagerStartApplication Success", tray);
                     string pid = Regex.Match(tray, @"started /bin/sleep: Success, pid ([1-9]\d*)").Groups[1].Value;
@@ -226,17 +226,17 @@ namespace albeBex.Tests
                     Assert.True(server.WaitFor(@"albeBexDLL: VirtualWebcamSendRGBData\(64x48\)"), server.Output);
                     Assert.DoesNotContain("Error queu", server.Output);
 
-                    // R5: a second headset is refused while this one is connected
+                    // a second headset is refused while this one is connected
                     using (var second = new Peer(RemoteServer.Example, "headset", server.Email, SignedInCloud.Host, outDir, serverDir))
                     {
                         second.Expect("connection request refused: Already connected to different client");
                         Assert.Equal(1, second.Exit());
                     }
 
-                    // R8: the session's start reached the cloud
+                    // the session's start reached the cloud
                     Assert.Equal(new[] { (true, false) }, Sessions(server));
 
-                    // R9: the client closes, the server tidies up and waits again
+                    // the client closes, the server tidies up and waits again
                     headset.Send("");
                     headset.Expect("closed");
                     Assert.Equal(0, headset.Exit());
