@@ -247,46 +247,54 @@ namespace albeBex.Platform
 
                 if (application.icon == null)
                 {
-                    application.icon = null;
-                    IntPtr pinnedByteBuffer = IntPtr.Zero;
+                    LoadIcon(application);
+                }
+            }
+        }
 
-                    try
+        /// <summary>
+        /// Retrieves and loads the icon of the application's file (caches it within the application object).
+        /// </summary>
+        internal void LoadIcon(VApplication application)
+        {
+            application.icon = null;
+            IntPtr pinnedByteBuffer = IntPtr.Zero;
+
+            try
+            {
+                int width, height, allocatedBytes;
+
+                pinnedByteBuffer = AlbeBexDLL.GetIconByteBufferFromFilepath(application.fileName, out width, out height, out allocatedBytes);
+
+                if (pinnedByteBuffer != IntPtr.Zero)
+                {
+                    application.iconWidth = width;
+                    application.iconHeight = height;
+
+                    if (isOnRemoteServer)
                     {
-                        int width, height, allocatedBytes;
-
-                        pinnedByteBuffer = AlbeBexDLL.GetIconByteBufferFromFilepath(application.fileName, out width, out height, out allocatedBytes);
-
-                        if (pinnedByteBuffer != IntPtr.Zero)
-                        {
-                            application.iconWidth = width;
-                            application.iconHeight = height;
-
-                            if (isOnRemoteServer)
-                            {
-                                application.icon = Helpers.FormatRawImageData(width, height, allocatedBytes, pinnedByteBuffer, ImageFormat.Png);
-                                application.iconEncoding = EImageEncoding.PNG;
-                            }
-                            else
-                            {
-                                application.icon = new byte[allocatedBytes];
-                                Marshal.Copy(pinnedByteBuffer, application.icon, 0, allocatedBytes);
-                                application.iconEncoding = EImageEncoding.RAW;
-                            }
-                        }
-                        else
-                        {
-                            VsLogger.LogWarning(LOGTAG, string.Format("LoadIconsForNewlyFoundApplications() Error getting an icon buffer for fileName: {0}", application.fileName));
-                        }
+                        application.icon = Helpers.FormatRawImageData(width, height, allocatedBytes, pinnedByteBuffer, ImageFormat.Png);
+                        application.iconEncoding = EImageEncoding.PNG;
                     }
-                    catch (Exception e)
+                    else
                     {
-                        VsLogger.LogError(LOGTAG, "LoadIconsForNewlyFoundApplications() Error generating icon buffer due to exception: " + e.Message);
-                    }
-                    finally
-                    {
-                        AlbeBexDLL.GetIconByteBufferFromFilepathFreeMemory(pinnedByteBuffer);
+                        application.icon = new byte[allocatedBytes];
+                        Marshal.Copy(pinnedByteBuffer, application.icon, 0, allocatedBytes);
+                        application.iconEncoding = EImageEncoding.RAW;
                     }
                 }
+                else
+                {
+                    VsLogger.LogWarning(LOGTAG, string.Format("LoadIconsForNewlyFoundApplications() Error getting an icon buffer for fileName: {0}", application.fileName));
+                }
+            }
+            catch (Exception e)
+            {
+                VsLogger.LogError(LOGTAG, "LoadIconsForNewlyFoundApplications() Error generating icon buffer due to exception: " + e.Message);
+            }
+            finally
+            {
+                AlbeBexDLL.GetIconByteBufferFromFilepathFreeMemory(pinnedByteBuffer);
             }
         }
         public delegate void NotifyPlatformManagerDelegate(ENotificationType notifyType, EErrorCode errorCode, object eventSpecificObject, int requestId, bool fLogEvent = false);

@@ -420,18 +420,17 @@ namespace albeBex.Platform
             }
         }
 
-        // Running applications: the windows the native DLL lists, each known by an appGuid of its own (FIRST_WINDOW_APPGUID up).
-        private class RunningApplication
+        // Running applications: the windows the native DLL lists, each known by an appGuid of its own (FIRST_WINDOW_APPGUID up),
+        // with its icon loaded as a launchable application's is.
+        private class RunningApplication : VApplication
         {
-            public uint appGuid, pid;
-            public int window, displayIndex, x, y, width, height, iconWidth, iconHeight;
-            public string description, caption, moduleName;
-            public EImageEncoding iconEncoding;
-            public byte[] icon;
+            public uint pid;
+            public int window, displayIndex, x, y, width, height;
+            public string caption;
 
             public AppRunningEvent Event(EReasonRunning reason)
             {
-                return new AppRunningEvent(appGuid, description, caption, moduleName, pid, appGuid, iconEncoding, iconWidth, iconHeight, icon != null ? icon.Length : 0, icon, reason, false, false);
+                return new AppRunningEvent(appGuid, description, caption, baseModuleName, pid, appGuid, iconEncoding, iconWidth, iconHeight, icon != null ? icon.Length : 0, icon, reason, false, false);
             }
         }
 
@@ -447,9 +446,9 @@ namespace albeBex.Platform
                 RunningApplication application = runningApplications.Values.FirstOrDefault(a => a.window == window);
                 if (application == null)
                 {
-                    application = new RunningApplication() { appGuid = nextRunningApplicationGuid++, window = window, pid = pid, moduleName = Marshal.PtrToStringUni(moduleName),
-                        description = Marshal.PtrToStringUni(description), caption = Marshal.PtrToStringUni(caption) };
-                    LoadIcon(application, Marshal.PtrToStringUni(fileName));
+                    application = new RunningApplication() { appGuid = nextRunningApplicationGuid++, window = window, pid = pid, baseModuleName = Marshal.PtrToStringUni(moduleName),
+                        description = Marshal.PtrToStringUni(description), caption = Marshal.PtrToStringUni(caption), fileName = Marshal.PtrToStringUni(fileName) };
+                    launchableApplications.LoadIcon(application);
                     runningApplications[application.appGuid] = application;
                     if (applicationEventsEnabled)
                         SendEventToClient(ENotificationType.AppRunningEvent, EErrorCode.Success, application.Event(EReasonRunning.UserStarted), 0, true);
@@ -478,28 +477,6 @@ namespace albeBex.Platform
             foreach (RunningApplication application in runningApplications.Values)
                 SendEventToClient(ENotificationType.AppRunningEvent, EErrorCode.Success, application.Event(EReasonRunning.RunningAtConnection), 0, true);
             SendEventToClient(ENotificationType.AppRunningInitialCompleteEvent, EErrorCode.Success, null, 0, true);
-        }
-
-        /// <summary>The icon of the application's file, as the launchable applications get theirs.</summary>
-        private void LoadIcon(RunningApplication application, string fileName)
-        {
-            int width, height, allocatedBytes;
-            IntPtr buffer = AlbeBexDLL.GetIconByteBufferFromFilepath(fileName, out width, out height, out allocatedBytes);
-            if (buffer == IntPtr.Zero) return;
-            application.iconWidth = width;
-            application.iconHeight = height;
-            if (isOnRemoteServer)
-            {
-                application.icon = BaseLibrary.Helpers.FormatRawImageData(width, height, allocatedBytes, buffer, System.Drawing.Imaging.ImageFormat.Png);
-                application.iconEncoding = EImageEncoding.PNG;
-            }
-            else
-            {
-                application.icon = new byte[allocatedBytes];
-                Marshal.Copy(buffer, application.icon, 0, allocatedBytes);
-                application.iconEncoding = EImageEncoding.RAW;
-            }
-            AlbeBexDLL.GetIconByteBufferFromFilepathFreeMemory(buffer);
         }
 
         private static int Scaled(int size, double scale)
