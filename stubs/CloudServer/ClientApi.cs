@@ -117,16 +117,12 @@ public static class ClientApi
     };
 
     // The fields of user info that UpdateUserInfo sets, by their names there.
-    static readonly Dictionary<string, Func<User, string>> infoFields = new()
+    static readonly Dictionary<string, (Func<User, string> Get, Action<User, string> Set)> infoFields = new()
     {
-        ["first_name"] = u => u.FirstName, ["last_name"] = u => u.LastName, ["gender"] = u => u.Gender, ["birth_year"] = u => u.BirthYear,
-        ["language"] = u => u.Language,
+        ["first_name"] = (u => u.FirstName, (u, v) => u.FirstName = v), ["last_name"] = (u => u.LastName, (u, v) => u.LastName = v),
+        ["gender"] = (u => u.Gender, (u, v) => u.Gender = v), ["birth_year"] = (u => u.BirthYear, (u, v) => u.BirthYear = v),
+        ["language"] = (u => u.Language, (u, v) => u.Language = v),
     };
-    static void SetInfo(User u, string key, string value)
-    {
-        if (key == "first_name") u.FirstName = value; else if (key == "last_name") u.LastName = value;
-        else if (key == "gender") u.Gender = value; else if (key == "birth_year") u.BirthYear = value; else u.Language = value;
-    }
 
     public static void Map(WebApplication app, ConcurrentDictionary<string, List<string>> roles)
     {
@@ -189,7 +185,7 @@ public static class ClientApi
             {
                 var u = Me(c);
                 int updated = 0;
-                foreach (var (k, v) in r.key_value.Where(kv => infoFields[kv.Key](u) != kv.Value)) { SetInfo(u, k, v); updated++; }
+                foreach (var (k, v) in r.key_value.Where(kv => infoFields[kv.Key].Get(u) != kv.Value)) { infoFields[k].Set(u, v); updated++; }
                 if (updated > 0) u.Updated = DateTimeOffset.Now;
                 return Ok(new { ok = true, updated_count = updated });
             }
