@@ -619,16 +619,20 @@ namespace albeBex
                 }
 
                 processTypeToSendMessageThreadInfoMap.Clear();
+                // A later Connect starts with no data connection and no client connected to.
+                processTypeToBinaryAndStringConnectionMap.Clear();
+                clientInfoConnectedTo = null;
                 
                 #region Prevent concurrency issue on disconnect from channel (for a clean teardown of timers)
                 try
                 {
-                    // Timers are disposed but left in the dictionary; a timer callback that
-                    // already started can still remove its own entry.
+                    // Timers are disposed and removed, so frames after a reconnect start new ones;
+                    // a timer callback that already started can still remove its own entry.
                     foreach (var pair in monitorIndexToTimerForTargetBitrateCalculation)
                     {
                         pair.Value.Dispose();
                     }
+                    monitorIndexToTimerForTargetBitrateCalculation.Clear();
                 } catch {}
                 #endregion
                 

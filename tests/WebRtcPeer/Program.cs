@@ -14,7 +14,7 @@ using Messages = albeBex.Messaging.Messages;
 // one]. Signs in to the cloud, gets the LiveSwitch tokens, connects and prints what arrives: WebRTC events,
 // messages, the size of each video frame (client) and microphone audio (server); the client has the headset app's media
 // (the example's). Commands, one a line:
-//   send TYPE REQUESTID JSON HEX | video WIDTH HEIGHT (server) | audio SAMPLES (client) | disconnect
+//   send TYPE REQUESTID JSON HEX | video WIDTH HEIGHT (server) | audio SAMPLES (client) | disconnect | connect (again: initializes and gets new tokens)
 static class Program
 {
     static readonly IWebRtcAPI webRtc = new WebRtcInterface();
@@ -36,20 +36,24 @@ static class Program
         signedIn.Wait();
 
         var peer = server ? ELiveSwitchClientProcessType.Client : ELiveSwitchClientProcessType.RemoteServerWindowsUserMode;
-        webRtc.Initialize(server ? ELiveSwitchClientProcessType.RemoteServerWindowsUserMode : ELiveSwitchClientProcessType.Client,
-            EHeadsetType.PC_2D, args[3], args[1], cloud.GetLoginSessionId(),
-            server ? null : (LiveSwitchManager.LocalMediaCreatorDelegate)((type, codec) => clientMedia = new HeadsetLocalMedia(type, codec)),
-            server ? null : (LiveSwitchManager.RemoteMediaCreatorDelegate)((clientTag, tag) => new HeadsetRemoteMedia(tag.DataType, tag.VideoCodec, buffer => Print($"video {buffer.Width}x{buffer.Height}"))),
-            (error, type, data, callerId, requestId) =>
-            {
-                Print($"{type} {error} {(data is ConnectionFailureInfo failure ? failure.failureReason : data)}");
-                if (type == ENotificationType.WebRtcGetTokensApi && data is WebRtcInterface.SLiveSwitchTokens tokens)
-                    webRtc.Connect(tokens.clientRegistrationToken, args.Length > 4 ? args[4] : tokens.joinChannelToken, 0);
-            },
-            (callerId, type, requestId, json, binary) => Print($"message {type} {requestId} {Text(json)} {Hex(binary)}"),
-            (data, rate, channels, sequence) => Print($"microphone {rate} {channels} {data.Count}"), null, 0, 0);
-        webRtc.GetTokenParameters(out var tokenArgs);
-        webRtc.GetTokens(tokenArgs, 0);
+        Action connect = () =>
+        {
+            webRtc.Initialize(server ? ELiveSwitchClientProcessType.RemoteServerWindowsUserMode : ELiveSwitchClientProcessType.Client,
+                EHeadsetType.PC_2D, args[3], args[1], cloud.GetLoginSessionId(),
+                server ? null : (LiveSwitchManager.LocalMediaCreatorDelegate)((type, codec) => clientMedia = new HeadsetLocalMedia(type, codec)),
+                server ? null : (LiveSwitchManager.RemoteMediaCreatorDelegate)((clientTag, tag) => new HeadsetRemoteMedia(tag.DataType, tag.VideoCodec, buffer => Print($"video {buffer.Width}x{buffer.Height}"))),
+                (error, type, data, callerId, requestId) =>
+                {
+                    Print($"{type} {error} {(data is ConnectionFailureInfo failure ? failure.failureReason : data)}");
+                    if (type == ENotificationType.WebRtcGetTokensApi && data is WebRtcInterface.SLiveSwitchTokens tokens)
+                        webRtc.Connect(tokens.clientRegistrationToken, args.Length > 4 ? args[4] : tokens.joinChannelToken, 0);
+                },
+                (callerId, type, requestId, json, binary) => Print($"message {type} {requestId} {Text(json)} {Hex(binary)}"),
+                (data, rate, channels, sequence) => Print($"microphone {rate} {channels} {data.Count}"), null, 0, 0);
+            webRtc.GetTokenParameters(out var tokenArgs);
+            webRtc.GetTokens(tokenArgs, 0);
+        };
+        connect();
 
         for (string line; (line = Console.ReadLine()) != null;)
         {
@@ -71,6 +75,8 @@ static class Program
                 clientMedia.Microphone.HandleFrame(new ArraySegment<float>(new float[int.Parse(w[1])]));
             else if (w[0] == "disconnect")
                 webRtc.Disconnect(0);
+            else if (w[0] == "connect")
+                connect();
         }
         Environment.Exit(0);
     }

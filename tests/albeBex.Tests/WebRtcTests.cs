@@ -60,7 +60,7 @@ namespace albeBex.Tests
         static string NewEmail() => "webrtc-" + Guid.NewGuid().ToString("N") + "@example.com";
 
         [Fact]
-        public void ServerOffersToClientAndBothExchangeMessagesVideoAndAudioUntilOneDisconnects()
+        public void ServerOffersToClientAndBothExchangeMessagesVideoAndAudioUntilOneDisconnectsThenBothConnectAgain()
         {
             string email = NewEmail(), channel = Guid.NewGuid().ToString();
             using (var server = new Peer(Peer.WebRtcPeer, "server", email, SignedInCloud.Host, channel))
@@ -82,6 +82,12 @@ namespace albeBex.Tests
                 client.Send("disconnect");
                 client.Expect("WebRtcDisconnectAPI Success ");
                 server.Expect("WebRtcDisconnected Success DataStreamFailed");
+
+                // the same two ends connect again
+                server.Send("connect");
+                client.Send("connect");
+                server.Expect("WebRtcDataStreamOpen Success Client");
+                client.Expect("WebRtcDataStreamOpen Success RemoteServerWindowsUserMode");
             }
         }
 
