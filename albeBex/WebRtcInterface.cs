@@ -225,6 +225,7 @@ namespace albeBex
         private ClientInfoWrapper clientInfoConnectedTo;
 
         private const string kLogTag = "WebRtcInterface";
+        private const int kGetStatsTimeoutMilliseconds = 1000;
 
         EErrorCode IWebRtcAPI.Initialize(
             ELiveSwitchClientProcessType localProcessType,
@@ -1403,9 +1404,10 @@ namespace albeBex
             {
                 foreach (var connection in channelWrapper.PeerToPeerConnections.Keys)
                 {
-                    // Stats arrive asynchronously via Then; entries added after the summing loop
-                    // below runs are not included in the totals. The list is also appended from
-                    // callback threads while it may be iterated here.
+                    // Stats arrive asynchronously via Then; each connection's are waited for
+                    // before the next, so the summing loop below sees them. A wait that fails or
+                    // times out ends the loop, leaving the connections not yet read out of the
+                    // totals.
                     connection.FMConnection.GetStats().Then(
                         (ConnectionStats stats) =>
                         {
@@ -1442,7 +1444,10 @@ namespace albeBex
                                     metricsConnectionInfo.data.txFrames = (ulong)stats.DataStream.MessagesSent;
                                 }
 
-                                connectionsInfoList.Add(metricsConnectionInfo);
+                                lock (connectionsInfoList)
+                                {
+                                    connectionsInfoList.Add(metricsConnectionInfo);
+                                }
                             }
                             catch (Exception exception)
                             {
@@ -1452,7 +1457,7 @@ namespace albeBex
                         (Exception exception) =>
                         {
                             VsLogger.LogErrorException(kLogTag, "Could not get stats for connection", exception);
-                        });
+                        }).WaitForResult(kGetStatsTimeoutMilliseconds);
                 }
             }
             catch (Exception exception)
@@ -1461,13 +1466,16 @@ namespace albeBex
             }
 
             // Add to the sums total
-            foreach (var item in connectionsInfoList)
+            lock (connectionsInfoList)
             {
-                metrics.data = metrics.data.Add(item.data);
-                metrics.videoEnc = metrics.videoEnc.Add(item.videoEnc);
-                metrics.videoRaw = metrics.videoRaw.Add(item.videoRaw);
-                metrics.audioEnc = metrics.audioEnc.Add(item.audioEnc);
-                metrics.audioRaw = metrics.audioRaw.Add(item.audioRaw);
+                foreach (var item in connectionsInfoList)
+                {
+                    metrics.data = metrics.data.Add(item.data);
+                    metrics.videoEnc = metrics.videoEnc.Add(item.videoEnc);
+                    metrics.videoRaw = metrics.videoRaw.Add(item.videoRaw);
+                    metrics.audioEnc = metrics.audioEnc.Add(item.audioEnc);
+                    metrics.audioRaw = metrics.audioRaw.Add(item.audioRaw);
+                }
             }
             return EErrorCode.Success;
         }
