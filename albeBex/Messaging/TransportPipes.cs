@@ -56,7 +56,7 @@ namespace albeBex.Messaging
 
         }
 
-        // This allows us to create the pipe with full access to the authenticated user...
+        // This allows authenticated users to use the pipe; only this process's user may create its instances...
         private PipeSecurity CreateSystemIOPipeSecurity()
         {
             PipeSecurity pipeSecurity = new PipeSecurity();
@@ -64,7 +64,8 @@ namespace albeBex.Messaging
             // Allow authenticated users read and write access to the pipe. 
             var identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
 
-            pipeSecurity.SetAccessRule(new PipeAccessRule(identity, PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance, AccessControlType.Allow));
+            pipeSecurity.SetAccessRule(new PipeAccessRule(identity, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance, AccessControlType.Allow));
 
             return pipeSecurity;
         }
