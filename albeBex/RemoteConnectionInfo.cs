@@ -61,9 +61,8 @@ namespace albeBex
 
         public override int GetHashCode()
         {
-            // Falls back to the reference hash when the id is null, even though null ids compare
-            // equal; keep that in mind if these objects are used as keys.
-            return signalRConnectionId == null ? base.GetHashCode() : signalRConnectionId.GetHashCode();
+            // Null ids compare equal, so they share one hash.
+            return signalRConnectionId == null ? 0 : signalRConnectionId.GetHashCode();
         }
 
         public static string GetFriendlyStatus(ERemoteServerStatus status)
