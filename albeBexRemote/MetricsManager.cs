@@ -99,7 +99,6 @@ namespace albeBex.Remote
         private void MetricsThread()
         {
             LogDebug(LOGTAG, "metrics thread starting");
-            getStatsThreadManualResetEvent.Reset();
             WebRtcMetrics m = new WebRtcMetrics();
 
             while (!getStatsThreadManualResetEvent.WaitOne(kMillisecondsSecondsBetweenUpdatingStats))
@@ -140,6 +139,8 @@ namespace albeBex.Remote
             isSessionStartingWebRTC = false;
             isSessionStartingCloud = false;
 
+            // Reset before the thread starts, so a CloseSession that comes before it runs still stops it.
+            getStatsThreadManualResetEvent.Reset();
             getStatsThread = new Thread(new ThreadStart(MetricsThread));
             getStatsThread.Start();
         }
