@@ -291,7 +291,7 @@ namespace albeBex.Tests
         }
 
         [Fact]
-        public void AFileByUrlFromAHostThatSendsNoLengthDownloadsWholeWithoutTheUsersToken()
+        public void AFileByUrlFromAHostThatSendsNoLengthDownloadsWholeWithoutTheUsersTokenAlsoInHttpClientMode()
         {
             byte[] bytes = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
             var free = new TcpListener(IPAddress.Loopback, 0);
@@ -302,7 +302,7 @@ namespace albeBex.Tests
             {
                 host.Prefixes.Add($"http://localhost:{port}/");
                 host.Start();
-                var served = Task.Run(() =>
+                Func<Task<string>> serve = () => Task.Run(() =>
                 {
                     var context = host.GetContext();
                     context.Response.SendChunked = true;
@@ -310,11 +310,24 @@ namespace albeBex.Tests
                     context.Response.Close();
                     return context.Request.Headers["Authorization"];
                 });
+                var served = serve();
                 string name = "chunked-" + Guid.NewGuid().ToString("N") + ".bin";
                 var downloaded = Call<DownloadFileResult>(cb => FileApi.DownloadFileByUrl(new DownloadFileByUrlPathRequest { url = $"http://localhost:{port}/{name}" }, cb));
                 Assert.Equal((true, bytes.Length), (downloaded.ok, (int)downloaded.file_length));
                 Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(FileApi.DownloadPath, name)));
                 Assert.Null(served.Result);
+
+                // the same download to a file path in HttpClient mode (Awake's useHttpClient)
+                served = serve();
+                var httpClientMode = new albeBexWebRequest();
+                httpClientMode.Awake("test", true);
+                var done = new ManualResetEventSlim();
+                var request = new WebRequestContainer { _fullUrl = $"http://localhost:{port}/{name}", _method = HttpMethod.GET_ASYNC, _authType = HttpAuthType.NONE, _contextType = HttpContextType.NONE, _apiResultType = typeof(DownloadFileResult), _downloadFilePath = Path.Combine(FileApi.DownloadPath, "client-" + name), _callback = () => done.Set() };
+                httpClientMode.Add(request);
+                Assert.True(done.Wait(30000));
+                downloaded = request._apiResult as DownloadFileResult;
+                Assert.Equal((true, bytes.Length), (downloaded?.ok, (int?)downloaded?.file_length));
+                Assert.Equal(bytes, File.ReadAllBytes(request._downloadFilePath));
             }
         }
     }

@@ -1262,11 +1262,20 @@ namespace albeBex.Net.Http
                             }
                         case HttpMethod.GET_ASYNC:
                             {
-                                // The whole download is buffered in memory and then written to
-                                // _writeStream in one call, with no progress updates. The stream
-                                // must already be set by the caller.
+                                // The whole download is buffered in memory and then written in
+                                // one call, with no progress updates, to the caller's stream or,
+                                // as in HttpSend, to a file opened here at the download path.
                                 var bytes = await response.Content.ReadAsByteArrayAsync();
+                                if ((req._writeStream == null) && !String.IsNullOrEmpty(req._downloadFilePath))
+                                {
+                                    req._writeStream = File.Open(req._downloadFilePath, FileMode.Create);
+                                    req._closeWriteStream = true;
+                                }
                                 req._writeStream.Write(bytes, 0, bytes.Length);
+                                req._downloadRateKBPerSecond = (bytes.Length * 1000.0f) / ((DateTime.UtcNow - req._requestTimeUtc).TotalMilliseconds * 1024.0);
+                                req._apiResult = new DownloadFileResult { ok = true, file_path = req._downloadFilePath, file_length = bytes.Length, rate_kbper_second = req._downloadRateKBPerSecond };
+                                // the file is closed before the caller hears that it is complete
+                                req.Dispose();
                                 break;
                             }
                         default:
